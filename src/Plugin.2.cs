@@ -533,7 +533,7 @@ namespace PeldaRex
             ApplyLate("Caméras qui dessinent dans une image minuscule éteintes (lune End)", "tinycamdof", tinyCamDof.Value, TinyCameraDofFix.Apply);
             var cctvScanBox = Config.Bind("LethalCCTV", "CameraScanBox", true,
                 "Caméras de LethalCCTV : une boîte de scan est ajoutée à leur zone de scan ronde, pour que GoodItemScan les accepte. Avant : « CCTV Camera has no BoxCollider! » et caméras absentes du scan.");
-            ApplyLate("Caméras de LethalCCTV : boîte de scan pour GoodItemScan", "cctvscan", cctvScanBox.Value, CctvScanBoxFix.Apply);
+            ApplyLate("Caméras de LethalCCTV : boîte de scan pour GoodItemScan", "cctvscanbox", cctvScanBox.Value, CctvScanBoxFix.Apply);
             var y4PreviewClone = Config.Bind("Y4NGZUpgrades", "CleanPreviewClone", true,
                 "Aperçu du joueur dans le menu de Y4NGZUpgrades : les composants qui en exigent un autre sont retirés d'abord. Avant : « Can't remove NetworkObject because NfgoPlayer depends on it » et « Can't remove Animator because RigBuilder depends on it ».");
             ApplyLate("Y4NGZUpgrades : copie du joueur de l'aperçu nettoyée dans l'ordre", "y4preview", y4PreviewClone.Value, Y4PreviewCloneFix.Apply);

@@ -68,7 +68,7 @@ namespace PeldaRex
                 {
                     var others = new List<string>();
                     foreach (var owner in info.Owners)
-                        if (!owner.StartsWith("JallaVan.PeldaRex", StringComparison.Ordinal)) others.Add(owner);
+                        if (!owner.StartsWith("QuareriaCompany.PeldaRex", StringComparison.Ordinal)) others.Add(owner);
                     if (others.Count > 0)
                         Plugin.Log.LogInfo("Synchro à l'arrivée : NetworkObject.AddSceneObject est aussi modifié par " + string.Join(", ", others));
                 }

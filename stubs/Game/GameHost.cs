@@ -1,0 +1,86 @@
+// Stand-in for the game's executable (not the game itself): lays out a game folder, boots the
+// engine stand-in with the game's menu-time objects, runs BepInEx's chainloader over
+// BepInEx/plugins, and runs frames until every plugin has started. Boot is the one reusable start:
+// Program.Main and the tests call it alike.
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Bootstrap;
+using Mono.Cecil;
+using Unity.Netcode;
+using UnityEngine;
+
+namespace Game
+{
+    public static class GameHost
+    {
+        public static string Root { get; private set; }
+        public static string LogPath => Path.Combine(Root, "BepInEx", "LogOutput.log");
+
+        // Lays out <root>/BepInEx (plugins: PeldaRex.dll and every mod stand-in built beside this
+        // program; config kept if already there) and starts the game up to its main menu.
+        public static void Boot(string root)
+        {
+            Root = Path.GetFullPath(root);
+            string plugins = Path.Combine(Root, "BepInEx", "plugins");
+            Directory.CreateDirectory(plugins);
+            Directory.CreateDirectory(Path.Combine(Root, "BepInEx", "config"));
+            foreach (string dll in Directory.GetFiles(AppContext.BaseDirectory, "*.dll").Where(HoldsPlugin))
+            {
+                File.Copy(dll, Path.Combine(plugins, Path.GetFileName(dll)), true);
+            }
+            Application.dataPath = Path.Combine(Root, "Lethal Company_Data");
+            Application.persistentDataPath = Path.Combine(Root, "save");
+            Application.temporaryCachePath = Path.Combine(Root, "cache");
+            Directory.CreateDirectory(Application.persistentDataPath);
+            Directory.CreateDirectory(Application.temporaryCachePath);
+            Paths.SetRoot(Root);
+
+            // The menu scene's objects, present before BepInEx starts the plugins.
+            var network = new GameObject("NetworkManager");
+            network.AddComponent<NetworkManager>();
+            network.AddComponent<GameNetworkManager>();
+            Object.DontDestroyOnLoad(network);
+            new GameObject("MenuManager").AddComponent<MenuManager>();
+
+            Chainloader.Initialize(Root);
+            Chainloader.Start();
+            // Unity calls Start before a component's first frame: one frame starts every plugin.
+            EngineHost.Frame();
+        }
+
+        // The game's own quit: Application.quitting, then every object is destroyed.
+        public static void Quit() => Application.Quit();
+
+        private static bool HoldsPlugin(string path)
+        {
+            try
+            {
+                using (var module = ModuleDefinition.ReadModule(path))
+                {
+                    return module.Types.Any(t => t.CustomAttributes.Any(a => a.AttributeType.FullName == "BepInEx.BepInPlugin"));
+                }
+            }
+            catch (BadImageFormatException)
+            {
+                return false;
+            }
+        }
+    }
+
+    public static class Program
+    {
+        // dotnet run --project stubs/Game [game folder]: starts the game, quits it, prints the log.
+        public static int Main(string[] args)
+        {
+            string root = args.Length > 0 ? args[0] : Path.Combine(Directory.GetCurrentDirectory(), "game");
+            GameHost.Boot(root);
+            GameHost.Quit();
+            Console.Out.Flush();
+            Console.WriteLine("---- " + GameHost.LogPath + " ----");
+            Console.WriteLine(File.ReadAllText(GameHost.LogPath));
+            return 0;
+        }
+    }
+}

@@ -1,0 +1,164 @@
+// Stand-in for the Unity engine (not Unity itself): UnityEngine.Object with Unity's rule that a
+// destroyed object compares equal to null, the registry behind the Find* methods, Destroy and
+// Instantiate.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum FindObjectsInactive { Exclude, Include }
+    public enum FindObjectsSortMode { None, InstanceID }
+
+    public partial class Object
+    {
+        private static int _nextId;
+        // Every live object, in creation order; destroyed ones leave it.
+        internal static readonly List<Object> Live = new List<Object>();
+        private readonly int _id;
+        internal bool destroyed;
+        private string _name = "";
+
+        public Object()
+        {
+            _id = ++_nextId;
+            Live.Add(this);
+        }
+
+        public virtual string name { get => _name; set => _name = value ?? ""; }
+        public HideFlags hideFlags { get; set; }
+        public int GetInstanceID() => _id;
+        public override int GetHashCode() => _id;
+        public override bool Equals(object other) => other is Object o ? this == o : other == null && destroyed;
+        public override string ToString() => destroyed ? "null" : $"{name} ({GetType().FullName})";
+
+        private static bool IsNull(Object o) => ReferenceEquals(o, null) || o.destroyed;
+        public static bool operator ==(Object a, Object b)
+        {
+            bool an = IsNull(a), bn = IsNull(b);
+            if (an || bn) return an && bn;
+            return ReferenceEquals(a, b);
+        }
+        public static bool operator !=(Object a, Object b) => !(a == b);
+        public static implicit operator bool(Object o) => !IsNull(o);
+
+        // Unity destroys at the end of the frame; outside a frame the host destroys at once.
+        public static void Destroy(Object obj) => Destroy(obj, 0f);
+        public static void Destroy(Object obj, float t)
+        {
+            if (IsNull(obj)) return;
+            if (t > 0f) { EngineHost.Later(t, () => DestroyImmediate(obj)); return; }
+            EngineHost.QueueDestroy(obj);
+        }
+        public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
+        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
+        {
+            if (IsNull(obj)) return;
+            obj.DestroyNow();
+        }
+
+        // Overridden by GameObject and Component, which run OnDisable/OnDestroy first.
+        internal virtual void DestroyNow() => MarkDestroyed();
+        internal void MarkDestroyed()
+        {
+            destroyed = true;
+            Live.Remove(this);
+        }
+
+        public static void DontDestroyOnLoad(Object target)
+        {
+            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
+            if (go != null) go.transform.root.gameObject.SetScene(SceneManagement.SceneManager.DontDestroyScene);
+        }
+
+        public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Instantiate((Object)original, position, rotation);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Instantiate((Object)original, position, rotation, parent);
+        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
+        {
+            Object copy = Instantiate(original, parent);
+            Transform t = (copy as GameObject)?.transform ?? (copy as Component)?.transform;
+            if (t != null) t.SetPositionAndRotation(position, rotation);
+            return copy;
+        }
+        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Instantiate(original, position, rotation, null);
+        public static Object Instantiate(Object original, Transform parent)
+        {
+            Object copy = Instantiate(original);
+            Transform t = (copy as GameObject)?.transform ?? (copy as Component)?.transform;
+            if (t != null && parent != null) t.SetParent(parent, false);
+            return copy;
+        }
+        public static Object Instantiate(Object original)
+        {
+            if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
+            if (original is GameObject go) return GameObject.Clone(go);
+            if (original is Component c) return GameObject.Clone(c.gameObject).GetComponentAt(c.gameObject.IndexOf(c), c);
+            var copy = (Object)Activator.CreateInstance(original.GetType(), true);
+            CopyFields(original, copy, null);
+            copy.name = original.name + "(Clone)";
+            return copy;
+        }
+
+        // Copies every instance field declared below UnityEngine.Object, mapping references to
+        // objects of the cloned hierarchy onto their copies.
+        internal static void CopyFields(object from, object to, Dictionary<Object, Object> map)
+        {
+            for (Type t = from.GetType(); t != null && t != typeof(Object); t = t.BaseType)
+            {
+                if (t == typeof(Component) || t == typeof(Behaviour) || t == typeof(MonoBehaviour) || t == typeof(GameObject) || t == typeof(Transform)) continue;
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    object v = f.GetValue(from);
+                    if (map != null && v is Object o && map.TryGetValue(o, out Object mapped)) v = mapped;
+                    f.SetValue(to, v);
+                }
+            }
+        }
+
+        public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
+        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)FindObjectOfType(typeof(T), includeInactive);
+        public static Object FindObjectOfType(Type type) => FindObjectOfType(type, false);
+        public static Object FindObjectOfType(Type type, bool includeInactive) => FindObjectsOfType(type, includeInactive).FirstOrDefault();
+        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
+        public static T FindAnyObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindObjectOfType<T>(inactive == FindObjectsInactive.Include);
+        public static Object FindAnyObjectByType(Type type) => FindObjectOfType(type);
+        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
+        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
+        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType(typeof(T), includeInactive).Cast<T>().ToArray();
+        public static Object[] FindObjectsOfType(Type type) => FindObjectsOfType(type, false);
+        public static Object[] FindObjectsOfType(Type type, bool includeInactive) =>
+            Live.Where(o => type.IsInstanceOfType(o) && IsSceneObject(o, includeInactive)).ToArray();
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>(false);
+        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>(inactive == FindObjectsInactive.Include);
+        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => FindObjectsOfType(type, false);
+        public static Object[] FindObjectsByType(Type type, FindObjectsInactive inactive, FindObjectsSortMode sortMode) => FindObjectsOfType(type, inactive == FindObjectsInactive.Include);
+
+        // Find* sees objects of loaded scenes only (not assets, not prefabs kept aside).
+        private static bool IsSceneObject(Object o, bool includeInactive)
+        {
+            GameObject go = o as GameObject ?? (o as Component)?.gameObject;
+            if (go == null || go.IsPrefab) return false;
+            if (!includeInactive)
+            {
+                if (!go.activeInHierarchy) return false;
+                if (o is Behaviour b && !b.enabled) return false;
+            }
+            return true;
+        }
+    }
+
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
+        public static ScriptableObject CreateInstance(Type type)
+        {
+            var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            type.GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(so, null);
+            return so;
+        }
+    }
+}

@@ -1,0 +1,60 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Game;
+using Xunit;
+
+namespace PeldaRex.Tests
+{
+    // Boots the game stand-in once per run, exactly as the README's start command does (Harmony
+    // patches are process-wide). Every test class joins the "game" collection, so tests run one
+    // at a time on the one engine.
+    public sealed class GameFixture
+    {
+        public GameFixture()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "peldarex-tests-" + Guid.NewGuid().ToString("N"));
+            GameHost.Boot(root);
+        }
+
+        public string Log => ReadShared(GameHost.LogPath);
+        public string ConfigFile => Path.Combine(GameHost.Root, "BepInEx", "config", "QuareriaCompany.PeldaRex.cfg");
+
+        // The log file stays open for writing while the game runs.
+        public static string ReadShared(string path)
+        {
+            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var reader = new StreamReader(stream))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
+        // Runs the README's start command (the built Game program) on a game folder of its own
+        // and returns what it prints; `prepare` may write files into that folder first.
+        public static string RunGame(Action<string> prepare)
+        {
+            string root = Path.Combine(Path.GetTempPath(), "peldarex-run-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));
+            prepare(root);
+            var start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Game.dll")}\" \"{root}\"")
+            {
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+            };
+            using (Process p = Process.Start(start))
+            {
+                string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+                p.WaitForExit();
+                Assert.True(p.ExitCode == 0, output);
+                return output;
+            }
+        }
+    }
+
+    [CollectionDefinition("game")]
+    public sealed class GameCollection : ICollectionFixture<GameFixture>
+    {
+    }
+}
