@@ -80,6 +80,13 @@ namespace UnityEngine
         public static void OpenURL(string url) { }
     }
 
+    // Thrown by the engine when a destroyed object is used.
+    public class MissingReferenceException : Exception
+    {
+        public MissingReferenceException() { }
+        public MissingReferenceException(string message) : base(message) { }
+    }
+
     public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13 }
 
     public static partial class Time

@@ -63,7 +63,16 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type componentType)
         {
-            if (componentType == typeof(Transform) || typeof(RectTransform) == componentType && components.Count > 0 && components[0] is RectTransform) return transform;
+            if (typeof(Transform).IsAssignableFrom(componentType))
+            {
+                // new GameObject(name, typeof(RectTransform)): the Transform becomes a RectTransform.
+                if (componentType == typeof(RectTransform) && !(components[0] is RectTransform) && transform.parent == null && transform.childCount == 0)
+                {
+                    components[0].MarkDestroyed();
+                    components[0] = new RectTransform { gameObject = this, name = name };
+                }
+                return transform;
+            }
             foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
             {
                 foreach (Type t in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
@@ -175,7 +184,11 @@ namespace UnityEngine
             {
                 if (pair.Key is Behaviour ob) ((Behaviour)pair.Value).RawEnabled = ob.RawEnabled;
                 if (pair.Key is Component oc && !(oc is Transform)) CopyFields(oc, pair.Value, map);
-                else if (pair.Key is Transform ot) ((Transform)pair.Value).CopyLocal(ot);
+                else if (pair.Key is Transform ot)
+                {
+                    ((Transform)pair.Value).CopyLocal(ot);
+                    if (ot is RectTransform) CopyFields(ot, pair.Value, map);
+                }
             }
             copy.name = original.name + "(Clone)";
             copy.SetScene(SceneManager.ActiveHandle);

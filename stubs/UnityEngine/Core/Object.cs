@@ -114,6 +114,15 @@ namespace UnityEngine
                 {
                     object v = f.GetValue(from);
                     if (map != null && v is Object o && map.TryGetValue(o, out Object mapped)) v = mapped;
+                    else if (map != null && v is Array array && typeof(Object).IsAssignableFrom(array.GetType().GetElementType()))
+                    {
+                        var copy = (Array)array.Clone();
+                        for (int i = 0; i < copy.Length; i++)
+                        {
+                            if (copy.GetValue(i) is Object e && map.TryGetValue(e, out Object m)) copy.SetValue(m, i);
+                        }
+                        v = copy;
+                    }
                     f.SetValue(to, v);
                 }
             }

@@ -19,8 +19,11 @@ namespace UnityEngine.SceneManagement
         public int buildIndex => _handle;
         public int rootCount => GetRootGameObjects().Length;
         public bool IsValid() => _handle != 0 && SceneManager.Names.ContainsKey(_handle);
-        public GameObject[] GetRootGameObjects() =>
-            Object.Live.OfType<GameObject>().Where(g => g.transform.parent == null && g.sceneHandle == _handle).ToArray();
+        public GameObject[] GetRootGameObjects()
+        {
+            int h = _handle;
+            return Object.Live.OfType<GameObject>().Where(g => g.transform.parent == null && g.sceneHandle == h).ToArray();
+        }
         public bool Equals(Scene other) => _handle == other._handle;
         public override bool Equals(object obj) => obj is Scene s && Equals(s);
         public override int GetHashCode() => _handle;

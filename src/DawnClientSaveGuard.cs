@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using HarmonyLib;
+using Unity.Netcode;
+
+namespace PeldaRex
+{
+    // DawnLib: on a player who joined someone else's game (not the host), a save of a
+    // PersistentDataContainer whose file is one of that player's own DawnLib save files
+    // (ContractLCSaveFileN, SaveLCSaveFileN) is skipped: the file on disk stays as it was. Mods
+    // writing there during a joined game would overwrite the player's own save with the host's
+    // state (ShipWindows erased the bought windows this way). Host, menu and solo are untouched.
+    internal static class DawnClientSaveGuard
+    {
+        private static readonly Regex DawnSaveFile = new Regex(@"^(Contract|Save)LCSaveFile\d+", RegexOptions.IgnoreCase);
+        // One line per file name and session; later blocks of the same file are only counted.
+        private static readonly HashSet<string> Reported = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        private static FieldInfo _path; // PersistentDataContainer._filePath
+        private static int _blocked;
+
+        internal static bool Apply(Harmony h)
+        {
+            Type pdc = TypeIndex.Find("Dawn.PersistentDataContainer");
+            MethodInfo save = pdc == null ? null : AccessTools.Method(pdc, "SaveAsync", Type.EmptyTypes);
+            _path = pdc == null ? null : AccessTools.Field(pdc, "_filePath");
+            if (save == null || save.ReturnType != typeof(Task) || _path == null || _path.FieldType != typeof(string))
+            {
+                return false;
+            }
+            // Default priority runs before DawnSaveMainThreadFix's prefix (priority 200), which
+            // then sees __runOriginal false and leaves the completed task in place.
+            h.Patch(save, prefix: new HarmonyMethod(typeof(DawnClientSaveGuard), nameof(Prefix)));
+            return true;
+        }
+
+        private static bool IsJoinedClient
+        {
+            get
+            {
+                NetworkManager nm = NetworkManager.Singleton;
+                // The host is both client and server: only a pure client is guarded.
+                return nm != null && nm.IsClient && !nm.IsServer;
+            }
+        }
+
+        private static bool Prefix(object __instance, ref Task __result)
+        {
+            try
+            {
+                if (__instance == null || !IsJoinedClient)
+                {
+                    return true;
+                }
+                string file = Path.GetFileName(_path.GetValue(__instance) as string ?? "");
+                if (!DawnSaveFile.IsMatch(file))
+                {
+                    return true;
+                }
+                _blocked++;
+                if (Reported.Add(file))
+                {
+                    Plugin.Log.LogInfo("Sauvegarde DawnLib : écriture dans « " + file + " » bloquée chez un joueur qui a rejoint la partie (c'est SA sauvegarde, pas celle de l'hôte) ; le fichier n'est pas modifié (" + _blocked + " en tout).");
+                }
+                // The caller awaits a finished task, as after a save that went through.
+                __result = Task.CompletedTask;
+                return false;
+            }
+            catch (Exception e)
+            {
+                // The guard never stops a save on its own failure.
+                Plugin.Log.LogWarning("Sauvegarde DawnLib : vérification d'une écriture côté joueur impossible (" + e.Message + ").");
+                return true;
+            }
+        }
+    }
+}

@@ -1,0 +1,63 @@
+using System;
+using System.Reflection;
+using GameNetcodeStuff;
+using HarmonyLib;
+
+namespace PeldaRex
+{
+    // DawnLib's PlayerControllerReference turns back into a PlayerControllerB through an implicit
+    // conversion. For a reference to "no player" (the empty reference, which CodeRebirth passes
+    // when a SnailCat spawns without an owner) that conversion threw. It now gives null, as an
+    // empty reference means; any other error is left as it was.
+    internal static class DawnPlayerRefFix
+    {
+        private static object _empty;
+        private static bool _logged;
+
+        internal static bool Apply(Harmony h)
+        {
+            Type reft = TypeIndex.Find("Dawn.Utils.PlayerControllerReference");
+            if (reft == null)
+            {
+                return false;
+            }
+            MethodInfo toPlayer = null;
+            foreach (MethodInfo m in reft.GetMethods(BindingFlags.Public | BindingFlags.Static))
+            {
+                if ((m.Name == "op_Implicit" || m.Name == "op_Explicit") && m.ReturnType == typeof(PlayerControllerB)
+                    && m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType == reft)
+                {
+                    toPlayer = m;
+                }
+            }
+            if (toPlayer == null)
+            {
+                return false;
+            }
+            // The empty reference: default value of the struct, or null for a class.
+            _empty = reft.IsValueType ? Activator.CreateInstance(reft) : null;
+            h.Patch(toPlayer, finalizer: new HarmonyMethod(typeof(DawnPlayerRefFix), nameof(NullForNoPlayer)));
+            return true;
+        }
+
+        private static Exception NullForNoPlayer(Exception __exception, object __0, ref PlayerControllerB __result)
+        {
+            if (__exception == null)
+            {
+                return null;
+            }
+            bool noPlayer = __0 == null || (_empty != null && _empty.Equals(__0));
+            if (!noPlayer)
+            {
+                return __exception;
+            }
+            if (!_logged)
+            {
+                _logged = true;
+                Plugin.Log.LogInfo("DawnLib : référence « aucun joueur » convertie en null au lieu d'une erreur (" + __exception.GetType().Name + "). Message affiché une seule fois.");
+            }
+            __result = null;
+            return null;
+        }
+    }
+}

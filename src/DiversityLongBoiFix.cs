@@ -1,0 +1,55 @@
+using System.Collections.Generic;
+using System.Reflection;
+using System.Reflection.Emit;
+using GameNetcodeStuff;
+using HarmonyLib;
+
+namespace PeldaRex
+{
+    // Diversity: after teleporting, the Walker (LongBoiAI) tells every client whom to chase by
+    // sending the target's network client id (actualClientId), which clients use as an index into
+    // allPlayerScripts: index out of range, or the wrong player once ids no longer match slots.
+    // In LongBoiAI.Teleport (host side), actualClientId is read as playerClientId, the player's
+    // slot index.
+    internal static class DiversityLongBoiFix
+    {
+        private static int _replaced;
+
+        internal static bool Apply(Harmony h)
+        {
+            var walker = TypeIndex.Find("DiversityRemastered.Monsters.LongBoiAI");
+            MethodInfo teleport = walker == null ? null : AccessTools.Method(walker, "Teleport");
+            if (teleport == null || AccessTools.Field(typeof(PlayerControllerB), "actualClientId") == null || AccessTools.Field(typeof(PlayerControllerB), "playerClientId") == null)
+            {
+                return false;
+            }
+            _replaced = 0;
+            h.Patch(teleport, transpiler: new HarmonyMethod(typeof(DiversityLongBoiFix), nameof(Transpiler)));
+            // Set during Patch: no read of actualClientId means the code has changed.
+            return _replaced > 0;
+        }
+
+        private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
+        {
+            FieldInfo clientId = AccessTools.Field(typeof(PlayerControllerB), "actualClientId");
+            FieldInfo slot = AccessTools.Field(typeof(PlayerControllerB), "playerClientId");
+            int count = 0;
+            var list = new List<CodeInstruction>(instructions);
+            for (int i = 0; i < list.Count; i++)
+            {
+                // Both fields are ulong, so the stack and the following conversion stay the same.
+                if (list[i].opcode == OpCodes.Ldfld && Equals(list[i].operand, clientId))
+                {
+                    list[i].operand = slot;
+                    count++;
+                }
+            }
+            _replaced = count;
+            if (count == 0)
+            {
+                Plugin.Log.LogWarning("Diversity (Walker) : lecture de l'identifiant réseau introuvable dans Teleport ; rien n'est changé.");
+            }
+            return list;
+        }
+    }
+}

@@ -1,0 +1,86 @@
+using System;
+using System.Reflection;
+using HarmonyLib;
+using Unity.Netcode;
+using UnityEngine;
+
+namespace PeldaRex
+{
+    // Lategame Upgrades: at landing the host network-spawns the objects of every contract kind
+    // (bomb, pentagram, nest, computer, Scavenger...), and each ContractObject that is not the
+    // contract in progress on this moon destroys itself right after its spawn: clients get an
+    // object destroyed before they received it (B-332). Here, on the host, such an object is
+    // destroyed before NetworkObject.Spawn, so it never reaches the network. The object of the
+    // contract in progress spawns as before.
+    internal static class LguContractSpawnFix
+    {
+        private static Type _contractObject;
+        private static FieldInfo _objectType;   // ContractObject.contractType
+        private static FieldInfo _instance;     // ContractManager.Instance (static)
+        private static FieldInfo _currentType;  // ContractManager.contractType
+        private static FieldInfo _currentLevel; // ContractManager.contractLevel
+        private static int _skipped;
+
+        internal static bool Apply(Harmony h)
+        {
+            _contractObject = TypeIndex.Find("MoreShipUpgrades.UpgradeComponents.Contracts.ContractObject");
+            Type manager = TypeIndex.Find("MoreShipUpgrades.Managers.ContractManager");
+            if (_contractObject == null || manager == null)
+            {
+                return false;
+            }
+            _objectType = AccessTools.Field(_contractObject, "contractType");
+            _instance = AccessTools.Field(manager, "Instance");
+            _currentType = AccessTools.Field(manager, "contractType");
+            _currentLevel = AccessTools.Field(manager, "contractLevel");
+            MethodInfo spawn = AccessTools.Method(typeof(NetworkObject), "Spawn", new[] { typeof(bool) });
+            if (_objectType == null || _instance == null || !_instance.IsStatic || _currentType == null || _currentLevel == null || spawn == null)
+            {
+                return false;
+            }
+            h.Patch(spawn, prefix: new HarmonyMethod(typeof(LguContractSpawnFix), nameof(SpawnPrefix)));
+            return true;
+        }
+
+        // false = not spawned (the object is destroyed instead).
+        private static bool SpawnPrefix(NetworkObject __instance)
+        {
+            try
+            {
+                if (__instance == null || !Plugin.IsHost)
+                {
+                    return true;
+                }
+                Component contract = __instance.gameObject.GetComponent(_contractObject);
+                if (contract == null)
+                {
+                    return true;
+                }
+                object manager = _instance.GetValue(null);
+                string wanted = manager != null ? _currentType.GetValue(manager) as string : null;
+                string level = manager != null ? _currentLevel.GetValue(manager) as string : null;
+                string kind = _objectType.GetValue(contract) as string;
+                StartOfRound sor = StartOfRound.Instance;
+                string here = sor != null && sor.currentLevel != null ? sor.currentLevel.PlanetName : null;
+                // Same test as the object's own: the contract in progress is of this kind and on
+                // this moon.
+                if (!string.IsNullOrEmpty(wanted) && wanted == kind && level == here)
+                {
+                    return true;
+                }
+                _skipped++;
+                if (_skipped <= 5)
+                {
+                    Plugin.Log.LogInfo("Lategame Upgrades : objet de contrat « " + __instance.gameObject.name + " » (" + kind + ") pas envoyé au réseau, ce contrat n'est pas en cours sur cette lune" + (_skipped == 5 ? " (suivants sans message)." : "."));
+                }
+                UnityEngine.Object.Destroy(__instance.gameObject);
+                return false;
+            }
+            catch (Exception e)
+            {
+                Plugin.Log.LogWarning("Lategame Upgrades (objets de contrat) : " + e.Message + " ; objet envoyé comme avant.");
+                return true;
+            }
+        }
+    }
+}

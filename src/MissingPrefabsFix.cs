@@ -1,0 +1,71 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using HarmonyLib;
+using Unity.Netcode;
+using UnityEngine;
+
+namespace PeldaRex
+{
+    // Some mods spawn network objects whose prefab they never register with the NetworkManager:
+    // the host spawns them, but a joining player cannot create them. Once the game's network
+    // manager has started in the menu (all mods loaded, no session yet), those prefabs are
+    // registered on every game alike, so their hashes match everywhere.
+    internal static class MissingPrefabsFix
+    {
+        // Component type carried by each forgotten prefab, with the mod's name for the log.
+        private static readonly string[][] Forgotten =
+        {
+            new[] { "NeedyCats.CatFoodProp", "NeedyCats" },
+            new[] { "Y4NGZCompany.Items.Flamethrower.FlamethrowerItem", "Y4NGZ" },
+        };
+
+        internal static bool Apply(Harmony h)
+        {
+            // The mods may load after this plugin, so their types are looked up in the postfix.
+            MethodInfo start = AccessTools.Method(typeof(GameNetworkManager), "Start");
+            if (start == null)
+            {
+                return false;
+            }
+            h.Patch(start, postfix: new HarmonyMethod(typeof(MissingPrefabsFix), nameof(RegisterForgotten)));
+            return true;
+        }
+
+        private static void RegisterForgotten()
+        {
+            try
+            {
+                NetworkManager nm = NetworkManager.Singleton;
+                if (nm == null || nm.NetworkConfig == null || nm.NetworkConfig.Prefabs == null) return;
+                // Prefabs can only be added before a session starts.
+                if (nm.IsListening) return;
+                var known = new HashSet<GameObject>();
+                foreach (NetworkPrefab np in nm.NetworkConfig.Prefabs.Prefabs)
+                {
+                    if (np != null && np.Prefab != null) known.Add(np.Prefab);
+                }
+                foreach (string[] entry in Forgotten)
+                {
+                    Type t = TypeIndex.Find(entry[0]);
+                    if (t == null) continue;
+                    foreach (UnityEngine.Object o in Resources.FindObjectsOfTypeAll(t))
+                    {
+                        Component c = o as Component;
+                        if (c == null) continue;
+                        GameObject prefab = c.transform.root.gameObject;
+                        // Objects in a loaded scene are instances, not prefabs.
+                        if (prefab.scene.IsValid() || prefab.GetComponent<NetworkObject>() == null) continue;
+                        if (!known.Add(prefab)) continue;
+                        nm.AddNetworkPrefab(prefab);
+                        Plugin.Log.LogInfo("Modèle réseau « " + prefab.name + " » (" + entry[1] + ") enregistré : son mod l'oubliait, un joueur qui rejoint peut maintenant le voir.");
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                Plugin.Log.LogWarning("Modèles réseau oubliés (NeedyCats, Y4NGZ) : " + e.Message);
+            }
+        }
+    }
+}

@@ -1,0 +1,73 @@
+using System;
+using System.Reflection;
+using HarmonyLib;
+using UnityEngine;
+
+namespace PeldaRex
+{
+    // Welcome To Ooblterra: its prefix on SoundManager.PlayRandomOutsideMusic
+    // (SoundManagerPatch.ClearVanillaDayMusic) emptied the game's day music list on every moon, and
+    // the game then drew a track from an empty list (IndexOutOfRangeException). It now runs only on
+    // Ooblterra (WTOBase.IsOnOoblterra). The list is copied before Ooblterra empties it, and put
+    // back on the next moon. On every player.
+    internal static class OoblterraDayMusicFix
+    {
+        private static MethodInfo _isOn;
+        private static FieldInfo _dayMusic; // SoundManager.DaytimeMusic (AudioClip[]), optional
+        private static AudioClip[] _saved;
+        private static bool _told;
+
+        internal static bool Apply(Harmony h)
+        {
+            Type wto = TypeIndex.Find("Welcome_To_Ooblterra.WTOBase");
+            Type patch = TypeIndex.Find("Welcome_To_Ooblterra.Patches.SoundManagerPatch");
+            _isOn = wto != null ? AccessTools.Method(wto, "IsOnOoblterra") : null;
+            MethodInfo clear = patch != null ? AccessTools.Method(patch, "ClearVanillaDayMusic") : null;
+            // A skipped method must not leave a result behind, so only a void one is handled.
+            if (_isOn == null || _isOn.ReturnType != typeof(bool) || clear == null || clear.ReturnType != typeof(void))
+            {
+                return false;
+            }
+            _dayMusic = AccessTools.Field(typeof(SoundManager), "DaytimeMusic");
+            if (_dayMusic != null && _dayMusic.FieldType != typeof(AudioClip[]))
+            {
+                _dayMusic = null;
+            }
+            h.Patch(clear, prefix: new HarmonyMethod(typeof(OoblterraDayMusicFix), nameof(Prefix)));
+            return true;
+        }
+
+        // false = Ooblterra's method is skipped (another moon).
+        private static bool Prefix(SoundManager __0)
+        {
+            try
+            {
+                AudioClip[] list = _dayMusic != null && __0 != null ? _dayMusic.GetValue(__0) as AudioClip[] : null;
+                if ((bool)_isOn.Invoke(null, null))
+                {
+                    // Copy of the game's list, taken before Ooblterra empties it.
+                    if (list != null && list.Length > 0)
+                    {
+                        _saved = (AudioClip[])list.Clone();
+                    }
+                    return true;
+                }
+                if ((list == null || list.Length == 0) && _saved != null && _dayMusic != null && __0 != null)
+                {
+                    _dayMusic.SetValue(__0, _saved.Clone());
+                }
+                if (!_told)
+                {
+                    _told = true;
+                    Plugin.Log.LogInfo("Ooblterra : musique de jour du jeu gardée hors d'Ooblterra (avant : liste vidée sur toutes les lunes, IndexOutOfRangeException).");
+                }
+                return false;
+            }
+            catch (Exception e)
+            {
+                Plugin.Log.LogWarning("Ooblterra (musique de jour) : " + e.Message + " ; comportement du mod gardé.");
+                return true;
+            }
+        }
+    }
+}

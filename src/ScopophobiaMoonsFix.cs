@@ -1,0 +1,71 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using HarmonyLib;
+
+namespace PeldaRex
+{
+    // Scopophobia prepares the Shy Guy's spawn data only for moons where enemies spawn. On a moon
+    // without enemies (Gordion, Galetry) its per-moon setup still looked that data up and logged
+    // "EnemyData is null". The setup is skipped on such moons; nothing could spawn there anyway.
+    internal static class ScopophobiaMoonsFix
+    {
+        // One line per moon and session.
+        private static readonly HashSet<string> Logged = new HashSet<string>();
+
+        internal static bool Apply(Harmony h)
+        {
+            Type patch = TypeIndex.Find("Scopophobia.Patches.RoundManagerPatch");
+            MethodInfo setup = patch != null ? AccessTools.Method(patch, "SetupShyGuyForLevel") : null;
+            if (setup == null)
+            {
+                return false;
+            }
+            h.Patch(setup, prefix: new HarmonyMethod(typeof(ScopophobiaMoonsFix), nameof(SkipMoonWithoutEnemies)));
+            return true;
+        }
+
+        // The level is the first SelectableLevel argument, or else the one being played.
+        private static bool SkipMoonWithoutEnemies(object[] __args)
+        {
+            try
+            {
+                SelectableLevel level = null;
+                if (__args != null)
+                {
+                    foreach (object a in __args)
+                    {
+                        level = a as SelectableLevel;
+                        if (level != null) break;
+                    }
+                }
+                if (level == null && RoundManager.Instance != null) level = RoundManager.Instance.currentLevel;
+                if (level == null && StartOfRound.Instance != null) level = StartOfRound.Instance.currentLevel;
+                // Without a level nothing is known, and Scopophobia runs as before.
+                if (level == null || HasEnemies(level)) return true;
+                if (Logged.Add(level.PlanetName ?? ""))
+                {
+                    Plugin.Log.LogInfo("Scopophobia : lune « " + level.PlanetName + " » sans monstres, réglages du Shy Guy non cherchés (avant : « EnemyData is null »).");
+                }
+                return false;
+            }
+            catch (Exception e)
+            {
+                Plugin.Log.LogWarning("Scopophobia (lunes sans monstres) : " + e.Message);
+                return true;
+            }
+        }
+
+        // A moon that spawns no enemies, or whose three enemy lists are all empty.
+        private static bool HasEnemies(SelectableLevel level)
+        {
+            if (!level.spawnEnemiesAndScrap) return false;
+            return Count(level.Enemies) + Count(level.OutsideEnemies) + Count(level.DaytimeEnemies) > 0;
+        }
+
+        private static int Count(List<SpawnableEnemyWithRarity> list)
+        {
+            return list != null ? list.Count : 0;
+        }
+    }
+}

@@ -1,0 +1,60 @@
+using System;
+using System.Reflection;
+using HarmonyLib;
+using UnityEngine;
+
+namespace PeldaRex
+{
+    // Landing freeze (LethalCCTV / Y4NGZCore): PlacementPackCatalog.FindPackFiles searched the whole
+    // plugins folder for placement packs once per room. A list read from disk is handed back for
+    // 30 s instead; a copy is given each time, so a caller changing it does not change the cache.
+    internal static class Y4ngzPlacementScanCache
+    {
+        private const float KeepSeconds = 30f;
+        private static string[] _files;
+        private static float _at;
+        private static int _hits;
+
+        internal static bool Apply(Harmony h)
+        {
+            Type catalog = TypeIndex.Find("Y4NGZCompany.Facility.Interior.Placement.PlacementPackCatalog");
+            MethodInfo find = catalog == null ? null : AccessTools.Method(catalog, "FindPackFiles", Type.EmptyTypes);
+            if (find == null || find.ReturnType != typeof(string[]))
+            {
+                return false;
+            }
+            h.Patch(find,
+                prefix: new HarmonyMethod(typeof(Y4ngzPlacementScanCache), nameof(Prefix)),
+                postfix: new HarmonyMethod(typeof(Y4ngzPlacementScanCache), nameof(Postfix)));
+            return true;
+        }
+
+        // __state is true when the answer came from the cache, so the postfix keeps its timestamp.
+        private static bool Prefix(ref string[] __result, out bool __state)
+        {
+            __state = false;
+            if (_files != null && Time.realtimeSinceStartup - _at < KeepSeconds)
+            {
+                __result = (string[])_files.Clone();
+                __state = true;
+                if (++_hits == 1)
+                {
+                    Plugin.Log.LogInfo("Y4NGZ : liste des packs de placement reprise de la mémoire (" + _files.Length + " fichier(s)) ; le dossier des mods est refouillé au plus toutes les " + KeepSeconds + " s.");
+                }
+                return false;
+            }
+            return true;
+        }
+
+        private static void Postfix(string[] __result, bool __state)
+        {
+            if (__state)
+            {
+                return;
+            }
+            // A null answer is not kept, so the next call searches again. An empty list is kept.
+            _files = __result != null ? (string[])__result.Clone() : null;
+            _at = Time.realtimeSinceStartup;
+        }
+    }
+}
