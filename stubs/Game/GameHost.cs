@@ -5,7 +5,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using BepInEx;
 using BepInEx.Bootstrap;
 using Mono.Cecil;
 using Unity.Netcode;
@@ -35,13 +34,12 @@ namespace Game
             Application.temporaryCachePath = Path.Combine(Root, "cache");
             Directory.CreateDirectory(Application.persistentDataPath);
             Directory.CreateDirectory(Application.temporaryCachePath);
-            Paths.SetRoot(Root);
 
             // The menu scene's objects, present before BepInEx starts the plugins.
             var network = new GameObject("NetworkManager");
             network.AddComponent<NetworkManager>();
             network.AddComponent<GameNetworkManager>();
-            Object.DontDestroyOnLoad(network);
+            UnityEngine.Object.DontDestroyOnLoad(network);
             new GameObject("MenuManager").AddComponent<MenuManager>();
 
             Chainloader.Initialize(Root);
@@ -71,15 +69,13 @@ namespace Game
 
     public static class Program
     {
-        // dotnet run --project stubs/Game [game folder]: starts the game, quits it, prints the log.
+        // dotnet run --project stubs/Game [game folder]: starts the game and quits it; the log goes
+        // to the console as it is written (BepInEx's console) and to BepInEx/LogOutput.log.
         public static int Main(string[] args)
         {
             string root = args.Length > 0 ? args[0] : Path.Combine(Directory.GetCurrentDirectory(), "game");
             GameHost.Boot(root);
             GameHost.Quit();
-            Console.Out.Flush();
-            Console.WriteLine("---- " + GameHost.LogPath + " ----");
-            Console.WriteLine(File.ReadAllText(GameHost.LogPath));
             return 0;
         }
     }

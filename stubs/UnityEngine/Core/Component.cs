@@ -10,10 +10,16 @@ namespace UnityEngine
 {
     public partial class Component : Object
     {
-        public GameObject gameObject { get; internal set; }
+        private GameObject _gameObject;
+        // Unity: using a destroyed component throws.
+        public GameObject gameObject
+        {
+            get => destroyed ? throw new MissingReferenceException($"The object of type '{GetType().Name}' has been destroyed but you are still trying to access it.") : _gameObject;
+            internal set => _gameObject = value;
+        }
         public Transform transform => gameObject.transform;
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }
-        public override string name { get => gameObject != null ? gameObject.name : base.name; set { if (gameObject != null) gameObject.name = value; else base.name = value; } }
+        public override string name { get => _gameObject != null ? _gameObject.name : base.name; set { if (_gameObject != null) _gameObject.name = value; else base.name = value; } }
         public bool CompareTag(string tag) => gameObject.CompareTag(tag);
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
@@ -44,9 +50,9 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (destroyed) return;
-            if (this is Transform) { gameObject.DestroyNow(); return; }
-            if (this is Behaviour b) b.Teardown(gameObject.activeInHierarchy);
-            gameObject.components.Remove(this);
+            if (this is Transform) { _gameObject.DestroyNow(); return; }
+            if (this is Behaviour b) b.Teardown(_gameObject.activeInHierarchy);
+            _gameObject.components.Remove(this);
             MarkDestroyed();
         }
     }

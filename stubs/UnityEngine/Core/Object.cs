@@ -103,29 +103,54 @@ namespace UnityEngine
             return copy;
         }
 
-        // Copies every instance field declared below UnityEngine.Object, mapping references to
-        // objects of the cloned hierarchy onto their copies.
+        // Copies what Unity serializes (public or [SerializeField] fields, not [NonSerialized]),
+        // declared below UnityEngine.Object, mapping references to objects of the cloned hierarchy
+        // onto their copies. Lists, arrays and [Serializable] classes are copied, not shared; other
+        // fields keep the new instance's own values.
         internal static void CopyFields(object from, object to, Dictionary<Object, Object> map)
         {
-            for (Type t = from.GetType(); t != null && t != typeof(Object); t = t.BaseType)
+            for (Type t = from.GetType(); t != null && t != typeof(Object) && t != typeof(object); t = t.BaseType)
             {
                 if (t == typeof(Component) || t == typeof(Behaviour) || t == typeof(MonoBehaviour) || t == typeof(GameObject) || t == typeof(Transform)) continue;
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    object v = f.GetValue(from);
-                    if (map != null && v is Object o && map.TryGetValue(o, out Object mapped)) v = mapped;
-                    else if (map != null && v is Array array && typeof(Object).IsAssignableFrom(array.GetType().GetElementType()))
-                    {
-                        var copy = (Array)array.Clone();
-                        for (int i = 0; i < copy.Length; i++)
-                        {
-                            if (copy.GetValue(i) is Object e && map.TryGetValue(e, out Object m)) copy.SetValue(m, i);
-                        }
-                        v = copy;
-                    }
-                    f.SetValue(to, v);
+                    if (f.IsNotSerialized || f.IsInitOnly || !(f.IsPublic || f.IsDefined(typeof(SerializeField), false))) continue;
+                    if (TryCopyValue(f.GetValue(from), map, out object v)) f.SetValue(to, v);
                 }
             }
+        }
+
+        private static bool TryCopyValue(object v, Dictionary<Object, Object> map, out object copy)
+        {
+            copy = v;
+            if (v == null || v is string || v.GetType().IsValueType) return true;
+            if (v is Object o)
+            {
+                if (map != null && map.TryGetValue(o, out Object mapped)) copy = mapped;
+                return true;
+            }
+            if (v is Array array)
+            {
+                var a = (Array)array.Clone();
+                for (int i = 0; i < a.Length; i++) if (TryCopyValue(a.GetValue(i), map, out object e)) a.SetValue(e, i);
+                copy = a;
+                return true;
+            }
+            Type type = v.GetType();
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+            {
+                var list = (System.Collections.IList)Activator.CreateInstance(type);
+                foreach (object item in (System.Collections.IList)v) list.Add(TryCopyValue(item, map, out object e) ? e : null);
+                copy = list;
+                return true;
+            }
+            if (type.IsSerializable && !typeof(Delegate).IsAssignableFrom(type) && type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)
+            {
+                copy = Activator.CreateInstance(type, true);
+                CopyFields(v, copy, map);
+                return true;
+            }
+            return false;
         }
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
@@ -159,6 +184,9 @@ namespace UnityEngine
             return true;
         }
     }
+
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class SerializeField : Attribute { }
 
     public class ScriptableObject : Object
     {

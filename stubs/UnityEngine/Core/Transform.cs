@@ -40,6 +40,7 @@ namespace UnityEngine
             if (worldPositionStays) { position = pos; rotation = rot; }
             bool isActive = gameObject.activeInHierarchy;
             if (wasActive != isActive) gameObject.PropagateActive(isActive);
+            foreach (Behaviour b in GetComponentsInChildren<Behaviour>(true)) b.Message("OnTransformParentChanged");
         }
         internal void DetachFromParent() { _parent?.Children.Remove(this); _parent = null; }
         internal void CopyLocal(Transform from)

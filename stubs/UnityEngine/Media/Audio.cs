@@ -63,6 +63,13 @@ namespace UnityEngine
             return true;
         }
 
+        // Frees the samples; a later LoadAudioData loads them again.
+        public bool UnloadAudioData()
+        {
+            loadState = AudioDataLoadState.Unloaded;
+            return true;
+        }
+
         // The samples can be read only once loaded, and never from a streamed clip. A read past
         // the end wraps to the start of the clip.
         public bool GetData(float[] data, int offsetSamples)
