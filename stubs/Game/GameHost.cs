@@ -8,6 +8,7 @@ using System.Linq;
 using BepInEx.Bootstrap;
 using Mono.Cecil;
 using Unity.Netcode;
+using Unity.Netcode.Transports.UTP;
 using UnityEngine;
 
 namespace Game
@@ -37,7 +38,8 @@ namespace Game
 
             // The menu scene's objects, present before BepInEx starts the plugins.
             var network = new GameObject("NetworkManager");
-            network.AddComponent<NetworkManager>();
+            var manager = network.AddComponent<NetworkManager>();
+            manager.NetworkConfig.NetworkTransport = network.AddComponent<UnityTransport>();
             network.AddComponent<GameNetworkManager>();
             UnityEngine.Object.DontDestroyOnLoad(network);
             new GameObject("MenuManager").AddComponent<MenuManager>();
