@@ -13,7 +13,7 @@ namespace PeldaRex
     internal static class OoblterraDayMusicFix
     {
         private static MethodInfo _isOn;
-        private static FieldInfo _dayMusic; // SoundManager.DaytimeMusic (AudioClip[]), optional
+        private static FieldInfo _dayMusic; // SoundManager.daytimeMusicClips (AudioClip[]), optional
         private static AudioClip[] _saved;
         private static bool _told;
 
@@ -28,7 +28,7 @@ namespace PeldaRex
             {
                 return false;
             }
-            _dayMusic = AccessTools.Field(typeof(SoundManager), "DaytimeMusic");
+            _dayMusic = AccessTools.Field(typeof(SoundManager), "daytimeMusicClips");
             if (_dayMusic != null && _dayMusic.FieldType != typeof(AudioClip[]))
             {
                 _dayMusic = null;

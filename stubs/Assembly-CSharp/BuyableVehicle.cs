@@ -1,8 +1,10 @@
-// Stand-in for the game's BuyableVehicle (Assembly-CSharp): a vehicle sold by the terminal.
-// Only the number of vehicles is read (GoldShopSalesFix), so no member is needed.
+// Stand-in for the game's BuyableVehicle (Assembly-CSharp): a vehicle sold by the terminal, with the
+// item delivered along with it (the Cruiser's manual).
 using System;
+using UnityEngine;
 
 [Serializable]
 public partial class BuyableVehicle
 {
+    public GameObject secondaryPrefab;
 }

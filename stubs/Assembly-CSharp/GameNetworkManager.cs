@@ -17,6 +17,8 @@ public partial class GameNetworkManager : MonoBehaviour
     // Players in the session, the host included (server side).
     public int connectedPlayers;
     public string currentSaveFileName = "LCSaveFile1";
+    // True in a LAN game (played without Steam).
+    public bool disableSteam;
 
     private void Awake()
     {

@@ -46,6 +46,11 @@ public partial class GrabbableObject : NetworkBehaviour
         isPocketed = false;
     }
 
+    // Picked up by a player (holding state is set by the player); mod items add to it.
+    public virtual void GrabItem()
+    {
+    }
+
     // Put in a pocket: plays the item's pocket sound, which may be missing on mod items.
     public virtual void PocketItem()
     {

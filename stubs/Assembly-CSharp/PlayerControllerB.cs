@@ -61,6 +61,13 @@ namespace GameNetcodeStuff
             transform.localEulerAngles = new Vector3(0f, angles.y, 0f);
         }
 
+        // An item set down by this player: where it now lies (ship room, elevator).
+        public void SetItemInElevator(bool droppedInShipRoom, bool droppedInElevator, GrabbableObject gObject)
+        {
+            gObject.isInElevator = droppedInElevator;
+            gObject.isInShipRoom = droppedInShipRoom;
+        }
+
         // Whether another controlled player stands within checkRadius. Every slot of
         // allPlayerScripts is expected to hold a player.
         public bool NearOtherPlayers(float checkRadius = 10f)

@@ -12,6 +12,8 @@ public partial class Terminal : NetworkBehaviour
     public TerminalNodesList terminalNodes;
     public TerminalNode currentNode;
     public bool terminalInUse;
+    // The terminal's text and caret.
+    public TMPro.TMP_InputField screenText;
 
     private void Start()
     {
@@ -22,6 +24,7 @@ public partial class Terminal : NetworkBehaviour
     public void BeginUsingTerminal()
     {
         terminalInUse = true;
+        if (screenText != null) screenText.ActivateInputField();
     }
 
     // Buys the page's item or route when the credits allow it; a route sends the ship to its moon.

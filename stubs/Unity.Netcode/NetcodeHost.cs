@@ -54,7 +54,9 @@ namespace Unity.Netcode
             var go = new GameObject("NetworkManager (simulated client)");
             var transport = go.AddComponent<UnityTransport>();
             var client = go.AddComponent<NetworkManager>();
-            client.NetworkConfig = server.NetworkConfig.CopyForPeer(transport);
+            // The client registers its prefabs on its own side, before it starts (not as the
+            // listening server adding prefabs during the game).
+            RunAs(client, () => client.NetworkConfig = server.NetworkConfig.CopyForPeer(transport));
             s_Created.Add(client);
             return client;
         }

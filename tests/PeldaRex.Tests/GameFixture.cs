@@ -14,6 +14,10 @@ namespace PeldaRex.Tests
         public GameFixture()
         {
             string root = Path.Combine(Path.GetTempPath(), "peldarex-tests-" + Guid.NewGuid().ToString("N"));
+            // The player's own settings, written before the start: the LAN timeout is off (0) by
+            // default.
+            Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(root, "BepInEx", "config", "QuareriaCompany.PeldaRex.cfg"), "[Reseau]\nLanDisconnectTimeoutSeconds = 45\n");
             GameHost.Boot(root);
         }
 

@@ -20,11 +20,9 @@ namespace PeldaRex.Tests
         public StartTests(GameFixture game) { _game = game; }
 
         // Every Apply/ApplyLate call of the plugin, as (label, id), read from its source.
-        internal static (string label, string id)[] Fixes()
+        internal static (string label, string id)[] Fixes([System.Runtime.CompilerServices.CallerFilePath] string here = null)
         {
-            string dir = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "PeldaRex.sln"))) dir = Path.GetDirectoryName(dir);
-            string source = File.ReadAllText(Path.Combine(dir, "src", "Plugin.2.cs"));
+            string source = File.ReadAllText(Path.Combine(Path.GetDirectoryName(here), "..", "..", "src", "Plugin.2.cs"));
             // A label may go on with a value ("… (" + seconds + " s)"): its first text is kept.
             return Regex.Matches(source, "\\bApply(?:Late)?\\(\"((?:[^\"\\\\]|\\\\.)*)\"[^;]*?, \"([a-z0-9]+)\", ")
                 .Select(m => (Regex.Unescape(m.Groups[1].Value), m.Groups[2].Value)).ToArray();

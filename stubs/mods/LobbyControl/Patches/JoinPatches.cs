@@ -1,0 +1,26 @@
+// Stand-in for the LobbyControl mod (not the mod itself), its faulty 2.6.0 build: the host tells a
+// joining player to reset its player values (the fix for invisible players) with a named message,
+// but sends it under the name of the "reorder the radar" message, so the reset never happens.
+using Unity.Collections;
+using Unity.Netcode;
+
+namespace LobbyControl.Patches
+{
+    public static class JoinPatches
+    {
+        public const string ResetPlayerValuesMessage = "LobbyControl.ResetPlayerValues";
+        public const string ReorderRadarMessage = "LobbyControl.ReorderRadar";
+
+        public static void SendResetPlayerValues(ulong clientId)
+        {
+            NetworkManager manager = NetworkManager.Singleton;
+            if (manager == null || !manager.IsServer) return;
+            var writer = new FastBufferWriter(sizeof(ulong), Allocator.Temp);
+            using (writer)
+            {
+                writer.WriteValueSafe(in clientId);
+                manager.CustomMessagingManager.SendNamedMessage(ReorderRadarMessage, clientId, writer, NetworkDelivery.ReliableSequenced);
+            }
+        }
+    }
+}

@@ -1,0 +1,11 @@
+// Stand-in for the Lategame Upgrades mod (not the mod itself): its plugin class, so that BepInEx
+// loads the assembly.
+using BepInEx;
+
+namespace MoreShipUpgrades
+{
+    [BepInPlugin("LategameUpgrades", "Lategame Upgrades", "3.12.0")]
+    public class Plugin : BaseUnityPlugin
+    {
+    }
+}
