@@ -63,7 +63,8 @@ namespace PeldaRex.Tests
 
         // A setting written false before the start is read back and its fix stays off;
         // PluginAvance reads its own three keys from the same file; the real quit at the end of
-        // the start command leaves the patches in place (no unpatching on quit).
+        // the start command (here the normal one, where Unity destroys every object) leaves the
+        // patches in place: OnDestroy unpatches nothing.
         [Fact]
         public void SettingsWrittenBeforeStart_AreReadBack_AndQuitKeepsPatches()
         {
@@ -72,7 +73,8 @@ namespace PeldaRex.Tests
                 "[StrangerThings]\nUpsideDownOnlyWithDemogorgonOrHenry = false\n\n" +
                 "[ButteRyBalance]\nFixScrapCountWithLategameUpgrades = false\n\n" +
                 "[EnemySoundFixes]\nFixTulipSnakeChuckle = false\n\n" +
-                "[LategameUpgrades]\nFixTurboTankWithButteRyBalance = false\n"));
+                "[LategameUpgrades]\nFixTurboTankWithButteRyBalance = false\n\n" +
+                "[Fermeture]\nFreeSoundsAndQuitWithoutUnityCleanup = false\n"));
             string label = Fixes().First(f => f.id == "upsidedown").label;
             Assert.Contains(label + " : désactivé dans la config.", output);
             Assert.DoesNotContain(Fixes().First(f => f.id == "scan").label + " : désactivé", output);
