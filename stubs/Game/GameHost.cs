@@ -36,6 +36,8 @@ namespace Game
             Directory.CreateDirectory(Application.persistentDataPath);
             Directory.CreateDirectory(Application.temporaryCachePath);
 
+            // The game's own tags (bodies are tagged for players 0 to 3 only).
+            EngineHost.DefineTags("AINode", "OutsideAINode", "PlayerRagdoll", "PlayerRagdoll1", "PlayerRagdoll2", "PlayerRagdoll3");
             // The menu scene's objects, present before BepInEx starts the plugins.
             var network = new GameObject("NetworkManager");
             var manager = network.AddComponent<NetworkManager>();
@@ -43,6 +45,13 @@ namespace Game
             network.AddComponent<GameNetworkManager>();
             UnityEngine.Object.DontDestroyOnLoad(network);
             new GameObject("MenuManager").AddComponent<MenuManager>();
+            // Unity loads every assembly of the game's Managed folder at start, before BepInEx:
+            // the libraries the game ships (Newtonsoft.Json...) are there for the plugins' type
+            // lookups by name, not only once the game first calls them.
+            foreach (System.Reflection.AssemblyName shipped in typeof(GameNetworkManager).Assembly.GetReferencedAssemblies())
+            {
+                System.Reflection.Assembly.Load(shipped);
+            }
 
             Chainloader.Initialize(Root);
             Chainloader.Start();

@@ -51,6 +51,20 @@ namespace UnityEngine
         {
             if (destroyed) return;
             if (this is Transform) { _gameObject.DestroyNow(); return; }
+            // As in Unity, a component that another one on the object requires stays, with an error.
+            foreach (Component other in _gameObject.components)
+            {
+                if (other == this || other.destroyed) continue;
+                foreach (RequireComponent r in other.GetType().GetCustomAttributes(typeof(RequireComponent), true))
+                {
+                    if ((r.m_Type0 != null && r.m_Type0.IsInstanceOfType(this)) || (r.m_Type1 != null && r.m_Type1.IsInstanceOfType(this))
+                        || (r.m_Type2 != null && r.m_Type2.IsInstanceOfType(this)))
+                    {
+                        Debug.LogError("Can't remove " + GetType().Name + " because " + other.GetType().Name + " depends on it", this);
+                        return;
+                    }
+                }
+            }
             if (this is Behaviour b) b.Teardown(_gameObject.activeInHierarchy);
             _gameObject.components.Remove(this);
             MarkDestroyed();
@@ -153,7 +167,7 @@ namespace UnityEngine
         }
         public void StopCoroutine(Coroutine routine)
         {
-            if (routine == null) return;
+            if (routine == null) throw new NullReferenceException("routine is null");
             routine.Stop();
             coroutines.Remove(routine);
         }

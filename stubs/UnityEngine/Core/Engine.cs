@@ -87,6 +87,13 @@ namespace UnityEngine
         public MissingReferenceException(string message) : base(message) { }
     }
 
+    // Thrown by the engine for a misuse such as an undefined tag.
+    public class UnityException : Exception
+    {
+        public UnityException() { }
+        public UnityException(string message) : base(message) { }
+    }
+
     public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13 }
 
     public static partial class Time
@@ -118,6 +125,10 @@ namespace UnityEngine
         private static readonly List<(float at, Action action)> Timers = new List<(float, Action)>();
         private static bool _inFrame;
         public static event Action BeforeFrame;
+        // The project's tags (its Tag Manager) besides Unity's own; while none are defined, any
+        // tag is accepted.
+        internal static readonly HashSet<string> Tags = new HashSet<string>();
+        public static void DefineTags(params string[] tags) => Tags.UnionWith(tags);
 
         internal static void Register(Behaviour b) => Behaviours.Add(b);
         internal static void Unregister(Behaviour b) => Behaviours.Remove(b);

@@ -26,7 +26,19 @@ namespace UnityEngine
         public Transform transform => (Transform)components[0];
         public GameObject gameObject => this;
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
+        private static readonly string[] BuiltInTags = { "Untagged", "Respawn", "Finish", "EditorOnly", "MainCamera", "Player", "GameController" };
+        private string _tag = "Untagged";
+        // As in Unity, a tag missing from the project's list is refused.
+        public string tag
+        {
+            get => _tag;
+            set
+            {
+                if (EngineHost.Tags.Count > 0 && !EngineHost.Tags.Contains(value) && Array.IndexOf(BuiltInTags, value) < 0)
+                    throw new UnityException("Tag: " + value + " is not defined.");
+                _tag = value;
+            }
+        }
         public bool isStatic { get; set; }
         public Scene scene => new Scene(transform.root.gameObject.sceneHandle);
         // A prefab or asset lies outside every scene: Find* does not see it and it never wakes.
@@ -153,8 +165,21 @@ namespace UnityEngine
             }
         }
 
+        // A name with '/' is a path: the object's own name last, its parents' before it (a leading
+        // '/' asks for a root object).
         public static GameObject Find(string name) =>
-            FindObjectsOfType<Transform>().Select(t => t.gameObject).FirstOrDefault(g => g.name == name);
+            FindObjectsOfType<Transform>().Select(t => t.gameObject).FirstOrDefault(g => name.Contains('/') ? IsAtPath(g.transform, name) : g.name == name);
+
+        private static bool IsAtPath(Transform t, string path)
+        {
+            string[] parts = path.TrimStart('/').Split('/');
+            for (int i = parts.Length - 1; i >= 0; i--, t = t.parent)
+            {
+                if (t == null || t.name != parts[i]) return false;
+            }
+            return !path.StartsWith("/") || t == null;
+        }
+
         public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
         public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
         public static GameObject[] FindGameObjectsWithTag(string tag) =>

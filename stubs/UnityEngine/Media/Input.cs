@@ -32,7 +32,7 @@ namespace UnityEngine.InputSystem
         public string effectivePath => !string.IsNullOrEmpty(overridePath) ? overridePath : path;
     }
 
-    public sealed class InputAction
+    public sealed partial class InputAction
     {
         private static readonly List<InputAction> Enabled = new List<InputAction>();
         internal readonly List<InputBinding> bindingList = new List<InputBinding>();

@@ -4,7 +4,7 @@ using BepInEx;
 namespace DiversityRemastered
 {
     [BepInPlugin("Chaos.Diversity", "Diversity Remastered", "1.0.0")]
-    public class DiversityPlugin : BaseUnityPlugin
+    public partial class DiversityPlugin : BaseUnityPlugin
     {
     }
 }

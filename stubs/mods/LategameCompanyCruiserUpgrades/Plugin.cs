@@ -6,7 +6,8 @@ namespace LategameCompanyCruiserUpgrades
 {
     [BepInPlugin("LategameCompanyCruiserUpgrades", "Lategame Company Cruiser Upgrades", "1.3.0")]
     [BepInDependency("LategameUpgrades")]
-    public class Plugin : BaseUnityPlugin
+    [BepInDependency("butterystancakes.lethalcompany.butterybalance", BepInDependency.DependencyFlags.SoftDependency)]
+    public partial class Plugin : BaseUnityPlugin
     {
     }
 }

@@ -5,7 +5,7 @@ using BepInEx;
 namespace MoreShipUpgrades
 {
     [BepInPlugin("LategameUpgrades", "Lategame Upgrades", "3.12.0")]
-    public class Plugin : BaseUnityPlugin
+    public partial class Plugin : BaseUnityPlugin
     {
     }
 }

@@ -1,0 +1,25 @@
+// Stand-in for the ButteRyBalance mod (not the mod itself): its plugin, which puts its transpilers
+// in place when it loads (the scrap draws of RoundManager.SpawnScrapInLevel, the Cruiser's turbo
+// maximum in VehicleController.AddTurboBoost and ReactToDamage).
+using BepInEx;
+using ButteRyBalance.Patches;
+using ButteRyBalance.Patches.Objects;
+using HarmonyLib;
+
+namespace ButteRyBalance
+{
+    [BepInPlugin("butterystancakes.lethalcompany.butterybalance", "ButteRyBalance", "1.2.0")]
+    public partial class Plugin : BaseUnityPlugin
+    {
+        private void Awake()
+        {
+            var harmony = new Harmony("butterystancakes.lethalcompany.butterybalance");
+            harmony.Patch(AccessTools.Method(typeof(RoundManager), nameof(RoundManager.SpawnScrapInLevel)),
+                transpiler: new HarmonyMethod(typeof(RoundManagerPatches), nameof(RoundManagerPatches.RoundManager_Trans_SpawnScrapInLevel)));
+            harmony.Patch(AccessTools.Method(typeof(VehicleController), nameof(VehicleController.AddTurboBoost)),
+                transpiler: new HarmonyMethod(typeof(VehicleControllerPatches), nameof(VehicleControllerPatches.VehicleController_Trans_AddTurboBoost)));
+            harmony.Patch(AccessTools.Method(typeof(VehicleController), nameof(VehicleController.ReactToDamage)),
+                transpiler: new HarmonyMethod(typeof(VehicleControllerPatches), nameof(VehicleControllerPatches.VehicleController_Trans_ReactToDamage)));
+        }
+    }
+}

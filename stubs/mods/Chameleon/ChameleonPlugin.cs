@@ -1,0 +1,10 @@
+// Stand-in for the Chameleon mod (not the mod itself): its plugin.
+using BepInEx;
+
+namespace Chameleon
+{
+    [BepInPlugin("butterystancakes.lethalcompany.chameleon", "Chameleon", "1.0.0")]
+    public partial class ChameleonPlugin : BaseUnityPlugin
+    {
+    }
+}

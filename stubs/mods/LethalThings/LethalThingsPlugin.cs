@@ -1,0 +1,11 @@
+// Stand-in for the LethalThings mod (not the mod itself): its plugin class, so that BepInEx loads
+// the assembly.
+using BepInEx;
+
+namespace LethalThings
+{
+    [BepInPlugin("evaisa.lethalthings", "LethalThings", "0.10.7")]
+    public class Plugin : BaseUnityPlugin
+    {
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for the Matty's Fixes mod (not the mod itself): its plugin.
+using BepInEx;
+
+namespace MattyFixes
+{
+    [BepInPlugin("mattymatty.MattyFixes", "Matty's Fixes", "1.1.0")]
+    public partial class MattyFixesPlugin : BaseUnityPlugin
+    {
+    }
+}

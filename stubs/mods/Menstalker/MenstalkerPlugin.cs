@@ -1,0 +1,11 @@
+// Stand-in for the Menstalker mod (not the mod itself): its plugin class, so that BepInEx loads
+// the assembly.
+using BepInEx;
+
+namespace Menstalker_ybdkSKB
+{
+    [BepInPlugin("ybdkSKB.Menstalker", "Menstalker", "1.0.0")]
+    public class Plugin : BaseUnityPlugin
+    {
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for the UniversalRadar mod (not the mod itself): its plugin.
+using BepInEx;
+
+namespace UniversalRadar
+{
+    [BepInPlugin("Zaggy1024.UniversalRadar", "UniversalRadar", "1.0.0")]
+    public partial class UniversalRadarPlugin : BaseUnityPlugin
+    {
+    }
+}

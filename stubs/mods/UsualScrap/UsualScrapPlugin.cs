@@ -1,0 +1,10 @@
+// Stand-in for the UsualScrap mod (not the mod itself): its plugin.
+using BepInEx;
+
+namespace UsualScrap
+{
+    [BepInPlugin("Emil.UsualScrap", "UsualScrap", "1.0.0")]
+    public partial class UsualScrapPlugin : BaseUnityPlugin
+    {
+    }
+}
