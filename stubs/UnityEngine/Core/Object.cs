@@ -103,7 +103,8 @@ namespace UnityEngine
             return copy;
         }
 
-        // Copies what Unity serializes (public or [SerializeField] fields, not [NonSerialized]),
+        // Copies what Unity serializes (public or [SerializeField] fields, not [NonSerialized],
+        // and every field of the engine's own types),
         // declared below UnityEngine.Object, mapping references to objects of the cloned hierarchy
         // onto their copies. Lists, arrays and [Serializable] classes are copied, not shared; other
         // fields keep the new instance's own values.
@@ -114,7 +115,9 @@ namespace UnityEngine
                 if (t == typeof(Component) || t == typeof(Behaviour) || t == typeof(MonoBehaviour) || t == typeof(GameObject) || t == typeof(Transform)) continue;
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsNotSerialized || f.IsInitOnly || !(f.IsPublic || f.IsDefined(typeof(SerializeField), false))) continue;
+                    // The engine's own components keep their state natively: all of it is copied.
+                    bool engine = t.Assembly == typeof(Object).Assembly;
+                    if (f.IsNotSerialized || f.IsInitOnly || !(engine || f.IsPublic || f.IsDefined(typeof(SerializeField), false))) continue;
                     if (TryCopyValue(f.GetValue(from), map, out object v)) f.SetValue(to, v);
                 }
             }
