@@ -38,6 +38,8 @@ namespace Game
 
             // The game's own tags (bodies are tagged for players 0 to 3 only).
             EngineHost.DefineTags("AINode", "OutsideAINode", "PlayerRagdoll", "PlayerRagdoll1", "PlayerRagdoll2", "PlayerRagdoll3");
+            // The game's scan node layer (scan nodes are on it, with a trigger BoxCollider).
+            WorldHost.SetLayerName(22, "ScanNode");
             // The menu scene's objects, present before BepInEx starts the plugins.
             var network = new GameObject("NetworkManager");
             var manager = network.AddComponent<NetworkManager>();

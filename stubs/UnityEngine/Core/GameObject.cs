@@ -201,7 +201,7 @@ namespace UnityEngine
 
         // Instantiate: copies the hierarchy, then the components' fields with references into the
         // copied hierarchy remapped; the copy wakes like a new object if it is active.
-        internal static GameObject Clone(GameObject original)
+        internal static GameObject Clone(GameObject original, Action<Transform> place)
         {
             var map = new Dictionary<Object, Object>();
             GameObject copy = CloneShell(original, null, map);
@@ -217,6 +217,7 @@ namespace UnityEngine
             }
             copy.name = original.name + "(Clone)";
             copy.SetScene(SceneManager.ActiveHandle);
+            place?.Invoke(copy.transform);
             if (copy.activeInHierarchy) copy.PropagateActive(true);
             return copy;
         }

@@ -77,26 +77,18 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Instantiate((Object)original, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Instantiate((Object)original, position, rotation, parent);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
-        {
-            Object copy = Instantiate(original, parent);
-            Transform t = (copy as GameObject)?.transform ?? (copy as Component)?.transform;
-            if (t != null) t.SetPositionAndRotation(position, rotation);
-            return copy;
-        }
+        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) =>
+            Copy(original, t => { if (parent != null) t.SetParent(parent, false); t.SetPositionAndRotation(position, rotation); });
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Instantiate(original, position, rotation, null);
-        public static Object Instantiate(Object original, Transform parent)
-        {
-            Object copy = Instantiate(original);
-            Transform t = (copy as GameObject)?.transform ?? (copy as Component)?.transform;
-            if (t != null && parent != null) t.SetParent(parent, false);
-            return copy;
-        }
-        public static Object Instantiate(Object original)
+        public static Object Instantiate(Object original, Transform parent) => Copy(original, t => { if (parent != null) t.SetParent(parent, false); });
+        public static Object Instantiate(Object original) => Copy(original, null);
+
+        // Unity places the copy (parent, position) before it wakes (Awake, OnEnable).
+        private static Object Copy(Object original, Action<Transform> place)
         {
             if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
-            if (original is GameObject go) return GameObject.Clone(go);
-            if (original is Component c) return GameObject.Clone(c.gameObject).GetComponentAt(c.gameObject.IndexOf(c), c);
+            if (original is GameObject go) return GameObject.Clone(go, place);
+            if (original is Component c) return GameObject.Clone(c.gameObject, place).GetComponentAt(c.gameObject.IndexOf(c), c);
             var copy = (Object)Activator.CreateInstance(original.GetType(), true);
             CopyFields(original, copy, null);
             copy.name = original.name + "(Clone)";
