@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using Game;
+using UnityEngine;
 using Xunit;
 
 namespace PeldaRex.Tests
@@ -23,6 +25,17 @@ namespace PeldaRex.Tests
 
         public string Log => ReadShared(GameHost.LogPath);
         public string ConfigFile => Path.Combine(GameHost.Root, "BepInEx", "config", "QuareriaCompany.PeldaRex.cfg");
+
+        // Unity's log messages of one type while `act` runs.
+        public static List<string> Messages(LogType type, Action act)
+        {
+            var seen = new List<string>();
+            Application.LogCallback onLog = (text, stack, t) => { if (t == type) seen.Add(text); };
+            Application.logMessageReceived += onLog;
+            try { act(); }
+            finally { Application.logMessageReceived -= onLog; }
+            return seen;
+        }
 
         // The log file stays open for writing while the game runs.
         public static string ReadShared(string path)

@@ -41,17 +41,6 @@ namespace PeldaRex.Tests.Jobs
             _created.Clear();
         }
 
-        // Unity's log messages of one type while `act` runs.
-        private static List<string> Messages(LogType type, System.Action act)
-        {
-            var seen = new List<string>();
-            Application.LogCallback onLog = (text, stack, t) => { if (t == type) seen.Add(text); };
-            Application.logMessageReceived += onLog;
-            try { act(); }
-            finally { Application.logMessageReceived -= onLog; }
-            return seen;
-        }
-
         private Item NewItem(string name, bool scrap)
         {
             var item = ScriptableObject.CreateInstance<Item>();
@@ -75,7 +64,7 @@ namespace PeldaRex.Tests.Jobs
                 New<Terminal>().buyableItemsList = new[] { shovel, bottle, shovel };
                 var crate = New<ItemCrate>();
                 Item drawn = null;
-                List<string> errors = Messages(LogType.Error, () => drawn = crate.GetRandomShopItem());
+                List<string> errors = GameFixture.Messages(LogType.Error, () => drawn = crate.GetRandomShopItem());
                 Assert.Empty(errors);
                 Assert.Same(shovel, drawn);
                 Assert.Equal(new[] { shovel }, ItemCrate.ShopItemList);
@@ -137,7 +126,7 @@ namespace PeldaRex.Tests.Jobs
                 source.gameObject.AddComponent<MeshRenderer>();
                 source.gameObject.AddComponent<NeedsBody>();
                 var copy = New<HologramCopy>();
-                List<string> errors = Messages(LogType.Error, () => copy.SetUpHologram(source.gameObject));
+                List<string> errors = GameFixture.Messages(LogType.Error, () => copy.SetUpHologram(source.gameObject));
                 GameObject hologram = copy.HologramObject;
                 _created.Add(hologram);
                 Assert.Empty(errors);
@@ -163,7 +152,7 @@ namespace PeldaRex.Tests.Jobs
                 detector.transform.position = new Vector3(3f, 0f, 0f);
                 EngineHost.Frame();
                 Assert.Equal(0.25f, detector.lightValue, 3);
-                List<string> errors = Messages(LogType.Exception, () =>
+                List<string> errors = GameFixture.Messages(LogType.Exception, () =>
                 {
                     Object.Destroy(detector.gameObject);
                     EngineHost.RunFor(2f);
@@ -208,7 +197,7 @@ namespace PeldaRex.Tests.Jobs
                 var mistress = New<Mistress>();
                 mistress.targetPlayer = New<PlayerControllerB>();
                 mistress.allAINodes = new GameObject[0];
-                List<string> warnings = Messages(LogType.Warning, () => mistress.TeleportRoutineServer());
+                List<string> warnings = GameFixture.Messages(LogType.Warning, () => mistress.TeleportRoutineServer());
                 Assert.Empty(warnings);
                 Assert.InRange(mistress.transform.position.magnitude, 5f, 35f);
                 Assert.Equal(20f, mistress.teleporterTimer);
@@ -234,7 +223,7 @@ namespace PeldaRex.Tests.Jobs
             {
                 var wall = New<MeshCollider>("Mur");
                 wall.transform.position = new Vector3(2f, 0f, 0f);
-                List<string> warnings = Messages(LogType.Warning, () => CRUtilities.CreateExplosion(Vector3.zero, 50, 1f, 5f));
+                List<string> warnings = GameFixture.Messages(LogType.Warning, () => CRUtilities.CreateExplosion(Vector3.zero, 50, 1f, 5f));
                 Assert.Empty(warnings);
                 Assert.Contains("Explosions (CodeRebirth) : distance à « Mur » (forme MeshCollider non convexe) mesurée sur sa boîte englobante", _game.Log);
             }
@@ -267,7 +256,7 @@ namespace PeldaRex.Tests.Jobs
             try
             {
                 Meteors muted = null, loud = null;
-                List<string> warnings = Messages(LogType.Warning, () =>
+                List<string> warnings = GameFixture.Messages(LogType.Warning, () =>
                 {
                     muted = Meteor(true);
                     loud = Meteor(false);
@@ -305,7 +294,7 @@ namespace PeldaRex.Tests.Jobs
                 AssetBundle.Provide(path, prefab.gameObject);
                 Assert.Single(BiodiversityPlugin.LoadPrefabs("w2a_cries"));
                 EngineHost.Frame();
-                List<string> errors = Messages(LogType.Error, () => Assert.True(cry.LoadAudioData()));
+                List<string> errors = GameFixture.Messages(LogType.Error, () => Assert.True(cry.LoadAudioData()));
                 Assert.Empty(errors);
                 Assert.Equal(AudioDataLoadState.Loaded, cry.loadState);
             }
@@ -330,7 +319,7 @@ namespace PeldaRex.Tests.Jobs
                 ogopogo.agent = go.AddComponent<NavMeshAgent>();
                 ogopogo.agent.enabled = false;
                 go.SetActive(true);
-                List<string> warnings = Messages(LogType.Warning, () => ogopogo.SetClientCalculatingAI(true));
+                List<string> warnings = GameFixture.Messages(LogType.Warning, () => ogopogo.SetClientCalculatingAI(true));
                 Assert.Empty(warnings);
                 Assert.False(ogopogo.agent.enabled);
                 Assert.True(ogopogo.isClientCalculatingAI);

@@ -33,17 +33,6 @@ namespace PeldaRex.Tests.Jobs
             _created.Clear();
         }
 
-        // Unity's log messages of one type while `act` runs.
-        private static List<string> Messages(LogType type, System.Action act)
-        {
-            var seen = new List<string>();
-            Application.LogCallback onLog = (text, stack, t) => { if (t == type) seen.Add(text); };
-            Application.logMessageReceived += onLog;
-            try { act(); }
-            finally { Application.logMessageReceived -= onLog; }
-            return seen;
-        }
-
         // ButteRyBalance with Lategame Upgrades: the moon's maximum scrap count and the items'
         // maximum value come up again over a few seeds (before: never, bounds stayed exclusive);
         // the draws were fixed in ButteRyBalance's own transpiler, before it ran.
@@ -108,7 +97,7 @@ namespace PeldaRex.Tests.Jobs
                 snake.enemyType = type;
                 snake.creatureVoice = snake.gameObject.AddComponent<AudioSource>();
 
-                List<string> warnings = Messages(LogType.Warning, () =>
+                List<string> warnings = GameFixture.Messages(LogType.Warning, () =>
                 {
                     for (int i = 0; i < 100; i++) snake.MakeChuckleClientRpc();
                 });
@@ -188,7 +177,7 @@ namespace PeldaRex.Tests.Jobs
         {
             try
             {
-                List<string> errors = Messages(LogType.Exception, () =>
+                List<string> errors = GameFixture.Messages(LogType.Exception, () =>
                 {
                     New<MenuManager>();
                     EngineHost.Frame();
@@ -416,7 +405,7 @@ namespace PeldaRex.Tests.Jobs
                 EngineHost.Frame();
                 Assert.False(move.enabled);
                 Object.DestroyImmediate(point.gameObject);
-                List<string> errors = Messages(LogType.Exception, () => EngineHost.Frames(2));
+                List<string> errors = GameFixture.Messages(LogType.Exception, () => EngineHost.Frames(2));
 
                 Assert.Empty(errors);
                 Assert.False(manager.cutscenePlaying);

@@ -39,17 +39,6 @@ namespace PeldaRex.Tests.Jobs
             }
         }
 
-        // Unity's log messages of one type while `act` runs.
-        private static List<string> Messages(LogType type, Action act)
-        {
-            var seen = new List<string>();
-            Application.LogCallback onLog = (text, stack, t) => { if (t == type) seen.Add(text); };
-            Application.logMessageReceived += onLog;
-            try { act(); }
-            finally { Application.logMessageReceived -= onLog; }
-            return seen;
-        }
-
         // LethalCCTV's console moves another player's animation: no owner-only message is sent for
         // them; the local player's own animation still goes through.
         [Fact]
@@ -63,7 +52,7 @@ namespace PeldaRex.Tests.Jobs
                 other.NetworkObject.SpawnInternal(false, 7, false);
                 var mine = New("Joueur local").AddComponent<NetworkObject>().gameObject.AddComponent<PlayerControllerB>();
                 mine.NetworkObject.Spawn();
-                Assert.Empty(Messages(LogType.Error, () => other.UpdateSpecialAnimationValue(true)));
+                Assert.Empty(GameFixture.Messages(LogType.Error, () => other.UpdateSpecialAnimationValue(true)));
                 Assert.False(other.inSpecialInteractAnimation);
                 mine.UpdateSpecialAnimationValue(true);
                 Assert.True(mine.inSpecialInteractAnimation);
@@ -235,7 +224,7 @@ namespace PeldaRex.Tests.Jobs
                 item.NetworkObject.Spawn();
                 NetworkManager client = NetcodeHost.ConnectClient();
                 List<string> errors = null;
-                NetcodeHost.RunAs(client, () => errors = Messages(LogType.Exception, sor.SyncShipUnlockablesClientRpc));
+                NetcodeHost.RunAs(client, () => errors = GameFixture.Messages(LogType.Exception, sor.SyncShipUnlockablesClientRpc));
                 Assert.Empty(errors);
                 Assert.Same(sor.elevatorTransform, item.transform.parent);
                 Assert.True(item.NetworkObject.AutoObjectParentSync);

@@ -36,17 +36,6 @@ namespace PeldaRex.Tests.Jobs
             _created.Clear();
         }
 
-        // Unity's log messages of one type while `act` runs.
-        private static List<string> Messages(LogType type, System.Action act)
-        {
-            var seen = new List<string>();
-            Application.LogCallback onLog = (text, stack, t) => { if (t == type) seen.Add(text); };
-            Application.logMessageReceived += onLog;
-            try { act(); }
-            finally { Application.logMessageReceived -= onLog; }
-            return seen;
-        }
-
         // 8 players: half the game's rate (10 % per death, 4 % per body), texts as the game writes them.
         [Fact]
         public void penalty()
@@ -154,7 +143,7 @@ namespace PeldaRex.Tests.Jobs
         [Fact]
         public void lightning()
         {
-            List<string> errors = Messages(LogType.Exception, () =>
+            List<string> errors = GameFixture.Messages(LogType.Exception, () =>
             {
                 var bolt = new GameObject("Éclair");
                 bolt.AddComponent<LightningBoltScript>();
@@ -295,7 +284,7 @@ namespace PeldaRex.Tests.Jobs
                 terminal.screenText = field;
                 EngineHost.Frame();
 
-                List<string> errors = Messages(LogType.Error, () =>
+                List<string> errors = GameFixture.Messages(LogType.Error, () =>
                 {
                     terminal.BeginUsingTerminal();
                     EngineHost.Frame();
