@@ -21,25 +21,10 @@ namespace PeldaRex.Tests.Jobs
     // Jobs on CodeRebirth, Biodiversity and HeavyItemSCPs, and three of the game's own errors
     // (bodies' tags, nearby players, explosions off a moon).
     [Collection("game")]
-    public class CodeRebirthTests
+    public class CodeRebirthTests : CreatingTest
     {
         private readonly GameFixture _game;
-        private readonly List<Object> _created = new List<Object>();
-
         public CodeRebirthTests(GameFixture game) { _game = game; }
-
-        private T New<T>(string name = null) where T : Component
-        {
-            var go = new GameObject(name ?? typeof(T).Name);
-            _created.Add(go);
-            return go.AddComponent<T>();
-        }
-
-        private void DestroyCreated()
-        {
-            foreach (Object o in _created) if (o != null) Object.DestroyImmediate(o);
-            _created.Clear();
-        }
 
         private Item NewItem(string name, bool scrap)
         {

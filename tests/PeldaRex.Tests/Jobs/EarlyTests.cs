@@ -13,25 +13,10 @@ namespace PeldaRex.Tests.Jobs
     // Upgrades) and on ScienceBirdTweaks, LCBetterSaves, the UI scroll, LethalCasino(Tweaks),
     // ShoppingCart, TooManyEmotes, LethalError, LCCutscene and LethalPlaytime.
     [Collection("game")]
-    public class EarlyTests
+    public class EarlyTests : CreatingTest
     {
         private readonly GameFixture _game;
-        private readonly List<Object> _created = new List<Object>();
-
         public EarlyTests(GameFixture game) { _game = game; }
-
-        private T New<T>() where T : Component
-        {
-            var go = new GameObject(typeof(T).Name);
-            _created.Add(go);
-            return go.AddComponent<T>();
-        }
-
-        private void DestroyCreated()
-        {
-            foreach (Object o in _created) if (o != null) Object.DestroyImmediate(o);
-            _created.Clear();
-        }
 
         // ButteRyBalance with Lategame Upgrades: the moon's maximum scrap count and the items'
         // maximum value come up again over a few seeds (before: never, bounds stayed exclusive);

@@ -16,25 +16,10 @@ namespace PeldaRex.Tests.Jobs
     // Jobs on the game itself (death penalty, scrap, soccer ball, ship shadows, terminal caret) and
     // the disconnect and quit errors (lightning, CruiserImproved, FairerFireExits, YPlay, quit).
     [Collection("game")]
-    public class GameTests
+    public class GameTests : CreatingTest
     {
         private readonly GameFixture _game;
-        private readonly List<Object> _created = new List<Object>();
-
         public GameTests(GameFixture game) { _game = game; }
-
-        private T New<T>() where T : Component
-        {
-            var go = new GameObject(typeof(T).Name);
-            _created.Add(go);
-            return go.AddComponent<T>();
-        }
-
-        private void DestroyCreated()
-        {
-            foreach (Object o in _created) if (o != null) Object.DestroyImmediate(o);
-            _created.Clear();
-        }
 
         // 8 players: half the game's rate (10 % per death, 4 % per body), texts as the game writes them.
         [Fact]

@@ -10,25 +10,10 @@ namespace PeldaRex.Tests.Jobs
     // Jobs on joining and the always-on diagnostics (coroutines, navigation, network state,
     // audio), storm, lights, grabbing, cameras and death sounds.
     [Collection("game")]
-    public class JoinTests
+    public class JoinTests : CreatingTest
     {
         private readonly GameFixture _game;
-        private readonly List<Object> _created = new List<Object>();
-
         public JoinTests(GameFixture game) { _game = game; }
-
-        private T New<T>(string name = null) where T : Component
-        {
-            var go = new GameObject(name ?? typeof(T).Name);
-            _created.Add(go);
-            return go.AddComponent<T>();
-        }
-
-        private void DestroyCreated()
-        {
-            foreach (Object o in _created) if (o != null) Object.DestroyImmediate(o);
-            _created.Clear();
-        }
 
         private class Starter : MonoBehaviour
         {

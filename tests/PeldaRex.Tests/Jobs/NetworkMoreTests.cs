@@ -12,24 +12,10 @@ namespace PeldaRex.Tests.Jobs
     // Network and round jobs (third wave): each fix seen at work on what the game does after the
     // start.
     [Collection("game")]
-    public class NetworkMoreTests
+    public class NetworkMoreTests : CreatingTest
     {
         private readonly GameFixture _game;
-        private readonly List<Object> _created = new List<Object>();
         public NetworkMoreTests(GameFixture game) { _game = game; }
-
-        private T New<T>(string name = null) where T : Component
-        {
-            var go = new GameObject(name ?? typeof(T).Name);
-            _created.Add(go);
-            return go.AddComponent<T>();
-        }
-
-        private void DestroyCreated()
-        {
-            foreach (Object o in _created) if (o != null) Object.DestroyImmediate(o);
-            _created.Clear();
-        }
 
         // The transport's send queue is raised to 1,024 packets before it starts; a larger one is
         // kept.
