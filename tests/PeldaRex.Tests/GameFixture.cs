@@ -37,6 +37,31 @@ namespace PeldaRex.Tests
             return seen;
         }
 
+        // Generates a floor on a RoundManager of its own (asleep: no light routine).
+        public static void GenerateFloor()
+        {
+            RoundManager previous = RoundManager.Instance;
+            var go = new GameObject("PeldaRex.Tests.RoundManager");
+            go.SetActive(false);
+            try
+            {
+                RoundManager.Instance = go.AddComponent<RoundManager>();
+                RoundManager.Instance.GenerateNewFloor();
+            }
+            finally
+            {
+                RoundManager.Instance = previous;
+                UnityEngine.Object.DestroyImmediate(go);
+            }
+        }
+
+        // Ends a network session started by a test: every peer shut down, the shutdown finished.
+        public static void EndSession()
+        {
+            Unity.Netcode.NetcodeHost.Reset();
+            EngineHost.Frame();
+        }
+
         // The log file stays open for writing while the game runs.
         public static string ReadShared(string path)
         {

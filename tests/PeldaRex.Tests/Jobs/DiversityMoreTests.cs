@@ -33,12 +33,6 @@ namespace PeldaRex.Tests.Jobs
             return host;
         }
 
-        private static void EndSession()
-        {
-            NetcodeHost.Reset();
-            EngineHost.Frame();
-        }
-
         // Quitting as the host: the network has already stopped (Netcode's IsHost is false), the
         // game still knows it hosts: Diversity's data is saved with the game's. A player who only
         // joined saves none.
@@ -138,7 +132,7 @@ namespace PeldaRex.Tests.Jobs
             }
             finally
             {
-                EndSession();
+                GameFixture.EndSession();
                 if (go != null) Object.DestroyImmediate(go);
             }
         }
@@ -164,7 +158,7 @@ namespace PeldaRex.Tests.Jobs
             finally
             {
                 if (stairs != null) Object.DestroyImmediate(stairs.gameObject);
-                EndSession();
+                GameFixture.EndSession();
             }
         }
 
@@ -316,7 +310,7 @@ namespace PeldaRex.Tests.Jobs
             }
             finally
             {
-                EndSession();
+                GameFixture.EndSession();
                 if (built != null) Object.DestroyImmediate(built);
                 if (menu != null) Object.DestroyImmediate(menu.gameObject);
                 config.Prefabs.Remove(prefab);
@@ -355,7 +349,7 @@ namespace PeldaRex.Tests.Jobs
             }
             finally
             {
-                EndSession();
+                GameFixture.EndSession();
                 if (scrap != null) Object.DestroyImmediate(scrap);
                 Object.DestroyImmediate(shelf);
             }

@@ -23,12 +23,6 @@ namespace PeldaRex.Tests
             return host;
         }
 
-        private static void EndSession()
-        {
-            NetcodeHost.Reset();
-            EngineHost.Frame();
-        }
-
         [Fact]
         public void despanim()
         {
@@ -45,7 +39,7 @@ namespace PeldaRex.Tests
             }
             finally
             {
-                EndSession();
+                GameFixture.EndSession();
                 if (go != null) Object.Destroy(go);
             }
         }
@@ -89,7 +83,7 @@ namespace PeldaRex.Tests
             }
             finally
             {
-                EndSession();
+                GameFixture.EndSession();
                 Object.Destroy(go);
             }
         }
@@ -147,7 +141,7 @@ namespace PeldaRex.Tests
             }
             finally
             {
-                EndSession();
+                GameFixture.EndSession();
                 Object.Destroy(alone);
                 Object.Destroy(go);
             }
@@ -218,24 +212,6 @@ namespace PeldaRex.Tests
             }
         }
 
-        // Generates a floor on a RoundManager of its own (asleep: no light routine).
-        private static void GenerateFloor()
-        {
-            RoundManager previous = RoundManager.Instance;
-            var go = new GameObject("PeldaRex.Tests.RoundManager");
-            go.SetActive(false);
-            try
-            {
-                RoundManager.Instance = go.AddComponent<RoundManager>();
-                RoundManager.Instance.GenerateNewFloor();
-            }
-            finally
-            {
-                RoundManager.Instance = previous;
-                Object.Destroy(go);
-            }
-        }
-
         [Fact]
         public void animdonor()
         {
@@ -254,7 +230,7 @@ namespace PeldaRex.Tests
             {
                 door.AddComponent<Animator>().runtimeAnimatorController = controller;
                 var ev = door.AddComponent<PlayAudioAnimationEvent>();
-                GenerateFloor();
+                GameFixture.GenerateFloor();
                 Assert.Same(model.audioClip2, ev.audioClip2);
             }
             finally
@@ -281,7 +257,7 @@ namespace PeldaRex.Tests
                 a.completionTrueAudio = a.completionFalseAudio = end;
                 var b = door.AddComponent<AnimatedObjectFloatSetter>();
                 b.trueAudio = open;
-                GenerateFloor();
+                GameFixture.GenerateFloor();
                 Assert.Same(end, b.completionTrueAudio);
                 Assert.Same(end, b.completionFalseAudio);
             }
@@ -320,7 +296,7 @@ namespace PeldaRex.Tests
             }
             finally
             {
-                EndSession();
+                GameFixture.EndSession();
                 Object.Destroy(fox);
                 Object.Destroy(rm);
             }
@@ -371,7 +347,7 @@ namespace PeldaRex.Tests
                 room.AddComponent<MeshRenderer>();
                 var tile = room.AddComponent<DunGen.Tile>();
                 tile.Bounds = new Bounds(Vector3.zero, new Vector3(5000f, 4f, 5000f));
-                GenerateFloor();
+                GameFixture.GenerateFloor();
                 Assert.Equal(10f, tile.Bounds.size.x, 3);
                 Assert.Contains("boîte fausse de la pièce « PeldaRex.Tests.Piece » recalculée", _game.Log);
             }

@@ -202,24 +202,6 @@ namespace PeldaRex.Tests.Jobs
             }
         }
 
-        // Generates a floor on a RoundManager of its own (asleep: no light routine).
-        private static void GenerateFloor()
-        {
-            RoundManager previous = RoundManager.Instance;
-            var go = new GameObject("PeldaRex.Tests.RoundManager");
-            go.SetActive(false);
-            try
-            {
-                RoundManager.Instance = go.AddComponent<RoundManager>();
-                RoundManager.Instance.GenerateNewFloor();
-            }
-            finally
-            {
-                RoundManager.Instance = previous;
-                Object.DestroyImmediate(go);
-            }
-        }
-
         // An interior prefab's lamp is in its room's LODGroup and its own: kept only in its own.
         [Fact]
         public void lodgroupdup()
@@ -236,7 +218,7 @@ namespace PeldaRex.Tests.Jobs
                 LODGroup inner = lamp.AddComponent<LODGroup>();
                 outer.SetLODs(new[] { new LOD(0.5f, new Renderer[] { bulb }) });
                 inner.SetLODs(new[] { new LOD(0.5f, new Renderer[] { bulb }) });
-                GenerateFloor();
+                GameFixture.GenerateFloor();
                 Assert.Empty(outer.GetLODs()[0].renderers);
                 Assert.Equal(new Renderer[] { bulb }, inner.GetLODs()[0].renderers);
                 Assert.Contains("PeldaRex.Tests.Salle/PeldaRex.Tests.Salle", _game.Log);

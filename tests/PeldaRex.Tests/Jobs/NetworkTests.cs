@@ -38,12 +38,6 @@ namespace PeldaRex.Tests
             return host;
         }
 
-        private static void EndSession()
-        {
-            NetcodeHost.Reset();
-            EngineHost.Frame();
-        }
-
         private static void Unregister(params GameObject[] prefabs)
         {
             NetworkConfig config = NetworkManager.Singleton.NetworkConfig;
@@ -89,7 +83,7 @@ namespace PeldaRex.Tests
             }
             finally
             {
-                EndSession();
+                GameFixture.EndSession();
                 if (unknown != null) Object.Destroy(unknown);
                 if (late != null) Object.Destroy(late);
                 Unregister(prefab);
@@ -154,7 +148,7 @@ namespace PeldaRex.Tests
             }
             finally
             {
-                EndSession();
+                GameFixture.EndSession();
                 Unregister(drifting, numbered);
             }
         }
@@ -173,7 +167,7 @@ namespace PeldaRex.Tests
             }
             finally
             {
-                EndSession();
+                GameFixture.EndSession();
                 transport.DisconnectTimeoutMS = 30000;
             }
             // Left at its default (0), the game keeps its own timeout.
@@ -206,7 +200,7 @@ namespace PeldaRex.Tests
             }
             finally
             {
-                EndSession();
+                GameFixture.EndSession();
             }
         }
 
@@ -229,7 +223,7 @@ namespace PeldaRex.Tests
             }
             finally
             {
-                EndSession();
+                GameFixture.EndSession();
             }
         }
 
@@ -275,7 +269,7 @@ namespace PeldaRex.Tests
                 masked?.Dispose();
                 announced?.Dispose();
                 unsignalled?.Dispose();
-                EndSession();
+                GameFixture.EndSession();
             }
         }
 
