@@ -5,7 +5,7 @@ using BepInEx;
 
 namespace ShipWindows
 {
-    [BepInPlugin("TestAccount666.ShipWindows", "ShipWindows", "1.0.0")]
+    [BepInPlugin("ShipWindows", "ShipWindows", "1.0.0")]
     public class ShipWindows : BaseUnityPlugin
     {
         public static WindowRegistry windowRegistry;
