@@ -51,6 +51,8 @@ namespace Dawn
 
         public bool IsFrozen { get; private set; }
 
+        public IEnumerable<T> Values => _entries.Values;
+
         public bool ContainsKey(NamespacedKey key) => _entries.ContainsKey(key.ToString());
 
         public void Register(NamespacedKey key, T value) => _entries.Add(key.ToString(), value);
