@@ -9,6 +9,7 @@ using Dawn;
 using Dawn.Internal;
 using Dawn.Utils;
 using GameNetcodeStuff;
+using LunarConfig.Objects.Config;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;
@@ -286,9 +287,13 @@ namespace PeldaRex.Tests.Jobs
                 Assert.Equal("unknown_lib:revolver_dawnkeys", ((DawnItemInfo)first.DawnInfo).Key.ToString());
                 Assert.Equal("unknown_lib:revolver_dawnkeys_2", ((DawnItemInfo)second.DawnInfo).Key.ToString());
                 Assert.Equal("Revolver dawnkeys", second.itemName);
+                // LunarConfig's name table: the shared name stays the original's.
+                LunarCentral.InitItems();
+                Assert.Equal("unknown_lib_revolver_dawnkeys", LunarCentral.items["revolverdawnkeys"]);
             }
             finally
             {
+                LunarCentral.items.Clear();
                 LethalContent.Items = new Registry<DawnItemInfo>();
                 Cleanup(false);
             }

@@ -3,7 +3,10 @@
 // list of its configuration, plus its own interior and weather lists when it is set to inject them.
 // The new presets replace DawnLib's: the interior and weather rules the enemies' mods gave them are
 // lost (C.L.A.R.A no longer more frequent in the mine, Monarch under the rain again).
+// Its name tables find each enemy or item by a cleaned name: when two share a name, the one read
+// last takes it.
 using System.Collections.Generic;
+using System.Linq;
 using Dawn;
 using Dusk.Weights;
 
@@ -19,6 +22,33 @@ namespace LunarConfig.Objects.Config
         public static Dictionary<string, Dictionary<string, int>> enemyMoonWeights = new Dictionary<string, Dictionary<string, int>>();
         public static Dictionary<string, Dictionary<string, int>> enemyDungeonWeights = new Dictionary<string, Dictionary<string, int>>();
         public static Dictionary<string, Dictionary<LevelWeatherType, int>> enemyWeatherWeights = new Dictionary<string, Dictionary<LevelWeatherType, int>>();
+
+        // By cleaned name: the UUID of the enemy or item it names.
+        public static Dictionary<string, string> enemies = new Dictionary<string, string>();
+        public static Dictionary<string, string> items = new Dictionary<string, string>();
+
+        public static string CleanString(string name) => new string(name.Where(char.IsLetterOrDigit).ToArray()).ToLowerInvariant();
+
+        public static string UUIDify(string key) => key.Replace(':', '_').ToLowerInvariant();
+
+        public static void InitEnemies()
+        {
+            foreach (DawnEnemyInfo info in LethalContent.Enemies.Values)
+            {
+                enemies[CleanString(info.EnemyType.enemyName)] = UUIDify(info.Key.ToString());
+                ScanNodeProperties scan = info.EnemyType.enemyPrefab != null ? info.EnemyType.enemyPrefab.GetComponentInChildren<ScanNodeProperties>() : null;
+                if (scan != null) enemies[CleanString(scan.headerText)] = UUIDify(info.Key.ToString());
+            }
+        }
+
+        public static void InitItems()
+        {
+            foreach (DawnItemInfo info in LethalContent.Items.Values)
+            {
+                items[CleanString(info.Item.itemName)] = UUIDify(info.Key.ToString());
+                items[CleanString(info.Item.name)] = UUIDify(info.Key.ToString());
+            }
+        }
 
         public static void InitEnemyWeights()
         {
