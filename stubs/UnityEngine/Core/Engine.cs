@@ -168,6 +168,8 @@ namespace UnityEngine
                 Each("Update");
                 Resume(Coroutine.Phase.Update);
                 Each("LateUpdate");
+                // Every enabled camera draws once a frame, after LateUpdate.
+                foreach (Camera c in Camera.allCameras) c.Render();
                 Resume(Coroutine.Phase.EndOfFrame);
             }
             finally

@@ -68,6 +68,16 @@ namespace UnityEngine
         public bool usePhysicalProperties { get; set; }
         public int pixelWidth => targetTexture != null ? targetTexture.width : ScreenWidth;
         public int pixelHeight => targetTexture != null ? targetTexture.height : ScreenHeight;
+
+        // Draws the scene (nothing is drawn in the stand-in) and runs the post-processing: its
+        // depth of field is a compute pass dispatched in 8×8-pixel thread groups, so a target
+        // under 8 pixels on a side gives zero groups, which the GPU refuses, every frame.
+        public void Render()
+        {
+            if (!isActiveAndEnabled) return;
+            if (pixelWidth / 8 == 0 || pixelHeight / 8 == 0)
+                Debug.LogError("Thread group size must be above zero", this);
+        }
     }
 
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
