@@ -6,11 +6,12 @@ using UnityEngine.Rendering;
 
 namespace PeldaRex
 {
-    // LethalCCTV: the main entrance lockdown gate (inside) is placed and sized from
-    // LockdownGateSpawner.MeasureDoorway(door). That measure took the first renderer under the door,
-    // hidden ones included: a small hidden piece 60 cm in front of the door, so the gate stood
-    // there, too narrow and too low. The measure becomes the bounds of the door's visible renderers
-    // (active, enabled, not shadows-only); with none, the mod's answer is kept. On every player.
+    // LethalCCTV : la grille du confinement de l'entrée principale (côté intérieur) est posée et
+    // dimensionnée d'après LockdownGateSpawner.MeasureDoorway(porte). Cette mesure prenait le premier
+    // rendu sous la porte, cachés compris : un petit morceau caché 60 cm devant la porte, d'où une
+    // grille posée là, trop étroite et trop basse. La mesure devient l'enveloppe des rendus visibles
+    // de la porte (actifs, activés, pas seulement ombre) ; sans aucun, celle du mod est gardée. Chez
+    // chaque joueur.
     internal static class CctvGateDoorBoundsFix
     {
         private static bool _told;

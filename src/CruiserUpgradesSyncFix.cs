@@ -4,10 +4,10 @@ using HarmonyLib;
 
 namespace PeldaRex
 {
-    // Lategame Company Cruiser Upgrades rebuilds Lategame Upgrades when a player joins. On the
-    // joining game this can run before Lategame Upgrades' LguStore exists, and the rebuild then
-    // fails (NullReferenceException). The rebuild is skipped until LguStore exists: LguStore
-    // rebuilds the upgrades itself when it starts, so nothing is lost.
+    // Lategame Company Cruiser Upgrades reconstruit Lategame Upgrades à l'arrivée d'un joueur. Chez
+    // le joueur qui rejoint, cela pouvait passer avant que le LguStore de Lategame Upgrades existe,
+    // et la reconstruction échouait (NullReferenceException). Elle est sautée tant que LguStore
+    // n'existe pas : LguStore la refait lui-même à son démarrage, rien n'est perdu.
     internal static class CruiserUpgradesSyncFix
     {
         private static FieldInfo _storeField;

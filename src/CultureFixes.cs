@@ -5,9 +5,9 @@ using HarmonyLib;
 
 namespace PeldaRex
 {
-    // Mods that read decimal numbers with the player's culture: on a French PC "1.0" is not a
-    // number, so their parse fails. The patched method runs under the invariant culture, the
-    // format config files use, and the player's culture is given back as soon as it returns.
+    // Mods qui lisent des nombres décimaux dans la langue du joueur : sur un PC en français « 1.0 »
+    // n'est pas un nombre et leur lecture échoue. La méthode patchée tourne avec la culture
+    // invariante, celle des fichiers de config, et la culture du joueur est rendue dès son retour.
     internal static class CultureFixes
     {
         // Scopophobia reads the Shy Guy spawn curve (its ProbabilityCurve setting, a list of

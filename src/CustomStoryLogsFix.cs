@@ -6,10 +6,11 @@ using HarmonyLib;
 
 namespace PeldaRex
 {
-    // CustomStoryLogs (host): UnlockStoryLogOnServer runs once per player who reports a picked-up
-    // document. It looked the log up without checking it exists (Musema's documents ask for logs
-    // that are not registered: KeyNotFoundException) and added it to the unlocked list every time.
-    // Here an unknown log is skipped with an info line, and an already unlocked one is skipped.
+    // CustomStoryLogs (hôte) : UnlockStoryLogOnServer passe une fois par joueur qui signale un
+    // document ramassé. Il cherchait le journal sans vérifier qu'il existe (les documents de Musema
+    // demandent des journaux jamais enregistrés : KeyNotFoundException) et l'ajoutait à chaque fois à
+    // la liste des débloqués. Un journal inconnu est ignoré avec une ligne d'information, et un
+    // journal déjà débloqué n'est pas ajouté de nouveau.
     internal static class CustomStoryLogsFix
     {
         private static readonly HashSet<int> Told = new HashSet<int>();

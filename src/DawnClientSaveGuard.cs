@@ -9,11 +9,11 @@ using Unity.Netcode;
 
 namespace PeldaRex
 {
-    // DawnLib: on a player who joined someone else's game (not the host), a save of a
-    // PersistentDataContainer whose file is one of that player's own DawnLib save files
-    // (ContractLCSaveFileN, SaveLCSaveFileN) is skipped: the file on disk stays as it was. Mods
-    // writing there during a joined game would overwrite the player's own save with the host's
-    // state (ShipWindows erased the bought windows this way). Host, menu and solo are untouched.
+    // DawnLib : chez un joueur qui a rejoint la partie d'un autre (pas l'hôte), l'écriture d'un
+    // PersistentDataContainer dans l'un de SES fichiers de sauvegarde DawnLib (ContractLCSaveFileN,
+    // SaveLCSaveFileN) est sautée : le fichier reste tel quel. Les mods qui y écrivaient pendant la
+    // partie rejointe écrasaient la sauvegarde du joueur avec l'état de l'hôte (ShipWindows effaçait
+    // ainsi les fenêtres achetées). Hôte, menu et solo ne sont pas touchés.
     internal static class DawnClientSaveGuard
     {
         private static readonly Regex DawnSaveFile = new Regex(@"^(Contract|Save)LCSaveFile\d+", RegexOptions.IgnoreCase);

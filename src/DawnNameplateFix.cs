@@ -4,10 +4,10 @@ using HarmonyLib;
 
 namespace PeldaRex
 {
-    // DawnLib's travel screen shows a nameplate per player: the name, then the player's Steam
-    // avatar requested by Steam id. Without Steam (LAN game) or for a player not identified yet
-    // (Steam id 0) that request fails, with an error hidden on every trip. The request is skipped
-    // in those cases, so the nameplate shows the name only.
+    // Écran de trajet de DawnLib : une étiquette par joueur, avec le nom puis l'avatar Steam demandé
+    // par identifiant Steam. Sans Steam (partie en LAN) ou pour un joueur pas encore identifié
+    // (identifiant 0), cette demande échouait, avec une erreur cachée à chaque trajet. Elle est
+    // sautée dans ces cas : l'étiquette affiche le nom seul.
     internal static class DawnNameplateFix
     {
         private static FieldInfo _disableSteam;

@@ -5,10 +5,10 @@ using HarmonyLib;
 
 namespace PeldaRex
 {
-    // DawnLib's PlayerControllerReference turns back into a PlayerControllerB through an implicit
-    // conversion. For a reference to "no player" (the empty reference, which CodeRebirth passes
-    // when a SnailCat spawns without an owner) that conversion threw. It now gives null, as an
-    // empty reference means; any other error is left as it was.
+    // DawnLib : PlayerControllerReference redevient un PlayerControllerB par une conversion
+    // implicite. Pour la référence « aucun joueur » (la référence vide, que CodeRebirth passe quand
+    // un SnailCat apparaît sans propriétaire), cette conversion levait une exception. Elle donne
+    // maintenant null, comme le veut une référence vide ; toute autre erreur reste telle quelle.
     internal static class DawnPlayerRefFix
     {
         private static object _empty;

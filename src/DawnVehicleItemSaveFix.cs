@@ -7,10 +7,11 @@ using UnityEngine;
 
 namespace PeldaRex
 {
-    // A vehicle bought at the terminal comes with a secondary item (the Cruiser's manual) that the
-    // game never saves. DawnLib's save went through it anyway and wrote "doesn't have a
-    // DawnItemInfo". For the length of DawnLib's save, those items pass for scene objects, which
-    // DawnLib skips (as does DawnItemSaveFix); their flag is given back right after.
+    // Un véhicule acheté au terminal est livré avec un objet secondaire (le manuel du Cruiser) que le
+    // jeu ne sauvegarde jamais. La sauvegarde de DawnLib le parcourait quand même et écrivait
+    // « doesn't have a DawnItemInfo ». Le temps de cette sauvegarde, ces objets passent pour des
+    // objets de la scène, que DawnLib saute (comme DawnItemSaveFix) ; leur marque est rendue aussitôt
+    // après.
     internal static class DawnVehicleItemSaveFix
     {
         private static PropertyInfo _isSceneObject;

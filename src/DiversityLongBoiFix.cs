@@ -6,11 +6,11 @@ using HarmonyLib;
 
 namespace PeldaRex
 {
-    // Diversity: after teleporting, the Walker (LongBoiAI) tells every client whom to chase by
-    // sending the target's network client id (actualClientId), which clients use as an index into
-    // allPlayerScripts: index out of range, or the wrong player once ids no longer match slots.
-    // In LongBoiAI.Teleport (host side), actualClientId is read as playerClientId, the player's
-    // slot index.
+    // Diversity : après une téléportation, le Walker (LongBoiAI) indique à chaque client qui
+    // poursuivre en envoyant l'identifiant réseau de la cible (actualClientId), que les clients
+    // prennent comme indice dans allPlayerScripts : indice hors limites, ou mauvais joueur dès que
+    // les identifiants ne suivent plus les places. Dans LongBoiAI.Teleport (côté hôte),
+    // actualClientId est lu comme playerClientId, la place du joueur.
     internal static class DiversityLongBoiFix
     {
         private static int _replaced;

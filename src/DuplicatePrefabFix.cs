@@ -7,11 +7,11 @@ using UnityEngine;
 
 namespace PeldaRex
 {
-    // Network prefabs: two different prefabs with the same GlobalObjectIdHash share one entry, so
-    // a client asked to create the second one creates the first. Before a prefab is registered
-    // (NetworkPrefabs.Add, NetworkManager.AddNetworkPrefab), a prefab whose hash is already held
-    // by another prefab gets its own hash, computed from its name and its old hash: the same on
-    // every machine with the same mods. Must be on EVERY player.
+    // Modèles réseau : deux modèles différents au même GlobalObjectIdHash se partagent une entrée, et
+    // un client à qui l'on demande le second crée le premier. Avant l'enregistrement d'un modèle
+    // (NetworkPrefabs.Add, NetworkManager.AddNetworkPrefab), un modèle dont le numéro est déjà pris
+    // par un autre en reçoit un à lui, calculé d'après son nom et son ancien numéro : le même sur
+    // chaque machine qui a les mêmes mods. À installer chez TOUS les joueurs.
     internal static class DuplicatePrefabFix
     {
         private static FieldInfo _hash; // NetworkObject.GlobalObjectIdHash (uint)

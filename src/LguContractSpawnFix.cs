@@ -6,12 +6,12 @@ using UnityEngine;
 
 namespace PeldaRex
 {
-    // Lategame Upgrades: at landing the host network-spawns the objects of every contract kind
-    // (bomb, pentagram, nest, computer, Scavenger...), and each ContractObject that is not the
-    // contract in progress on this moon destroys itself right after its spawn: clients get an
-    // object destroyed before they received it (B-332). Here, on the host, such an object is
-    // destroyed before NetworkObject.Spawn, so it never reaches the network. The object of the
-    // contract in progress spawns as before.
+    // Lategame Upgrades : à l'atterrissage, l'hôte envoie au réseau les objets de tous les types de
+    // contrat (bombe, pentagramme, nid, ordinateur, Scavenger…), et chaque ContractObject qui n'est
+    // pas le contrat en cours sur cette lune se détruit juste après : les clients reçoivent un objet
+    // détruit avant de l'avoir reçu (B-332). Chez l'hôte, un tel objet est détruit avant
+    // NetworkObject.Spawn et n'atteint jamais le réseau. L'objet du contrat en cours apparaît comme
+    // avant.
     internal static class LguContractSpawnFix
     {
         private static Type _contractObject;

@@ -7,11 +7,11 @@ using UnityEngine.Audio;
 
 namespace PeldaRex
 {
-    // LittleCompany's MoreCompany audio compatibility keeps the voice mixer groups it found in
-    // static collections. Those groups are destroyed with their asset bundle (after a trip to a
-    // moon and back); when a player then arrives, its voice pitch update reads a destroyed group
-    // and fails on every call. Destroyed groups are taken out of its collections before each
-    // update.
+    // LittleCompany : sa compatibilité audio MoreCompany garde dans une liste les groupes audio des
+    // voix trouvés au départ. Ces groupes sont détruits avec leur bundle (après un aller-retour sur
+    // une lune) ; à l'arrivée d'un joueur, la mise à jour de la hauteur des voix lisait un groupe
+    // détruit et échouait à chaque appel. Les groupes détruits sont retirés de sa liste avant chaque
+    // mise à jour.
     internal static class LittleCompanyAudioFix
     {
         private static readonly List<FieldInfo> Collections = new List<FieldInfo>();

@@ -8,10 +8,10 @@ using UnityEngine;
 
 namespace PeldaRex
 {
-    // LittleCompany goes through every item and writes a warning for each one without a
-    // spawnPrefab ("had no spawnPrefab"): about 1,800 harmless lines. Inside that pass, those
-    // warnings are counted instead of written, and one summary line replaces them. Its other
-    // warnings are written as before.
+    // LittleCompany parcourt tous les objets et écrit un avertissement pour chacun sans spawnPrefab
+    // (« had no spawnPrefab ») : environ 1 800 lignes sans conséquence. Pendant ce parcours, ces
+    // avertissements sont comptés au lieu d'être écrits, et une ligne de résumé les remplace. Ses
+    // autres avertissements sont écrits comme avant.
     internal static class LittleCompanyLogFix
     {
         private const string Marker = "had no spawnPrefab";

@@ -6,10 +6,11 @@ using HarmonyLib;
 
 namespace PeldaRex
 {
-    // LobbyControl 2.6.0 (one build of it) sent its "reset the joining player's values" message,
-    // its fix for invisible players, under the name of its "reorder the radar" message: the
-    // joining player's values were never reset. The send method's code is read at launch: a
-    // build that already uses the right name is left untouched; a faulty one gets the right name.
+    // LobbyControl 2.6.0 (une de ses compilations) envoyait son message « remise à zéro des valeurs du
+    // joueur qui rejoint », son correctif des joueurs invisibles, sous le nom de son message
+    // « réordonner le radar » : les valeurs du joueur qui rejoint n'étaient jamais remises à zéro. Le
+    // code de la méthode d'envoi est lu au lancement : une compilation qui utilise déjà le bon nom
+    // n'est pas touchée, une fautive reçoit le bon nom.
     internal static class LobbyControlResetFix
     {
         private const string ResetMessage = "LobbyControl.ResetPlayerValues";

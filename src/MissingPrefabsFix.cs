@@ -7,10 +7,11 @@ using UnityEngine;
 
 namespace PeldaRex
 {
-    // Some mods spawn network objects whose prefab they never register with the NetworkManager:
-    // the host spawns them, but a joining player cannot create them. Once the game's network
-    // manager has started in the menu (all mods loaded, no session yet), those prefabs are
-    // registered on every game alike, so their hashes match everywhere.
+    // Certains mods font apparaître des objets réseau dont ils n'enregistrent jamais le modèle auprès
+    // du NetworkManager : l'hôte les crée, mais un joueur qui rejoint ne peut pas. Une fois le
+    // gestionnaire réseau du jeu démarré au menu (tous les mods chargés, pas encore de partie), ces
+    // modèles sont enregistrés de la même façon dans chaque jeu, pour que leurs numéros concordent
+    // partout.
     internal static class MissingPrefabsFix
     {
         // Component type carried by each forgotten prefab, with the mod's name for the log.

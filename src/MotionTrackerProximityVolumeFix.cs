@@ -7,11 +7,11 @@ using UnityEngine;
 
 namespace PeldaRex
 {
-    // Motion Tracker V3: MotionTrackerScript.Update sets the beep's pitch from the monster's distance
-    // (MotionTrackerMaxPitch close, MotionTrackerMinPitch far) but always plays it at the mod's
-    // volume. Its AudioSource.PlayOneShot(clip, volume) becomes PlayScaled: the volume rises with
-    // the pitch, from the mod's volume far away to CloseVolume up close (same curve as
-    // PulseRadarScreen). On every player.
+    // Motion Tracker V3 : MotionTrackerScript.Update règle la hauteur du bip d'après la distance du
+    // monstre (MotionTrackerMaxPitch de près, MotionTrackerMinPitch de loin) mais le joue toujours au
+    // volume du mod. Son AudioSource.PlayOneShot(clip, volume) devient PlayScaled : le volume monte
+    // avec la hauteur, du volume du mod au loin jusqu'à CloseVolume tout près (même courbe que
+    // PulseRadarScreen). Chez chaque joueur.
     internal static class MotionTrackerProximityVolumeFix
     {
         // Set by Plugin from [MotionTracker] PingVolumeWhenClose (0 to 1); read by PulseRadarScreen.

@@ -5,11 +5,11 @@ using UnityEngine;
 
 namespace PeldaRex
 {
-    // Welcome To Ooblterra: its prefix on SoundManager.PlayRandomOutsideMusic
-    // (SoundManagerPatch.ClearVanillaDayMusic) emptied the game's day music list on every moon, and
-    // the game then drew a track from an empty list (IndexOutOfRangeException). It now runs only on
-    // Ooblterra (WTOBase.IsOnOoblterra). The list is copied before Ooblterra empties it, and put
-    // back on the next moon. On every player.
+    // Welcome To Ooblterra : son préfixe sur SoundManager.PlayRandomOutsideMusic
+    // (SoundManagerPatch.ClearVanillaDayMusic) vidait la liste des musiques de jour du jeu sur toutes
+    // les lunes, et le jeu tirait ensuite un morceau d'une liste vide (IndexOutOfRangeException). Il
+    // ne tourne plus que sur Ooblterra (WTOBase.IsOnOoblterra). La liste est copiée avant qu'Ooblterra
+    // la vide, et remise sur la lune suivante. Chez chaque joueur.
     internal static class OoblterraDayMusicFix
     {
         private static MethodInfo _isOn;

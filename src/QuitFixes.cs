@@ -8,16 +8,17 @@ using UnityEngine;
 
 namespace PeldaRex
 {
-    // Errors when leaving a game or closing the game, each applied under its own id:
-    // - lightning (game's ThunderAndLightning asset): a bolt destroyed before it ever started
-    //   throws in OnDestroy;
-    // - CruiserImproved: its network cleanup at quit reads a NetworkManager already destroyed;
-    // - FairerFireExits: its reset on disconnect misses null checks on props destroyed with the
-    //   level;
-    // - YPlay Boombox: its patch on the game's disconnect throws at shutdown and the disconnect
-    //   stopped there;
-    // - quit: once the game has been left (and saved), sounds created during the game are freed
-    //   and the process ends without Unity's final cleanup, which crashed on one of them.
+    // Erreurs en quittant une partie ou en fermant le jeu, chacune appliquée sous son propre id :
+    // - lightning (ThunderAndLightning du jeu) : un éclair détruit avant d'avoir démarré lève une
+    //   exception dans OnDestroy ;
+    // - CruiserImproved : son nettoyage réseau à la fermeture lit un NetworkManager déjà détruit ;
+    // - FairerFireExits : sa remise à zéro à la déconnexion ne vérifiait pas les accessoires
+    //   détruits avec le niveau ;
+    // - YPlay Boombox : son patch sur la déconnexion du jeu lève une exception à l'arrêt, et la
+    //   déconnexion s'arrêtait là ;
+    // - quit : une fois la partie quittée (et sauvegardée), les sons créés pendant la partie sont
+    //   libérés et le processus se termine sans le nettoyage final d'Unity, qui plantait sur l'un
+    //   d'eux.
     internal static class QuitFixes
     {
         // Set by Plugin from Fermeture/FreeSoundsAndQuitWithoutUnityCleanup before ApplyQuit.

@@ -5,9 +5,10 @@ using HarmonyLib;
 
 namespace PeldaRex
 {
-    // Scopophobia prepares the Shy Guy's spawn data only for moons where enemies spawn. On a moon
-    // without enemies (Gordion, Galetry) its per-moon setup still looked that data up and logged
-    // "EnemyData is null". The setup is skipped on such moons; nothing could spawn there anyway.
+    // Scopophobia ne prépare les données d'apparition du Shy Guy que pour les lunes où des monstres
+    // apparaissent. Sur une lune sans monstres (Gordion, Galetry), sa préparation par lune cherchait
+    // quand même ces données et écrivait « EnemyData is null ». Elle est sautée sur ces lunes ; rien
+    // ne pouvait y apparaître de toute façon.
     internal static class ScopophobiaMoonsFix
     {
         // One line per moon and session.

@@ -8,10 +8,11 @@ using UnityEngine.Rendering;
 
 namespace PeldaRex
 {
-    // Frame rate: above Threshold items lying in the ship, those items stop casting shadows. Counted
-    // again whenever an item is set down (PlayerControllerB.SetItemInElevator) and after the ship's
-    // items are loaded. Shadows come back for all once the count falls below Threshold - 10, and
-    // for one item as soon as it is picked up (GrabbableObject.GrabItem).
+    // Images par seconde : au-delà de Threshold objets posés dans le vaisseau, ces objets ne
+    // projettent plus d'ombres. Le compte est refait chaque fois qu'un objet est posé
+    // (PlayerControllerB.SetItemInElevator) et après le chargement des objets du vaisseau. Les ombres
+    // reviennent pour tous quand le compte passe sous Threshold - 10, et pour un objet dès qu'il est
+    // ramassé (GrabbableObject.GrabItem).
     internal static class ShipItemShadowLimit
     {
         // Set by Plugin from [Lot10] ShipItemShadowThreshold; 0 = never.

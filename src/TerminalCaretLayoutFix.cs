@@ -5,11 +5,12 @@ using UnityEngine;
 
 namespace PeldaRex
 {
-    // Terminal: when it opens, the text size is computed (TMP_Text.ForceMeshUpdate) and the caret
-    // placed (TMP_InputField.ForceLabelUpdate) right away, in BeginUsingTerminal. Otherwise
-    // TextMeshPro does both during the next canvas rebuild, and the caret asks for a rebuild from
-    // inside it: "Trying to add Caret ... for graphic rebuild while we are already inside a graphic
-    // rebuild loop" on the first opening. On every player.
+    // Terminal : à son ouverture, la taille du texte est calculée (TMP_Text.ForceMeshUpdate) et le
+    // curseur placé (TMP_InputField.ForceLabelUpdate) tout de suite, dans BeginUsingTerminal. Sinon
+    // TextMeshPro fait les deux à la reconstruction suivante du canevas, et le curseur demande une
+    // reconstruction depuis l'intérieur de celle-ci : « Trying to add Caret ... for graphic rebuild
+    // while we are already inside a graphic rebuild loop » à la première ouverture. Chez chaque
+    // joueur.
     internal static class TerminalCaretLayoutFix
     {
         private static FieldInfo _screenText;      // Terminal.screenText (TMP_InputField)

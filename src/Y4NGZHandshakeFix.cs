@@ -6,9 +6,9 @@ using UnityEngine;
 
 namespace PeldaRex
 {
-    // Y4NGZCore: on joining, the mod-check handshake waits 20 s for the host's module list, then
-    // shows a red "MOD MISMATCH" alert. A slow joining game hits that limit with matching mods.
-    // Every 20 s constant of the waiting coroutine is replaced by TimeoutSeconds.
+    // Y4NGZCore : à l'arrivée, la vérification des modules attend 20 s la liste de l'hôte, puis
+    // affiche une alerte rouge « MOD MISMATCH ». Un jeu lent à rejoindre atteint cette limite avec les
+    // mêmes mods. Chaque constante de 20 s de la coroutine d'attente est remplacée par TimeoutSeconds.
     internal static class Y4NGZHandshakeFix
     {
         // Set by Plugin from [Y4NGZ] ModCheckTimeoutSeconds; applied only above 20.

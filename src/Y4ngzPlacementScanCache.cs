@@ -5,9 +5,10 @@ using UnityEngine;
 
 namespace PeldaRex
 {
-    // Landing freeze (LethalCCTV / Y4NGZCore): PlacementPackCatalog.FindPackFiles searched the whole
-    // plugins folder for placement packs once per room. A list read from disk is handed back for
-    // 30 s instead; a copy is given each time, so a caller changing it does not change the cache.
+    // Gel à l'atterrissage (LethalCCTV / Y4NGZCore) : PlacementPackCatalog.FindPackFiles fouillait
+    // tout le dossier des plugins à la recherche des packs de placement, une fois par salle. Une liste
+    // lue sur le disque est rendue pendant 30 s à la place ; une copie est donnée à chaque fois, pour
+    // qu'un appelant qui la modifie ne modifie pas la liste gardée.
     internal static class Y4ngzPlacementScanCache
     {
         private const float KeepSeconds = 30f;
