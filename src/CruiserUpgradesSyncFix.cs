@@ -10,8 +10,7 @@ namespace PeldaRex
     // n'existe pas : LguStore la refait lui-même à son démarrage, rien n'est perdu.
     internal static class CruiserUpgradesSyncFix
     {
-        private static FieldInfo _storeField;
-        private static PropertyInfo _storeProperty;
+        private static FieldInfo _store; // LguStore.Instance (static)
         private static int _skipped;
 
         internal static bool Apply(Harmony h)
@@ -23,10 +22,8 @@ namespace PeldaRex
                 return false;
             }
             MethodInfo rebuild = AccessTools.Method(patcher, "RebuildLguUpgrades");
-            // LguStore.Instance may be a field or a property.
-            _storeField = AccessTools.Field(store, "Instance");
-            _storeProperty = _storeField == null ? AccessTools.Property(store, "Instance") : null;
-            if (rebuild == null || (_storeField == null && _storeProperty == null))
+            _store = AccessTools.Field(store, "Instance");
+            if (rebuild == null || _store == null)
             {
                 return false;
             }
@@ -38,10 +35,8 @@ namespace PeldaRex
         {
             try
             {
-                object store = _storeField != null ? _storeField.GetValue(null) : _storeProperty.GetValue(null, null);
                 // A destroyed store counts as missing, as Unity's == says.
-                bool present = store is UnityEngine.Object u ? u != null : store != null;
-                if (present)
+                if ((_store.GetValue(null) as UnityEngine.Object) != null)
                 {
                     return true;
                 }

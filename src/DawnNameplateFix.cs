@@ -10,41 +10,25 @@ namespace PeldaRex
     // sautée dans ces cas : l'étiquette affiche le nom seul.
     internal static class DawnNameplateFix
     {
-        private static FieldInfo _disableSteam;
         private static bool _logged;
 
         internal static bool Apply(Harmony h)
         {
             Type plate = TypeIndex.Find("Dawn.Internal.TravelNameplate");
             MethodInfo request = plate != null ? AccessTools.Method(plate, "RequestAvatar") : null;
-            // The prefix reads the Steam id as the first argument and returns nothing in its
-            // place, so the request must take a ulong first and return void.
-            if (request == null || request.ReturnType != typeof(void))
+            if (request == null)
             {
                 return false;
             }
-            ParameterInfo[] ps = request.GetParameters();
-            if (ps.Length < 1 || ps[0].ParameterType != typeof(ulong))
-            {
-                return false;
-            }
-            // The game's LAN switch; without it only the Steam id is checked.
-            _disableSteam = AccessTools.Field(typeof(GameNetworkManager), "disableSteam");
             h.Patch(request, prefix: new HarmonyMethod(typeof(DawnNameplateFix), nameof(SkipWithoutSteam)));
             return true;
         }
 
+        // __0: the Steam id the avatar is asked for.
         private static bool SkipWithoutSteam(ulong __0)
         {
-            bool lan = false;
-            try
-            {
-                GameNetworkManager gnm = GameNetworkManager.Instance;
-                lan = _disableSteam != null && gnm != null && (bool)_disableSteam.GetValue(gnm);
-            }
-            catch (Exception)
-            {
-            }
+            GameNetworkManager gnm = GameNetworkManager.Instance;
+            bool lan = gnm != null && gnm.disableSteam;
             if (__0 != 0 && !lan)
             {
                 return true;

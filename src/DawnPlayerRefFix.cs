@@ -17,25 +17,14 @@ namespace PeldaRex
         internal static bool Apply(Harmony h)
         {
             Type reft = TypeIndex.Find("Dawn.Utils.PlayerControllerReference");
-            if (reft == null)
-            {
-                return false;
-            }
-            MethodInfo toPlayer = null;
-            foreach (MethodInfo m in reft.GetMethods(BindingFlags.Public | BindingFlags.Static))
-            {
-                if ((m.Name == "op_Implicit" || m.Name == "op_Explicit") && m.ReturnType == typeof(PlayerControllerB)
-                    && m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType == reft)
-                {
-                    toPlayer = m;
-                }
-            }
+            // The conversion that takes a reference (the other one builds a reference from a player).
+            MethodInfo toPlayer = reft != null ? AccessTools.Method(reft, "op_Implicit", new[] { reft }) : null;
             if (toPlayer == null)
             {
                 return false;
             }
-            // The empty reference: default value of the struct, or null for a class.
-            _empty = reft.IsValueType ? Activator.CreateInstance(reft) : null;
+            // The empty reference: the struct's default value.
+            _empty = Activator.CreateInstance(reft);
             h.Patch(toPlayer, finalizer: new HarmonyMethod(typeof(DawnPlayerRefFix), nameof(NullForNoPlayer)));
             return true;
         }
@@ -46,8 +35,7 @@ namespace PeldaRex
             {
                 return null;
             }
-            bool noPlayer = __0 == null || (_empty != null && _empty.Equals(__0));
-            if (!noPlayer)
+            if (!_empty.Equals(__0))
             {
                 return __exception;
             }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
 using Unity.Netcode;
-using UnityEngine;
 
 namespace PeldaRex
 {
@@ -42,12 +41,10 @@ namespace PeldaRex
             var items = new HashSet<Item>();
             Terminal terminal = UnityEngine.Object.FindObjectOfType<Terminal>();
             if (terminal == null || terminal.buyableVehicles == null) return items;
-            foreach (object vehicle in terminal.buyableVehicles)
+            foreach (BuyableVehicle vehicle in terminal.buyableVehicles)
             {
-                if (vehicle == null) continue;
-                FieldInfo f = AccessTools.Field(vehicle.GetType(), "secondaryPrefab");
-                GameObject prefab = f != null ? f.GetValue(vehicle) as GameObject : null;
-                GrabbableObject g = prefab != null ? prefab.GetComponent<GrabbableObject>() : null;
+                if (vehicle == null || vehicle.secondaryPrefab == null) continue;
+                GrabbableObject g = vehicle.secondaryPrefab.GetComponent<GrabbableObject>();
                 if (g != null && g.itemProperties != null) items.Add(g.itemProperties);
             }
             return items;

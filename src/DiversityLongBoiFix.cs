@@ -19,7 +19,7 @@ namespace PeldaRex
         {
             var walker = TypeIndex.Find("DiversityRemastered.Monsters.LongBoiAI");
             MethodInfo teleport = walker == null ? null : AccessTools.Method(walker, "Teleport");
-            if (teleport == null || AccessTools.Field(typeof(PlayerControllerB), "actualClientId") == null || AccessTools.Field(typeof(PlayerControllerB), "playerClientId") == null)
+            if (teleport == null)
             {
                 return false;
             }
@@ -31,8 +31,8 @@ namespace PeldaRex
 
         private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
-            FieldInfo clientId = AccessTools.Field(typeof(PlayerControllerB), "actualClientId");
-            FieldInfo slot = AccessTools.Field(typeof(PlayerControllerB), "playerClientId");
+            FieldInfo clientId = AccessTools.Field(typeof(PlayerControllerB), nameof(PlayerControllerB.actualClientId));
+            FieldInfo slot = AccessTools.Field(typeof(PlayerControllerB), nameof(PlayerControllerB.playerClientId));
             int count = 0;
             var list = new List<CodeInstruction>(instructions);
             for (int i = 0; i < list.Count; i++)

@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Reflection.Emit;
 using BepInEx.Logging;
 using HarmonyLib;
-using UnityEngine;
 
 namespace PeldaRex
 {
@@ -35,43 +34,27 @@ namespace PeldaRex
             return _replaced > 0;
         }
 
-        // Warning calls become calls to the counters below, with the same arguments on the stack.
+        // The mod's LogWarning calls become calls to SourceWarning, with the same arguments on the
+        // stack.
         private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
             MethodInfo bepWarn = AccessTools.Method(typeof(ManualLogSource), nameof(ManualLogSource.LogWarning), new[] { typeof(object) });
-            MethodInfo unityWarn = AccessTools.Method(typeof(Debug), nameof(Debug.LogWarning), new[] { typeof(object) });
             foreach (CodeInstruction c in instructions)
             {
-                if (bepWarn != null && c.Calls(bepWarn))
+                if (c.Calls(bepWarn))
                 {
                     c.opcode = OpCodes.Call;
                     c.operand = AccessTools.Method(typeof(LittleCompanyLogFix), nameof(SourceWarning));
-                    _replaced++;
-                }
-                else if (unityWarn != null && c.Calls(unityWarn))
-                {
-                    c.operand = AccessTools.Method(typeof(LittleCompanyLogFix), nameof(UnityWarning));
                     _replaced++;
                 }
                 yield return c;
             }
         }
 
-        private static bool IsMissingPrefab(object data)
-        {
-            return data != null && (data.ToString() ?? "").IndexOf(Marker, StringComparison.Ordinal) >= 0;
-        }
-
         private static void SourceWarning(ManualLogSource source, object data)
         {
-            if (IsMissingPrefab(data)) _count++;
+            if (data != null && (data.ToString() ?? "").IndexOf(Marker, StringComparison.Ordinal) >= 0) _count++;
             else source.LogWarning(data);
-        }
-
-        private static void UnityWarning(object data)
-        {
-            if (IsMissingPrefab(data)) _count++;
-            else Debug.LogWarning(data);
         }
 
         private static void Reset()

@@ -13,7 +13,6 @@ namespace PeldaRex
     internal static class OoblterraDayMusicFix
     {
         private static MethodInfo _isOn;
-        private static FieldInfo _dayMusic; // SoundManager.daytimeMusicClips (AudioClip[]), optional
         private static AudioClip[] _saved;
         private static bool _told;
 
@@ -23,15 +22,9 @@ namespace PeldaRex
             Type patch = TypeIndex.Find("Welcome_To_Ooblterra.Patches.SoundManagerPatch");
             _isOn = wto != null ? AccessTools.Method(wto, "IsOnOoblterra") : null;
             MethodInfo clear = patch != null ? AccessTools.Method(patch, "ClearVanillaDayMusic") : null;
-            // A skipped method must not leave a result behind, so only a void one is handled.
-            if (_isOn == null || _isOn.ReturnType != typeof(bool) || clear == null || clear.ReturnType != typeof(void))
+            if (_isOn == null || clear == null)
             {
                 return false;
-            }
-            _dayMusic = AccessTools.Field(typeof(SoundManager), "daytimeMusicClips");
-            if (_dayMusic != null && _dayMusic.FieldType != typeof(AudioClip[]))
-            {
-                _dayMusic = null;
             }
             h.Patch(clear, prefix: new HarmonyMethod(typeof(OoblterraDayMusicFix), nameof(Prefix)));
             return true;
@@ -42,7 +35,7 @@ namespace PeldaRex
         {
             try
             {
-                AudioClip[] list = _dayMusic != null && __0 != null ? _dayMusic.GetValue(__0) as AudioClip[] : null;
+                AudioClip[] list = __0 != null ? __0.daytimeMusicClips : null;
                 if ((bool)_isOn.Invoke(null, null))
                 {
                     // Copy of the game's list, taken before Ooblterra empties it.
@@ -52,9 +45,9 @@ namespace PeldaRex
                     }
                     return true;
                 }
-                if ((list == null || list.Length == 0) && _saved != null && _dayMusic != null && __0 != null)
+                if ((list == null || list.Length == 0) && _saved != null && __0 != null)
                 {
-                    _dayMusic.SetValue(__0, _saved.Clone());
+                    __0.daytimeMusicClips = (AudioClip[])_saved.Clone();
                 }
                 if (!_told)
                 {

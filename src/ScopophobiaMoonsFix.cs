@@ -26,22 +26,12 @@ namespace PeldaRex
             return true;
         }
 
-        // The level is the first SelectableLevel argument, or else the one being played.
-        private static bool SkipMoonWithoutEnemies(object[] __args)
+        // The level being set up is the setup's argument.
+        private static bool SkipMoonWithoutEnemies(SelectableLevel __0)
         {
+            SelectableLevel level = __0;
             try
             {
-                SelectableLevel level = null;
-                if (__args != null)
-                {
-                    foreach (object a in __args)
-                    {
-                        level = a as SelectableLevel;
-                        if (level != null) break;
-                    }
-                }
-                if (level == null && RoundManager.Instance != null) level = RoundManager.Instance.currentLevel;
-                if (level == null && StartOfRound.Instance != null) level = StartOfRound.Instance.currentLevel;
                 // Without a level nothing is known, and Scopophobia runs as before.
                 if (level == null || HasEnemies(level)) return true;
                 if (Logged.Add(level.PlanetName ?? ""))

@@ -15,7 +15,7 @@ namespace PeldaRex
     // ramassé (GrabbableObject.GrabItem).
     internal static class ShipItemShadowLimit
     {
-        // Set by Plugin from [Lot10] ShipItemShadowThreshold; 0 = never.
+        // Set by Plugin from [Lot10] ShipItemShadowThreshold; applied only above 0.
         internal static int Threshold = 150;
 
         // Each renderer switched off, with the mode it had.
@@ -45,10 +45,6 @@ namespace PeldaRex
         {
             try
             {
-                if (Threshold <= 0)
-                {
-                    return;
-                }
                 var placed = new List<GrabbableObject>();
                 foreach (GrabbableObject g in UnityEngine.Object.FindObjectsOfType<GrabbableObject>())
                 {

@@ -1,7 +1,7 @@
 using System;
 using System.Reflection;
 using HarmonyLib;
-using UnityEngine;
+using TMPro;
 
 namespace PeldaRex
 {
@@ -13,20 +13,10 @@ namespace PeldaRex
     // joueur.
     internal static class TerminalCaretLayoutFix
     {
-        private static FieldInfo _screenText;      // Terminal.screenText (TMP_InputField)
-        private static PropertyInfo _textComponent; // TMP_InputField.textComponent (TMP_Text)
-        private static MethodInfo _forceLabel;      // TMP_InputField.ForceLabelUpdate()
-        private static MethodInfo _forceMesh;       // TMP_Text.ForceMeshUpdate(...)
-
         internal static bool Apply(Harmony h)
         {
             MethodInfo begin = AccessTools.Method(typeof(Terminal), "BeginUsingTerminal");
-            _screenText = AccessTools.Field(typeof(Terminal), "screenText");
-            Type input = _screenText != null ? _screenText.FieldType : null;
-            _textComponent = input != null ? AccessTools.Property(input, "textComponent") : null;
-            _forceLabel = input != null ? AccessTools.Method(input, "ForceLabelUpdate", Type.EmptyTypes) : null;
-            _forceMesh = _textComponent != null ? AccessTools.Method(_textComponent.PropertyType, "ForceMeshUpdate") : null;
-            if (begin == null || _textComponent == null || _forceLabel == null || _forceMesh == null)
+            if (begin == null)
             {
                 return false;
             }
@@ -38,35 +28,21 @@ namespace PeldaRex
         {
             try
             {
-                object input = __instance != null ? _screenText.GetValue(__instance) : null;
-                if (input == null || (input is UnityEngine.Object o && o == null))
+                TMP_InputField screenText = __instance != null ? __instance.screenText : null;
+                if (screenText == null)
                 {
                     return;
                 }
-                object text = _textComponent.GetValue(input, null);
-                if (text != null && !(text is UnityEngine.Object t && t == null))
+                if (screenText.textComponent != null)
                 {
-                    _forceMesh.Invoke(text, Defaults(_forceMesh));
+                    screenText.textComponent.ForceMeshUpdate();
                 }
-                _forceLabel.Invoke(input, null);
+                screenText.ForceLabelUpdate();
             }
             catch (Exception e)
             {
-                Plugin.Log.LogWarning("Terminal : mise en page du texte et du curseur impossible à l'ouverture (" + (e.InnerException ?? e).Message + ").");
+                Plugin.Log.LogWarning("Terminal : mise en page du texte et du curseur impossible à l'ouverture (" + e.Message + ").");
             }
-        }
-
-        // The optional parameters of ForceMeshUpdate get their declared defaults.
-        private static object[] Defaults(MethodInfo m)
-        {
-            ParameterInfo[] ps = m.GetParameters();
-            var args = new object[ps.Length];
-            for (int i = 0; i < ps.Length; i++)
-            {
-                args[i] = ps[i].HasDefaultValue ? ps[i].DefaultValue
-                    : ps[i].ParameterType.IsValueType ? Activator.CreateInstance(ps[i].ParameterType) : null;
-            }
-            return args;
         }
     }
 }

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Reflection.Emit;
 using HarmonyLib;
-using UnityEngine;
 
 namespace PeldaRex
 {
@@ -57,8 +56,7 @@ namespace PeldaRex
 
         public static float Timeout()
         {
-            // Never shorter than the mod's own delay.
-            return Mathf.Max(ModDelay, TimeoutSeconds);
+            return TimeoutSeconds;
         }
     }
 }

@@ -31,9 +31,12 @@ namespace TMPro
             m_Focused = true;
         }
 
-        // Places the caret now, from the text's current layout (nothing is drawn here).
+        // Re-lays the label from its text now: a text changed since its last layout gets its size
+        // computed here, and the caret is placed on that layout (nothing is drawn), so the next
+        // canvas rebuild has nothing left to move.
         public void ForceLabelUpdate()
         {
+            if (textComponent != null && textComponent.havePropertiesChanged) textComponent.ForceMeshUpdate();
         }
 
         // The canvas rebuild at the end of the frame (Unity: Canvas.willRenderCanvases), for a
