@@ -13,7 +13,7 @@ namespace TMPro
         // True until the text's size has been computed.
         public bool havePropertiesChanged = true;
 
-        public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false)
+        public void ForceMeshUpdate()
         {
             havePropertiesChanged = false;
         }
