@@ -4,14 +4,13 @@ using HarmonyLib;
 
 namespace PeldaRex
 {
-    // Lategame Company Cruiser Upgrades rebuilds Lategame Upgrades when a player joins. On the
-    // joining game this can run before Lategame Upgrades' LguStore exists, and the rebuild then
-    // fails (NullReferenceException). The rebuild is skipped until LguStore exists: LguStore
-    // rebuilds the upgrades itself when it starts, so nothing is lost.
+    // Lategame Company Cruiser Upgrades reconstruit Lategame Upgrades à l'arrivée d'un joueur. Chez
+    // le joueur qui rejoint, cela pouvait passer avant que le LguStore de Lategame Upgrades existe,
+    // et la reconstruction échouait (NullReferenceException). Elle est sautée tant que LguStore
+    // n'existe pas : LguStore la refait lui-même à son démarrage, rien n'est perdu.
     internal static class CruiserUpgradesSyncFix
     {
-        private static FieldInfo _storeField;
-        private static PropertyInfo _storeProperty;
+        private static FieldInfo _store; // LguStore.Instance (static)
         private static int _skipped;
 
         internal static bool Apply(Harmony h)
@@ -23,10 +22,8 @@ namespace PeldaRex
                 return false;
             }
             MethodInfo rebuild = AccessTools.Method(patcher, "RebuildLguUpgrades");
-            // LguStore.Instance may be a field or a property.
-            _storeField = AccessTools.Field(store, "Instance");
-            _storeProperty = _storeField == null ? AccessTools.Property(store, "Instance") : null;
-            if (rebuild == null || (_storeField == null && _storeProperty == null))
+            _store = AccessTools.Field(store, "Instance");
+            if (rebuild == null || _store == null)
             {
                 return false;
             }
@@ -38,10 +35,8 @@ namespace PeldaRex
         {
             try
             {
-                object store = _storeField != null ? _storeField.GetValue(null) : _storeProperty.GetValue(null, null);
                 // A destroyed store counts as missing, as Unity's == says.
-                bool present = store is UnityEngine.Object u ? u != null : store != null;
-                if (present)
+                if ((_store.GetValue(null) as UnityEngine.Object) != null)
                 {
                     return true;
                 }

@@ -3,14 +3,14 @@ using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
 using Unity.Netcode;
-using UnityEngine;
 
 namespace PeldaRex
 {
-    // A vehicle bought at the terminal comes with a secondary item (the Cruiser's manual) that the
-    // game never saves. DawnLib's save went through it anyway and wrote "doesn't have a
-    // DawnItemInfo". For the length of DawnLib's save, those items pass for scene objects, which
-    // DawnLib skips (as does DawnItemSaveFix); their flag is given back right after.
+    // Un véhicule acheté au terminal est livré avec un objet secondaire (le manuel du Cruiser) que le
+    // jeu ne sauvegarde jamais. La sauvegarde de DawnLib le parcourait quand même et écrivait
+    // « doesn't have a DawnItemInfo ». Le temps de cette sauvegarde, ces objets passent pour des
+    // objets de la scène, que DawnLib saute (comme DawnItemSaveFix) ; leur marque est rendue aussitôt
+    // après.
     internal static class DawnVehicleItemSaveFix
     {
         private static PropertyInfo _isSceneObject;
@@ -41,12 +41,10 @@ namespace PeldaRex
             var items = new HashSet<Item>();
             Terminal terminal = UnityEngine.Object.FindObjectOfType<Terminal>();
             if (terminal == null || terminal.buyableVehicles == null) return items;
-            foreach (object vehicle in terminal.buyableVehicles)
+            foreach (BuyableVehicle vehicle in terminal.buyableVehicles)
             {
-                if (vehicle == null) continue;
-                FieldInfo f = AccessTools.Field(vehicle.GetType(), "secondaryPrefab");
-                GameObject prefab = f != null ? f.GetValue(vehicle) as GameObject : null;
-                GrabbableObject g = prefab != null ? prefab.GetComponent<GrabbableObject>() : null;
+                if (vehicle == null || vehicle.secondaryPrefab == null) continue;
+                GrabbableObject g = vehicle.secondaryPrefab.GetComponent<GrabbableObject>();
                 if (g != null && g.itemProperties != null) items.Add(g.itemProperties);
             }
             return items;

@@ -6,11 +6,11 @@ using HarmonyLib;
 
 namespace PeldaRex
 {
-    // Diversity: after teleporting, the Walker (LongBoiAI) tells every client whom to chase by
-    // sending the target's network client id (actualClientId), which clients use as an index into
-    // allPlayerScripts: index out of range, or the wrong player once ids no longer match slots.
-    // In LongBoiAI.Teleport (host side), actualClientId is read as playerClientId, the player's
-    // slot index.
+    // Diversity : après une téléportation, le Walker (LongBoiAI) indique à chaque client qui
+    // poursuivre en envoyant l'identifiant réseau de la cible (actualClientId), que les clients
+    // prennent comme indice dans allPlayerScripts : indice hors limites, ou mauvais joueur dès que
+    // les identifiants ne suivent plus les places. Dans LongBoiAI.Teleport (côté hôte),
+    // actualClientId est lu comme playerClientId, la place du joueur.
     internal static class DiversityLongBoiFix
     {
         private static int _replaced;
@@ -19,7 +19,7 @@ namespace PeldaRex
         {
             var walker = TypeIndex.Find("DiversityRemastered.Monsters.LongBoiAI");
             MethodInfo teleport = walker == null ? null : AccessTools.Method(walker, "Teleport");
-            if (teleport == null || AccessTools.Field(typeof(PlayerControllerB), "actualClientId") == null || AccessTools.Field(typeof(PlayerControllerB), "playerClientId") == null)
+            if (teleport == null)
             {
                 return false;
             }
@@ -31,8 +31,8 @@ namespace PeldaRex
 
         private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
-            FieldInfo clientId = AccessTools.Field(typeof(PlayerControllerB), "actualClientId");
-            FieldInfo slot = AccessTools.Field(typeof(PlayerControllerB), "playerClientId");
+            FieldInfo clientId = AccessTools.Field(typeof(PlayerControllerB), nameof(PlayerControllerB.actualClientId));
+            FieldInfo slot = AccessTools.Field(typeof(PlayerControllerB), nameof(PlayerControllerB.playerClientId));
             int count = 0;
             var list = new List<CodeInstruction>(instructions);
             for (int i = 0; i < list.Count; i++)

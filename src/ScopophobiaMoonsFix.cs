@@ -5,9 +5,10 @@ using HarmonyLib;
 
 namespace PeldaRex
 {
-    // Scopophobia prepares the Shy Guy's spawn data only for moons where enemies spawn. On a moon
-    // without enemies (Gordion, Galetry) its per-moon setup still looked that data up and logged
-    // "EnemyData is null". The setup is skipped on such moons; nothing could spawn there anyway.
+    // Scopophobia ne prépare les données d'apparition du Shy Guy que pour les lunes où des monstres
+    // apparaissent. Sur une lune sans monstres (Gordion, Galetry), sa préparation par lune cherchait
+    // quand même ces données et écrivait « EnemyData is null ». Elle est sautée sur ces lunes ; rien
+    // ne pouvait y apparaître de toute façon.
     internal static class ScopophobiaMoonsFix
     {
         // One line per moon and session.
@@ -25,22 +26,12 @@ namespace PeldaRex
             return true;
         }
 
-        // The level is the first SelectableLevel argument, or else the one being played.
-        private static bool SkipMoonWithoutEnemies(object[] __args)
+        // The level being set up is the setup's argument.
+        private static bool SkipMoonWithoutEnemies(SelectableLevel __0)
         {
+            SelectableLevel level = __0;
             try
             {
-                SelectableLevel level = null;
-                if (__args != null)
-                {
-                    foreach (object a in __args)
-                    {
-                        level = a as SelectableLevel;
-                        if (level != null) break;
-                    }
-                }
-                if (level == null && RoundManager.Instance != null) level = RoundManager.Instance.currentLevel;
-                if (level == null && StartOfRound.Instance != null) level = StartOfRound.Instance.currentLevel;
                 // Without a level nothing is known, and Scopophobia runs as before.
                 if (level == null || HasEnemies(level)) return true;
                 if (Logged.Add(level.PlanetName ?? ""))

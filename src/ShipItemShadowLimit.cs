@@ -8,13 +8,14 @@ using UnityEngine.Rendering;
 
 namespace PeldaRex
 {
-    // Frame rate: above Threshold items lying in the ship, those items stop casting shadows. Counted
-    // again whenever an item is set down (PlayerControllerB.SetItemInElevator) and after the ship's
-    // items are loaded. Shadows come back for all once the count falls below Threshold - 10, and
-    // for one item as soon as it is picked up (GrabbableObject.GrabItem).
+    // Images par seconde : au-delà de Threshold objets posés dans le vaisseau, ces objets ne
+    // projettent plus d'ombres. Le compte est refait chaque fois qu'un objet est posé
+    // (PlayerControllerB.SetItemInElevator) et après le chargement des objets du vaisseau. Les ombres
+    // reviennent pour tous quand le compte passe sous Threshold - 10, et pour un objet dès qu'il est
+    // ramassé (GrabbableObject.GrabItem).
     internal static class ShipItemShadowLimit
     {
-        // Set by Plugin from [Lot10] ShipItemShadowThreshold; 0 = never.
+        // Set by Plugin from [Lot10] ShipItemShadowThreshold; applied only above 0.
         internal static int Threshold = 150;
 
         // Each renderer switched off, with the mode it had.
@@ -44,10 +45,6 @@ namespace PeldaRex
         {
             try
             {
-                if (Threshold <= 0)
-                {
-                    return;
-                }
                 var placed = new List<GrabbableObject>();
                 foreach (GrabbableObject g in UnityEngine.Object.FindObjectsOfType<GrabbableObject>())
                 {
