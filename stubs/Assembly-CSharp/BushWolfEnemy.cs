@@ -1,4 +1,5 @@
-// Stand-in for the game's BushWolfEnemy (Assembly-CSharp): the Kidnapper Fox and its tongue.
+// Stand-in for the game's BushWolfEnemy (Assembly-CSharp): the Kidnapper Fox, its tongue, and the
+// nest it walks back to at each AI step (its Update throws when that nest is gone).
 using UnityEngine;
 
 public partial class BushWolfEnemy : EnemyAI
@@ -8,6 +9,7 @@ public partial class BushWolfEnemy : EnemyAI
     public AudioClip tongueShootSFX;
     // Set by the AI when the fox shoots its tongue.
     public bool shootingTongue;
+    public Transform nest;
 
     private bool _showTongue;
 
@@ -22,6 +24,12 @@ public partial class BushWolfEnemy : EnemyAI
         tongueAudio.PlayOneShot(tongueShootSFX);
         tongueAudio.Play();
         _showTongue = true;
+    }
+
+    public override void DoAIInterval()
+    {
+        destination = nest.position;
+        base.DoAIInterval();
     }
 
     public void LateUpdate()

@@ -13,6 +13,15 @@ namespace LethalPerformance.Patches
         public static AudioMixerGroup[] s_VoiceGroups;
         public static bool[] s_VoiceBypass;
 
+        // When the game's sound starts: the players' voice groups, then the bypass of each one
+        // decided (forced) once.
+        public static void Init(SoundManager soundManager)
+        {
+            s_VoiceGroups = soundManager.playerVoiceMixers;
+            s_VoiceBypass = new bool[s_VoiceGroups.Length];
+            ApplyVoiceBypass(soundManager, true);
+        }
+
         public static void ApplyVoiceBypass(SoundManager soundManager, bool force)
         {
             for (int i = 0; i < s_VoiceGroups.Length; i++)

@@ -364,7 +364,7 @@ namespace PeldaRex.Tests.Jobs
         [Fact]
         public void y4preview()
         {
-            // The player's copy for the preview: a mod's grab box requiring a Rigidbody, and the body model.
+            // The player's copy for the preview: the mod's grab box (and the Rigidbody it requires), and the body model.
             var clone = new GameObject("Player(Clone)");
             clone.AddComponent<GrabBox>();
             clone.AddComponent<SkinnedMeshRenderer>();
@@ -381,11 +381,6 @@ namespace PeldaRex.Tests.Jobs
             {
                 Object.DestroyImmediate(clone);
             }
-        }
-
-        [RequireComponent(typeof(Rigidbody))]
-        private sealed class GrabBox : MonoBehaviour
-        {
         }
 
         // A room of the dungeon whose rendered size is `size`.

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Biodiversity;
+using Biodiversity.Creatures;
 using Biodiversity.Creatures.Ogopogo;
 using CodeRebirth.src.Content.DevTools;
 using CodeRebirth.src.Content.Enemies;
@@ -95,13 +96,8 @@ namespace PeldaRex.Tests.Jobs
             }
         }
 
-        [RequireComponent(typeof(Rigidbody))]
-        private class NeedsBody : MonoBehaviour
-        {
-        }
-
         // The hologram of an object whose script requires its Rigidbody: every component but the
-        // mesh goes, without "Can't remove Rigidbody because NeedsBody depends on it".
+        // mesh goes, without "Can't remove Rigidbody because PhysicsHazard depends on it".
         [Fact]
         public void hologram()
         {
@@ -109,7 +105,7 @@ namespace PeldaRex.Tests.Jobs
             {
                 var source = New<MeshFilter>("Objet");
                 source.gameObject.AddComponent<MeshRenderer>();
-                source.gameObject.AddComponent<NeedsBody>();
+                source.gameObject.AddComponent<PhysicsHazard>();
                 var copy = New<HologramCopy>();
                 List<string> errors = GameFixture.Messages(LogType.Error, () => copy.SetUpHologram(source.gameObject));
                 GameObject hologram = copy.HologramObject;
@@ -257,11 +253,6 @@ namespace PeldaRex.Tests.Jobs
             }
         }
 
-        private class Cries : MonoBehaviour
-        {
-            public AudioClip[] calls;
-        }
-
         // A sound Biodiversity keeps in a bundle without declaring it is loaded before the mod
         // closes the bundle, so it can still be played afterwards (no "File not found").
         [Fact]
@@ -274,7 +265,7 @@ namespace PeldaRex.Tests.Jobs
                 _created.Add(cry);
                 cry.preloadAudioData = false;
                 cry.loadState = AudioDataLoadState.Unloaded;
-                var prefab = EngineHost.MakePrefab(New<Cries>("Creature"));
+                var prefab = EngineHost.MakePrefab(New<CreatureCalls>("Creature"));
                 prefab.calls = new[] { cry };
                 AssetBundle.Provide(path, prefab.gameObject);
                 Assert.Single(BiodiversityPlugin.LoadPrefabs("w2a_cries"));

@@ -290,7 +290,7 @@ namespace PeldaRex.Tests.Jobs
         [Fact]
         public void nestednet()
         {
-            GameObject prefab = EngineHost.MakePrefab(WatcherWithHand("Watcher"));
+            GameObject prefab = EngineHost.MakePrefab(WatcherAI.Model("Watcher"));
             NetworkConfig config = NetworkManager.Singleton.NetworkConfig;
             config.Prefabs.Add(new NetworkPrefab { Prefab = prefab });
             MenuManager menu = null;
@@ -303,7 +303,7 @@ namespace PeldaRex.Tests.Jobs
                 Assert.Single(prefab.GetComponentsInChildren<NetworkObject>(true));
 
                 StartHost();
-                built = WatcherWithHand("Watcher (built)");
+                built = WatcherAI.Model("Watcher (built)");
                 built.GetComponent<NetworkObject>().Spawn();
                 Assert.Single(built.GetComponentsInChildren<NetworkObject>(true));
                 Assert.DoesNotContain("nested NetworkObjects", Since(from));
@@ -317,16 +317,6 @@ namespace PeldaRex.Tests.Jobs
                 Object.DestroyImmediate(prefab);
                 config.ClearConfigHash();
             }
-        }
-
-        private static GameObject WatcherWithHand(string name)
-        {
-            var watcher = new GameObject(name);
-            watcher.AddComponent<NetworkObject>();
-            var hand = new GameObject("Hand");
-            hand.transform.SetParent(watcher.transform, false);
-            hand.AddComponent<NetworkObject>();
-            return watcher;
         }
 
         // Host: scrap spawned on a shelf without NetworkObject is put on it at its start (before:

@@ -1,8 +1,10 @@
 using System;
 using System.Linq;
+using GameNetcodeStuff;
 using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
+using Welcome_To_Ooblterra.Enemies;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -88,62 +90,43 @@ namespace PeldaRex.Tests
             }
         }
 
-        // A mod's component with one ServerRpc (written as Netcode's code generator writes it).
-        private class Lever : NetworkBehaviour
-        {
-            public int Pulled;
-
-            public void PullServerRpc()
-            {
-                NetworkManager nm = NetworkManager;
-                if (__rpc_exec_stage != __RpcExecStage.Server)
-                {
-                    FastBufferWriter w = __beginSendServerRpc(77001u, default, RpcDelivery.Reliable);
-                    __endSendServerRpc(ref w, 77001u, default, RpcDelivery.Reliable);
-                    return;
-                }
-                Pulled++;
-            }
-
-            private static void Handler(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
-            {
-                target.__rpc_exec_stage = __RpcExecStage.Server;
-                ((Lever)target).PullServerRpc();
-                target.__rpc_exec_stage = __RpcExecStage.Send;
-            }
-
-            protected override void __initializeRpcs() { __registerRpc(77001u, Handler, "PullServerRpc"); base.__initializeRpcs(); }
-        }
-
         [Fact]
         public void unsprpc()
         {
             // An RPC of an unspawned object is dropped (it threw); one of a component added after
             // a child that was off when its object spawned is sent with the object's number and runs.
-            var alone = new GameObject("PeldaRex.Tests.LevierSeul");
-            var go = new GameObject("PeldaRex.Tests.Levier");
+            // Ooblterra's Eye Security picks its target with a ServerRpc.
+            StartOfRound previous = StartOfRound.Instance;
+            var round = new GameObject("StartOfRound").AddComponent<StartOfRound>();
+            var player = new GameObject("Player0").AddComponent<PlayerControllerB>();
+            round.allPlayerScripts = new[] { player };
+            var alone = new GameObject("PeldaRex.Tests.OeilSeul");
+            var go = new GameObject("PeldaRex.Tests.Oeil");
             try
             {
                 StartHost();
                 alone.AddComponent<NetworkObject>();
-                alone.AddComponent<Lever>().PullServerRpc();
-                Assert.Contains("sur « PeldaRex.Tests.LevierSeul » avant l'apparition de son objet : pas envoyé", _game.Log);
+                alone.AddComponent<EyeSecAI>().SetTargetServerRpc(0);
+                Assert.Contains("sur « PeldaRex.Tests.OeilSeul » avant l'apparition de son objet : pas envoyé", _game.Log);
 
                 go.AddComponent<NetworkObject>();
-                var child = new GameObject("Manette");
+                var child = new GameObject("Tete");
                 child.transform.SetParent(go.transform);
-                var lever = child.AddComponent<Lever>();
+                var eye = child.AddComponent<EyeSecAI>();
                 child.SetActive(false);
                 go.GetComponent<NetworkObject>().Spawn();
                 child.SetActive(true);
-                lever.PullServerRpc();
-                Assert.Equal(1, lever.Pulled);
+                eye.SetTargetServerRpc(0);
+                Assert.Same(player, eye.targetPlayer);
             }
             finally
             {
                 GameFixture.EndSession();
                 Object.Destroy(alone);
                 Object.Destroy(go);
+                Object.Destroy(player.gameObject);
+                Object.Destroy(round.gameObject);
+                StartOfRound.Instance = previous;
             }
         }
 
@@ -268,18 +251,11 @@ namespace PeldaRex.Tests
             }
         }
 
-        // A fox whose AI step throws (the nest it walks back to is gone).
-        private class NestlessFox : BushWolfEnemy
-        {
-            public Transform nest;
-            public override void DoAIInterval() => destination = nest.position;
-        }
-
         [Fact]
         public void foxdiag()
         {
-            // A fox throwing in Update: its state and empty fields are logged, the exception
-            // still goes out.
+            // A fox throwing in Update (the nest it walks back to is gone): its state and empty
+            // fields are logged, the exception still goes out.
             var rm = new GameObject("PeldaRex.Tests.Jour");
             rm.SetActive(false);
             var fox = new GameObject("PeldaRex.Tests.Renard");
@@ -288,11 +264,11 @@ namespace PeldaRex.Tests
                 rm.AddComponent<RoundManager>().ResetEnemyVariables(); // a new day: reports allowed again
                 StartHost();
                 fox.AddComponent<NetworkObject>();
-                var wolf = fox.AddComponent<NestlessFox>();
+                var wolf = fox.AddComponent<BushWolfEnemy>();
                 fox.GetComponent<NetworkObject>().Spawn();
                 Assert.Throws<NullReferenceException>(() => wolf.Update());
                 Assert.Contains("Renard (Kidnapper Fox) : NullReferenceException dans Update. État 0, mort False, propriétaire True, apparu True", _game.Log);
-                Assert.Matches("Champs vides : [^.]*nest, [^.]*tongueAudio", _game.Log);
+                Assert.Matches("Champs vides : [^.]*tongueAudio, [^.]*nest", _game.Log);
             }
             finally
             {

@@ -8,6 +8,7 @@ using com.github.zehsteam.ImmersiveEntrance.Managers;
 using com.github.zehsteam.ImmersiveEntrance.Objects;
 using BetterSprayPaint.Ngo;
 using Chameleon.Overrides;
+using Dawn;
 using Frailty.Patches;
 using LCLegDayMod;
 using PremiumScraps.CustomEffects;
@@ -388,13 +389,12 @@ namespace PeldaRex.Tests
             {
                 copy.AddComponent<MeshFilter>();
                 copy.AddComponent<MeshRenderer>();
-                copy.AddComponent<MeshCollider>();
-                copy.AddComponent<SurfaceRequiringCollider>();
-                // (before: "Can't remove MeshCollider because ... depends on it", the collider
+                copy.AddComponent<DawnSurface>();
+                // (before: "Can't remove MeshCollider because DawnSurface depends on it", the collider
                 // stayed on the radar copy.)
                 Assert.Empty(Errors(() => RadarContourPatches.CleanComponents(copy)));
                 Assert.Null(copy.GetComponent<MeshCollider>());
-                Assert.Null(copy.GetComponent<SurfaceRequiringCollider>());
+                Assert.Null(copy.GetComponent<DawnSurface>());
                 Assert.NotNull(copy.GetComponent<MeshRenderer>());
             }
             finally
@@ -552,11 +552,5 @@ namespace PeldaRex.Tests
                 Object.Destroy(texture);
             }
         }
-    }
-
-    // A surface script that requires its collider, as DawnLib's DawnSurface does.
-    [RequireComponent(typeof(MeshCollider))]
-    public class SurfaceRequiringCollider : MonoBehaviour
-    {
     }
 }

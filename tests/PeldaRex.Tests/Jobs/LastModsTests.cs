@@ -80,9 +80,9 @@ namespace PeldaRex.Tests
             }
         }
 
-        // TwoRadarMaps' screen, added after the terminal's NetworkObject listed its behaviours, is
-        // put last in that list at Terminal.Start (before: left out, its RPCs went to behaviour 0),
-        // and a screen without glass is marked on.
+        // TwoRadarMaps adds its screen when the terminal starts, after the terminal's NetworkObject
+        // listed its behaviours: the screen is put last in that list (before: left out, its RPCs
+        // went to behaviour 0) and, without glass, marked on.
         [Fact]
         public void terminalradar()
         {
@@ -92,8 +92,8 @@ namespace PeldaRex.Tests
                 NetworkObject no = go.AddComponent<NetworkObject>();
                 Terminal terminal = go.AddComponent<Terminal>();
                 Assert.Single(no.ChildNetworkBehaviours);
-                var screen = go.AddComponent<ManualCameraRenderer>();
                 EngineHost.Frame();
+                var screen = go.GetComponent<ManualCameraRenderer>();
                 Assert.Equal(new NetworkBehaviour[] { terminal, screen }, no.ChildNetworkBehaviours);
                 Assert.True(Traverse.Create(screen).Field<bool>("isScreenOn").Value);
             }

@@ -240,9 +240,6 @@ namespace PeldaRex.Tests
             }
             finally
             {
-                // The fix's copy of the list would outlive this test's clips.
-                typeof(Plugin).Assembly.GetType("PeldaRex.OoblterraDayMusicFix")
-                    .GetField("_saved", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
                 Object.Destroy(sound.gameObject);
                 SoundManager.Instance = previousSound;
                 Object.Destroy(dayA);

@@ -10,13 +10,13 @@ using HarmonyLib;
 using HeavyItemSCPs.SCP.SCP323;
 using LethalConstellations.PluginCore;
 using LethalLevelLoader;
-using LethalModDataLib.Attributes;
 using LethalModDataLib.Features;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 using Object = UnityEngine.Object;
+using StoryLogs = global::CustomStoryLogs.CustomStoryLogs;
 
 namespace PeldaRex.Tests.Jobs
 {
@@ -28,14 +28,6 @@ namespace PeldaRex.Tests.Jobs
     {
         private readonly GameFixture _game;
         public MoonsTests(GameFixture game) { _game = game; }
-
-        // Mod data of a plugin loaded after a broken one (see moddata).
-        [ModData] private static int SavedCounter = 0;
-
-        [BepInPlugin("moons.tests.moddata", "MoonsModData", "1.0.0")]
-        private class ModDataPlugin : BaseUnityPlugin
-        {
-        }
 
         [Fact]
         public void sectors()
@@ -179,13 +171,12 @@ namespace PeldaRex.Tests.Jobs
         [Fact]
         public void moddata()
         {
-            // A plugin BepInEx lists without instance (its load failed), then a plugin with data.
+            // A plugin BepInEx lists without instance (its load failed): LethalModDataLib still
+            // registers, then deregisters, the data of the others (CustomStoryLogs' unlocked logs).
             var broken = new PluginInfo { Metadata = new BepInPlugin("moons.tests.broken", "MoonsBroken", "1.0.0") };
+            string field = "CustomStoryLogs." + typeof(StoryLogs).FullName + "." + nameof(StoryLogs.unlockedLogs);
+            ModDataAttributeCollector.DeRegisterModDataAttributes();
             Chainloader.PluginInfos[broken.Metadata.GUID] = broken;
-            var holder = new GameObject("MoonsModData");
-            var plugin = holder.AddComponent<ModDataPlugin>();
-            Chainloader.PluginInfos["moons.tests.moddata"] = new PluginInfo { Metadata = new BepInPlugin("moons.tests.moddata", "MoonsModData", "1.0.0"), Instance = plugin };
-            string field = "moons.tests.moddata." + typeof(MoonsTests).FullName + "." + nameof(SavedCounter);
             try
             {
                 ModDataAttributeCollector.RegisterModDataAttributes();
@@ -195,10 +186,8 @@ namespace PeldaRex.Tests.Jobs
             }
             finally
             {
-                Chainloader.PluginInfos.Remove("moons.tests.broken");
-                Chainloader.PluginInfos.Remove("moons.tests.moddata");
-                ModDataHandler.ModDataValues.Remove(field);
-                Object.DestroyImmediate(holder);
+                Chainloader.PluginInfos.Remove(broken.Metadata.GUID);
+                ModDataAttributeCollector.RegisterModDataAttributes();
             }
         }
 

@@ -53,11 +53,10 @@ namespace PeldaRex.Tests.Jobs
         public void fpvcctv()
         {
             var body = new GameObject("FirstPersonBody").AddComponent<FirstPersonBody>();
-            var focused = AccessTools.Property(typeof(MonitorFocus), nameof(MonitorFocus.IsFocused));
             try
             {
                 // LethalCCTV hides the body while the player sits at the camera console.
-                focused.SetValue(null, true);
+                MonitorFocus.EnterFocus();
                 body.bodyRendererEnabled = false;
                 FirstPersonBody.bodyDisabledSince = 6f;
                 body.WarnIfBodyRendererDisabled();
@@ -66,7 +65,7 @@ namespace PeldaRex.Tests.Jobs
             }
             finally
             {
-                focused.SetValue(null, false);
+                MonitorFocus.ExitFocus();
                 FirstPersonBody.bodyDisabledSince = 0f;
                 Object.DestroyImmediate(body.gameObject);
             }

@@ -207,25 +207,28 @@ namespace PeldaRex.Tests.Jobs
             }
         }
 
-        // The host tells a joining player to reset its values: the message reaches the reset
-        // handler, not the radar one.
+        // The host tells a joining player to reset its values: the player's reset runs (before:
+        // the message went to the radar's handler).
         [Fact]
         public void lobbyreset()
         {
+            PlayerControllerB previous = GameNetworkManager.Instance.localPlayerController;
+            var player = new GameObject("Player1").AddComponent<PlayerControllerB>();
             NetworkManager.Singleton.StartHost();
             try
             {
                 NetworkManager client = NetcodeHost.ConnectClient();
-                var received = new List<string>();
-                client.CustomMessagingManager.RegisterNamedMessageHandler(JoinPatches.ResetPlayerValuesMessage, (s, r) => received.Add("reset"));
-                client.CustomMessagingManager.RegisterNamedMessageHandler(JoinPatches.ReorderRadarMessage, (s, r) => received.Add("radar"));
+                // The slot's last occupant died: the player object kept it.
+                player.isPlayerDead = true;
+                using (NetcodeHost.ActAs(client)) player.ConnectClientToPlayerObject();
                 JoinPatches.SendResetPlayerValues(client.LocalClientId);
-                Assert.Equal(new[] { "reset" }, received);
+                Assert.False(player.isPlayerDead);
             }
             finally
             {
-                NetcodeHost.Reset();
-                EngineHost.Frame();
+                GameFixture.EndSession();
+                GameNetworkManager.Instance.localPlayerController = previous;
+                Object.DestroyImmediate(player.gameObject);
             }
         }
     }

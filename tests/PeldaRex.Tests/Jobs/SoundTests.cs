@@ -8,6 +8,7 @@ using HarmonyLib;
 using LethalPerformance.Caching;
 using LethalPerformance.Patches;
 using LethalPerformance.Utilities;
+using LittleCompany.modifications;
 using loaforcsSoundAPI.LethalCompany.Conditions.Dungeon;
 using loaforcsSoundAPI.LethalCompany.Patches;
 using loaforcsSoundAPI.SoundPacks;
@@ -221,12 +222,12 @@ namespace PeldaRex.Tests
             {
                 var sm = go.AddComponent<SoundManager>();
                 sm.diageticMixer = mixer;
-                // Both voices at normal pitch had the effect bypassed; then Little Company shrank player 0:
-                // its pitch is set on the mixer, the game's value stays 1.
-                mixer.SetFloat("PlayerPitch0", 1.4f);
-                mixer.SetFloat("PlayerPitch1", 1f);
-                Patch_SoundManager.s_VoiceGroups = new[] { new AudioMixerGroup(), new AudioMixerGroup() };
-                Patch_SoundManager.s_VoiceBypass = new[] { true, true };
+                sm.playerVoiceMixers = new[] { new AudioMixerGroup { audioMixer = mixer }, new AudioMixerGroup { audioMixer = mixer } };
+                // LethalPerformance takes the voice groups: both voices at normal pitch, the effect
+                // bypassed. Then Little Company shrinks player 0: his pitch is set on the mixer, the
+                // game's value stays 1.
+                Patch_SoundManager.Init(sm);
+                PlayerModification.SetVoicePitch(0, 1.4f);
                 Patch_SoundManager.ApplyVoiceBypass(sm, false);
                 // Player 0 gets the pitch effect back (before: left bypassed); player 1 stays bypassed.
                 Assert.Equal(new[] { false, true }, Patch_SoundManager.s_VoiceBypass);
