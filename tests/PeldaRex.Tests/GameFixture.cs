@@ -55,6 +55,16 @@ namespace PeldaRex.Tests
             }
         }
 
+        // The menu's NetworkManager hosts (its connection fingerprint recomputed for this session's
+        // prefabs).
+        public static Unity.Netcode.NetworkManager StartHost()
+        {
+            Unity.Netcode.NetworkManager host = Unity.Netcode.NetworkManager.Singleton;
+            host.NetworkConfig.ClearConfigHash();
+            Assert.True(host.StartHost());
+            return host;
+        }
+
         // Ends a network session started by a test: every peer shut down, the shutdown finished.
         public static void EndSession()
         {

@@ -195,18 +195,24 @@ namespace PeldaRex.Tests.Jobs
             }
         }
 
-        // An explosion next to a non-convex mesh: its distance is taken on the mesh's bounds,
-        // without Unity's ClosestPoint warning.
+        // An explosion 1.5 m from the Mistress, whose body is a non-convex mesh: its distance is
+        // taken on the mesh's bounds, without Unity's ClosestPoint warning, so she takes the
+        // damage of that distance (before: the explosion's centre, full damage).
         [Fact]
         public void explodist()
         {
             try
             {
-                var wall = New<MeshCollider>("Mur");
-                wall.transform.position = new Vector3(2f, 0f, 0f);
+                var mistress = New<Mistress>();
+                mistress.transform.position = new Vector3(2f, 0f, 0f);
+                var body = new GameObject("Corps");
+                body.transform.SetParent(mistress.transform, false);
+                var mesh = new Mesh { bounds = new Bounds(Vector3.zero, new Vector3(1f, 4f, 4f)) };
+                _created.Add(mesh);
+                body.AddComponent<MeshCollider>().sharedMesh = mesh;
                 List<string> warnings = GameFixture.Messages(LogType.Warning, () => CRUtilities.CreateExplosion(Vector3.zero, 50, 1f, 5f));
                 Assert.Empty(warnings);
-                Assert.Contains("Explosions (CodeRebirth) : distance à « Mur » (forme MeshCollider non convexe) mesurée sur sa boîte englobante", _game.Log);
+                Assert.Equal(75, mistress.health);
             }
             finally
             {

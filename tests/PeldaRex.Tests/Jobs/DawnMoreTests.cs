@@ -53,17 +53,6 @@ namespace PeldaRex.Tests.Jobs
             }
         }
 
-        // Unity's log messages while `act` runs.
-        private static List<string> Messages(Action act)
-        {
-            var seen = new List<string>();
-            Application.LogCallback onLog = (text, stack, t) => seen.Add(text);
-            Application.logMessageReceived += onLog;
-            try { act(); }
-            finally { Application.logMessageReceived -= onLog; }
-            return seen;
-        }
-
         [Fact]
         public void dawnspawn()
         {
@@ -98,7 +87,7 @@ namespace PeldaRex.Tests.Jobs
                 var placeable = placement.AddComponent<PlaceableShipObject>();
                 placeable.parentObject = teddy.gameObject;
 
-                List<string> seen = Messages(() => SaveDataPatch.OnPlaceableShipObjectAwake(_ => { }, placeable));
+                List<string> seen = GameFixture.Messages(LogType.Warning, () => SaveDataPatch.OnPlaceableShipObjectAwake(_ => { }, placeable));
                 Assert.DoesNotContain(seen, m => m.Contains("parenting of object"));
                 Assert.Contains("« Nounours dawnparent » suit le vaisseau comme les meubles du jeu de base", _game.Log);
                 SaveDataPatch.TrackedPlaceables.Remove(placeable);
@@ -119,7 +108,7 @@ namespace PeldaRex.Tests.Jobs
                 player._ambientAudioSource = player.gameObject.AddComponent<AudioSource>();
                 player._ambientAudioSource.enabled = false;
                 player.ambientClips = new[] { clip };
-                List<string> seen = Messages(player.PlayRandomAmbientSound);
+                List<string> seen = GameFixture.Messages(LogType.Warning, player.PlayRandomAmbientSound);
                 Assert.DoesNotContain("Can not play a disabled audio source", seen);
                 Assert.Equal(player.minWait, player.ambientTimer);
 
@@ -163,7 +152,7 @@ namespace PeldaRex.Tests.Jobs
                 var networker = New("DawnMoonNetworker").AddComponent<DawnMoonNetworker>();
                 networker._playerStates[default(PlayerControllerReference)] = DawnMoonNetworker.BundleState.Done;
                 // Everyone is ready, but this game has not noted the moon yet: the lever waits.
-                List<string> seen = Messages(() =>
+                List<string> seen = GameFixture.Messages(LogType.Exception, () =>
                 {
                     networker.CheckReadyAndUpdateUI();
                     EngineHost.Frames(2);
@@ -329,7 +318,7 @@ namespace PeldaRex.Tests.Jobs
                 var loader = New("AssetBundleLoader").AddComponent<LethalLevelLoader.AssetBundles.AssetBundleLoader>();
                 var info = new LethalLevelLoader.AssetBundles.AssetBundleInfo(file);
                 loader.AssetBundleInfos.Add(info);
-                List<string> seen = Messages(() =>
+                List<string> seen = GameFixture.Messages(LogType.Error, () =>
                 {
                     loader.StartCoroutine(info.LoadBundleRequest());
                     EngineHost.Frames(2);

@@ -162,8 +162,7 @@ namespace PeldaRex.Tests.Jobs
                 gnm.isDisconnecting = false;
                 gnm.Disconnect();
                 gnm.isDisconnecting = false;
-                NetcodeHost.Reset();
-                EngineHost.Frame();
+                GameFixture.EndSession();
                 ES3.DeleteKey(key, gnm.currentSaveFileName);
                 foreach (Object o in created) Object.DestroyImmediate(o);
             }
@@ -286,8 +285,7 @@ namespace PeldaRex.Tests.Jobs
             }
             finally
             {
-                NetcodeHost.Reset();
-                EngineHost.Frame();
+                GameFixture.EndSession();
                 File.Delete(file);
             }
         }

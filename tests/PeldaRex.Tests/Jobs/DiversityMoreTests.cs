@@ -25,14 +25,6 @@ namespace PeldaRex.Tests.Jobs
 
         private string Since(int from) { string log = _game.Log; return log.Length > from ? log.Substring(from) : ""; }
 
-        private static NetworkManager StartHost()
-        {
-            NetworkManager host = NetworkManager.Singleton;
-            host.NetworkConfig.ClearConfigHash();
-            Assert.True(host.StartHost());
-            return host;
-        }
-
         // Quitting as the host: the network has already stopped (Netcode's IsHost is false), the
         // game still knows it hosts: Diversity's data is saved with the game's. A player who only
         // joined saves none.
@@ -111,7 +103,7 @@ namespace PeldaRex.Tests.Jobs
         [Fact]
         public void brakencolere()
         {
-            StartHost();
+            GameFixture.StartHost();
             var go = new GameObject("Flowerman");
             go.AddComponent<NetworkObject>();
             var bracken = go.AddComponent<FlowermanAI>();
@@ -146,7 +138,7 @@ namespace PeldaRex.Tests.Jobs
             int from = _game.Log.Length;
             try
             {
-                StartHost();
+                GameFixture.StartHost();
                 NetworkManager.Singleton.Shutdown();
                 EngineHost.Frame();
                 InsanityNetworkHandler.ReportLiveInsanity();
@@ -302,7 +294,7 @@ namespace PeldaRex.Tests.Jobs
                 EngineHost.Frame();
                 Assert.Single(prefab.GetComponentsInChildren<NetworkObject>(true));
 
-                StartHost();
+                GameFixture.StartHost();
                 built = WatcherAI.Model("Watcher (built)");
                 built.GetComponent<NetworkObject>().Spawn();
                 Assert.Single(built.GetComponentsInChildren<NetworkObject>(true));
@@ -324,7 +316,7 @@ namespace PeldaRex.Tests.Jobs
         [Fact]
         public void scrapparent()
         {
-            StartHost();
+            GameFixture.StartHost();
             var shelf = new GameObject("Etagere");
             var scrap = new GameObject("Vase");
             scrap.AddComponent<NetworkObject>();

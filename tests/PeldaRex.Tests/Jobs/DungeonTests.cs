@@ -17,14 +17,6 @@ namespace PeldaRex.Tests
         private readonly GameFixture _game;
         public DungeonTests(GameFixture game) { _game = game; }
 
-        private static NetworkManager StartHost()
-        {
-            NetworkManager host = NetworkManager.Singleton;
-            host.NetworkConfig.ClearConfigHash();
-            Assert.True(host.StartHost());
-            return host;
-        }
-
         [Fact]
         public void despanim()
         {
@@ -32,7 +24,7 @@ namespace PeldaRex.Tests
             var go = new GameObject("PeldaRex.Tests.Despawn");
             try
             {
-                StartHost();
+                GameFixture.StartHost();
                 var no = go.AddComponent<NetworkObject>();
                 var animator = go.AddComponent<Animator>();
                 no.Spawn();
@@ -76,7 +68,7 @@ namespace PeldaRex.Tests
             var go = new GameObject("PeldaRex.Tests.PorteAnimee");
             try
             {
-                StartHost();
+                GameFixture.StartHost();
                 go.AddComponent<NetworkObject>();
                 var trigger = go.AddComponent<AnimatedObjectTrigger>();
                 trigger.TriggerAnimation(null);
@@ -104,7 +96,7 @@ namespace PeldaRex.Tests
             var go = new GameObject("PeldaRex.Tests.Oeil");
             try
             {
-                StartHost();
+                GameFixture.StartHost();
                 alone.AddComponent<NetworkObject>();
                 alone.AddComponent<EyeSecAI>().SetTargetServerRpc(0);
                 Assert.Contains("sur « PeldaRex.Tests.OeilSeul » avant l'apparition de son objet : pas envoyé", _game.Log);
@@ -262,7 +254,7 @@ namespace PeldaRex.Tests
             try
             {
                 rm.AddComponent<RoundManager>().ResetEnemyVariables(); // a new day: reports allowed again
-                StartHost();
+                GameFixture.StartHost();
                 fox.AddComponent<NetworkObject>();
                 var wolf = fox.AddComponent<BushWolfEnemy>();
                 fox.GetComponent<NetworkObject>().Spawn();

@@ -360,8 +360,7 @@ namespace PeldaRex.Tests.Jobs
             {
                 config.Prefabs.Remove(entry);
                 config.ClearConfigHash();
-                Unity.Netcode.NetcodeHost.Reset();
-                EngineHost.Frame();
+                GameFixture.EndSession();
                 DestroyCreated();
             }
         }

@@ -403,8 +403,7 @@ namespace PeldaRex.Tests
             {
                 DestroyMade();
                 StartOfRound.Instance = previous;
-                NetcodeHost.Reset();
-                EngineHost.Frame();
+                GameFixture.EndSession();
             }
         }
 
@@ -577,8 +576,7 @@ namespace PeldaRex.Tests
             finally
             {
                 DestroyMade();
-                NetcodeHost.Reset();
-                EngineHost.Frame();
+                GameFixture.EndSession();
             }
         }
 

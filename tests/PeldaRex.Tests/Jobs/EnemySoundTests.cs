@@ -15,17 +15,6 @@ namespace PeldaRex.Tests.Jobs
         private readonly GameFixture _game;
         public EnemySoundTests(GameFixture game) { _game = game; }
 
-        // Unity's warnings and errors while `act` runs.
-        private static List<string> Messages(System.Action act)
-        {
-            var seen = new List<string>();
-            Application.LogCallback onLog = (text, stack, t) => { if (t != LogType.Log) seen.Add(text); };
-            Application.logMessageReceived += onLog;
-            try { act(); }
-            finally { Application.logMessageReceived -= onLog; }
-            return seen;
-        }
-
         [Fact]
         public void butlerbalai()
         {
@@ -35,7 +24,7 @@ namespace PeldaRex.Tests.Jobs
                 // The game's Butler prefab: the sweeping source has no clip.
                 butler.sweepingAudio = new GameObject("SweepingSFX").AddComponent<AudioSource>();
                 butler.sweepingAudio.transform.SetParent(butler.transform);
-                var seen = Messages(() => butler.SetSweepingAnimClientRpc(true));
+                var seen = GameFixture.Messages(LogType.Warning, () => butler.SetSweepingAnimClientRpc(true));
                 Assert.DoesNotContain(seen, m => m.Contains("Only custom filters"));
                 Assert.Contains("Butler : sa source « SweepingSFX » n'a pas de son", _game.Log);
             }
@@ -57,8 +46,7 @@ namespace PeldaRex.Tests.Jobs
             }
             finally
             {
-                NetcodeHost.Reset();
-                EngineHost.Frame();
+                GameFixture.EndSession();
                 if (go != null) Object.DestroyImmediate(go);
             }
         }
@@ -77,7 +65,7 @@ namespace PeldaRex.Tests.Jobs
                 sub.enabled = true;
                 sub.AddSubEmitter(child, ParticleSystemSubEmitterType.Birth, ParticleSystemSubEmitterProperties.InheritNothing);
                 round.OnShipLandedMiscEvents();
-                Assert.Empty(Messages(() => parent.Play()));
+                Assert.Empty(GameFixture.Messages(LogType.Warning, () => parent.Play()));
                 Assert.Equal(ParticleSystemStopAction.None, child.main.stopAction);
             }
             finally
@@ -104,7 +92,7 @@ namespace PeldaRex.Tests.Jobs
                 rm = new GameObject("RoundManager");
                 rm.AddComponent<NetworkObject>().Spawn();
                 // A mod spawns the enemy 4 m above the floor.
-                var seen = Messages(() => rm.AddComponent<RoundManager>().SpawnEnemyGameObject(new Vector3(2f, 4f, 2f), 0f, -1, type));
+                var seen = GameFixture.Messages(LogType.Warning, () => rm.AddComponent<RoundManager>().SpawnEnemyGameObject(new Vector3(2f, 4f, 2f), 0f, -1, type));
                 Assert.Empty(seen);
                 var agent = Object.FindObjectOfType<NavMeshAgent>();
                 Assert.True(agent.isOnNavMesh);
@@ -112,8 +100,7 @@ namespace PeldaRex.Tests.Jobs
             }
             finally
             {
-                NetcodeHost.Reset();
-                EngineHost.Frame();
+                GameFixture.EndSession();
                 NavMeshHost.RemoveArea(floor);
                 if (rm != null) Object.DestroyImmediate(rm);
                 Object.DestroyImmediate(prefab);

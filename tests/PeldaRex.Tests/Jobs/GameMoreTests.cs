@@ -232,8 +232,8 @@ namespace PeldaRex.Tests.Jobs
             finally
             {
                 StartOfRound.Instance = previous;
-                NetcodeHost.Reset();
-                Cleanup(true);
+                GameFixture.EndSession();
+                Cleanup(false);
             }
         }
     }

@@ -180,15 +180,25 @@ namespace PeldaRex.Tests.Jobs
             }
         }
 
-        // The README's start quits at the main menu: the quit fix frees the sounds and ends the
-        // process inside Application.quitting, before Unity destroys the objects (CruiserImproved's
-        // OnDestroy never runs). With its setting off, Unity's normal quit destroys them.
+        // The README's start quits at the main menu: the quit fix frees the sounds created since
+        // the launch (the Motion Tracker's trial sounds, read at the plugin's start) and ends the
+        // process inside Application.quitting, before Unity destroys the objects
+        // (CruiserImproved's OnDestroy never runs). With its setting off, Unity's normal quit
+        // destroys them.
         [Fact]
         public void quit()
         {
             const string cruiser = "CruiserImproved : NetworkManager déjà détruit à la fermeture";
-            string fast = GameFixture.RunGame(root => { });
-            Assert.Contains("Fermeture : 0 son(s) créé(s) pendant la partie libéré(s), 0 source(s) arrêtée(s) ; arrêt du jeu sans le nettoyage final d'Unity.", fast);
+            string fast = GameFixture.RunGame(root =>
+            {
+                string plugins = Path.Combine(root, "BepInEx", "plugins");
+                Directory.CreateDirectory(plugins);
+                File.WriteAllBytes(Path.Combine(plugins, "tracker_sweep.wav"), Wav(441));
+                File.WriteAllBytes(Path.Combine(plugins, "tracker_contact.wav"), Wav(220));
+                File.WriteAllText(Path.Combine(root, "BepInEx", "config", "QuareriaCompany.PeldaRex.cfg"), "[MotionTracker]\nPulseWavSounds = true\n");
+            });
+            Assert.Contains("son d'essai « tracker_contact.wav » chargé", fast);
+            Assert.Contains("Fermeture : 2 son(s) créé(s) pendant la partie libéré(s), 0 source(s) arrêtée(s) ; arrêt du jeu sans le nettoyage final d'Unity.", fast);
             Assert.DoesNotContain(cruiser, fast);
 
             string normal = GameFixture.RunGame(root => File.WriteAllText(
@@ -197,6 +207,29 @@ namespace PeldaRex.Tests.Jobs
             Assert.Contains("Sons libérés et fermeture sans crash : désactivé (FreeSoundsAndQuitWithoutUnityCleanup = false)", normal);
             Assert.DoesNotContain("Fermeture : ", normal);
             Assert.Contains(cruiser, normal);
+        }
+
+        // A silent mono 16-bit WAV file of `samples` samples at 44.1 kHz.
+        private static byte[] Wav(int samples)
+        {
+            var stream = new MemoryStream();
+            using (var w = new BinaryWriter(stream))
+            {
+                w.Write(System.Text.Encoding.ASCII.GetBytes("RIFF"));
+                w.Write(36 + samples * 2);
+                w.Write(System.Text.Encoding.ASCII.GetBytes("WAVEfmt "));
+                w.Write(16);
+                w.Write((short)1);
+                w.Write((short)1);
+                w.Write(44100);
+                w.Write(44100 * 2);
+                w.Write((short)2);
+                w.Write((short)16);
+                w.Write(System.Text.Encoding.ASCII.GetBytes("data"));
+                w.Write(samples * 2);
+                w.Write(new byte[samples * 2]);
+            }
+            return stream.ToArray();
         }
 
         // Leaving with the network already stopped: YPlay's prefix fails, the game's disconnect

@@ -132,8 +132,7 @@ namespace PeldaRex.Tests
             }
             finally
             {
-                NetcodeHost.Reset();
-                EngineHost.Frame();
+                GameFixture.EndSession();
                 Object.Destroy(go);
             }
         }
@@ -164,8 +163,7 @@ namespace PeldaRex.Tests
             }
             finally
             {
-                NetcodeHost.Reset();
-                EngineHost.Frame();
+                GameFixture.EndSession();
                 Object.Destroy(objective);
                 Object.Destroy(kept);
             }
@@ -219,8 +217,7 @@ namespace PeldaRex.Tests
             }
             finally
             {
-                NetcodeHost.Reset();
-                EngineHost.Frame();
+                GameFixture.EndSession();
                 Object.Destroy(go);
             }
         }
@@ -419,8 +416,7 @@ namespace PeldaRex.Tests
             }
             finally
             {
-                NetcodeHost.Reset();
-                EngineHost.Frame();
+                GameFixture.EndSession();
                 Object.Destroy(go);
                 SessionData.Instance = null;
             }

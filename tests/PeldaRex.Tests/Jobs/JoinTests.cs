@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace PeldaRex.Tests.Jobs
@@ -95,8 +96,7 @@ namespace PeldaRex.Tests.Jobs
             }
             finally
             {
-                NetcodeHost.Reset();
-                EngineHost.Frame();
+                GameFixture.EndSession();
                 DestroyCreated();
             }
         }
@@ -142,8 +142,7 @@ namespace PeldaRex.Tests.Jobs
                 config.Prefabs.Remove(prefab);
                 Object.DestroyImmediate(prefab.Prefab);
                 config.ClearConfigHash();
-                NetcodeHost.Reset();
-                EngineHost.Frame();
+                GameFixture.EndSession();
             }
         }
 
@@ -170,26 +169,47 @@ namespace PeldaRex.Tests.Jobs
             }
         }
 
-        // The ship leaves before the day's lights come on: the moon's lamps stay off.
+        // A lamp destroyed during generation is skipped, the next one comes on; the next day the
+        // ship leaves before the lights come on: the lamp stays off; the lamps of an unloaded moon
+        // leave the list.
         [Fact]
         public void lightsleft()
         {
             RoundManager oldRm = RoundManager.Instance;
             StartOfRound oldRound = StartOfRound.Instance;
+            Scene ship = SceneManager.GetActiveScene();
+            Scene moon = default;
             try
             {
                 var rm = New<RoundManager>();
                 var round = New<StartOfRound>();
                 round.inShipPhase = false;
+                var gone = New<Animator>("LampeDetruite");
                 var lamp = New<Animator>("Lampe");
+                rm.allPoweredLightsAnimators.Add(gone);
                 rm.allPoweredLightsAnimators.Add(lamp);
-                rm.StartCoroutine((IEnumerator)HarmonyLib.AccessTools.Method(typeof(RoundManager), "waitForMainEntranceTeleportToSpawn").Invoke(rm, null));
+                Object.DestroyImmediate(gone.gameObject);
+                rm.FinishGeneratingNewLevelClientRpc();
+                EngineHost.Frames(3);
+                Assert.True(lamp.GetBool("on"));
+
+                lamp.SetBool("on", false);
+                rm.FinishGeneratingNewLevelClientRpc();
                 round.inShipPhase = true;
                 EngineHost.Frames(3);
                 Assert.False(lamp.GetBool("on"));
+
+                moon = SceneManager.LoadScene("PeldaRexLune", LoadSceneMode.Additive);
+                SceneManager.SetActiveScene(moon);
+                rm.allPoweredLightsAnimators.Add(new GameObject("LampeLune").AddComponent<Animator>());
+                SceneManager.SetActiveScene(ship);
+                SceneManager.UnloadSceneAsync(moon);
+                Assert.Same(lamp, Assert.Single(rm.allPoweredLightsAnimators));
             }
             finally
             {
+                SceneManager.SetActiveScene(ship);
+                if (moon.IsValid()) SceneManager.UnloadSceneAsync(moon);
                 DestroyCreated();
                 RoundManager.Instance = oldRm;
                 StartOfRound.Instance = oldRound;

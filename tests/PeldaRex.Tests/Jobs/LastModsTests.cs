@@ -19,23 +19,12 @@ namespace PeldaRex.Tests
         private readonly GameFixture _game;
         public LastModsTests(GameFixture game) { _game = game; }
 
-        // Unity's log messages (warnings and errors) while `act` runs.
-        private static List<string> Messages(System.Action act)
-        {
-            var seen = new List<string>();
-            Application.LogCallback onLog = (text, stack, t) => { if (t != LogType.Log) seen.Add(text); };
-            Application.logMessageReceived += onLog;
-            try { act(); }
-            finally { Application.logMessageReceived -= onLog; }
-            return seen;
-        }
-
         // A cat at (500, 0, 500), far from any navmesh, its agent off.
         private static NeedyCatProp Cat()
         {
             var cat = new GameObject("NeedyCat").AddComponent<NeedyCatProp>();
             cat.transform.position = new Vector3(500f, 0f, 500f);
-            Messages(() => cat.agent = cat.gameObject.AddComponent<NavMeshAgent>());
+            cat.agent = cat.gameObject.AddComponent<NavMeshAgent>();
             cat.agent.enabled = false;
             return cat;
         }
@@ -49,10 +38,10 @@ namespace PeldaRex.Tests
             NavMeshHost.Area floor = null;
             try
             {
-                Assert.Empty(Messages(cat.Update));
+                Assert.Empty(GameFixture.Messages(LogType.Warning, cat.Update));
                 Assert.False(cat.agent.enabled);
                 floor = NavMeshHost.AddArea(new Bounds(cat.transform.position, new Vector3(4f, 0.1f, 4f)));
-                Assert.Empty(Messages(cat.Update));
+                Assert.Empty(GameFixture.Messages(LogType.Warning, cat.Update));
                 Assert.True(cat.agent.enabled);
             }
             finally
@@ -70,8 +59,8 @@ namespace PeldaRex.Tests
             NeedyCatProp cat = Cat();
             try
             {
-                Messages(() => cat.agent.enabled = true);
-                Assert.Empty(Messages(() => cat.SetDestinationToPosition(Vector3.zero)));
+                cat.agent.enabled = true;
+                Assert.Empty(GameFixture.Messages(LogType.Error, () => cat.SetDestinationToPosition(Vector3.zero)));
                 Assert.Contains("« NeedyCat » est posé loin", _game.Log);
             }
             finally
@@ -103,29 +92,32 @@ namespace PeldaRex.Tests
             }
         }
 
-        // LethalLib found no stale type at the start; one left on a moon's list is reported when
-        // the round starts.
+        // The Soul Devourer's prefab, registered with LethalLib while it carried an older type of
+        // the same name, carries the registered type from the start; a stale type LethalLib does
+        // not know, left on a moon's list, is reported when the round starts.
         [Fact]
         public void enemyprefabtype()
         {
+            EnemyType registered = SoulDev.Plugin.SoulDevourerType;
+            Assert.Same(registered, registered.enemyPrefab.GetComponent<EnemyAI>().enemyType);
             StartOfRound previous = StartOfRound.Instance;
             var fresh = ScriptableObject.CreateInstance<EnemyType>();
             var stale = ScriptableObject.CreateInstance<EnemyType>();
             var level = ScriptableObject.CreateInstance<SelectableLevel>();
-            var prefab = new GameObject("SoulDevPrefab");
+            var prefab = new GameObject("BetePrefab");
             var go = new GameObject("StartOfRound");
             try
             {
-                fresh.name = stale.name = "SoulDevType";
-                fresh.enemyName = "Soul Devourer";
-                stale.enemyName = "Soul Devourer (ancienne)";
+                fresh.name = stale.name = "BeteType";
+                fresh.enemyName = "Bête";
+                stale.enemyName = "Bête (ancienne)";
                 fresh.enemyPrefab = EngineHost.MakePrefab(prefab);
                 prefab.AddComponent<EnemyAI>().enemyType = stale;
-                level.PlanetName = "Test-Soul";
+                level.PlanetName = "Test-Bete";
                 level.Enemies.Add(new SpawnableEnemyWithRarity { enemyType = fresh });
                 go.AddComponent<StartOfRound>().levels = new[] { level };
                 EngineHost.Frame();
-                Assert.Contains("sur Test-Soul, la fiche « SoulDevType » (« Soul Devourer ») a un modèle qui porte", _game.Log);
+                Assert.Contains("sur Test-Bete, la fiche « BeteType » (« Bête ») a un modèle qui porte", _game.Log);
             }
             finally
             {

@@ -58,15 +58,15 @@ namespace PeldaRex.Tests
             try
             {
                 // A player joins before LguStore exists: the rebuild is left to LguStore (before:
-                // NullReferenceException).
+                // NullReferenceException), which puts the Cruiser upgrade in its list as it starts.
                 StartOfRoundPatcher.RebuildLguUpgrades();
-                // LguStore starts and rebuilds by itself; from then on the mod's rebuild runs.
                 var store = go.AddComponent<LguStore>();
                 EngineHost.Frame();
-                Assert.Same(store, LguStore.Instance);
-                store.upgradesBuilt = false;
+                Assert.Equal(new[] { "Turbo Tank" }, store.upgrades);
+                // From then on the mod's own rebuild runs.
+                store.upgrades.Clear();
                 StartOfRoundPatcher.RebuildLguUpgrades();
-                Assert.True(store.upgradesBuilt);
+                Assert.Equal(new[] { "Turbo Tank" }, store.upgrades);
             }
             finally
             {

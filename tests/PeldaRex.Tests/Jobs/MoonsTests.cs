@@ -154,8 +154,7 @@ namespace PeldaRex.Tests.Jobs
                 gnm.isDisconnecting = false;
                 gnm.Disconnect();
                 gnm.isDisconnecting = false;
-                NetcodeHost.Reset();
-                EngineHost.Frame();
+                GameFixture.EndSession();
                 ES3.DeleteKey(key, gnm.currentSaveFileName);
                 ES3.DeleteKey(SaveManager.UnlocksKey, gnm.currentSaveFileName);
                 MoonStuff.ConfigPrices.Remove("Vow");
@@ -242,8 +241,7 @@ namespace PeldaRex.Tests.Jobs
             finally
             {
                 Object.DestroyImmediate(duck.gameObject);
-                NetcodeHost.Reset();
-                EngineHost.Frame();
+                GameFixture.EndSession();
             }
         }
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using HarmonyLib;
 using Unity.Netcode;
 using Unity.Netcode.Transports.UTP;
 using UnityEngine;
@@ -40,7 +39,8 @@ namespace PeldaRex.Tests.Jobs
             }
         }
 
-        // A furniture prefab's door carries its own NetworkObject: removed at the round's start; a
+        // A furniture prefab's door (trigger and animation) carries its own NetworkObject: removed
+        // at the round's start (the generic nested-object cleanup keeps it, for its animation); a
         // nested one with another network behaviour is left.
         [Fact]
         public void nestedprops()
@@ -51,6 +51,7 @@ namespace PeldaRex.Tests.Jobs
             door.transform.SetParent(furniture.transform);
             door.AddComponent<NetworkObject>();
             door.AddComponent<InteractTrigger>();
+            door.AddComponent<AnimatedObjectTrigger>();
             var radio = new GameObject("Radio");
             radio.transform.SetParent(furniture.transform);
             radio.AddComponent<NetworkObject>();
@@ -61,7 +62,7 @@ namespace PeldaRex.Tests.Jobs
             try
             {
                 config.Prefabs.Add(new NetworkPrefab { Prefab = furniture });
-                AccessTools.Method(typeof(StartOfRound), "Start").Invoke(round, null);
+                EngineHost.Frame();
                 Assert.Null(door.GetComponent<NetworkObject>());
                 Assert.NotNull(radio.GetComponent<NetworkObject>());
                 Assert.Contains("PeldaRex.Tests.Armoire/Porte", _game.Log);

@@ -28,16 +28,6 @@ namespace PeldaRex.Tests
 
         private static GameObject NetObject(string name) => new GameObject(name).AddComponent<NetworkObject>().gameObject;
 
-        // The menu's NetworkManager hosts (its connection fingerprint recomputed for this session's
-        // prefabs).
-        private static NetworkManager StartHost()
-        {
-            NetworkManager host = NetworkManager.Singleton;
-            host.NetworkConfig.ClearConfigHash();
-            Assert.True(host.StartHost());
-            return host;
-        }
-
         private static void Unregister(params GameObject[] prefabs)
         {
             NetworkConfig config = NetworkManager.Singleton.NetworkConfig;
@@ -61,7 +51,7 @@ namespace PeldaRex.Tests
             int from = Reseau().Length;
             try
             {
-                NetworkManager host = StartHost();
+                NetworkManager host = GameFixture.StartHost();
                 NetworkManager before = NetcodeHost.ConnectClient();
                 // This player's game never registers the prefab: it joins after the host's mod did.
                 NetworkManager after = NetcodeHost.CreateClient();
@@ -129,7 +119,7 @@ namespace PeldaRex.Tests
             int from = _game.Log.Length;
             try
             {
-                StartHost();
+                GameFixture.StartHost();
                 var first = Object.Instantiate(drifting).GetComponent<NetworkObject>();
                 first.Spawn();
                 var second = Object.Instantiate(numbered).GetComponent<NetworkObject>();
@@ -161,7 +151,7 @@ namespace PeldaRex.Tests
             var transport = (UnityTransport)NetworkManager.Singleton.NetworkConfig.NetworkTransport;
             try
             {
-                StartHost();
+                GameFixture.StartHost();
                 Assert.Equal(45000, transport.DisconnectTimeoutMS);
                 Assert.Contains("Mode LAN : délai avant déconnexion d'un joueur muet porté de 30 s à 45 s.", _game.Log);
             }
@@ -183,7 +173,7 @@ namespace PeldaRex.Tests
             int from = Reseau().Length;
             try
             {
-                StartHost();
+                GameFixture.StartHost();
                 EngineHost.Frame();
                 NetworkManager client = NetcodeHost.ConnectClient();
                 using (NetcodeHost.ActAs(client))
@@ -212,7 +202,7 @@ namespace PeldaRex.Tests
             int from = _game.Log.Length;
             try
             {
-                NetworkManager host = StartHost();
+                NetworkManager host = GameFixture.StartHost();
                 NetworkManager client = NetcodeHost.ConnectClient();
                 ulong id = client.LocalClientId;
                 JoinTimeout.DropTimedOutClient(id);
@@ -239,7 +229,7 @@ namespace PeldaRex.Tests
             int from = _game.Log.Length;
             try
             {
-                StartHost();
+                GameFixture.StartHost();
                 masked = new LNetworkVariable<int>("masked.host." + tag);
                 masked.Value = 3;
                 Assert.Equal(3, masked.Value);

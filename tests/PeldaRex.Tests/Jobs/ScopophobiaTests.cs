@@ -85,8 +85,7 @@ namespace PeldaRex.Tests.Jobs
                 Config.Synced = false;
                 gameNetwork.localPlayerController = localPlayer;
                 Object.DestroyImmediate(player.gameObject);
-                NetcodeHost.Reset();
-                EngineHost.Frame();
+                GameFixture.EndSession();
             }
         }
 
@@ -151,8 +150,7 @@ namespace PeldaRex.Tests.Jobs
                 foreach (ShyGuyAI s in Object.FindObjectsOfType<ShyGuyAI>()) Object.DestroyImmediate(s.gameObject);
                 if (go != null) Object.DestroyImmediate(go);
                 DestroyRound(round);
-                NetcodeHost.Reset();
-                EngineHost.Frame();
+                GameFixture.EndSession();
                 NetworkManager.Singleton.NetworkConfig.Prefabs.Remove(prefab);
                 Object.DestroyImmediate(prefab);
             }

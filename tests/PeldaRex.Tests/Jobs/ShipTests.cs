@@ -34,27 +34,44 @@ namespace PeldaRex.Tests
             _created.Clear();
         }
 
+        // A battery in, the tracker on: no continuous scan (it would have beeped at the pitch of
+        // a close contact); the pulse screen shows the moving enemy on the disc and its distance.
         [Fact]
         public void pulseradar()
         {
+            RoundManager previous = RoundManager.Instance;
             try
             {
                 var tracker = New("MotionTracker").AddComponent<MotionTrackerScript>();
                 tracker.audioSource = tracker.gameObject.AddComponent<AudioSource>();
+                tracker.insertedBattery = new Battery();
                 tracker.isBeingUsed = true;
-                var enemy = New("Enemy");
-                enemy.layer = 19;
-                enemy.AddComponent<BoxCollider>();
+                GameObject screen = New("Ecran", tracker.transform);
+                tracker.baseRadar = New("Plaque", screen.transform);
+                tracker.blipParent = New("Points", screen.transform);
+                GameObject blip = New("Point", tracker.blipParent.transform);
+                blip.SetActive(false);
+                tracker.blipPool.Add(blip);
+                var rm = New("RoundManager").AddComponent<RoundManager>();
+                var enemy = New("Enemy").AddComponent<EnemyAI>();
+                enemy.gameObject.layer = 19;
+                enemy.gameObject.AddComponent<BoxCollider>();
                 enemy.transform.position = new Vector3(2f, 0f, 0f);
-                tracker.Update();
-                enemy.transform.position += new Vector3(0f, 0f, 0.5f);
-                tracker.Update();
-                // No continuous scan (it would have beeped at the pitch of a close contact): the
-                // pulse radar screen shows the contacts instead.
+                rm.SpawnedEnemies.Add(enemy);
+                for (int i = 0; i < 60; i++)
+                {
+                    enemy.transform.position += new Vector3(0f, 0f, 0.05f);
+                    EngineHost.Frame();
+                }
                 Assert.Equal(1f, tracker.audioSource.pitch);
-                Assert.Contains(tracker.GetComponents<MonoBehaviour>(), c => c.GetType().Name == "PulseRadarScreen");
+                Assert.True(blip.activeSelf);
+                Assert.Matches(@"^\d+ m$", screen.GetComponentInChildren<TextMeshProUGUI>(true).text);
             }
-            finally { DestroyCreated(); }
+            finally
+            {
+                DestroyCreated();
+                RoundManager.Instance = previous;
+            }
         }
 
         [Fact]
@@ -156,8 +173,7 @@ namespace PeldaRex.Tests
             finally
             {
                 StartOfRound.Instance = before;
-                NetcodeHost.Reset();
-                EngineHost.Frame();
+                GameFixture.EndSession();
                 DestroyCreated();
             }
         }
@@ -180,8 +196,7 @@ namespace PeldaRex.Tests
             }
             finally
             {
-                NetcodeHost.Reset();
-                EngineHost.Frame();
+                GameFixture.EndSession();
                 DestroyCreated();
             }
         }

@@ -203,8 +203,7 @@ namespace PeldaRex.Tests
             }
             finally
             {
-                NetcodeHost.Reset();
-                EngineHost.Frame();
+                GameFixture.EndSession();
                 ES3File.cachedFiles.Remove(name);
                 File.Delete(path);
             }

@@ -16,9 +16,11 @@ namespace LobbyControl.Patches
         // Radar reorders done (the reorder itself is not modelled).
         public static int RadarReorders;
 
+        // Offline (no network session) there is nothing to register on.
         public static void RegisterMessages()
         {
             CustomMessagingManager messages = NetworkManager.Singleton.CustomMessagingManager;
+            if (messages == null) return;
             messages.RegisterNamedMessageHandler(ResetPlayerValuesMessage, (sender, reader) => ResetPlayerValues());
             messages.RegisterNamedMessageHandler(ReorderRadarMessage, (sender, reader) => RadarReorders++);
         }

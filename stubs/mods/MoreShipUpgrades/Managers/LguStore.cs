@@ -1,5 +1,7 @@
 // Stand-in for the Lategame Upgrades mod (not the mod itself): LguStore, the store of upgrades.
-// It exists only once the game scene has started; when it starts it rebuilds its upgrade list.
+// It exists only once the game scene has started; when it starts it rebuilds its upgrade list from
+// the upgrades registered with it (other mods' ones included).
+using System.Collections.Generic;
 using Unity.Netcode;
 
 namespace MoreShipUpgrades.Managers
@@ -8,8 +10,11 @@ namespace MoreShipUpgrades.Managers
     {
         public static LguStore Instance;
 
-        // Set by RebuildUpgrades: the upgrade list (other mods' upgrades included) is up to date.
-        public bool upgradesBuilt;
+        // Upgrades registered by Lategame Upgrades and by other mods (the Cruiser upgrades).
+        public static readonly List<string> RegisteredUpgrades = new List<string>();
+
+        // The store's upgrade list, as last rebuilt.
+        public List<string> upgrades = new List<string>();
 
         private void Start()
         {
@@ -19,7 +24,7 @@ namespace MoreShipUpgrades.Managers
 
         public void RebuildUpgrades()
         {
-            upgradesBuilt = true;
+            upgrades = new List<string>(RegisteredUpgrades);
         }
     }
 }
