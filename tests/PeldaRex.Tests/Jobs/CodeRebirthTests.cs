@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Biodiversity;
+using Biodiversity.Creatures;
 using Biodiversity.Creatures.Ogopogo;
 using CodeRebirth.src.Content.DevTools;
 using CodeRebirth.src.Content.Enemies;
@@ -95,13 +96,8 @@ namespace PeldaRex.Tests.Jobs
             }
         }
 
-        [RequireComponent(typeof(Rigidbody))]
-        private class NeedsBody : MonoBehaviour
-        {
-        }
-
         // The hologram of an object whose script requires its Rigidbody: every component but the
-        // mesh goes, without "Can't remove Rigidbody because NeedsBody depends on it".
+        // mesh goes, without "Can't remove Rigidbody because PhysicsHazard depends on it".
         [Fact]
         public void hologram()
         {
@@ -109,7 +105,7 @@ namespace PeldaRex.Tests.Jobs
             {
                 var source = New<MeshFilter>("Objet");
                 source.gameObject.AddComponent<MeshRenderer>();
-                source.gameObject.AddComponent<NeedsBody>();
+                source.gameObject.AddComponent<PhysicsHazard>();
                 var copy = New<HologramCopy>();
                 List<string> errors = GameFixture.Messages(LogType.Error, () => copy.SetUpHologram(source.gameObject));
                 GameObject hologram = copy.HologramObject;
@@ -199,18 +195,24 @@ namespace PeldaRex.Tests.Jobs
             }
         }
 
-        // An explosion next to a non-convex mesh: its distance is taken on the mesh's bounds,
-        // without Unity's ClosestPoint warning.
+        // An explosion 1.5 m from the Mistress, whose body is a non-convex mesh: its distance is
+        // taken on the mesh's bounds, without Unity's ClosestPoint warning, so she takes the
+        // damage of that distance (before: the explosion's centre, full damage).
         [Fact]
         public void explodist()
         {
             try
             {
-                var wall = New<MeshCollider>("Mur");
-                wall.transform.position = new Vector3(2f, 0f, 0f);
+                var mistress = New<Mistress>();
+                mistress.transform.position = new Vector3(2f, 0f, 0f);
+                var body = new GameObject("Corps");
+                body.transform.SetParent(mistress.transform, false);
+                var mesh = new Mesh { bounds = new Bounds(Vector3.zero, new Vector3(1f, 4f, 4f)) };
+                _created.Add(mesh);
+                body.AddComponent<MeshCollider>().sharedMesh = mesh;
                 List<string> warnings = GameFixture.Messages(LogType.Warning, () => CRUtilities.CreateExplosion(Vector3.zero, 50, 1f, 5f));
                 Assert.Empty(warnings);
-                Assert.Contains("Explosions (CodeRebirth) : distance à « Mur » (forme MeshCollider non convexe) mesurée sur sa boîte englobante", _game.Log);
+                Assert.Equal(75, mistress.health);
             }
             finally
             {
@@ -257,11 +259,6 @@ namespace PeldaRex.Tests.Jobs
             }
         }
 
-        private class Cries : MonoBehaviour
-        {
-            public AudioClip[] calls;
-        }
-
         // A sound Biodiversity keeps in a bundle without declaring it is loaded before the mod
         // closes the bundle, so it can still be played afterwards (no "File not found").
         [Fact]
@@ -274,7 +271,7 @@ namespace PeldaRex.Tests.Jobs
                 _created.Add(cry);
                 cry.preloadAudioData = false;
                 cry.loadState = AudioDataLoadState.Unloaded;
-                var prefab = EngineHost.MakePrefab(New<Cries>("Creature"));
+                var prefab = EngineHost.MakePrefab(New<CreatureCalls>("Creature"));
                 prefab.calls = new[] { cry };
                 AssetBundle.Provide(path, prefab.gameObject);
                 Assert.Single(BiodiversityPlugin.LoadPrefabs("w2a_cries"));

@@ -25,14 +25,6 @@ namespace PeldaRex.Tests.Jobs
 
         private string Since(int from) { string log = _game.Log; return log.Length > from ? log.Substring(from) : ""; }
 
-        private static NetworkManager StartHost()
-        {
-            NetworkManager host = NetworkManager.Singleton;
-            host.NetworkConfig.ClearConfigHash();
-            Assert.True(host.StartHost());
-            return host;
-        }
-
         // Quitting as the host: the network has already stopped (Netcode's IsHost is false), the
         // game still knows it hosts: Diversity's data is saved with the game's. A player who only
         // joined saves none.
@@ -111,7 +103,7 @@ namespace PeldaRex.Tests.Jobs
         [Fact]
         public void brakencolere()
         {
-            StartHost();
+            GameFixture.StartHost();
             var go = new GameObject("Flowerman");
             go.AddComponent<NetworkObject>();
             var bracken = go.AddComponent<FlowermanAI>();
@@ -146,7 +138,7 @@ namespace PeldaRex.Tests.Jobs
             int from = _game.Log.Length;
             try
             {
-                StartHost();
+                GameFixture.StartHost();
                 NetworkManager.Singleton.Shutdown();
                 EngineHost.Frame();
                 InsanityNetworkHandler.ReportLiveInsanity();
@@ -290,7 +282,7 @@ namespace PeldaRex.Tests.Jobs
         [Fact]
         public void nestednet()
         {
-            GameObject prefab = EngineHost.MakePrefab(WatcherWithHand("Watcher"));
+            GameObject prefab = EngineHost.MakePrefab(WatcherAI.Model("Watcher"));
             NetworkConfig config = NetworkManager.Singleton.NetworkConfig;
             config.Prefabs.Add(new NetworkPrefab { Prefab = prefab });
             MenuManager menu = null;
@@ -302,8 +294,8 @@ namespace PeldaRex.Tests.Jobs
                 EngineHost.Frame();
                 Assert.Single(prefab.GetComponentsInChildren<NetworkObject>(true));
 
-                StartHost();
-                built = WatcherWithHand("Watcher (built)");
+                GameFixture.StartHost();
+                built = WatcherAI.Model("Watcher (built)");
                 built.GetComponent<NetworkObject>().Spawn();
                 Assert.Single(built.GetComponentsInChildren<NetworkObject>(true));
                 Assert.DoesNotContain("nested NetworkObjects", Since(from));
@@ -319,22 +311,12 @@ namespace PeldaRex.Tests.Jobs
             }
         }
 
-        private static GameObject WatcherWithHand(string name)
-        {
-            var watcher = new GameObject(name);
-            watcher.AddComponent<NetworkObject>();
-            var hand = new GameObject("Hand");
-            hand.transform.SetParent(watcher.transform, false);
-            hand.AddComponent<NetworkObject>();
-            return watcher;
-        }
-
         // Host: scrap spawned on a shelf without NetworkObject is put on it at its start (before:
         // InvalidParentException and the scrap left outside).
         [Fact]
         public void scrapparent()
         {
-            StartHost();
+            GameFixture.StartHost();
             var shelf = new GameObject("Etagere");
             var scrap = new GameObject("Vase");
             scrap.AddComponent<NetworkObject>();

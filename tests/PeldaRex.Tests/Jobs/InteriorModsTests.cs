@@ -8,6 +8,7 @@ using com.github.zehsteam.ImmersiveEntrance.Managers;
 using com.github.zehsteam.ImmersiveEntrance.Objects;
 using BetterSprayPaint.Ngo;
 using Chameleon.Overrides;
+using Dawn;
 using Frailty.Patches;
 using LCLegDayMod;
 using PremiumScraps.CustomEffects;
@@ -131,8 +132,7 @@ namespace PeldaRex.Tests
             }
             finally
             {
-                NetcodeHost.Reset();
-                EngineHost.Frame();
+                GameFixture.EndSession();
                 Object.Destroy(go);
             }
         }
@@ -163,8 +163,7 @@ namespace PeldaRex.Tests
             }
             finally
             {
-                NetcodeHost.Reset();
-                EngineHost.Frame();
+                GameFixture.EndSession();
                 Object.Destroy(objective);
                 Object.Destroy(kept);
             }
@@ -218,8 +217,7 @@ namespace PeldaRex.Tests
             }
             finally
             {
-                NetcodeHost.Reset();
-                EngineHost.Frame();
+                GameFixture.EndSession();
                 Object.Destroy(go);
             }
         }
@@ -388,13 +386,12 @@ namespace PeldaRex.Tests
             {
                 copy.AddComponent<MeshFilter>();
                 copy.AddComponent<MeshRenderer>();
-                copy.AddComponent<MeshCollider>();
-                copy.AddComponent<SurfaceRequiringCollider>();
-                // (before: "Can't remove MeshCollider because ... depends on it", the collider
+                copy.AddComponent<DawnSurface>();
+                // (before: "Can't remove MeshCollider because DawnSurface depends on it", the collider
                 // stayed on the radar copy.)
                 Assert.Empty(Errors(() => RadarContourPatches.CleanComponents(copy)));
                 Assert.Null(copy.GetComponent<MeshCollider>());
-                Assert.Null(copy.GetComponent<SurfaceRequiringCollider>());
+                Assert.Null(copy.GetComponent<DawnSurface>());
                 Assert.NotNull(copy.GetComponent<MeshRenderer>());
             }
             finally
@@ -419,8 +416,7 @@ namespace PeldaRex.Tests
             }
             finally
             {
-                NetcodeHost.Reset();
-                EngineHost.Frame();
+                GameFixture.EndSession();
                 Object.Destroy(go);
                 SessionData.Instance = null;
             }
@@ -552,11 +548,5 @@ namespace PeldaRex.Tests
                 Object.Destroy(texture);
             }
         }
-    }
-
-    // A surface script that requires its collider, as DawnLib's DawnSurface does.
-    [RequireComponent(typeof(MeshCollider))]
-    public class SurfaceRequiringCollider : MonoBehaviour
-    {
     }
 }

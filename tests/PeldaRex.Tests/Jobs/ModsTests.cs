@@ -58,15 +58,15 @@ namespace PeldaRex.Tests
             try
             {
                 // A player joins before LguStore exists: the rebuild is left to LguStore (before:
-                // NullReferenceException).
+                // NullReferenceException), which puts the Cruiser upgrade in its list as it starts.
                 StartOfRoundPatcher.RebuildLguUpgrades();
-                // LguStore starts and rebuilds by itself; from then on the mod's rebuild runs.
                 var store = go.AddComponent<LguStore>();
                 EngineHost.Frame();
-                Assert.Same(store, LguStore.Instance);
-                store.upgradesBuilt = false;
+                Assert.Equal(new[] { "Turbo Tank" }, store.upgrades);
+                // From then on the mod's own rebuild runs.
+                store.upgrades.Clear();
                 StartOfRoundPatcher.RebuildLguUpgrades();
-                Assert.True(store.upgradesBuilt);
+                Assert.Equal(new[] { "Turbo Tank" }, store.upgrades);
             }
             finally
             {
@@ -240,9 +240,6 @@ namespace PeldaRex.Tests
             }
             finally
             {
-                // The fix's copy of the list would outlive this test's clips.
-                typeof(Plugin).Assembly.GetType("PeldaRex.OoblterraDayMusicFix")
-                    .GetField("_saved", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
                 Object.Destroy(sound.gameObject);
                 SoundManager.Instance = previousSound;
                 Object.Destroy(dayA);
