@@ -29,6 +29,8 @@ public partial class RoundManager : NetworkBehaviour
     public EnemyVent[] allEnemyVents = new EnemyVent[0];
     public List<Light> allPoweredLights = new List<Light>();
     public List<Animator> allPoweredLightsAnimators = new List<Animator>();
+    // Where outside enemies may not appear (the ship).
+    public GameObject[] spawnDenialPoints = new GameObject[0];
 
     private void Awake()
     {
@@ -276,10 +278,21 @@ public partial class RoundManager : NetworkBehaviour
         return no != null ? new NetworkObjectReference(no) : default;
     }
 
-    // Position chosen for an outdoor enemy; no denial point is modelled, so it is kept.
+    // Outside spawns: a position within 16 m of a denial point (the ship) is swapped for the first
+    // spawn point clear of them all. Whether the spot is on the navmesh is not checked.
     public Vector3 PositionWithDenialPointsChecked(Vector3 spawnPosition, GameObject[] spawnPoints, EnemyType enemyType)
     {
+        if (!NearDenialPoint(spawnPosition)) return spawnPosition;
+        foreach (GameObject point in spawnPoints)
+            if (!NearDenialPoint(point.transform.position)) return point.transform.position;
         return spawnPosition;
+    }
+
+    private bool NearDenialPoint(Vector3 position)
+    {
+        foreach (GameObject denial in spawnDenialPoints)
+            if (Vector3.Distance(position, denial.transform.position) < 16f) return true;
+        return false;
     }
 
     // Navigation area mask an enemy may walk on; no size limit is modelled, so every area given.

@@ -110,10 +110,40 @@ public partial class StartOfRound : NetworkBehaviour
         playersRevived++;
     }
 
-    // Server: a client's scene is loaded.
+    private const uint PlayerLoadedServerRpcId = 4249638645u;
+
+    // Server: a client's scene is loaded. A client sends it as soon as its scene is loaded,
+    // spawned or not: sent before this object is spawned on the client, it names network object
+    // 0 and the server never runs it.
+    [ServerRpc(RequireOwnership = false)]
     public void PlayerLoadedServerRpc(ulong clientId)
     {
+        NetworkManager nm = NetworkManager;
+        if (nm == null || !nm.IsListening) return;
+        if (__rpc_exec_stage != __RpcExecStage.Server && (nm.IsClient || nm.IsHost))
+        {
+            ServerRpcParams p = default;
+            FastBufferWriter w = __beginSendServerRpc(PlayerLoadedServerRpcId, p, RpcDelivery.Reliable);
+            w.WriteValueSafe(in clientId);
+            __endSendServerRpc(ref w, PlayerLoadedServerRpcId, p, RpcDelivery.Reliable);
+        }
+        if (__rpc_exec_stage != __RpcExecStage.Server || !(nm.IsServer || nm.IsHost)) return;
+        __rpc_exec_stage = __RpcExecStage.Send;
         if (!fullyLoadedPlayers.Contains(clientId)) fullyLoadedPlayers.Add(clientId);
+    }
+
+    private static void __rpc_handler_PlayerLoadedServerRpc(NetworkBehaviour target, FastBufferReader reader, __RpcParams rpcParams)
+    {
+        reader.ReadValueSafe(out ulong clientId);
+        target.__rpc_exec_stage = __RpcExecStage.Server;
+        ((StartOfRound)target).PlayerLoadedServerRpc(clientId);
+        target.__rpc_exec_stage = __RpcExecStage.Send;
+    }
+
+    protected override void __initializeRpcs()
+    {
+        __registerRpc(PlayerLoadedServerRpcId, __rpc_handler_PlayerLoadedServerRpc, "PlayerLoadedServerRpc");
+        base.__initializeRpcs();
     }
 
     // Every player: the server accepted a client and gave it a player slot.
