@@ -216,7 +216,7 @@ namespace PeldaRex.Tests.Jobs
         }
 
         // A joining client's "loaded" message, sent before StartOfRound is spawned on its side,
-        // reaches the host once it is.
+        // reaches the host once it is; the host's own goes through at once.
         [Fact]
         public void playerloaded()
         {
@@ -228,6 +228,8 @@ namespace PeldaRex.Tests.Jobs
                 NetworkManager client = NetcodeHost.ConnectClient();
                 NetcodeHost.RunAs(client, () => round.PlayerLoadedServerRpc(client.LocalClientId));
                 round.NetworkObject.Spawn();
+                round.PlayerLoadedServerRpc(NetworkManager.Singleton.LocalClientId);
+                Assert.Contains(NetworkManager.Singleton.LocalClientId, round.fullyLoadedPlayers);
                 EngineHost.RunFor(6f);
                 Assert.Contains(client.LocalClientId, round.fullyLoadedPlayers);
             }
