@@ -356,6 +356,7 @@ namespace PeldaRex.Tests.Jobs
                 fox.gameObject.AddComponent<NetworkObject>();
                 GameObject tongue = Child(fox, "Langue");
                 tongue.SetActive(false);
+                fox.nest = Child(fox, "Nid").transform;
                 fox.tongue = tongue.transform;
                 fox.tongueAudio = tongue.AddComponent<AudioSource>();
                 fox.tongueAudio.playOnAwake = false;
