@@ -48,12 +48,12 @@ public partial class SoundManager : NetworkBehaviour
         if (ambienceAudio != null) ambienceAudio.PlayOneShot(clip);
     }
 
-    // Plays an outdoor track of the day or of the evening, at most once every 200 s.
+    // Plays an outdoor track of the day or of the evening, at most once every 200 s. The track is
+    // drawn without checking the list: an empty one throws IndexOutOfRangeException.
     public void PlayRandomOutsideMusic(bool eveningMusic)
     {
         if (timeSincePlayingLastMusic < 200f) return;
         AudioClip[] clips = eveningMusic ? eveningMusicClips : daytimeMusicClips;
-        if (clips.Length == 0 || musicSource == null) return;
         musicSource.clip = clips[Random.Range(0, clips.Length)];
         musicSource.Play();
         playingOutsideMusic = true;

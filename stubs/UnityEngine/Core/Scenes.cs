@@ -13,7 +13,8 @@ namespace UnityEngine.SceneManagement
         private readonly int _handle;
         internal Scene(int handle) { _handle = handle; }
         public int handle => _handle;
-        public string name => SceneManager.Names.TryGetValue(_handle, out string n) ? n : null;
+        // As in Unity, an unloaded scene keeps its name while sceneUnloaded runs.
+        public string name => SceneManager.Names.TryGetValue(_handle, out string n) || SceneManager.Unloading.TryGetValue(_handle, out n) ? n : null;
         public string path => name;
         public bool isLoaded => SceneManager.Names.ContainsKey(_handle);
         public int buildIndex => _handle;
@@ -34,6 +35,8 @@ namespace UnityEngine.SceneManagement
     public static class SceneManager
     {
         internal static readonly Dictionary<int, string> Names = new Dictionary<int, string> { [1] = "SampleSceneRelay", [-1] = "DontDestroyOnLoad" };
+        // Scenes being unloaded, by handle: their names until sceneUnloaded has run.
+        internal static readonly Dictionary<int, string> Unloading = new Dictionary<int, string>();
         internal const int DontDestroyScene = -1;
         internal static int ActiveHandle = 1;
         private static int _next = 2;
@@ -80,9 +83,17 @@ namespace UnityEngine.SceneManagement
             if (!Names.ContainsKey(handle)) return;
             var scene = new Scene(handle);
             foreach (GameObject go in scene.GetRootGameObjects()) Object.DestroyImmediate(go);
+            Unloading[handle] = Names[handle];
             Names.Remove(handle);
             if (ActiveHandle == handle) ActiveHandle = Names.Keys.Where(k => k > 0).DefaultIfEmpty(0).Min();
-            sceneUnloaded?.Invoke(scene);
+            try
+            {
+                sceneUnloaded?.Invoke(scene);
+            }
+            finally
+            {
+                Unloading.Remove(handle);
+            }
         }
     }
 }

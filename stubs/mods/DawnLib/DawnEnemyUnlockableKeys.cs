@@ -1,7 +1,8 @@
 // Stand-in for the DawnLib mod (not the mod itself): DawnLib's registration of enemies (the network
 // prefabs' enemy types) and of ship unlockables, each keyed from its name as items are (known game
-// names by field, else "unknown_lib"). Fault included: two distinct enemies or unlockables sharing
-// a name get the same key, and the second is refused ("duplicate key").
+// names by field, else the LethalLib mod's namespace, else "unknown_lib"). Fault included: two
+// distinct enemies or unlockables sharing a name get the same key, and the second is refused
+// ("duplicate key").
 using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
@@ -71,8 +72,10 @@ namespace Dawn
             foreach (EnemyType enemy in _networkPrefabEnemyTypes)
             {
                 if (enemy == null || enemy.enemyPrefab == null) continue;
-                NamespacedKey key = EnemyKeys.GetByReflection(NamespacedKey.NormalizeStringForNamespacedKey(enemy.enemyName, true))
-                    ?? NamespacedKey<DawnEnemyInfo>.From("unknown_lib", enemy.enemyName);
+                NamespacedKey key = EnemyKeys.GetByReflection(NamespacedKey.NormalizeStringForNamespacedKey(enemy.enemyName, true));
+                if (key == null && Internal.LethalLibCompat.Enabled && Internal.LethalLibCompat.TryGetEnemyTypeFromLethalLib(enemy, out string modName))
+                    key = NamespacedKey<DawnEnemyInfo>.From(modName, enemy.enemyName);
+                if (key == null) key = NamespacedKey<DawnEnemyInfo>.From("unknown_lib", enemy.enemyName);
                 if (LethalContent.Enemies.ContainsKey(key))
                 {
                     Debug.LogError("DawnLib: duplicate key " + key + " for " + enemy.name + ", not registered.");
@@ -92,8 +95,10 @@ namespace Dawn
             foreach (UnlockableItem unlockable in StartOfRound.Instance.unlockablesList.unlockables)
             {
                 if (unlockable == null) continue;
-                NamespacedKey key = UnlockableItemKeys.GetByReflection(NamespacedKey.NormalizeStringForNamespacedKey(unlockable.unlockableName, true))
-                    ?? NamespacedKey<DawnUnlockableItemInfo>.From("unknown_lib", unlockable.unlockableName);
+                NamespacedKey key = UnlockableItemKeys.GetByReflection(NamespacedKey.NormalizeStringForNamespacedKey(unlockable.unlockableName, true));
+                if (key == null && Internal.LethalLibCompat.Enabled && Internal.LethalLibCompat.TryGetUnlockableItemFromLethalLib(unlockable, out string modName))
+                    key = NamespacedKey<DawnUnlockableItemInfo>.From(modName, unlockable.unlockableName);
+                if (key == null) key = NamespacedKey<DawnUnlockableItemInfo>.From("unknown_lib", unlockable.unlockableName);
                 if (LethalContent.Unlockables.ContainsKey(key))
                 {
                     Debug.LogError("DawnLib: duplicate key " + key + " for " + unlockable.unlockableName + ", not registered.");

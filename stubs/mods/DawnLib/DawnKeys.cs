@@ -7,6 +7,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Text;
+using BepInEx.Bootstrap;
+using LethalLib.Modules;
 using UnityEngine;
 
 namespace Dawn
@@ -107,27 +109,31 @@ namespace Dawn
 
 namespace Dawn.Internal
 {
-    // DawnLib's bridge to the LethalLib mod (absent here: disabled).
+    // DawnLib's bridge to the LethalLib mod, used only when LethalLib is loaded: the name of the mod
+    // that registered the object through LethalLib, as a key namespace.
     public static partial class LethalLibCompat
     {
-        public static bool Enabled => false;
+        public static bool Enabled => Chainloader.PluginInfos.ContainsKey("evaisa.lethallib");
 
         public static bool TryGetItemFromLethalLib(Item item, out string modName)
         {
-            modName = null;
-            return false;
+            Items.ScrapItem entry = Items.scrapItems.Find(s => s.item == item);
+            modName = entry != null ? NamespacedKey.NormalizeStringForNamespacedKey(entry.modName, false) : null;
+            return entry != null;
         }
 
         public static bool TryGetEnemyTypeFromLethalLib(EnemyType enemyType, out string modName)
         {
-            modName = null;
-            return false;
+            Enemies.SpawnableEnemy entry = Enemies.spawnableEnemies.Find(s => s.enemy == enemyType);
+            modName = entry != null ? NamespacedKey.NormalizeStringForNamespacedKey(entry.modName, false) : null;
+            return entry != null;
         }
 
         public static bool TryGetUnlockableItemFromLethalLib(UnlockableItem unlockableItem, out string modName)
         {
-            modName = null;
-            return false;
+            Unlockables.RegisteredUnlockable entry = Unlockables.registeredUnlockables.Find(s => s.unlockable == unlockableItem);
+            modName = entry != null ? NamespacedKey.NormalizeStringForNamespacedKey(entry.modName, false) : null;
+            return entry != null;
         }
     }
 }

@@ -20,7 +20,9 @@ namespace WesleysInteriorTools.Features
                 Debug.LogError("Only the owner can invoke a ServerRpc that requires ownership!");
                 return;
             }
-            code = digits == 4 ? 1234 : 0;
+            // One random digit after another, the first never 0 so the code has `digits` digits.
+            code = Random.Range(1, 10);
+            for (int i = 1; i < digits; i++) code = code * 10 + Random.Range(0, 10);
         }
     }
 }

@@ -8,6 +8,7 @@ namespace WesleysInteriorTools.Features
 {
     public partial class CrossButtonPuzzleController : NetworkBehaviour
     {
+        public int buttonCount = 4;
         public int[] buttonOrder = new int[0];
 
         [ServerRpc(RequireOwnership = true)]
@@ -20,7 +21,15 @@ namespace WesleysInteriorTools.Features
                 Debug.LogError("Only the owner can invoke a ServerRpc that requires ownership!");
                 return;
             }
-            buttonOrder = new[] { 2, 0, 3, 1 };
+            // The buttons in a random order (Fisher-Yates shuffle).
+            int[] order = new int[buttonCount];
+            for (int i = 0; i < order.Length; i++) order[i] = i;
+            for (int i = order.Length - 1; i > 0; i--)
+            {
+                int j = Random.Range(0, i + 1);
+                (order[i], order[j]) = (order[j], order[i]);
+            }
+            buttonOrder = order;
         }
     }
 }

@@ -272,23 +272,28 @@ namespace PeldaRex.Tests.Jobs
         {
             try
             {
-                // Two mods' revolvers sharing a name, each with its own model.
+                // A mod registers through LethalLib (loaded) a revolver and its scrap copy,
+                // sharing a name, each with its own model.
                 var round = New("StartOfRound").AddComponent<StartOfRound>();
                 round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
                 _created.Add(round.allItemsList);
                 Item first = NewItem("Revolver dawnkeys"), second = NewItem("Revolver dawnkeys");
                 first.spawnPrefab = New("Revolver A");
                 second.spawnPrefab = New("Revolver B");
+                LethalLib.Modules.Items.RegisterScrap(first);
+                LethalLib.Modules.Items.RegisterScrap(second);
                 round.allItemsList.itemsList.AddRange(new[] { first, second });
 
                 ItemRegistrationHandler.FreezeItemContent();
-                // Each gets its own key and keeps its name.
-                Assert.Equal("unknown_lib:revolver_dawnkeys", ((DawnItemInfo)first.DawnInfo).Key.ToString());
-                Assert.Equal("unknown_lib:revolver_dawnkeys_2", ((DawnItemInfo)second.DawnInfo).Key.ToString());
+                // Each gets its own key, in the namespace of the mod that registered it, and keeps
+                // its name.
+                Assert.Equal("peldarex_tests:revolver_dawnkeys", ((DawnItemInfo)first.DawnInfo).Key.ToString());
+                Assert.Equal("peldarex_tests:revolver_dawnkeys_2", ((DawnItemInfo)second.DawnInfo).Key.ToString());
                 Assert.Equal("Revolver dawnkeys", second.itemName);
             }
             finally
             {
+                LethalLib.Modules.Items.scrapItems.Clear();
                 LethalContent.Items = new Registry<DawnItemInfo>();
                 Cleanup(false);
             }
@@ -433,12 +438,20 @@ namespace PeldaRex.Tests.Jobs
                 var round = New("RoundManager").AddComponent<RoundManager>();
                 round.insideAINodes = new GameObject[0];
                 var spawner = New("Remnants").AddComponent<Remnants.Behaviours.SpawnRemnantItemsBehaviour>();
+                var item = ScriptableObject.CreateInstance<Item>();
+                item.spawnPrefab = New("RemnantItem");
+                _created.Add(item);
+                spawner.remnantItems = new[] { item };
                 spawner.SpawnRemnantItems(round);
-                Assert.Equal(0, spawner.spawned);
-                // With nodes, Remnants lays its items.
-                round.insideAINodes = new[] { New("AINode") };
+                Assert.Empty(spawner.spawned);
+                // With nodes, Remnants lays its items at them.
+                GameObject node = New("AINode");
+                node.transform.position = new Vector3(4f, -60f, 2f);
+                round.insideAINodes = new[] { node };
                 spawner.SpawnRemnantItems(round);
-                Assert.Equal(spawner.itemsToSpawn, spawner.spawned);
+                _created.AddRange(spawner.spawned);
+                Assert.Equal(spawner.itemsToSpawn, spawner.spawned.Count);
+                Assert.All(spawner.spawned, s => Assert.Equal(node.transform.position, s.transform.position));
             }
             finally { Cleanup(false); }
         }

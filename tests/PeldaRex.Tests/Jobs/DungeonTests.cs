@@ -78,6 +78,8 @@ namespace PeldaRex.Tests
                 go.AddComponent<NetworkObject>();
                 var trigger = go.AddComponent<AnimatedObjectTrigger>();
                 trigger.TriggerAnimation(null);
+                // Once spawned, the server sends every client the other player's animation.
+                go.GetComponent<NetworkObject>().Spawn();
                 trigger.UpdateAnimClientRpc(false);
                 Assert.False(trigger.boolValue);
             }

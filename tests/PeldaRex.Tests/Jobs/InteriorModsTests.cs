@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -123,11 +124,12 @@ namespace PeldaRex.Tests
                     }));
                 }
                 Assert.Empty(puzzle.buttonOrder);
-                // The host draws them.
+                Assert.Equal(-1, codepad.code);
+                // The host draws them: every button once, a four-digit code.
                 puzzle.InitialiseButtonsServerRpc();
                 codepad.GetCodeServerRpc(4);
-                Assert.Equal(4, puzzle.buttonOrder.Length);
-                Assert.Equal(1234, codepad.code);
+                Assert.Equal(new[] { 0, 1, 2, 3 }, puzzle.buttonOrder.OrderBy(b => b));
+                Assert.Equal(4, codepad.code.ToString().Length);
             }
             finally
             {

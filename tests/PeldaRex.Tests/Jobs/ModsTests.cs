@@ -224,17 +224,23 @@ namespace PeldaRex.Tests
             AudioClip dayA = AudioClip.Create("DayA", 44100, 1, 44100, false);
             AudioClip dayB = AudioClip.Create("DayB", 44100, 1, 44100, false);
             sound.daytimeMusicClips = new[] { dayA, dayB };
+            sound.musicSource = sound.gameObject.AddComponent<AudioSource>();
+            FieldInfo sinceLast = typeof(SoundManager).GetField("timeSincePlayingLastMusic", BindingFlags.NonPublic | BindingFlags.Instance);
             try
             {
-                // Another moon: the game's day music stays (before: emptied on every moon).
+                // Another moon, more than 200 s after the last track: the game's day music stays
+                // and a day track plays (before: list emptied on every moon, IndexOutOfRangeException).
+                sinceLast.SetValue(sound, 300f);
                 sound.PlayRandomOutsideMusic(false);
                 Assert.Equal(new[] { dayA, dayB }, sound.daytimeMusicClips);
+                Assert.Contains(sound.musicSource.clip, new[] { dayA, dayB });
                 // Ooblterra plays its own music: the list is emptied there.
                 round.currentLevel = ooblterra;
                 sound.PlayRandomOutsideMusic(false);
                 Assert.Empty(sound.daytimeMusicClips);
                 // The next moon gets the game's list back.
                 round.currentLevel = experimentation;
+                sinceLast.SetValue(sound, 300f);
                 sound.PlayRandomOutsideMusic(false);
                 Assert.Equal(new[] { dayA, dayB }, sound.daytimeMusicClips);
             }

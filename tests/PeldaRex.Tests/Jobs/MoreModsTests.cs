@@ -129,11 +129,15 @@ namespace PeldaRex.Tests.Jobs
             clip.loadState = AudioDataLoadState.Unloaded;
             var ai = new GameObject("Poltergeist").AddComponent<PoltergeistAI>();
             ai.wallNoises = new[] { clip };
+            ai.creatureSFX = ai.gameObject.AddComponent<AudioSource>();
             try
             {
-                // The Poltergeist spawns: its wall noises are loaded before the first one plays.
+                // The Poltergeist spawns: its wall noises are loaded before the first one plays,
+                // so the first wall it goes through is heard at once.
                 EngineHost.Frames(2);
                 Assert.Equal(AudioDataLoadState.Loaded, clip.loadState);
+                ai.PlayWallNoise();
+                Assert.True(ai.creatureSFX.isPlaying);
                 Assert.Contains("Poltergeist (Y4NGZ) : à son apparition, 1 son(s) pas encore chargé(s)", _game.Log);
             }
             finally

@@ -5,6 +5,7 @@ using System.Linq;
 using DunGen;
 using DunGen.Graph;
 using HarmonyLib;
+using LethalPerformance.Audio;
 using LethalPerformance.Caching;
 using LethalPerformance.Patches;
 using LethalPerformance.Utilities;
@@ -226,10 +227,13 @@ namespace PeldaRex.Tests
                 mixer.SetFloat("PlayerPitch0", 1.4f);
                 mixer.SetFloat("PlayerPitch1", 1f);
                 Patch_SoundManager.s_VoiceGroups = new[] { new AudioMixerGroup(), new AudioMixerGroup() };
+                foreach (AudioMixerGroup g in Patch_SoundManager.s_VoiceGroups) UnityAudioMixerNative.TrySetEffectBypass(g, MixerEffect.PitchShifter, true);
                 Patch_SoundManager.s_VoiceBypass = new[] { true, true };
                 Patch_SoundManager.ApplyVoiceBypass(sm, false);
                 // Player 0 gets the pitch effect back (before: left bypassed); player 1 stays bypassed.
                 Assert.Equal(new[] { false, true }, Patch_SoundManager.s_VoiceBypass);
+                UnityAudioMixerNative.TryGetEffectBypass(Patch_SoundManager.s_VoiceGroups[0], MixerEffect.PitchShifter, out bool bypassed);
+                Assert.False(bypassed);
                 Assert.Contains("Voix : effet de hauteur gardé pour le joueur 0 (hauteur 1", _game.Log);
             }
             finally
