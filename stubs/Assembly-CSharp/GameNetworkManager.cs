@@ -31,16 +31,40 @@ public partial class GameNetworkManager : MonoBehaviour
         localClientWaitingForApproval = true;
     }
 
+    // Host: starts the session from the menu, hearing the players' connections.
+    public void StartHost()
+    {
+        isHostingGame = true;
+        SubscribeToConnectionCallbacks();
+        NetworkManager.Singleton.StartHost();
+    }
+
+    // The game hears the local NetworkManager's connections from the start of a session (host or
+    // client) until it leaves it.
+    public void SubscribeToConnectionCallbacks()
+    {
+        NetworkManager nm = NetworkManager.Singleton;
+        nm.OnClientConnectedCallback += Singleton_OnClientConnectedCallback;
+        nm.OnClientDisconnectCallback += Singleton_OnClientDisconnectCallback;
+    }
+
     // Server: a client connected.
     public void Singleton_OnClientConnectedCallback(ulong clientId)
     {
         if (NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer) connectedPlayers++;
     }
 
+    // Client: its own connection ended while it waited for approval: the host refused it.
     // Server: a client left. Only a client the game had accepted (in StartOfRound.ClientPlayerList)
     // is taken off the count.
     public void Singleton_OnClientDisconnectCallback(ulong clientId)
     {
+        NetworkManager nm = NetworkManager.Singleton;
+        if (nm != null && !nm.IsServer)
+        {
+            if (clientId == nm.LocalClientId && localClientWaitingForApproval) OnLocalClientConnectionDisapproved(clientId);
+            return;
+        }
         StartOfRound round = StartOfRound.Instance;
         if (round == null || !round.ClientPlayerList.ContainsKey(clientId)) return;
         round.ClientPlayerList.Remove(clientId);
@@ -66,7 +90,13 @@ public partial class GameNetworkManager : MonoBehaviour
     public void StartDisconnect()
     {
         if (isHostingGame) SaveGame();
-        if (NetworkManager.Singleton != null) NetworkManager.Singleton.Shutdown();
+        NetworkManager nm = NetworkManager.Singleton;
+        if (nm != null)
+        {
+            nm.OnClientConnectedCallback -= Singleton_OnClientConnectedCallback;
+            nm.OnClientDisconnectCallback -= Singleton_OnClientDisconnectCallback;
+            nm.Shutdown();
+        }
         isHostingGame = false;
         localPlayerController = null;
     }

@@ -12,10 +12,14 @@ public partial class MenuManager : MonoBehaviour
     {
     }
 
-    // LAN join: starts the client.
+    // LAN join: starts the client, which waits for the host's approval and hears its connection's
+    // callbacks.
     public void StartAClient()
     {
-        if (NetworkManager.Singleton != null) NetworkManager.Singleton.StartClient();
+        if (NetworkManager.Singleton == null) return;
+        GameNetworkManager.Instance.localClientWaitingForApproval = true;
+        GameNetworkManager.Instance.SubscribeToConnectionCallbacks();
+        NetworkManager.Singleton.StartClient();
     }
 
     public void DisplayMenuNotification(string notificationText, string buttonText)

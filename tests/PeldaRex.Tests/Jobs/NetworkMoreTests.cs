@@ -117,22 +117,22 @@ namespace PeldaRex.Tests.Jobs
             }
         }
 
-        // A player kicked while joining with the game already loaded (no main menu) goes back to
-        // the menu as after a disconnection; from the menu, the game's own routine runs.
+        // A player refused by the host while joining with the game already loaded (no main menu)
+        // goes back to the menu as after a disconnection; from the menu, the game's own routine
+        // runs.
         [Fact]
         public void kickjoin()
         {
             GameNetworkManager gnm = GameNetworkManager.Instance;
-            GameObject menu = Object.FindObjectOfType<MenuManager>().gameObject;
+            MenuManager menu = Object.FindObjectOfType<MenuManager>();
             try
             {
-                gnm.localClientWaitingForApproval = true;
-                gnm.OnLocalClientConnectionDisapproved(0);
+                NetworkManager.Singleton.StartHost();
+                Join(menu);
                 Assert.False(gnm.isDisconnecting);
 
-                menu.SetActive(false);
-                gnm.localClientWaitingForApproval = true;
-                gnm.OnLocalClientConnectionDisapproved(0);
+                menu.gameObject.SetActive(false);
+                Join(menu);
                 Assert.False(gnm.localClientWaitingForApproval);
                 Assert.True(gnm.isDisconnecting);
                 Assert.Equal(1, gnm.disconnectReason);
@@ -140,11 +140,21 @@ namespace PeldaRex.Tests.Jobs
             }
             finally
             {
-                menu.SetActive(true);
+                menu.gameObject.SetActive(true);
                 gnm.isDisconnecting = false;
                 gnm.disconnectReason = 0;
-                EngineHost.Frame();
+                gnm.localClientWaitingForApproval = false;
+                GameFixture.EndSession();
             }
+        }
+
+        // This player's game, of another version, joins the host's session: the host refuses it.
+        private static void Join(MenuManager menu)
+        {
+            NetworkManager client = NetcodeHost.CreateClient();
+            client.NetworkConfig.ProtocolVersion++;
+            using (NetcodeHost.ActAs(client)) menu.StartAClient();
+            Assert.False(client.IsConnectedClient);
         }
 
         // Host: a player who left before the game accepted him is taken off the count; one the
@@ -158,22 +168,28 @@ namespace PeldaRex.Tests.Jobs
             try
             {
                 StartOfRound round = New<StartOfRound>();
-                NetworkManager.Singleton.StartHost();
-                gnm.connectedPlayers = 1;
-                gnm.Singleton_OnClientConnectedCallback(5);
-                gnm.Singleton_OnClientDisconnectCallback(5);
+                gnm.connectedPlayers = 0;
+                gnm.StartHost();
+                NetworkManager early = NetcodeHost.ConnectClient();
+                ulong earlyId = early.LocalClientId;
+                Assert.Equal(2, gnm.connectedPlayers);
+                early.Shutdown();
+                EngineHost.Frame();
                 Assert.Equal(1, gnm.connectedPlayers);
-                Assert.Contains("joueur n° 5 parti avant d'être accepté", _game.Log);
+                Assert.Contains("joueur n° " + earlyId + " parti avant d'être accepté", _game.Log);
 
-                gnm.Singleton_OnClientConnectedCallback(6);
-                round.ClientPlayerList[6] = 1;
-                gnm.Singleton_OnClientDisconnectCallback(6);
+                NetworkManager accepted = NetcodeHost.ConnectClient();
+                round.ClientPlayerList[accepted.LocalClientId] = 1;
+                accepted.Shutdown();
+                EngineHost.Frame();
                 Assert.Equal(1, gnm.connectedPlayers);
             }
             finally
             {
-                NetworkManager.Singleton.Shutdown();
-                EngineHost.Frame();
+                gnm.isHostingGame = false;
+                gnm.Disconnect();
+                gnm.isDisconnecting = false;
+                GameFixture.EndSession();
                 gnm.connectedPlayers = players;
                 DestroyCreated();
                 StartOfRound.Instance = previous;
