@@ -2,12 +2,15 @@
 // CanMob answer from the settings by walking the whole list of entries on every call (done each
 // frame by the turrets, mines and Boombas). It looks for Lategame Upgrades' Rubber Boots under an
 // assembly name that does not exist, so rubberBootsType stays null and its quicksand and water code
-// ignores the boots.
+// ignores the boots. Its quicksand and water code replaces the game's (QuickSandPatch, applied in
+// Awake).
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
+using FairAI.Patches;
+using HarmonyLib;
 
 namespace FairAI
 {
@@ -28,6 +31,11 @@ namespace FairAI
             rubberBootsType = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "MoreShipUpgrades.LGU")
                 ?.GetType("MoreShipUpgrades.UpgradeComponents.TierUpgrades.Player.RubberBoots");
             if (rubberBootsType == null) Logger.LogWarning("MoreShipUpgrades assembly not found");
+            var harmony = new Harmony("GoldenKitten.FairAI");
+            harmony.Patch(AccessTools.Method(typeof(QuicksandTrigger), "OnTriggerEnter"),
+                prefix: new HarmonyMethod(typeof(QuickSandPatch), nameof(QuickSandPatch.OnTriggerEnterPrefix)));
+            harmony.Patch(AccessTools.Method(typeof(QuicksandTrigger), "OnExit"),
+                prefix: new HarmonyMethod(typeof(QuickSandPatch), nameof(QuickSandPatch.OnExitPrefix)));
         }
 
         // The setting of that name; false when there is none.

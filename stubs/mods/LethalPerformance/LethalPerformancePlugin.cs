@@ -1,13 +1,27 @@
-// Stand-in for the LethalPerformance mod (not the mod itself): its plugin, which writes the saves
-// it deferred (ES3SaverTask) once per frame.
+// Stand-in for the LethalPerformance mod (not the mod itself): its plugin, which routes Unity's
+// object searches to its cache (Patch_Object, applied in Awake) and writes the saves it deferred
+// (ES3SaverTask) once per frame.
+using System;
 using BepInEx;
+using HarmonyLib;
+using LethalPerformance.Patches;
 using LethalPerformance.Utilities;
+using Object = UnityEngine.Object;
 
 namespace LethalPerformance
 {
     [BepInPlugin("LethalPerformance", "LethalPerformance", "0.6.0")]
     public partial class LethalPerformancePlugin : BaseUnityPlugin
     {
+        private void Awake()
+        {
+            var harmony = new Harmony("LethalPerformance");
+            harmony.Patch(AccessTools.Method(typeof(Object), nameof(Object.FindObjectOfType), new[] { typeof(Type), typeof(bool) }),
+                prefix: new HarmonyMethod(typeof(Patch_Object), nameof(Patch_Object.FindObjectOfType_Prefix)));
+            harmony.Patch(AccessTools.Method(typeof(Object), nameof(Object.FindObjectsOfType), new[] { typeof(Type), typeof(bool) }),
+                prefix: new HarmonyMethod(typeof(Patch_Object), nameof(Patch_Object.FindObjectsOfType_Prefix)));
+        }
+
         private void LateUpdate()
         {
             ES3SaverTask.SaveScheduled();

@@ -132,23 +132,26 @@ namespace PeldaRex.Tests
         public void fairboots()
         {
             var sand = Made(new GameObject("Quicksand")).AddComponent<QuicksandTrigger>();
+            var water = Made(new GameObject("Water")).AddComponent<QuicksandTrigger>();
+            water.isWater = true;
             var player = Made(new GameObject("Player")).AddComponent<PlayerControllerB>();
+            Collider body = player.gameObject.AddComponent<CapsuleCollider>();
             RubberBoots.Active = true;
             try
             {
                 // Rubber Boots bought: FairAI's quicksand and water no longer count as a hindrance
                 // and slow half as much (before: ignored).
-                QuickSandPatch.QuicksandEventsForPlayer(sand, player, true);
+                sand.OnTriggerEnter(body);
                 Assert.Equal(0, player.isMovementHindered);
                 Assert.Equal(0.8f, player.hinderedMultiplier, 3);
-                QuickSandPatch.QuicksandEventsForPlayer(sand, player, false);
-                QuickSandPatch.StopSinkingLocalPlayerPatch(sand, player, true);
+                sand.OnExit(body);
+                water.OnTriggerEnter(body);
                 Assert.Equal(0, player.isMovementHindered);
                 Assert.Equal(0.8f, player.hinderedMultiplier, 3);
-                QuickSandPatch.StopSinkingLocalPlayerPatch(sand, player, false);
+                water.OnExit(body);
                 // Without the boots, FairAI's values as before.
                 RubberBoots.Active = false;
-                QuickSandPatch.QuicksandEventsForPlayer(sand, player, true);
+                sand.OnTriggerEnter(body);
                 Assert.Equal(1, player.isMovementHindered);
                 Assert.Equal(1.6f, player.hinderedMultiplier, 3);
             }

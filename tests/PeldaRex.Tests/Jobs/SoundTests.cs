@@ -255,16 +255,15 @@ namespace PeldaRex.Tests
             try
             {
                 // A scene item left inactive, never spawned on the network.
-                go.AddComponent<GrabbableObject>();
+                var item = go.AddComponent<GrabbableObject>();
                 go.SetActive(false);
-                // A search including inactive objects is refused by the cache, so Unity's own
-                // search runs (before: "found", with nothing).
-                Assert.False(UnsafeCacheManager.TryGetCachedReference(typeof(GrabbableObject), FindObjectsInactive.Include, out Object one));
-                Assert.Null(one);
-                Assert.False(UnsafeCacheManager.TryGetCachedReferences(typeof(GrabbableObject), FindObjectsInactive.Include, out Object[] many));
+                // The game's searches including inactive objects are refused by the cache, so
+                // Unity's own search runs and finds it (before: "found", with nothing).
+                Assert.NotNull(Object.FindObjectOfType<GrabbableObject>(true));
+                Assert.Contains(item, Object.FindObjectsOfType<GrabbableObject>(true));
                 Assert.Contains("LethalPerformance : recherche de « GrabbableObject » avec les objets inactifs laissée à Unity", _game.Log);
                 // Searches without inactive objects keep the mod's cache.
-                Assert.True(UnsafeCacheManager.TryGetCachedReferences(typeof(GrabbableObject), FindObjectsInactive.Exclude, out many));
+                Assert.True(UnsafeCacheManager.TryGetCachedReferences(typeof(GrabbableObject), FindObjectsInactive.Exclude, out Object[] many));
             }
             finally
             {
@@ -288,15 +287,12 @@ namespace PeldaRex.Tests
                 off.SetActive(false);
                 UnsafeCacheManager.s_Cache.Add(hidden);
                 UnsafeCacheManager.s_Cache.Add(shown);
-                // Searches excluding inactive objects get only the active one (before: both, the
-                // inactive one first).
-                Assert.True(UnsafeCacheManager.TryGetCachedReferences(typeof(AudioSource), FindObjectsInactive.Exclude, out Object[] many));
-                Assert.Equal(new Object[] { shown }, many);
-                Assert.True(UnsafeCacheManager.TryGetCachedReference(typeof(AudioSource), FindObjectsInactive.Exclude, out Object one));
-                Assert.Same(shown, one);
+                // The game's searches excluding inactive objects get only the active one (before:
+                // both, the inactive one first).
+                Assert.Equal(new[] { shown }, Object.FindObjectsOfType<AudioSource>());
+                Assert.Same(shown, Object.FindObjectOfType<AudioSource>());
                 // Searches including them still get both.
-                UnsafeCacheManager.TryGetCachedReferences(typeof(AudioSource), FindObjectsInactive.Include, out many);
-                Assert.Equal(2, many.Length);
+                Assert.Equal(2, Object.FindObjectsOfType<AudioSource>(true).Length);
             }
             finally
             {
