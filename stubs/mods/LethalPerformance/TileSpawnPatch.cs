@@ -2,23 +2,11 @@
 // background (the engine's asynchronous instantiation) instead of by DunGen's own Instantiate. A
 // copy made that way is named "X (Clone)", not the game's "X(Clone)", so code that looks a room
 // up by the game's name no longer finds it.
-using BepInEx;
 using DunGen;
-using DunGen.Generation;
-using HarmonyLib;
 using UnityEngine;
 
 namespace LethalPerformance
 {
-    public partial class LethalPerformancePlugin : BaseUnityPlugin
-    {
-        private void Awake()
-        {
-            new Harmony("LethalPerformance").Patch(AccessTools.Method(typeof(TileInstanceSource), nameof(TileInstanceSource.SpawnTile)),
-                prefix: new HarmonyMethod(typeof(TileSpawnPatch), nameof(TileSpawnPatch.SpawnTileInBackground)));
-        }
-    }
-
     public static class TileSpawnPatch
     {
         public static bool SpawnTileInBackground(Tile tilePrefab, Vector3 position, Quaternion rotation, ref Tile __result)
