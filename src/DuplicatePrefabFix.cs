@@ -26,11 +26,8 @@ namespace PeldaRex
                 return false;
             }
             h.Patch(add, prefix: new HarmonyMethod(typeof(DuplicatePrefabFix), nameof(BeforeAdd)));
-            // Optional: the direct path may refuse a duplicate before it reaches Add.
-            if (direct != null)
-            {
-                h.Patch(direct, prefix: new HarmonyMethod(typeof(DuplicatePrefabFix), nameof(BeforeAddDirect)));
-            }
+            // The direct path may refuse a duplicate before it reaches Add.
+            h.Patch(direct, prefix: new HarmonyMethod(typeof(DuplicatePrefabFix), nameof(BeforeAddDirect)));
             return true;
         }
 

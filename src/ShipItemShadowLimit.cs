@@ -10,9 +10,8 @@ namespace PeldaRex
 {
     // Images par seconde : au-delà de Threshold objets posés dans le vaisseau, ces objets ne
     // projettent plus d'ombres. Le compte est refait chaque fois qu'un objet est posé
-    // (PlayerControllerB.SetItemInElevator) et après le chargement des objets du vaisseau. Les ombres
-    // reviennent pour tous quand le compte passe sous Threshold - 10, et pour un objet dès qu'il est
-    // ramassé (GrabbableObject.GrabItem).
+    // (PlayerControllerB.SetItemInElevator). Les ombres reviennent pour tous quand le compte passe
+    // sous Threshold - 10, et pour un objet dès qu'il est ramassé (GrabbableObject.GrabItem).
     internal static class ShipItemShadowLimit
     {
         // Set by Plugin from [Lot10] ShipItemShadowThreshold; applied only above 0.
@@ -26,18 +25,12 @@ namespace PeldaRex
         {
             MethodInfo drop = AccessTools.Method(typeof(PlayerControllerB), "SetItemInElevator", new[] { typeof(bool), typeof(bool), typeof(GrabbableObject) });
             MethodInfo grab = AccessTools.Method(typeof(GrabbableObject), "GrabItem", Type.EmptyTypes);
-            MethodInfo load = AccessTools.Method(typeof(StartOfRound), "LoadShipGrabbableItems");
             if (drop == null || grab == null)
             {
                 return false;
             }
             h.Patch(drop, postfix: new HarmonyMethod(typeof(ShipItemShadowLimit), nameof(Recount)));
             h.Patch(grab, postfix: new HarmonyMethod(typeof(ShipItemShadowLimit), nameof(Taken)));
-            // Optional: without it, the first item set down does the first count.
-            if (load != null)
-            {
-                h.Patch(load, postfix: new HarmonyMethod(typeof(ShipItemShadowLimit), nameof(Recount)));
-            }
             return true;
         }
 

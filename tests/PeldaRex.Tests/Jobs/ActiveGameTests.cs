@@ -3,6 +3,7 @@ using System.Linq;
 using GameNetcodeStuff;
 using Scopophobia;
 using ShyGuy.AI;
+using TMPro;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;
@@ -280,7 +281,15 @@ namespace PeldaRex.Tests.Jobs
                 int from = _game.Log.Length;
                 door.PlayAudio1();
                 New<PlayAudioAnimationEvent>("Lampe caretdiag").PlayAudio1();
+                // A focused field whose text was never laid out: Unity's rebuild error, written
+                // the next frame with the stack that asked for it.
+                var chat = New<TMP_InputField>("Chat caretdiag");
+                chat.textComponent = chat.gameObject.AddComponent<TextMeshProUGUI>();
+                chat.ActivateInputField();
+                EngineHost.Frames(2);
                 string log = Since(from);
+                Assert.Contains("Diagnostic (curseur du terminal) : « Trying to add Caret", log);
+                Assert.Contains("TMP_InputField.LateUpdate", log);
                 Assert.Contains("(son d'animation sur une source éteinte) : objet « Porte caretdiag »", log);
                 Assert.Contains("PlayAudio1, source « Porte caretdiag/Haut-parleur » (composant allumé False", log);
                 Assert.Contains("objet « Lampe caretdiag » (scène ", log);
