@@ -15,17 +15,6 @@ public partial class AnimatedObjectFloatSetter : MonoBehaviour
 
     private bool _moving;
 
-    // Starts moving towards the given state, with its movement sound.
-    public void SetBool(bool value)
-    {
-        boolValue = value;
-        _moving = true;
-        if (audioSource == null)
-            return;
-        audioSource.clip = value ? trueAudio : falseAudio;
-        audioSource.Play();
-    }
-
     // At the end of the move the end sound is played without checking it exists.
     public void Update()
     {

@@ -20,14 +20,6 @@ public partial class AnimatedObjectTrigger : NetworkBehaviour
         UpdateAnimServerRpc(boolValue, false, playerWhoTriggered != null ? (int)playerWhoTriggered.playerClientId : -1);
     }
 
-    public void TriggerAnimationNonPlayer()
-    {
-        localPlayerTriggered = true;
-        if (triggerAnimator != null)
-            triggerAnimator.SetTrigger("triggerAnim");
-        UpdateAnimTriggerServerRpc();
-    }
-
     // Sent to the server, which answers every client with UpdateAnimClientRpc.
     public void UpdateAnimServerRpc(bool setBool, bool playSecondaryAudios = false, int playerWhoTriggered = -1)
     {
@@ -48,16 +40,5 @@ public partial class AnimatedObjectTrigger : NetworkBehaviour
         boolValue = setBool;
         if (triggerAnimator != null)
             triggerAnimator.SetBool("on", boolValue);
-    }
-
-    public void UpdateAnimTriggerClientRpc()
-    {
-        if (localPlayerTriggered)
-        {
-            localPlayerTriggered = false;
-            return;
-        }
-        if (triggerAnimator != null)
-            triggerAnimator.SetTrigger("triggerAnim");
     }
 }

@@ -4,5 +4,4 @@ using UnityEngine;
 
 public partial class AudioReverbPresets : MonoBehaviour
 {
-    public AudioReverbTrigger[] audioPresets = new AudioReverbTrigger[0];
 }

@@ -9,21 +9,11 @@ public static partial class ES3
     // Used by the overloads without a file name.
     public const string DefaultFile = "SaveFile.es3";
 
-    public static void Save<T>(string key, T value)
-    {
-        Save(key, value, DefaultFile);
-    }
-
     public static void Save<T>(string key, T value, string filePath)
     {
         ES3File file = ES3File.Get(filePath);
         file.Save(key, value);
         file.Sync();
-    }
-
-    public static T Load<T>(string key)
-    {
-        return Load<T>(key, DefaultFile);
     }
 
     // Throws KeyNotFoundException when the key is missing, as ES3 does.
@@ -32,19 +22,9 @@ public static partial class ES3
         return ES3File.Get(filePath).Load<T>(key);
     }
 
-    public static T Load<T>(string key, T defaultValue)
-    {
-        return Load(key, DefaultFile, defaultValue);
-    }
-
     public static T Load<T>(string key, string filePath, T defaultValue)
     {
         return ES3File.Get(filePath).Load(key, defaultValue);
-    }
-
-    public static bool KeyExists(string key)
-    {
-        return KeyExists(key, DefaultFile);
     }
 
     public static bool KeyExists(string key, string filePath)
@@ -65,19 +45,9 @@ public static partial class ES3
         file.Sync();
     }
 
-    public static bool FileExists()
-    {
-        return FileExists(DefaultFile);
-    }
-
     public static bool FileExists(string filePath)
     {
         return File.Exists(ES3File.FullPath(filePath));
-    }
-
-    public static string[] GetKeys(string filePath)
-    {
-        return ES3File.Get(filePath).GetKeys();
     }
 
     public static void DeleteFile()

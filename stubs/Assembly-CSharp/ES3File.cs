@@ -48,18 +48,6 @@ public partial class ES3File
         _data.Remove(key);
     }
 
-    public string[] GetKeys()
-    {
-        var keys = new List<string>();
-        foreach (var p in _data.Properties()) keys.Add(p.Name);
-        return keys.ToArray();
-    }
-
-    public void Clear()
-    {
-        _data = new JObject();
-    }
-
     // Writes the keys held in memory to the file on disk.
     public void Sync()
     {

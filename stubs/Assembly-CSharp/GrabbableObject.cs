@@ -41,11 +41,6 @@ public partial class GrabbableObject : NetworkBehaviour
         isBeingUsed = used;
     }
 
-    public virtual void EquipItem()
-    {
-        isPocketed = false;
-    }
-
     // Picked up by a player (holding state is set by the player); mod items add to it.
     public virtual void GrabItem()
     {

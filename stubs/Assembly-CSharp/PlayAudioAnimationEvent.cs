@@ -28,13 +28,6 @@ public partial class PlayAudioAnimationEvent : MonoBehaviour
         audioToPlay.Play();
     }
 
-    public void PlayAudioB1()
-    {
-        if (!enableAudio)
-            return;
-        audioToPlayB.Play();
-    }
-
     public void PlayAudio1Oneshot()
     {
         if (!enableAudio)
