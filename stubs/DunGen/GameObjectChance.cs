@@ -10,10 +10,5 @@ namespace DunGen
         public GameObjectChance()
         {
         }
-
-        public GameObjectChance(GameObject value)
-        {
-            Value = value;
-        }
     }
 }

@@ -22,12 +22,6 @@ namespace DunGen.Graph
             public GlobalPropSettings()
             {
             }
-
-            public GlobalPropSettings(int id, IntRange count)
-            {
-                ID = id;
-                Count = count;
-            }
         }
     }
 }
