@@ -47,9 +47,6 @@ namespace BepInEx.Configuration
             }
         }
 
-        public static bool operator ==(ConfigDefinition left, ConfigDefinition right) => Equals(left, right);
-        public static bool operator !=(ConfigDefinition left, ConfigDefinition right) => !Equals(left, right);
-
         public override string ToString() => Section + "." + Key;
     }
 

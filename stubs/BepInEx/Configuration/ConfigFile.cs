@@ -56,23 +56,6 @@ namespace BepInEx.Configuration
             lock (_ioLock) return Entries.ContainsKey(key);
         }
 
-        public bool TryGetEntry<T>(ConfigDefinition configDefinition, out ConfigEntry<T> entry)
-        {
-            lock (_ioLock)
-            {
-                if (Entries.TryGetValue(configDefinition, out ConfigEntryBase raw))
-                {
-                    entry = (ConfigEntry<T>)raw;
-                    return true;
-                }
-                entry = null;
-                return false;
-            }
-        }
-
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry) =>
-            TryGetEntry(new ConfigDefinition(section, key), out entry);
-
         public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
         {
             if (!TomlTypeConverter.CanConvert(typeof(T)))
