@@ -36,11 +36,9 @@ namespace Unity.Netcode
             };
         }
 
-        public bool IsInitialized => m_Handle != null;
         public int Position => m_Handle.Position;
         public int Length => Math.Max(m_Handle.Length, m_Handle.Position);
         public int Capacity => m_Handle.Buffer.Length;
-        public int MaxCapacity => m_Handle.MaxCapacity;
 
         public void Dispose()
         {
@@ -55,13 +53,6 @@ namespace Unity.Netcode
             // Seeking back keeps what was written further on: Length is the furthest point reached.
             m_Handle.Length = Length;
             m_Handle.Position = where;
-        }
-
-        public void Truncate(int where = -1)
-        {
-            if (where == -1) where = Position;
-            m_Handle.Length = Math.Min(Length, where);
-            if (m_Handle.Position > m_Handle.Length) m_Handle.Position = m_Handle.Length;
         }
 
         public byte[] ToArray()
@@ -90,8 +81,6 @@ namespace Unity.Netcode
             m_Handle.AllowedWriteMark = m_Handle.Position + bytes;
             return true;
         }
-
-        public bool TryBeginWriteValue<T>(in T value) where T : unmanaged => TryBeginWrite(FastBufferReader.SizeOf<T>());
 
         private void CheckReserved(int bytes)
         {
@@ -131,27 +120,6 @@ namespace Unity.Netcode
             m_Handle.Buffer[m_Handle.Position++] = value;
         }
 
-        public void WriteBytes(byte[] value, int size = -1, int offset = 0)
-        {
-            if (size == -1) size = value.Length - offset;
-            CheckReserved(size);
-            Put(new ReadOnlySpan<byte>(value, offset, size));
-        }
-
-        public void WriteBytesSafe(byte[] value, int size = -1, int offset = 0)
-        {
-            if (size == -1) size = value.Length - offset;
-            Reserve(size);
-            Put(new ReadOnlySpan<byte>(value, offset, size));
-        }
-
-        public void WriteValue<T>(in T value, ForPrimitives unused = default) where T : unmanaged, IComparable, IConvertible, IComparable<T>, IEquatable<T>
-        {
-            byte[] bytes = BytesOf(value);
-            CheckReserved(bytes.Length);
-            Put(bytes);
-        }
-
         public void WriteValueSafe<T>(in T value, ForPrimitives unused = default) where T : unmanaged, IComparable, IConvertible, IComparable<T>, IEquatable<T>
         {
             byte[] bytes = BytesOf(value);
@@ -173,12 +141,6 @@ namespace Unity.Netcode
             int count = array.Length;
             WriteValueSafe(count);
             foreach (T item in array) WriteValueSafe(item);
-        }
-
-        public void WriteValue(string s, bool oneByteChars = false)
-        {
-            CheckReserved(GetWriteSize(s, oneByteChars));
-            WriteString(s, oneByteChars);
         }
 
         public void WriteValueSafe(string s, bool oneByteChars = false)
@@ -258,8 +220,6 @@ namespace Unity.Netcode
             return true;
         }
 
-        public bool TryBeginReadValue<T>(in T value) where T : unmanaged => TryBeginRead(SizeOf<T>());
-
         private void CheckReserved(int bytes)
         {
             if (m_Handle.Position + bytes > m_Handle.AllowedReadMark)
@@ -298,25 +258,6 @@ namespace Unity.Netcode
             value = m_Handle.Buffer[m_Handle.Position++];
         }
 
-        public void ReadBytes(ref byte[] value, int size, int offset = 0)
-        {
-            CheckReserved(size);
-            Take(size).CopyTo(new Span<byte>(value, offset, size));
-        }
-
-        public void ReadBytesSafe(ref byte[] value, int size, int offset = 0)
-        {
-            Reserve(size);
-            Take(size).CopyTo(new Span<byte>(value, offset, size));
-        }
-
-        public void ReadValue<T>(out T value, FastBufferWriter.ForPrimitives unused = default) where T : unmanaged, IComparable, IConvertible, IComparable<T>, IEquatable<T>
-        {
-            int size = SizeOf<T>();
-            CheckReserved(size);
-            value = ValueOf<T>(Take(size));
-        }
-
         public void ReadValueSafe<T>(out T value, FastBufferWriter.ForPrimitives unused = default) where T : unmanaged, IComparable, IConvertible, IComparable<T>, IEquatable<T>
         {
             value = ReadUnmanagedSafe<T>();
@@ -338,14 +279,6 @@ namespace Unity.Netcode
             if (count < 0) throw new OverflowException("Reading past the end of the buffer");
             value = new T[count];
             for (int i = 0; i < count; i++) ReadValueSafe(out value[i]);
-        }
-
-        public void ReadValue(out string s, bool oneByteChars = false)
-        {
-            CheckReserved(sizeof(uint));
-            uint count = ValueOf<uint>(Take(sizeof(uint)));
-            CheckReserved((int)count * (oneByteChars ? 1 : 2));
-            s = ReadChars((int)count, oneByteChars);
         }
 
         public void ReadValueSafe(out string s, bool oneByteChars = false)
@@ -373,10 +306,7 @@ namespace Unity.Netcode
         bool IsWriter { get; }
         FastBufferReader GetFastBufferReader();
         FastBufferWriter GetFastBufferWriter();
-        void SerializeValue(ref string s, bool oneByteChars = false);
-        void SerializeValue(ref byte value);
         void SerializeValue<T>(ref T value, FastBufferWriter.ForPrimitives unused = default) where T : unmanaged, IComparable, IConvertible, IComparable<T>, IEquatable<T>;
-        bool PreCheck(int amount);
     }
 
     // Reading side of a BufferSerializer (internal in Netcode).
@@ -388,10 +318,7 @@ namespace Unity.Netcode
         public bool IsWriter => false;
         public FastBufferReader GetFastBufferReader() => m_Reader;
         public FastBufferWriter GetFastBufferWriter() => throw new InvalidOperationException("Cannot retrieve a FastBufferWriter from a serializer where IsWriter = false");
-        public void SerializeValue(ref string s, bool oneByteChars = false) => m_Reader.ReadValueSafe(out s, oneByteChars);
-        public void SerializeValue(ref byte value) => m_Reader.ReadByteSafe(out value);
         public void SerializeValue<T>(ref T value, FastBufferWriter.ForPrimitives unused = default) where T : unmanaged, IComparable, IConvertible, IComparable<T>, IEquatable<T> => m_Reader.ReadValueSafe(out value);
-        public bool PreCheck(int amount) => m_Reader.TryBeginRead(amount);
     }
 
     // Writing side of a BufferSerializer (internal in Netcode).
@@ -403,10 +330,7 @@ namespace Unity.Netcode
         public bool IsWriter => true;
         public FastBufferReader GetFastBufferReader() => throw new InvalidOperationException("Cannot retrieve a FastBufferReader from a serializer where IsReader = false");
         public FastBufferWriter GetFastBufferWriter() => m_Writer;
-        public void SerializeValue(ref string s, bool oneByteChars = false) => m_Writer.WriteValueSafe(s, oneByteChars);
-        public void SerializeValue(ref byte value) => m_Writer.WriteByteSafe(value);
         public void SerializeValue<T>(ref T value, FastBufferWriter.ForPrimitives unused = default) where T : unmanaged, IComparable, IConvertible, IComparable<T>, IEquatable<T> => m_Writer.WriteValueSafe(value);
-        public bool PreCheck(int amount) => m_Writer.TryBeginWrite(amount);
     }
 
     // One serialization routine for both directions: IsReader tells which way it runs.
@@ -418,9 +342,6 @@ namespace Unity.Netcode
         public bool IsWriter => m_Implementation.IsWriter;
         public FastBufferReader GetFastBufferReader() => m_Implementation.GetFastBufferReader();
         public FastBufferWriter GetFastBufferWriter() => m_Implementation.GetFastBufferWriter();
-        public void SerializeValue(ref string s, bool oneByteChars = false) => m_Implementation.SerializeValue(ref s, oneByteChars);
-        public void SerializeValue(ref byte value) => m_Implementation.SerializeValue(ref value);
         public void SerializeValue<T>(ref T value, FastBufferWriter.ForPrimitives unused = default) where T : unmanaged, IComparable, IConvertible, IComparable<T>, IEquatable<T> => m_Implementation.SerializeValue(ref value);
-        public bool PreCheck(int amount) => m_Implementation.PreCheck(amount);
     }
 }

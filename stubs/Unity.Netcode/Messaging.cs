@@ -20,8 +20,6 @@ namespace Unity.Netcode
             m_NetworkManager = networkManager;
         }
 
-        public NetworkManager NetworkManager => m_NetworkManager;
-
         // A second registration under the same name replaces the first.
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback)
         {
@@ -101,10 +99,7 @@ namespace Unity.Netcode
             OnNextFrame
         }
 
-        void DeferMessage(TriggerType trigger, ulong key, Action message);
-        void ProcessTriggers(TriggerType trigger, ulong key);
         void CleanupStaleTriggers();
-        void CleanupAllTriggers();
     }
 
     // Messages that arrived before what they need (an object id, a prefab hash, the next frame):
@@ -188,7 +183,5 @@ namespace Unity.Netcode
             if (!m_Triggers.TryGetValue(IDeferredNetworkMessageManager.TriggerType.OnNextFrame, out Dictionary<ulong, TriggerInfo> triggers)) return;
             foreach (ulong key in triggers.Keys.ToList()) ProcessTriggers(IDeferredNetworkMessageManager.TriggerType.OnNextFrame, key);
         }
-
-        public virtual void CleanupAllTriggers() => m_Triggers.Clear();
     }
 }

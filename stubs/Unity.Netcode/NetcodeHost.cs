@@ -40,10 +40,6 @@ namespace Unity.Netcode
         // The listening server of this process (the peer that called StartHost), or null.
         public static NetworkManager Server { get; private set; }
 
-        // Connected client peers by client id (a peer the transport dropped stays listed until the
-        // server disconnects it).
-        public static IReadOnlyDictionary<ulong, NetworkManager> Clients => s_Clients;
-
         // Creates a client peer: a NetworkManager on a new GameObject, with its own UnityTransport and
         // a copy of the server's NetworkConfig (same settings, same registered prefabs at this point).
         // Not started: call StartClient on it (or use ConnectClient).

@@ -55,7 +55,6 @@ namespace Unity.Netcode
 
     public abstract class RpcAttribute : Attribute
     {
-        public RpcDelivery Delivery = RpcDelivery.Reliable;
     }
 
     [AttributeUsage(AttributeTargets.Method)]
@@ -69,10 +68,6 @@ namespace Unity.Netcode
     {
     }
 
-    public struct ServerRpcSendParams
-    {
-    }
-
     public struct ServerRpcReceiveParams
     {
         public ulong SenderClientId;
@@ -80,7 +75,6 @@ namespace Unity.Netcode
 
     public struct ServerRpcParams
     {
-        public ServerRpcSendParams Send;
         public ServerRpcReceiveParams Receive;
     }
 
@@ -89,14 +83,9 @@ namespace Unity.Netcode
         public IReadOnlyList<ulong> TargetClientIds;
     }
 
-    public struct ClientRpcReceiveParams
-    {
-    }
-
     public struct ClientRpcParams
     {
         public ClientRpcSendParams Send;
-        public ClientRpcReceiveParams Receive;
     }
 
     public struct __RpcParams
@@ -138,7 +127,6 @@ namespace Unity.Netcode
         // What the peer running this code is, read live from its NetworkManager.
         public bool IsServer => IsRunning && NetworkManager.IsServer;
         public bool IsClient => IsRunning && NetworkManager.IsClient;
-        public bool IsHost => IsRunning && NetworkManager.IsHost;
         public bool IsOwner => HasNetworkObject && NetworkObject.IsOwner;
         private bool IsRunning => NetworkManager != null && NetworkManager.IsListening;
 
@@ -256,8 +244,6 @@ namespace Unity.Netcode
 
         protected virtual void __initializeRpcs() { }
 
-        protected virtual string __getTypeName() => nameof(NetworkBehaviour);
-
         protected void __registerRpc(uint hash, RpcReceiveHandler handler, string rpcMethodName)
         {
             __rpc_func_table[GetType()][hash] = handler;
@@ -367,12 +353,6 @@ namespace Unity.Netcode
             m_NetworkBehaviourId = networkBehaviour.NetworkObject.GetNetworkBehaviourOrderIndex(networkBehaviour);
         }
 
-        public bool TryGet(out NetworkBehaviour networkBehaviour, NetworkManager networkManager = null)
-        {
-            networkBehaviour = GetInternal(this, networkManager);
-            return networkBehaviour != null;
-        }
-
         public bool TryGet<T>(out T networkBehaviour, NetworkManager networkManager = null) where T : NetworkBehaviour
         {
             networkBehaviour = GetInternal(this, networkManager) as T;
@@ -390,9 +370,6 @@ namespace Unity.Netcode
             m_NetworkObjectReference.Equals(other.m_NetworkObjectReference) && m_NetworkBehaviourId == other.m_NetworkBehaviourId;
         public override bool Equals(object obj) => obj is NetworkBehaviourReference other && Equals(other);
         public override int GetHashCode() => m_NetworkObjectReference.GetHashCode() * 397 ^ m_NetworkBehaviourId;
-
-        public static implicit operator NetworkBehaviour(NetworkBehaviourReference networkBehaviourRef) => GetInternal(networkBehaviourRef);
-        public static implicit operator NetworkBehaviourReference(NetworkBehaviour networkBehaviour) => new NetworkBehaviourReference(networkBehaviour);
     }
 
     public abstract class NetworkVariableBase : IDisposable

@@ -76,12 +76,10 @@ namespace Unity.Netcode
 
     public abstract class NetworkTransport : MonoBehaviour
     {
-        public abstract ulong ServerClientId { get; }
         public abstract void Initialize(NetworkManager networkManager = null);
         public abstract bool StartServer();
         public abstract bool StartClient();
         public abstract void DisconnectRemoteClient(ulong clientId);
-        public abstract void DisconnectLocalClient();
         public abstract void Shutdown();
     }
 
@@ -164,7 +162,6 @@ namespace Unity.Netcode
         // against it. Current Netcode reads NetworkBehaviour.__rpc_func_table only.
         public delegate void RpcReceiveHandler(NetworkBehaviour behaviour, FastBufferReader reader, __RpcParams parameters);
         public static readonly Dictionary<uint, RpcReceiveHandler> __rpc_func_table = new Dictionary<uint, RpcReceiveHandler>();
-        public static readonly Dictionary<uint, string> __rpc_name_table = new Dictionary<uint, string>();
 
         public NetworkConfig NetworkConfig = new NetworkConfig();
         public bool DontDestroy = true;
@@ -192,10 +189,6 @@ namespace Unity.Netcode
         public event Action<ulong> OnClientConnectedCallback;
         public event Action<ulong> OnClientDisconnectCallback;
 
-        public IReadOnlyDictionary<ulong, NetworkClient> ConnectedClients =>
-            IsServer ? ConnectionManager.ConnectedClients : throw new NotServerException("ConnectedClients should only be accessed on server.");
-        public IReadOnlyList<NetworkClient> ConnectedClientsList =>
-            IsServer ? ConnectionManager.ConnectedClientIds.Select(id => ConnectionManager.ConnectedClients[id]).ToList() : throw new NotServerException("ConnectedClientsList should only be accessed on server.");
         public IReadOnlyList<ulong> ConnectedClientsIds =>
             IsServer ? ConnectionManager.ConnectedClientIds : throw new NotServerException("ConnectedClientIds should only be accessed on server.");
 

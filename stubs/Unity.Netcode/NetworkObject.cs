@@ -421,11 +421,6 @@ namespace Unity.Netcode
             m_NetworkObjectId = networkObject.NetworkObjectId;
         }
 
-        public NetworkObjectReference(GameObject gameObject)
-            : this(gameObject != null ? gameObject.GetComponent<NetworkObject>() ?? throw new ArgumentException("Cannot create NetworkObjectReference from GameObject without a NetworkObject component.") : throw new ArgumentNullException(nameof(gameObject)))
-        {
-        }
-
         public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
         {
             networkObject = Resolve(this, networkManager);
@@ -444,9 +439,6 @@ namespace Unity.Netcode
         public override bool Equals(object obj) => obj is NetworkObjectReference other && Equals(other);
         public override int GetHashCode() => m_NetworkObjectId.GetHashCode();
 
-        public static implicit operator NetworkObject(NetworkObjectReference networkObjectRef) => Resolve(networkObjectRef);
         public static implicit operator NetworkObjectReference(NetworkObject networkObject) => new NetworkObjectReference(networkObject);
-        public static implicit operator GameObject(NetworkObjectReference networkObjectRef) => Resolve(networkObjectRef)?.gameObject;
-        public static implicit operator NetworkObjectReference(GameObject gameObject) => new NetworkObjectReference(gameObject);
     }
 }

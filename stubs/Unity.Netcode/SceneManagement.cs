@@ -24,28 +24,12 @@ namespace Unity.Netcode
         ObjectSceneChanged
     }
 
-    public enum SceneEventProgressStatus
-    {
-        None,
-        Started,
-        SceneNotLoaded,
-        SceneEventInProgress,
-        InvalidSceneName,
-        SceneFailedVerification,
-        InternalNetcodeError,
-        SceneManagementNotEnabled,
-        ServerOnlyAction
-    }
-
     public class SceneEvent
     {
         public SceneEventType SceneEventType;
-        public LoadSceneMode LoadSceneMode;
         public string SceneName;
         public Scene Scene;
         public ulong ClientId;
-        public List<ulong> ClientsThatCompleted;
-        public List<ulong> ClientsThatTimedOut;
     }
 
     public interface ISceneManagerHandler
@@ -86,7 +70,6 @@ namespace Unity.Netcode
 
         public event SceneEventDelegate OnSceneEvent;
 
-        public ISceneManagerHandler SceneManagerHandler = new DefaultSceneManagerHandler();
         // In-scene placed objects of this peer not spawned yet: hash, then scene handle.
         public readonly Dictionary<uint, Dictionary<int, NetworkObject>> ScenePlacedObjects = new Dictionary<uint, Dictionary<int, NetworkObject>>();
 
@@ -160,57 +143,6 @@ namespace Unity.Netcode
             if (!ScenePlacedObjects.TryGetValue(globalObjectIdHash, out Dictionary<int, NetworkObject> byScene) || byScene.Count == 0) return null;
             if (networkSceneHandle.HasValue && byScene.TryGetValue(networkSceneHandle.Value, out NetworkObject found)) return found;
             return byScene.Count == 1 ? byScene.Values.First() : null;
-        }
-
-        // Server: loads the scene (the stand-in's scenes load at once), spawns its in-scene objects
-        // and raises the load events.
-        public SceneEventProgressStatus LoadScene(string sceneName, LoadSceneMode loadSceneMode)
-        {
-            if (!m_NetworkManager.IsServer) return SceneEventProgressStatus.ServerOnlyAction;
-            if (!m_NetworkManager.NetworkConfig.EnableSceneManagement) return SceneEventProgressStatus.SceneManagementNotEnabled;
-            if (string.IsNullOrEmpty(sceneName)) return SceneEventProgressStatus.InvalidSceneName;
-            InvokeSceneEvent(new SceneEvent { SceneEventType = SceneEventType.Load, SceneName = sceneName, LoadSceneMode = loadSceneMode, ClientId = NetworkManager.ServerClientId });
-            if (loadSceneMode == LoadSceneMode.Single)
-            {
-                for (int i = 0; i < UnityEngine.SceneManagement.SceneManager.sceneCount; i++)
-                    SceneManagerHandler.MoveObjectsFromSceneToDontDestroyOnLoad(ref m_NetworkManager, UnityEngine.SceneManagement.SceneManager.GetSceneAt(i));
-            }
-            Scene scene = UnityEngine.SceneManagement.SceneManager.LoadScene(sceneName, loadSceneMode);
-            PopulateScenePlacedObjects(scene);
-            foreach (Dictionary<int, NetworkObject> byScene in ScenePlacedObjects.Values.ToList())
-            {
-                foreach (NetworkObject networkObject in byScene.Values.ToList())
-                {
-                    if (!networkObject.IsSpawned)
-                        m_NetworkManager.SpawnManager.SpawnNetworkObjectLocally(networkObject, m_NetworkManager.SpawnManager.GetNetworkObjectId(), true, false, NetworkManager.ServerClientId, true);
-                }
-            }
-            InvokeSceneEvent(new SceneEvent { SceneEventType = SceneEventType.LoadComplete, SceneName = sceneName, Scene = scene, LoadSceneMode = loadSceneMode, ClientId = NetworkManager.ServerClientId });
-            InvokeSceneEvent(new SceneEvent
-            {
-                SceneEventType = SceneEventType.LoadEventCompleted, SceneName = sceneName, Scene = scene, LoadSceneMode = loadSceneMode,
-                ClientId = NetworkManager.ServerClientId, ClientsThatCompleted = m_NetworkManager.ConnectedClientsIds.ToList(), ClientsThatTimedOut = new List<ulong>()
-            });
-            return SceneEventProgressStatus.Started;
-        }
-
-        // Server: objects of the scene are kept or despawned (see DefaultSceneManagerHandler), then
-        // the scene unloads.
-        public SceneEventProgressStatus UnloadScene(Scene scene)
-        {
-            if (!m_NetworkManager.IsServer) return SceneEventProgressStatus.ServerOnlyAction;
-            if (!scene.isLoaded) return SceneEventProgressStatus.SceneNotLoaded;
-            string sceneName = scene.name;
-            InvokeSceneEvent(new SceneEvent { SceneEventType = SceneEventType.Unload, SceneName = sceneName, Scene = scene, ClientId = NetworkManager.ServerClientId });
-            SceneManagerHandler.MoveObjectsFromSceneToDontDestroyOnLoad(ref m_NetworkManager, scene);
-            UnityEngine.SceneManagement.SceneManager.UnloadSceneAsync(scene);
-            InvokeSceneEvent(new SceneEvent { SceneEventType = SceneEventType.UnloadComplete, SceneName = sceneName, ClientId = NetworkManager.ServerClientId });
-            InvokeSceneEvent(new SceneEvent
-            {
-                SceneEventType = SceneEventType.UnloadEventCompleted, SceneName = sceneName, ClientId = NetworkManager.ServerClientId,
-                ClientsThatCompleted = m_NetworkManager.ConnectedClientsIds.ToList(), ClientsThatTimedOut = new List<ulong>()
-            });
-            return SceneEventProgressStatus.Started;
         }
     }
 

@@ -293,13 +293,9 @@ namespace Unity.Netcode
     // A prefab list asset (the game's and mods' lists of network prefabs).
     public class NetworkPrefabsList : ScriptableObject
     {
-        public bool IsDefault;
         public List<NetworkPrefab> List = new List<NetworkPrefab>();
 
         public IReadOnlyList<NetworkPrefab> PrefabList => List;
-
-        public void Add(NetworkPrefab prefab) => List.Add(prefab);
-        public void Remove(NetworkPrefab prefab) => List.Remove(prefab);
     }
 
     // The registered prefabs: entries (m_Prefabs) and, by source hash, the entry that creates it.
@@ -363,8 +359,6 @@ namespace Unity.Netcode
 
         public bool Contains(GameObject prefab) => m_Prefabs.Any(p => p != null && (p.Prefab == prefab || p.SourcePrefabToOverride == prefab || p.OverridingTargetPrefab == prefab));
 
-        public bool Contains(NetworkPrefab prefab) => m_Prefabs.Any(p => p != null && p.Prefab == prefab.Prefab);
-
         // One entry per source hash: a second prefab with the same GlobalObjectIdHash is refused.
         private bool AddPrefabRegistration(NetworkPrefab networkPrefab)
         {
@@ -404,18 +398,6 @@ namespace Unity.Netcode
     {
         private readonly Dictionary<uint, INetworkPrefabInstanceHandler> m_PrefabAssetToPrefabHandler = new Dictionary<uint, INetworkPrefabInstanceHandler>();
         private readonly Dictionary<uint, uint> m_PrefabInstanceToPrefabAsset = new Dictionary<uint, uint>();
-
-        public bool AddHandler(GameObject networkPrefabAsset, INetworkPrefabInstanceHandler instanceHandler) =>
-            AddHandler(networkPrefabAsset.GetComponent<NetworkObject>().EnsureGlobalObjectIdHash(), instanceHandler);
-
-        public bool AddHandler(uint globalObjectIdHash, INetworkPrefabInstanceHandler instanceHandler)
-        {
-            if (m_PrefabAssetToPrefabHandler.ContainsKey(globalObjectIdHash)) return false;
-            m_PrefabAssetToPrefabHandler.Add(globalObjectIdHash, instanceHandler);
-            return true;
-        }
-
-        public bool RemoveHandler(uint globalObjectIdHash) => m_PrefabAssetToPrefabHandler.Remove(globalObjectIdHash);
 
         public bool ContainsHandler(NetworkObject networkObject) => ContainsHandler(networkObject.EnsureGlobalObjectIdHash());
 

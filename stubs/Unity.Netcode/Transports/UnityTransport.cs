@@ -11,7 +11,6 @@ namespace Unity.Netcode.Transports.UTP
         {
             public string Address;
             public ushort Port;
-            public string ServerListenAddress;
         }
 
         public ConnectionAddressData ConnectionData = new ConnectionAddressData { Address = "127.0.0.1", Port = 7777 };
@@ -22,8 +21,6 @@ namespace Unity.Netcode.Transports.UTP
         private bool m_Server;
         private bool m_Client;
         public readonly HashSet<ulong> Connections = new HashSet<ulong>();
-
-        public override ulong ServerClientId => 0;
 
         public override void Initialize(NetworkManager networkManager = null)
         {
@@ -50,11 +47,6 @@ namespace Unity.Netcode.Transports.UTP
         {
             if (!m_Server || !Connections.Remove(clientId)) return;
             NetcodeHost.TransportDisconnected(m_NetworkManager, clientId);
-        }
-
-        public override void DisconnectLocalClient()
-        {
-            m_Client = false;
         }
 
         public override void Shutdown()
