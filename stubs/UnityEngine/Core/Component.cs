@@ -23,28 +23,16 @@ namespace UnityEngine
         public bool CompareTag(string tag) => gameObject.CompareTag(tag);
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public Component GetComponent(string type) => gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public Component[] GetComponents(Type type) => gameObject.GetComponents(type);
-        public void GetComponents<T>(List<T> results) => gameObject.GetComponents(results);
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type) => gameObject.GetComponentInChildren(type);
         public Component GetComponentInChildren(Type type, bool includeInactive) => gameObject.GetComponentInChildren(type, includeInactive);
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => gameObject.GetComponentsInChildren(includeInactive, results);
-        public void GetComponentsInChildren<T>(List<T> results) => gameObject.GetComponentsInChildren(results);
-        public Component[] GetComponentsInChildren(Type type) => gameObject.GetComponentsInChildren(type);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive) => gameObject.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
         public Component GetComponentInParent(Type type) => gameObject.GetComponentInParent(type);
-        public Component GetComponentInParent(Type type, bool includeInactive) => gameObject.GetComponentInParent(type, includeInactive);
-        public T[] GetComponentsInParent<T>() => gameObject.GetComponentsInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive) => gameObject.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string methodName) => gameObject.SendMessage(methodName);
         public void SendMessage(string methodName, object value) => gameObject.SendMessage(methodName, value);
 
         internal override void DestroyNow()
@@ -145,8 +133,6 @@ namespace UnityEngine
     {
         internal readonly List<Coroutine> coroutines = new List<Coroutine>();
 
-        public bool useGUILayout { get; set; } = true;
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
@@ -160,36 +146,21 @@ namespace UnityEngine
             co.Step(Coroutine.Phase.Now);
             return co;
         }
-        public Coroutine StartCoroutine(string methodName)
-        {
-            var m = GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            return StartCoroutine((IEnumerator)m.Invoke(this, null));
-        }
         public void StopCoroutine(Coroutine routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
             routine.Stop();
             coroutines.Remove(routine);
         }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in coroutines.ToArray()) if (c.Routine == routine) StopCoroutine(c);
-        }
         public void StopAllCoroutines()
         {
             foreach (Coroutine c in coroutines.ToArray()) c.Stop();
             coroutines.Clear();
         }
-
-        public void Invoke(string methodName, float time) =>
-            EngineHost.Later(time, () => { if (this) GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(this, null); });
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class YieldInstruction { }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction
     {
         internal readonly float seconds;
@@ -214,12 +185,6 @@ namespace UnityEngine
         private readonly Func<bool> _predicate;
         public WaitUntil(Func<bool> predicate) { _predicate = predicate; }
         public override bool keepWaiting => !_predicate();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> _predicate;
-        public WaitWhile(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => _predicate();
     }
 
     // A running coroutine: a stack of enumerators (a yielded IEnumerator runs nested) and what the

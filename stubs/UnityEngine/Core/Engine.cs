@@ -13,9 +13,7 @@ namespace UnityEngine
 
     public static partial class Debug
     {
-        public static bool isDebugBuild => true;
         public static void Log(object message) => Send(LogType.Log, message, null);
-        public static void Log(object message, Object context) => Send(LogType.Log, message, context);
         public static void LogWarning(object message) => Send(LogType.Warning, message, null);
         public static void LogWarning(object message, Object context) => Send(LogType.Warning, message, context);
         public static void LogError(object message) => Send(LogType.Error, message, null);
@@ -23,12 +21,6 @@ namespace UnityEngine
         public static void LogException(Exception exception) => LogException(exception, null);
         public static void LogException(Exception exception, Object context) =>
             Application.Raise(exception.GetType().FullName + ": " + exception.Message, exception.StackTrace ?? "", LogType.Exception);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
 
         private static void Send(LogType type, object message, Object context) =>
             Application.Raise(message?.ToString() ?? "Null", type == LogType.Log ? "" : new StackTrace(2, false).ToString(), type);
@@ -42,18 +34,7 @@ namespace UnityEngine
         public static event Action quitting;
         public static event Func<bool> wantsToQuit;
 
-        public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isBatchMode => true;
-        public static bool isFocused => true;
-        public static string version => "81";
-        public static string unityVersion => "2022.3.62f2";
         public static string productName => "Lethal Company";
-        public static string companyName => "Zeekerss";
-        public static string identifier => "com.zeekerss.lethalcompany";
-        public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; } = true;
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.French;
         // The game folder; a host sets it before the boot.
         public static string dataPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "Lethal Company_Data");
@@ -77,7 +58,6 @@ namespace UnityEngine
             quitting?.Invoke();
             EngineHost.DestroyAll();
         }
-        public static void OpenURL(string url) { }
     }
 
     // Thrown by the engine when a destroyed object is used.
@@ -94,25 +74,16 @@ namespace UnityEngine
         public UnityException(string message) : base(message) { }
     }
 
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13 }
-
     public static partial class Time
     {
         internal static readonly Stopwatch Clock = Stopwatch.StartNew();
         internal static double Skipped;
         public static float deltaTime { get; internal set; } = 1f / 60f;
         public static float unscaledDeltaTime => deltaTime;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float smoothDeltaTime => deltaTime;
-        public static float timeScale { get; set; } = 1f;
         public static float time { get; internal set; }
         public static float unscaledTime => time;
-        public static double timeAsDouble => time;
-        public static float fixedTime => time;
-        public static float timeSinceLevelLoad => time;
         public static int frameCount { get; internal set; }
         public static float realtimeSinceStartup => (float)(Clock.Elapsed.TotalSeconds + Skipped);
-        public static double realtimeSinceStartupAsDouble => Clock.Elapsed.TotalSeconds + Skipped;
     }
 
     // Not Unity API: the player loop of the stand-in. A host calls Frame() (or Frames/RunFor) to

@@ -14,10 +14,7 @@ namespace UnityEngine.SceneManagement
         internal Scene(int handle) { _handle = handle; }
         public int handle => _handle;
         public string name => SceneManager.Names.TryGetValue(_handle, out string n) ? n : null;
-        public string path => name;
         public bool isLoaded => SceneManager.Names.ContainsKey(_handle);
-        public int buildIndex => _handle;
-        public int rootCount => GetRootGameObjects().Length;
         public bool IsValid() => _handle != 0 && SceneManager.Names.ContainsKey(_handle);
         public GameObject[] GetRootGameObjects()
         {
@@ -40,24 +37,13 @@ namespace UnityEngine.SceneManagement
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene> sceneUnloaded;
-        public static event Action<Scene, Scene> activeSceneChanged;
 
         public static int sceneCount => Names.Keys.Count(k => k > 0);
         public static Scene GetActiveScene() => new Scene(ActiveHandle);
         public static Scene GetSceneAt(int index) => new Scene(Names.Keys.Where(k => k > 0).OrderBy(k => k).ElementAt(index));
-        public static Scene GetSceneByName(string name) => new Scene(Names.FirstOrDefault(p => p.Key > 0 && p.Value == name).Key);
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.IsValid()) return false;
-            Scene old = GetActiveScene();
-            ActiveHandle = scene.handle;
-            activeSceneChanged?.Invoke(old, scene);
-            return true;
-        }
 
         // Loads an empty scene of that name (the stand-in has no scene files); Single unloads the
         // others first, destroying their objects.
-        public static void LoadScene(string name) => LoadScene(name, LoadSceneMode.Single);
         public static Scene LoadScene(string name, LoadSceneMode mode)
         {
             if (mode == LoadSceneMode.Single)
@@ -71,8 +57,6 @@ namespace UnityEngine.SceneManagement
             sceneLoaded?.Invoke(scene, mode);
             return scene;
         }
-        public static AsyncOperation LoadSceneAsync(string name, LoadSceneMode mode) { LoadScene(name, mode); return new AsyncOperation(); }
-        public static AsyncOperation UnloadSceneAsync(string name) { Unload(GetSceneByName(name).handle); return new AsyncOperation(); }
         public static AsyncOperation UnloadSceneAsync(Scene scene) { Unload(scene.handle); return new AsyncOperation(); }
 
         private static void Unload(int handle)
@@ -91,9 +75,5 @@ namespace UnityEngine
 {
     public class AsyncOperation : YieldInstruction
     {
-        public bool isDone => true;
-        public float progress => 1f;
-        public bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed { add { value(this); } remove { } }
     }
 }

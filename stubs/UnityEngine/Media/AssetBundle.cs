@@ -49,13 +49,7 @@ namespace UnityEngine
 
         public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => Loaded.ToArray();
 
-        public Object[] LoadAllAssets() => _assets.Where(a => a != null).ToArray();
         public T[] LoadAllAssets<T>() where T : Object => _assets.OfType<T>().Where(a => a != null).ToArray();
-        public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
-        public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
-        public Object LoadAsset(string name, Type type) =>
-            _assets.FirstOrDefault(a => a != null && type.IsInstanceOfType(a) && string.Equals(a.name, Path.GetFileNameWithoutExtension(name), StringComparison.OrdinalIgnoreCase));
-        public string[] GetAllAssetNames() => _assets.Where(a => a != null).Select(a => a.name.ToLowerInvariant()).ToArray();
 
         // unloadAllLoadedObjects destroys the assets; otherwise they stay, but clips whose data
         // was never loaded can no longer load it.

@@ -38,7 +38,6 @@ namespace UnityEngine.Rendering.HighDefinition
 {
     public class DepthOfField : VolumeComponent
     {
-        public VolumeParameter<float> nearFocusEnd = new VolumeParameter<float>(4f);
         public VolumeParameter<float> farFocusStart = new VolumeParameter<float>(10f);
     }
 

@@ -75,7 +75,6 @@ namespace UnityEngine.InputSystem
 
         public string name { get; }
         public InputActionAsset asset { get; internal set; }
-        public IReadOnlyList<InputAction> actions => actionList.ToArray();
 
         public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
         {
@@ -85,14 +84,11 @@ namespace UnityEngine.InputSystem
         }
 
         public void Enable() { foreach (InputAction a in actionList) a.Enable(); }
-        public void Disable() { foreach (InputAction a in actionList) a.Disable(); }
     }
 
     public class InputActionAsset : ScriptableObject
     {
         internal readonly List<InputActionMap> mapList = new List<InputActionMap>();
-
-        public IReadOnlyList<InputActionMap> actionMaps => mapList.ToArray();
 
         // "Action" is looked up in every map, "Map/Action" in that map only.
         public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
@@ -114,9 +110,6 @@ namespace UnityEngine.InputSystem
             if (found == null && throwIfNotFound) throw new ArgumentException("No action '" + actionNameOrId + "' in '" + name + "'");
             return found;
         }
-
-        public void Enable() { foreach (InputActionMap m in mapList) m.Enable(); }
-        public void Disable() { foreach (InputActionMap m in mapList) m.Disable(); }
     }
 
     // How actions, maps and bindings are built from code, as in the package.
@@ -134,54 +127,6 @@ namespace UnityEngine.InputSystem
             var action = new InputAction(name, type, binding) { actionMap = map };
             map.actionList.Add(action);
             return action;
-        }
-
-        public static BindingSyntax AddBinding(this InputAction action, string path)
-        {
-            action.bindingList.Add(new InputBinding(path, action.name));
-            return new BindingSyntax();
-        }
-
-        public static CompositeSyntax AddCompositeBinding(this InputAction action, string composite)
-        {
-            action.bindingList.Add(new InputBinding(composite, action.name) { name = composite, isComposite = true });
-            return new CompositeSyntax(action);
-        }
-
-        public struct BindingSyntax { }
-
-        public struct CompositeSyntax
-        {
-            private readonly InputAction _action;
-            internal CompositeSyntax(InputAction action) { _action = action; }
-
-            // A part of the composite, e.g. With("Up", "<Keyboard>/w").
-            public CompositeSyntax With(string name, string binding)
-            {
-                _action.bindingList.Add(new InputBinding(binding, _action.name) { name = name, isPartOfComposite = true });
-                return this;
-            }
-        }
-    }
-
-    // How the player's own keys are put over the default bindings.
-    public static class InputActionRebindingExtensions
-    {
-        public static void ApplyBindingOverride(this InputAction action, int bindingIndex, string path)
-        {
-            InputBinding b = action.bindingList[bindingIndex];
-            b.overridePath = path;
-            action.bindingList[bindingIndex] = b;
-        }
-
-        public static void RemoveAllBindingOverrides(this InputAction action)
-        {
-            for (int i = 0; i < action.bindingList.Count; i++)
-            {
-                InputBinding b = action.bindingList[i];
-                b.overridePath = null;
-                action.bindingList[i] = b;
-            }
         }
     }
 

@@ -35,25 +35,6 @@ namespace UnityEngine
             set => _vertices = value != null ? (Vector3[])value.Clone() : new Vector3[0];
         }
 
-        public int[] triangles
-        {
-            get
-            {
-                if (!Readable("triangles")) return new int[0];
-                var all = new List<int>();
-                for (int i = 0; i < _subMeshes.Length; i++)
-                {
-                    if (_subMeshes[i].topology == MeshTopology.Triangles) all.AddRange(Indices(i));
-                }
-                return all.ToArray();
-            }
-            set
-            {
-                subMeshCount = 1;
-                SetTriangles(value, 0);
-            }
-        }
-
         public int subMeshCount
         {
             get => _subMeshes.Length;
@@ -115,12 +96,6 @@ namespace UnityEngine
             var b = new Bounds(_vertices[0], Vector3.zero);
             foreach (Vector3 v in _vertices) b.Encapsulate(v);
             bounds = b;
-        }
-
-        // Sends the mesh to the GPU; with markNoLongerReadable its data leaves script reach.
-        public void UploadMeshData(bool markNoLongerReadable)
-        {
-            if (markNoLongerReadable) _readable = false;
         }
 
         // GPU layout: one stream (0) holding the positions, three 32-bit floats per vertex.

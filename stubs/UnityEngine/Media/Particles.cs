@@ -21,8 +21,6 @@ namespace UnityEngine
 
         public MainModule main => new MainModule(this);
         public SubEmittersModule subEmitters => new SubEmittersModule(this);
-        public bool isPlaying => _playing;
-        public bool isStopped => !_playing;
 
         public void Play() => Play(true);
         public void Play(bool withChildren)
@@ -39,8 +37,6 @@ namespace UnityEngine
             }
         }
 
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             foreach (ParticleSystem ps in Systems(withChildren)) ps._playing = false;

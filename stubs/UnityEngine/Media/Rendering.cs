@@ -21,16 +21,11 @@ namespace UnityEngine
         private Dictionary<string, object> _parameters = new Dictionary<string, object>();
 
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
-        public float speed { get; set; } = 1f;
 
         public void SetTrigger(string name) => Set(name, true);
         public void ResetTrigger(string name) => Set(name, false);
         public void SetBool(string name, bool value) => Set(name, value);
         public bool GetBool(string name) => _parameters.TryGetValue(name, out object v) && v is bool b && b;
-        public void SetFloat(string name, float value) => Set(name, value);
-        public float GetFloat(string name) => _parameters.TryGetValue(name, out object v) && v is float f ? f : 0f;
-        public void SetInteger(string name, int value) => Set(name, value);
-        public int GetInteger(string name) => _parameters.TryGetValue(name, out object v) && v is int i ? i : 0;
 
         private void Set(string name, object value)
         {
@@ -46,9 +41,6 @@ namespace UnityEngine
     {
         public LightType type { get; set; } = LightType.Point;
         public LightShadows shadows { get; set; } = LightShadows.None;
-        public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
-        public Color color { get; set; } = Color.white;
     }
 
     public partial class Camera : Behaviour
@@ -60,7 +52,6 @@ namespace UnityEngine
         public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.CompareTag("MainCamera"));
         // Every enabled camera in the loaded scenes.
         public static Camera[] allCameras => FindObjectsOfType<Camera>();
-        public static int allCamerasCount => allCameras.Length;
 
         public RenderTexture targetTexture { get; set; }
         public int cullingMask { get; set; } = -1;
@@ -137,14 +128,6 @@ namespace UnityEngine
         private static readonly Dictionary<string, Shader> Known = new Dictionary<string, Shader>();
 
         private Shader() { }
-
-        // Every shader name is known to the stand-in; one name gives one shader.
-        public static Shader Find(string name)
-        {
-            if (name == null) return null;
-            if (!Known.TryGetValue(name, out Shader s) || s == null) Known[name] = s = new Shader { name = name };
-            return s;
-        }
     }
 
     public partial class Material : Object
@@ -153,12 +136,6 @@ namespace UnityEngine
         {
             this.shader = shader;
             name = shader != null ? shader.name : "";
-        }
-
-        public Material(Material source)
-        {
-            shader = source.shader;
-            name = source.name;
         }
 
         public Shader shader { get; set; }
@@ -188,29 +165,6 @@ namespace UnityEngine
                 var m = _materials.Length > 0 ? (Material[])_materials.Clone() : new Material[1];
                 m[0] = value;
                 _materials = m;
-            }
-        }
-        // As in Unity, the first read gives this renderer its own copy of its material.
-        public Material material
-        {
-            get
-            {
-                Material shared = sharedMaterial;
-                if (!_instanced && shared != null)
-                {
-                    var copy = new Material(shared) { name = shared.name + " (Instance)" };
-                    var m = (Material[])_materials.Clone();
-                    m[0] = copy;
-                    _materials = m;
-                    _instanced = true;
-                }
-                return sharedMaterial;
-            }
-            set
-            {
-                if (!AcceptsMaterial()) return;
-                sharedMaterial = value;
-                _instanced = true;
             }
         }
 
@@ -273,9 +227,6 @@ namespace UnityEngine
     {
         // Kept as its own copy; GetLODs hands out copies.
         private LOD[] _lods = new LOD[0];
-
-        public bool enabled { get; set; } = true;
-        public int lodCount => _lods.Length;
 
         public LOD[] GetLODs() => Copy(_lods);
 

@@ -46,17 +46,9 @@ namespace UnityEngine.AI
 
         public NavMeshPath() { }
 
-        public Vector3[] corners => (Vector3[])m_Corners.Clone();
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
 
         public void ClearCorners() => m_Corners = new Vector3[0];
-
-        public int GetCornersNonAlloc(Vector3[] results)
-        {
-            int n = Math.Min(results.Length, m_Corners.Length);
-            Array.Copy(m_Corners, results, n);
-            return n;
-        }
     }
 
     public struct NavMeshBuildSource
@@ -64,7 +56,6 @@ namespace UnityEngine.AI
         public Matrix4x4 transform { get; set; }
         public Vector3 size { get; set; }
         public NavMeshBuildSourceShape shape { get; set; }
-        public int area { get; set; }
         public Object sourceObject { get; set; }
         public Component component { get; set; }
     }
@@ -104,8 +95,6 @@ namespace UnityEngine.AI
         }
 
         public static void RemoveArea(Area area) => Areas.Remove(area);
-        public static void Clear() => Areas.Clear();
-        public static void SetAgentTypeName(int agentTypeID, string name) => AgentTypeNames[agentTypeID] = name;
     }
 
     public static class NavMesh
@@ -163,12 +152,6 @@ namespace UnityEngine.AI
             return best;
         }
 
-        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path) =>
-            Path(sourcePosition, targetPosition, areaMask, null, path);
-
-        public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, NavMeshQueryFilter filter, NavMeshPath path) =>
-            Path(sourcePosition, targetPosition, filter.areaMask, filter.agentTypeID, path);
-
         // A straight path between the two points on the nav mesh: complete when the target is on
         // it, partial (to the nearest point of the nav mesh) when not, none when the start is off it.
         internal static bool Path(Vector3 source, Vector3 target, int areaMask, int? agentTypeID, NavMeshPath path)
@@ -199,20 +182,8 @@ namespace UnityEngine.AI
 
         public int agentTypeID { get; set; }
         public int areaMask { get; set; } = NavMesh.AllAreas;
-        public float speed { get; set; } = 3.5f;
-        public bool isStopped { get; set; }
-        public bool pathPending => false;
-        public bool hasPath => _hasPath && isOnNavMesh;
 
         public bool isOnNavMesh => isActiveAndEnabled && _placed && OnMeshAt(transform.position, out _);
-
-        public Vector3 destination
-        {
-            get => _hasPath ? _destination : transform.position;
-            set => SetDestination(value);
-        }
-
-        public float remainingDistance => hasPath ? Vector3.Distance(transform.position, _destination) : 0f;
 
         private bool OnMeshAt(Vector3 position, out NavMeshHit hit) =>
             NavMesh.Sample(position, out hit, NavMeshHost.PlacementDistance, areaMask, agentTypeID);
@@ -252,12 +223,6 @@ namespace UnityEngine.AI
         {
             if (!Usable("CalculatePath")) return false;
             return NavMesh.Path(transform.position, targetPosition, areaMask, agentTypeID, path);
-        }
-
-        public void ResetPath()
-        {
-            if (!Usable("ResetPath")) return;
-            _hasPath = false;
         }
 
         // Moves the agent onto the nav mesh point nearest newPosition, if one is close enough.

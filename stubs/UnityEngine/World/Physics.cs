@@ -22,16 +22,12 @@ namespace UnityEngine
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Collider collider => m_Collider;
-        public Transform transform => m_Collider != null ? m_Collider.transform : null;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
     }
 
     public partial class Collider : Component
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
         // Unity gives an empty box for a disabled collider or an inactive object.
         public Bounds bounds => InWorld ? WorldBounds(transform.localToWorldMatrix) : default(Bounds);
@@ -183,7 +179,6 @@ namespace UnityEngine
 
     public partial class Terrain : Behaviour
     {
-        public TerrainData terrainData { get; set; }
         public bool drawHeightmap { get; set; } = true;
         public float treeDistance { get; set; } = 5000f;
         public uint renderingLayerMask { get; set; } = 1;
@@ -201,7 +196,6 @@ namespace UnityEngine
 
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
-        public float mass { get; set; } = 1f;
 
         // Unity refuses a velocity on a kinematic body, with a warning.
         public Vector3 velocity
@@ -235,7 +229,6 @@ namespace UnityEngine
 
     public class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
 
@@ -255,20 +248,8 @@ namespace UnityEngine
             }
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction) =>
-            Raycast(origin, direction, out _, Mathf.Infinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance) =>
-            Raycast(origin, direction, out _, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) =>
-            Raycast(origin, direction, out _, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
-            Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo) =>
-            Raycast(origin, direction, out hitInfo, Mathf.Infinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance) =>
             Raycast(origin, direction, out hitInfo, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) =>
-            Raycast(origin, direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
 
         // The nearest box the ray enters within maxDistance; a ray starting inside a box does not
         // hit it, as in Unity.
@@ -295,24 +276,8 @@ namespace UnityEngine
 
         public static Collider[] OverlapSphere(Vector3 position, float radius) =>
             OverlapSphere(position, radius, AllLayers, QueryTriggerInteraction.UseGlobal);
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) =>
-            OverlapSphere(position, radius, layerMask, QueryTriggerInteraction.UseGlobal);
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
             Candidates(layerMask, queryTriggerInteraction).Where(c => c.bounds.SqrDistance(position) <= radius * radius).ToArray();
-
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results) =>
-            OverlapSphereNonAlloc(position, radius, results, AllLayers, QueryTriggerInteraction.UseGlobal);
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask) =>
-            OverlapSphereNonAlloc(position, radius, results, layerMask, QueryTriggerInteraction.UseGlobal);
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
-            Fill(OverlapSphere(position, radius, layerMask, queryTriggerInteraction), results);
-
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) =>
-            OverlapBox(center, halfExtents, Quaternion.identity, AllLayers, QueryTriggerInteraction.UseGlobal);
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation) =>
-            OverlapBox(center, halfExtents, orientation, AllLayers, QueryTriggerInteraction.UseGlobal);
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask) =>
-            OverlapBox(center, halfExtents, orientation, layerMask, QueryTriggerInteraction.UseGlobal);
 
         // A turned box is taken as the axis-aligned box around it.
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
@@ -321,17 +286,9 @@ namespace UnityEngine
             return Candidates(layerMask, queryTriggerInteraction).Where(c => c.bounds.Intersects(query)).ToArray();
         }
 
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results) =>
-            OverlapBoxNonAlloc(center, halfExtents, results, Quaternion.identity, AllLayers, QueryTriggerInteraction.UseGlobal);
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation) =>
-            OverlapBoxNonAlloc(center, halfExtents, results, orientation, AllLayers, QueryTriggerInteraction.UseGlobal);
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int mask) =>
-            OverlapBoxNonAlloc(center, halfExtents, results, orientation, mask, QueryTriggerInteraction.UseGlobal);
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int mask, QueryTriggerInteraction queryTriggerInteraction) =>
             Fill(OverlapBox(center, halfExtents, orientation, mask, queryTriggerInteraction), results);
 
-        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results) =>
-            OverlapCapsuleNonAlloc(point0, point1, radius, results, AllLayers, QueryTriggerInteraction.UseGlobal);
         public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask) =>
             OverlapCapsuleNonAlloc(point0, point1, radius, results, layerMask, QueryTriggerInteraction.UseGlobal);
         public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
