@@ -7,8 +7,6 @@ namespace LethalConstellations.PluginCore
 {
     public static partial class SaveManager
     {
-        public const string CurrentKey = "LethalConstellations_Current";
-
         public static void InitCurrent()
         {
             // Only an already known sector is looked up again; a blank one waits for a flight.
