@@ -21,14 +21,6 @@ public partial class AnimatedObjectTrigger : NetworkBehaviour
         UpdateAnimServerRpc(boolValue, false, playerWhoTriggered != null ? (int)playerWhoTriggered.playerClientId : -1);
     }
 
-    public void TriggerAnimationNonPlayer()
-    {
-        localPlayerTriggered = true;
-        if (triggerAnimator != null)
-            triggerAnimator.SetTrigger("triggerAnim");
-        UpdateAnimTriggerServerRpc();
-    }
-
     private const uint UpdateAnimServerRpcId = 1461138590u;
     private const uint UpdateAnimTriggerServerRpcId = 2219526317u;
     private const uint UpdateAnimClientRpcId = 848048148u;
