@@ -10,5 +10,10 @@ namespace DunGen
         public GameObjectChance()
         {
         }
+
+        public GameObjectChance(GameObject value)
+        {
+            Value = value;
+        }
     }
 }

@@ -22,6 +22,12 @@ namespace DunGen.Graph
             public GlobalPropSettings()
             {
             }
+
+            public GlobalPropSettings(int id, IntRange count)
+            {
+                ID = id;
+                Count = count;
+            }
         }
     }
 }

@@ -45,6 +45,12 @@ namespace UnityEngine.SceneManagement
         public static int sceneCount => Names.Keys.Count(k => k > 0);
         public static Scene GetActiveScene() => new Scene(ActiveHandle);
         public static Scene GetSceneAt(int index) => new Scene(Names.Keys.Where(k => k > 0).OrderBy(k => k).ElementAt(index));
+        public static bool SetActiveScene(Scene scene)
+        {
+            if (!scene.IsValid()) return false;
+            ActiveHandle = scene.handle;
+            return true;
+        }
 
         // Loads an empty scene of that name (the stand-in has no scene files); Single unloads the
         // others first, destroying their objects.

@@ -98,6 +98,11 @@ namespace UnityEngine
             bounds = b;
         }
 
+        public void UploadMeshData(bool markNoLongerReadable)
+        {
+            if (markNoLongerReadable) _readable = false;
+        }
+
         // GPU layout: one stream (0) holding the positions, three 32-bit floats per vertex.
         public int GetVertexAttributeStream(VertexAttribute attr) => attr == VertexAttribute.Position && _vertices.Length > 0 ? 0 : -1;
         public VertexAttributeFormat GetVertexAttributeFormat(VertexAttribute attr) => VertexAttributeFormat.Float32;

@@ -22,6 +22,8 @@ namespace UnityEngine
         public MainModule main => new MainModule(this);
         public SubEmittersModule subEmitters => new SubEmittersModule(this);
 
+        public bool isPlaying => _playing;
+
         public void Play() => Play(true);
         public void Play(bool withChildren)
         {

@@ -179,6 +179,7 @@ namespace UnityEngine
 
     public partial class Terrain : Behaviour
     {
+        public TerrainData terrainData { get; set; }
         public bool drawHeightmap { get; set; } = true;
         public float treeDistance { get; set; } = 5000f;
         public uint renderingLayerMask { get; set; } = 1;
