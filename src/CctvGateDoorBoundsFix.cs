@@ -19,8 +19,8 @@ namespace PeldaRex
         internal static bool Apply(Harmony h)
         {
             Type spawner = TypeIndex.Find("Y4NGZCompany.Facility.Lockdown.LockdownGateSpawner");
-            MethodInfo measure = spawner == null ? null : AccessTools.Method(spawner, "MeasureDoorway", new[] { typeof(Transform) });
-            if (measure == null || measure.ReturnType != typeof(Bounds))
+            MethodInfo measure = spawner == null ? null : AccessTools.Method(spawner, "MeasureDoorway");
+            if (measure == null)
             {
                 return false;
             }
@@ -32,16 +32,12 @@ namespace PeldaRex
         {
             try
             {
-                if (__0 == null)
-                {
-                    return;
-                }
                 Bounds seen = default(Bounds);
                 bool any = false;
                 // false: renderers on inactive objects are left out.
                 foreach (Renderer r in __0.GetComponentsInChildren<Renderer>(false))
                 {
-                    if (r == null || !r.enabled || r.shadowCastingMode == ShadowCastingMode.ShadowsOnly)
+                    if (!r.enabled || r.shadowCastingMode == ShadowCastingMode.ShadowsOnly)
                     {
                         continue;
                     }

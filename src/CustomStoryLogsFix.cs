@@ -14,17 +14,16 @@ namespace PeldaRex
     internal static class CustomStoryLogsFix
     {
         private static readonly HashSet<int> Told = new HashSet<int>();
-        private static FieldInfo _logs;     // static IDictionary (int -> log data)
-        private static FieldInfo _unlocked; // static IList of int
+        private static FieldInfo _logs;     // CustomStoryLogs.logs (static, int -> log)
+        private static FieldInfo _unlocked; // CustomStoryLogs.unlockedLogs (static, ids)
 
         internal static bool Apply(Harmony h)
         {
             Type mod = TypeIndex.Find("CustomStoryLogs.CustomStoryLogs");
-            MethodInfo unlock = mod == null ? null : AccessTools.Method(mod, "UnlockStoryLogOnServer", new[] { typeof(int) });
+            MethodInfo unlock = mod == null ? null : AccessTools.Method(mod, "UnlockStoryLogOnServer");
             _logs = mod == null ? null : AccessTools.Field(mod, "logs");
             _unlocked = mod == null ? null : AccessTools.Field(mod, "unlockedLogs");
-            if (unlock == null || _logs == null || !_logs.IsStatic || !typeof(IDictionary).IsAssignableFrom(_logs.FieldType)
-                || _unlocked == null || !_unlocked.IsStatic || !typeof(IList).IsAssignableFrom(_unlocked.FieldType))
+            if (unlock == null || _logs == null || _unlocked == null)
             {
                 return false;
             }
@@ -41,8 +40,7 @@ namespace PeldaRex
                 {
                     return true;
                 }
-                IDictionary logs = _logs.GetValue(null) as IDictionary;
-                if (logs != null && !logs.Contains(__0))
+                if (!((IDictionary)_logs.GetValue(null)).Contains(__0))
                 {
                     if (Told.Add(__0))
                     {
@@ -50,9 +48,8 @@ namespace PeldaRex
                     }
                     return false;
                 }
-                IList unlocked = _unlocked.GetValue(null) as IList;
                 // Already unlocked by another player's report: not added a second time.
-                return unlocked == null || !unlocked.Contains(__0);
+                return !((IList)_unlocked.GetValue(null)).Contains(__0);
             }
             catch (Exception e)
             {

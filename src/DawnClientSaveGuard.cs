@@ -25,9 +25,9 @@ namespace PeldaRex
         internal static bool Apply(Harmony h)
         {
             Type pdc = TypeIndex.Find("Dawn.PersistentDataContainer");
-            MethodInfo save = pdc == null ? null : AccessTools.Method(pdc, "SaveAsync", Type.EmptyTypes);
+            MethodInfo save = pdc == null ? null : AccessTools.Method(pdc, "SaveAsync");
             _path = pdc == null ? null : AccessTools.Field(pdc, "_filePath");
-            if (save == null || save.ReturnType != typeof(Task) || _path == null || _path.FieldType != typeof(string))
+            if (save == null || _path == null)
             {
                 return false;
             }
@@ -51,11 +51,11 @@ namespace PeldaRex
         {
             try
             {
-                if (__instance == null || !IsJoinedClient)
+                if (!IsJoinedClient)
                 {
                     return true;
                 }
-                string file = Path.GetFileName(_path.GetValue(__instance) as string ?? "");
+                string file = Path.GetFileName((string)_path.GetValue(__instance));
                 if (!DawnSaveFile.IsMatch(file))
                 {
                     return true;

@@ -15,7 +15,7 @@ namespace PeldaRex
     {
         private static PropertyInfo _isSceneObject;
         // Each hidden object with its previous IsSceneObject value.
-        private static readonly List<KeyValuePair<NetworkObject, object>> Hidden = new List<KeyValuePair<NetworkObject, object>>();
+        private static readonly List<KeyValuePair<NetworkObject, bool?>> Hidden = new List<KeyValuePair<NetworkObject, bool?>>();
         private static bool _logged;
 
         internal static bool Apply(Harmony h)
@@ -23,7 +23,7 @@ namespace PeldaRex
             Type handler = TypeIndex.Find("Dawn.Internal.ItemSaveDataHandler");
             MethodInfo save = handler != null ? AccessTools.Method(handler, "SaveAllItems") : null;
             _isSceneObject = AccessTools.Property(typeof(NetworkObject), "IsSceneObject");
-            if (save == null || _isSceneObject == null || !_isSceneObject.CanWrite)
+            if (save == null || _isSceneObject == null)
             {
                 return false;
             }
@@ -62,11 +62,11 @@ namespace PeldaRex
                     if (g == null || g.itemProperties == null || !items.Contains(g.itemProperties) || g.NetworkObject == null) continue;
                     // IsSceneObject is nullable; an object already counted as a scene object is
                     // skipped by DawnLib without help.
-                    object before = _isSceneObject.GetValue(g.NetworkObject, null);
-                    if (before is bool b && b) continue;
+                    bool? before = g.NetworkObject.IsSceneObject;
+                    if (before == true) continue;
                     // Recorded before the change, so the finalizer can write it back even if
                     // SetValue throws.
-                    Hidden.Add(new KeyValuePair<NetworkObject, object>(g.NetworkObject, before));
+                    Hidden.Add(new KeyValuePair<NetworkObject, bool?>(g.NetworkObject, before));
                     _isSceneObject.SetValue(g.NetworkObject, true, null);
                 }
                 if (Hidden.Count > 0 && !_logged)
@@ -84,7 +84,7 @@ namespace PeldaRex
         // Runs whether or not the save throws; the exception goes on unchanged.
         private static Exception GiveBack(Exception __exception)
         {
-            foreach (KeyValuePair<NetworkObject, object> h in Hidden)
+            foreach (KeyValuePair<NetworkObject, bool?> h in Hidden)
             {
                 try { if (h.Key != null) _isSceneObject.SetValue(h.Key, h.Value, null); } catch { }
             }

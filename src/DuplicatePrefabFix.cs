@@ -21,7 +21,7 @@ namespace PeldaRex
             _hash = AccessTools.Field(typeof(NetworkObject), "GlobalObjectIdHash");
             MethodInfo add = AccessTools.Method(typeof(NetworkPrefabs), "Add", new[] { typeof(NetworkPrefab) });
             MethodInfo direct = AccessTools.Method(typeof(NetworkManager), "AddNetworkPrefab", new[] { typeof(GameObject) });
-            if (_hash == null || _hash.FieldType != typeof(uint) || add == null)
+            if (_hash == null || add == null)
             {
                 return false;
             }
@@ -42,7 +42,7 @@ namespace PeldaRex
 
         private static void BeforeAddDirect(NetworkManager __instance, GameObject __0)
         {
-            if (__instance != null && __instance.NetworkConfig != null)
+            if (__instance.NetworkConfig != null)
             {
                 Rehash(__instance.NetworkConfig.Prefabs, __0);
             }

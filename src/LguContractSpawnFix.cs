@@ -34,7 +34,7 @@ namespace PeldaRex
             _currentType = AccessTools.Field(manager, "contractType");
             _currentLevel = AccessTools.Field(manager, "contractLevel");
             MethodInfo spawn = AccessTools.Method(typeof(NetworkObject), "Spawn", new[] { typeof(bool) });
-            if (_objectType == null || _instance == null || !_instance.IsStatic || _currentType == null || _currentLevel == null || spawn == null)
+            if (_objectType == null || _instance == null || _currentType == null || _currentLevel == null || spawn == null)
             {
                 return false;
             }
@@ -47,7 +47,7 @@ namespace PeldaRex
         {
             try
             {
-                if (__instance == null || !Plugin.IsHost)
+                if (!Plugin.IsHost)
                 {
                     return true;
                 }
@@ -57,9 +57,9 @@ namespace PeldaRex
                     return true;
                 }
                 object manager = _instance.GetValue(null);
-                string wanted = manager != null ? _currentType.GetValue(manager) as string : null;
-                string level = manager != null ? _currentLevel.GetValue(manager) as string : null;
-                string kind = _objectType.GetValue(contract) as string;
+                string wanted = manager != null ? (string)_currentType.GetValue(manager) : null;
+                string level = manager != null ? (string)_currentLevel.GetValue(manager) : null;
+                string kind = (string)_objectType.GetValue(contract);
                 StartOfRound sor = StartOfRound.Instance;
                 string here = sor != null && sor.currentLevel != null ? sor.currentLevel.PlanetName : null;
                 // Same test as the object's own: the contract in progress is of this kind and on

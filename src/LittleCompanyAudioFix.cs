@@ -33,9 +33,8 @@ namespace PeldaRex
         {
             try
             {
-                List<AudioMixerGroup> groups = _groups.GetValue(null) as List<AudioMixerGroup>;
                 // Unity's == treats a destroyed group as null.
-                int removed = groups != null ? groups.RemoveAll(g => g == null) : 0;
+                int removed = ((List<AudioMixerGroup>)_groups.GetValue(null)).RemoveAll(g => g == null);
                 if (removed > 0 && ++_logged <= 3)
                 {
                     Plugin.Log.LogInfo("LittleCompany : " + removed + " groupe(s) audio détruit(s) avec leur bundle retiré(s) de sa liste (voix des joueurs sans erreur en boucle)" + (_logged == 3 ? " ; message affiché 3 fois au plus." : "."));

@@ -53,7 +53,7 @@ namespace PeldaRex
 
         private static void SourceWarning(ManualLogSource source, object data)
         {
-            if (data != null && (data.ToString() ?? "").IndexOf(Marker, StringComparison.Ordinal) >= 0) _count++;
+            if (data != null && data.ToString().IndexOf(Marker, StringComparison.Ordinal) >= 0) _count++;
             else source.LogWarning(data);
         }
 

@@ -52,9 +52,7 @@ namespace PeldaRex
                     if (t == null) continue;
                     foreach (UnityEngine.Object o in Resources.FindObjectsOfTypeAll(t))
                     {
-                        Component c = o as Component;
-                        if (c == null) continue;
-                        GameObject prefab = c.transform.root.gameObject;
+                        GameObject prefab = ((Component)o).transform.root.gameObject;
                         // Objects in a loaded scene are instances, not prefabs.
                         if (prefab.scene.IsValid() || prefab.GetComponent<NetworkObject>() == null) continue;
                         if (!known.Add(prefab)) continue;

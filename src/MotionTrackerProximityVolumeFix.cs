@@ -46,7 +46,7 @@ namespace PeldaRex
             int count = 0;
             for (int i = 0; i < list.Count; i++)
             {
-                if (play != null && list[i].Calls(play))
+                if (list[i].Calls(play))
                 {
                     // (source, clip, volume) stay on the stack and nothing is pushed back, as before.
                     list[i] = new CodeInstruction(OpCodes.Call, scaled) { labels = list[i].labels, blocks = list[i].blocks };
@@ -66,8 +66,8 @@ namespace PeldaRex
             float vol = volume;
             try
             {
-                float minP = Convert.ToSingle(_minPitch.GetValue(null));
-                float maxP = Convert.ToSingle(_maxPitch.GetValue(null));
+                float minP = (float)_minPitch.GetValue(null);
+                float maxP = (float)_maxPitch.GetValue(null);
                 // Closeness (0 far, 1 close) read back from the pitch the mod has just set. Without
                 // a pitch span the volume stays the mod's.
                 float near = maxP > minP ? Mathf.InverseLerp(minP, maxP, source.pitch) : 0f;

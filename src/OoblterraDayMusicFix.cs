@@ -35,7 +35,7 @@ namespace PeldaRex
         {
             try
             {
-                AudioClip[] list = __0 != null ? __0.daytimeMusicClips : null;
+                AudioClip[] list = __0.daytimeMusicClips;
                 if ((bool)_isOn.Invoke(null, null))
                 {
                     // Copy of the game's list, taken before Ooblterra empties it.
@@ -45,7 +45,7 @@ namespace PeldaRex
                     }
                     return true;
                 }
-                if ((list == null || list.Length == 0) && _saved != null && __0 != null)
+                if ((list == null || list.Length == 0) && _saved != null)
                 {
                     __0.daytimeMusicClips = (AudioClip[])_saved.Clone();
                 }

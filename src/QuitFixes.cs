@@ -154,26 +154,14 @@ namespace PeldaRex
                 return false;
             }
             int wrapped = 0;
-            foreach (string name in new[] { "Disconnect", "StartDisconnect" })
+            Patches info = Harmony.GetPatchInfo(AccessTools.Method(typeof(GameNetworkManager), nameof(GameNetworkManager.Disconnect)));
+            if (info != null)
             {
-                MethodInfo game = AccessTools.Method(typeof(GameNetworkManager), name);
-                Patches info = game != null ? Harmony.GetPatchInfo(game) : null;
-                if (info == null) continue;
-                var theirs = new List<Patch>();
-                theirs.AddRange(info.Prefixes);
-                theirs.AddRange(info.Postfixes);
-                foreach (Patch p in theirs)
+                // YPlay's prefix on the game's Disconnect.
+                foreach (Patch p in info.Prefixes)
                 {
-                    MethodInfo m = p.PatchMethod;
-                    string ns = m != null && m.DeclaringType != null ? m.DeclaringType.Namespace ?? "" : "";
-                    if (!ns.StartsWith("YPlay", StringComparison.Ordinal)) continue;
-                    // A bool prefix must still say "run the original" after its error; other
-                    // return types (pass-through postfixes) are left alone.
-                    if (m.ReturnType == typeof(bool))
-                        h.Patch(m, finalizer: new HarmonyMethod(typeof(QuitFixes), nameof(YPlayBoolFinalizer)));
-                    else if (m.ReturnType == typeof(void))
-                        h.Patch(m, finalizer: new HarmonyMethod(typeof(QuitFixes), nameof(YPlayVoidFinalizer)));
-                    else continue;
+                    if (!(p.PatchMethod.DeclaringType.Namespace ?? "").StartsWith("YPlay", StringComparison.Ordinal)) continue;
+                    h.Patch(p.PatchMethod, finalizer: new HarmonyMethod(typeof(QuitFixes), nameof(YPlayFinalizer)));
                     wrapped++;
                 }
             }
@@ -181,30 +169,16 @@ namespace PeldaRex
             return wrapped > 0;
         }
 
-        private static Exception YPlayVoidFinalizer(Exception __exception)
-        {
-            return YPlaySwallow(__exception);
-        }
-
-        private static Exception YPlayBoolFinalizer(Exception __exception, ref bool __result)
-        {
-            if (__exception != null)
-            {
-                __result = true;
-            }
-            return YPlaySwallow(__exception);
-        }
-
         // The error is logged (a few times at most) and dropped, so the game's disconnect goes on.
-        private static Exception YPlaySwallow(Exception e)
+        private static Exception YPlayFinalizer(Exception __exception)
         {
-            if (e == null)
+            if (__exception == null)
             {
                 return null;
             }
             if (++_yplayErrors <= MaxYPlayLogged)
             {
-                Plugin.Log.LogInfo("YPlay Boombox : erreur à la déconnexion ignorée (" + e.GetType().Name + " : " + e.Message + "), la déconnexion du jeu continue" + (_yplayErrors == MaxYPlayLogged ? " ; message affiché " + MaxYPlayLogged + " fois au plus." : "."));
+                Plugin.Log.LogInfo("YPlay Boombox : erreur à la déconnexion ignorée (" + __exception.GetType().Name + " : " + __exception.Message + "), la déconnexion du jeu continue" + (_yplayErrors == MaxYPlayLogged ? " ; message affiché " + MaxYPlayLogged + " fois au plus." : "."));
             }
             return null;
         }

@@ -80,7 +80,7 @@ namespace PeldaRex
         {
             foreach (Renderer r in g.GetComponentsInChildren<Renderer>(true))
             {
-                if (r != null && r.shadowCastingMode != ShadowCastingMode.Off && !Saved.ContainsKey(r))
+                if (r.shadowCastingMode != ShadowCastingMode.Off && !Saved.ContainsKey(r))
                 {
                     Saved[r] = r.shadowCastingMode;
                     r.shadowCastingMode = ShadowCastingMode.Off;
@@ -92,13 +92,13 @@ namespace PeldaRex
         {
             try
             {
-                if (__instance == null || Saved.Count == 0)
+                if (Saved.Count == 0)
                 {
                     return;
                 }
                 foreach (Renderer r in __instance.GetComponentsInChildren<Renderer>(true))
                 {
-                    if (r != null && Saved.TryGetValue(r, out ShadowCastingMode mode))
+                    if (Saved.TryGetValue(r, out ShadowCastingMode mode))
                     {
                         r.shadowCastingMode = mode;
                         Saved.Remove(r);

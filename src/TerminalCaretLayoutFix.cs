@@ -28,7 +28,7 @@ namespace PeldaRex
         {
             try
             {
-                TMP_InputField screenText = __instance != null ? __instance.screenText : null;
+                TMP_InputField screenText = __instance.screenText;
                 if (screenText == null)
                 {
                     return;

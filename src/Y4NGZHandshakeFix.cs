@@ -39,7 +39,7 @@ namespace PeldaRex
             int count = 0;
             for (int i = 0; i < list.Count; i++)
             {
-                if (list[i].opcode == OpCodes.Ldc_R4 && list[i].operand is float f && f == ModDelay)
+                if (list[i].opcode == OpCodes.Ldc_R4 && (float)list[i].operand == ModDelay)
                 {
                     // Same stack effect (pushes one float); labels and blocks stay on the slot.
                     list[i] = new CodeInstruction(OpCodes.Call, timeout) { labels = list[i].labels, blocks = list[i].blocks };

@@ -19,8 +19,8 @@ namespace PeldaRex
         internal static bool Apply(Harmony h)
         {
             Type catalog = TypeIndex.Find("Y4NGZCompany.Facility.Interior.Placement.PlacementPackCatalog");
-            MethodInfo find = catalog == null ? null : AccessTools.Method(catalog, "FindPackFiles", Type.EmptyTypes);
-            if (find == null || find.ReturnType != typeof(string[]))
+            MethodInfo find = catalog == null ? null : AccessTools.Method(catalog, "FindPackFiles");
+            if (find == null)
             {
                 return false;
             }
@@ -53,8 +53,8 @@ namespace PeldaRex
             {
                 return;
             }
-            // A null answer is not kept, so the next call searches again. An empty list is kept.
-            _files = __result != null ? (string[])__result.Clone() : null;
+            // An empty list is kept too.
+            _files = (string[])__result.Clone();
             _at = Time.realtimeSinceStartup;
         }
     }
