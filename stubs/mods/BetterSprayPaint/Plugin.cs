@@ -8,7 +8,7 @@ using Unity.Netcode;
 
 namespace BetterSprayPaint
 {
-    [BepInPlugin("taffyko.BetterSprayPaint", "BetterSprayPaint", "1.0.0")]
+    [BepInPlugin("BetterSprayPaint", "BetterSprayPaint", "1.0.0")]
     public partial class Plugin : BaseUnityPlugin
     {
         public static ConfigEntry<float> MaxSizeSetting;

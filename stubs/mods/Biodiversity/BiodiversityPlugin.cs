@@ -4,7 +4,7 @@ using BepInEx;
 
 namespace Biodiversity
 {
-    [BepInPlugin("com.github.biodiversitylc.Biodiversity", "Biodiversity", "0.2.0")]
+    [BepInPlugin("Biodiversity", "Biodiversity", "0.2.0")]
     public partial class BiodiversityPlugin : BaseUnityPlugin
     {
     }

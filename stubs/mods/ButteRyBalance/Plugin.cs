@@ -8,12 +8,12 @@ using HarmonyLib;
 
 namespace ButteRyBalance
 {
-    [BepInPlugin("butterystancakes.lethalcompany.butterybalance", "ButteRyBalance", "1.2.0")]
+    [BepInPlugin("ButteRyBalance", "ButteRyBalance", "1.2.0")]
     public partial class Plugin : BaseUnityPlugin
     {
         private void Awake()
         {
-            var harmony = new Harmony("butterystancakes.lethalcompany.butterybalance");
+            var harmony = new Harmony("ButteRyBalance");
             harmony.Patch(AccessTools.Method(typeof(RoundManager), nameof(RoundManager.SpawnScrapInLevel)),
                 transpiler: new HarmonyMethod(typeof(RoundManagerPatches), nameof(RoundManagerPatches.RoundManager_Trans_SpawnScrapInLevel)));
             harmony.Patch(AccessTools.Method(typeof(VehicleController), nameof(VehicleController.AddTurboBoost)),

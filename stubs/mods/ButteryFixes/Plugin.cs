@@ -4,7 +4,7 @@ using BepInEx;
 
 namespace ButteryFixes
 {
-    [BepInPlugin("butterystancakes.lethalcompany.butteryfixes", "Buttery Fixes", "1.0.0")]
+    [BepInPlugin("ButteryFixes", "Buttery Fixes", "1.0.0")]
     public class Plugin : BaseUnityPlugin
     {
     }

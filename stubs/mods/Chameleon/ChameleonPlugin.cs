@@ -3,7 +3,7 @@ using BepInEx;
 
 namespace Chameleon
 {
-    [BepInPlugin("butterystancakes.lethalcompany.chameleon", "Chameleon", "1.0.0")]
+    [BepInPlugin("Chameleon", "Chameleon", "1.0.0")]
     public partial class ChameleonPlugin : BaseUnityPlugin
     {
     }

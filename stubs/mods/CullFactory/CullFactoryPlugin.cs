@@ -3,7 +3,7 @@ using BepInEx;
 
 namespace CullFactory
 {
-    [BepInPlugin("com.fumiko.CullFactory", "CullFactory", "1.5.0")]
+    [BepInPlugin("CullFactory", "CullFactory", "1.5.0")]
     public partial class CullFactoryPlugin : BaseUnityPlugin
     {
     }

@@ -115,7 +115,7 @@ namespace Dawn.Internal
     // that registered the object through LethalLib, as a key namespace.
     public static partial class LethalLibCompat
     {
-        public static bool Enabled => Chainloader.PluginInfos.ContainsKey("evaisa.lethallib");
+        public static bool Enabled => Chainloader.PluginInfos.ContainsKey("LethalLib");
 
         public static bool TryGetItemFromLethalLib(Item item, out string modName)
         {

@@ -6,12 +6,12 @@ using HarmonyLib;
 
 namespace EnemySoundFixes
 {
-    [BepInPlugin("butterystancakes.lethalcompany.enemysoundfixes", "Enemy Sound Fixes", "1.7.0")]
+    [BepInPlugin("EnemySoundFixes", "Enemy Sound Fixes", "1.7.0")]
     public partial class Plugin : BaseUnityPlugin
     {
         private void Awake()
         {
-            var harmony = new Harmony("butterystancakes.lethalcompany.enemysoundfixes");
+            var harmony = new Harmony("EnemySoundFixes");
             harmony.Patch(AccessTools.Method(typeof(FlowerSnakeEnemy), nameof(FlowerSnakeEnemy.MakeChuckleClientRpc)),
                 transpiler: new HarmonyMethod(typeof(TulipSnakePatches), nameof(TulipSnakePatches.FlowerSnakeEnemy_Trans_MakeChuckleClientRpc)));
         }

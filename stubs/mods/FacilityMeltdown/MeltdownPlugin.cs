@@ -3,7 +3,7 @@ using BepInEx;
 
 namespace FacilityMeltdown
 {
-    [BepInPlugin("me.loaforc.facilitymeltdown", "FacilityMeltdown", "2.7.0")]
+    [BepInPlugin("FacilityMeltdown", "FacilityMeltdown", "2.7.0")]
     public partial class MeltdownPlugin : BaseUnityPlugin
     {
     }

@@ -14,7 +14,7 @@ using HarmonyLib;
 
 namespace FairAI
 {
-    [BepInPlugin("GoldenKitten.FairAI", "FairAI", "1.5.2")]
+    [BepInPlugin("FairAI", "FairAI", "1.5.2")]
     public partial class Plugin : BaseUnityPlugin
     {
         public static Plugin Instance;
@@ -31,7 +31,7 @@ namespace FairAI
             rubberBootsType = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "MoreShipUpgrades.LGU")
                 ?.GetType("MoreShipUpgrades.UpgradeComponents.TierUpgrades.Player.RubberBoots");
             if (rubberBootsType == null) Logger.LogWarning("MoreShipUpgrades assembly not found");
-            var harmony = new Harmony("GoldenKitten.FairAI");
+            var harmony = new Harmony("FairAI");
             harmony.Patch(AccessTools.Method(typeof(QuicksandTrigger), "OnTriggerEnter"),
                 prefix: new HarmonyMethod(typeof(QuickSandPatch), nameof(QuickSandPatch.OnTriggerEnterPrefix)));
             harmony.Patch(AccessTools.Method(typeof(QuicksandTrigger), "OnExit"),

@@ -3,7 +3,7 @@ using BepInEx;
 
 namespace HeavyItemSCPs
 {
-    [BepInPlugin("ProjectSCP.HeavyItemSCPs", "HeavyItemSCPs", "1.0.0")]
+    [BepInPlugin("HeavyItemSCPs", "HeavyItemSCPs", "1.0.0")]
     public partial class Plugin : BaseUnityPlugin
     {
     }

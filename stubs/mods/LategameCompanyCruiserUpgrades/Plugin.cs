@@ -6,7 +6,7 @@ namespace LategameCompanyCruiserUpgrades
 {
     [BepInPlugin("LategameCompanyCruiserUpgrades", "Lategame Company Cruiser Upgrades", "1.3.0")]
     [BepInDependency("LategameUpgrades")]
-    [BepInDependency("butterystancakes.lethalcompany.butterybalance", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("ButteRyBalance", BepInDependency.DependencyFlags.SoftDependency)]
     public partial class Plugin : BaseUnityPlugin
     {
     }

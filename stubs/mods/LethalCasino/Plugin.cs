@@ -4,7 +4,7 @@ using BepInEx;
 
 namespace LethalCasino
 {
-    [BepInPlugin("mrgrm7.LethalCasino", "LethalCasino", "1.1.2")]
+    [BepInPlugin("LethalCasino", "LethalCasino", "1.1.2")]
     public partial class Plugin : BaseUnityPlugin
     {
     }

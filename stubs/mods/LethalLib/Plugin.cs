@@ -4,7 +4,7 @@ using BepInEx;
 
 namespace LethalLib
 {
-    [BepInPlugin("evaisa.lethallib", "LethalLib", "1.0.0")]
+    [BepInPlugin("LethalLib", "LethalLib", "1.0.0")]
     public class Plugin : BaseUnityPlugin
     {
     }

@@ -4,7 +4,7 @@ using BepInEx;
 
 namespace LethalThings
 {
-    [BepInPlugin("evaisa.lethalthings", "LethalThings", "0.10.7")]
+    [BepInPlugin("LethalThings", "LethalThings", "0.10.7")]
     public class Plugin : BaseUnityPlugin
     {
     }

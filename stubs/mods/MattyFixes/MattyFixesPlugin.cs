@@ -3,7 +3,7 @@ using BepInEx;
 
 namespace MattyFixes
 {
-    [BepInPlugin("mattymatty.MattyFixes", "Matty's Fixes", "1.1.0")]
+    [BepInPlugin("MattyFixes", "Matty's Fixes", "1.1.0")]
     public partial class MattyFixesPlugin : BaseUnityPlugin
     {
     }

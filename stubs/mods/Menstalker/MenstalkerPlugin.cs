@@ -4,7 +4,7 @@ using BepInEx;
 
 namespace Menstalker_ybdkSKB
 {
-    [BepInPlugin("ybdkSKB.Menstalker", "Menstalker", "1.0.0")]
+    [BepInPlugin("Menstalker", "Menstalker", "1.0.0")]
     public class Plugin : BaseUnityPlugin
     {
     }

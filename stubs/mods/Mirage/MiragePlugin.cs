@@ -3,7 +3,7 @@ using BepInEx;
 
 namespace Mirage
 {
-    [BepInPlugin("qwbarch.Mirage", "Mirage", "1.0.0")]
+    [BepInPlugin("Mirage", "Mirage", "1.0.0")]
     public partial class MiragePlugin : BaseUnityPlugin
     {
     }

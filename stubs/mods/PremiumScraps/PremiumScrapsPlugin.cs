@@ -3,7 +3,7 @@ using BepInEx;
 
 namespace PremiumScraps
 {
-    [BepInPlugin("zigzag.premiumscraps", "PremiumScraps", "1.0.0")]
+    [BepInPlugin("PremiumScraps", "PremiumScraps", "1.0.0")]
     public partial class PremiumScrapsPlugin : BaseUnityPlugin
     {
     }

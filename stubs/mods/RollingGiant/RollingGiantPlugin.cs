@@ -4,7 +4,7 @@ using BepInEx;
 
 namespace RollingGiant
 {
-    [BepInPlugin("nomnomab.rollinggiant", "Rolling Giant", "2.6.1")]
+    [BepInPlugin("RollingGiant", "Rolling Giant", "2.6.1")]
     public class Plugin : BaseUnityPlugin
     {
     }

@@ -3,7 +3,7 @@ using BepInEx;
 
 namespace RuntimeIcons
 {
-    [BepInPlugin("com.github.lethalcompanymodding.runtimeicons", "RuntimeIcons", "1.0.0")]
+    [BepInPlugin("RuntimeIcons", "RuntimeIcons", "1.0.0")]
     public partial class RuntimeIconsPlugin : BaseUnityPlugin
     {
     }

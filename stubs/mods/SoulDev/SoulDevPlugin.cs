@@ -7,8 +7,8 @@ using UnityEngine;
 
 namespace SoulDev
 {
-    [BepInPlugin("SoulDev.CaveDwellersSoulDevourer", "CaveDwellersSoulDevourer", "6.3.2")]
-    [BepInDependency("evaisa.lethallib")]
+    [BepInPlugin("SoulDev", "CaveDwellersSoulDevourer", "6.3.2")]
+    [BepInDependency("LethalLib")]
     public class Plugin : BaseUnityPlugin
     {
         public static EnemyType SoulDevourerType;

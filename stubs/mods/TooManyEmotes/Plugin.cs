@@ -4,7 +4,7 @@ using BepInEx;
 
 namespace TooManyEmotes
 {
-    [BepInPlugin("FlipMods.TooManyEmotes", "TooManyEmotes", "2.3.0")]
+    [BepInPlugin("TooManyEmotes", "TooManyEmotes", "2.3.0")]
     public partial class Plugin : BaseUnityPlugin
     {
     }

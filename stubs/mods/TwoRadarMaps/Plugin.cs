@@ -7,12 +7,12 @@ using HarmonyLib;
 
 namespace TwoRadarMaps
 {
-    [BepInPlugin("Zaggy1024.TwoRadarMaps", "TwoRadarMaps", "1.0.0")]
+    [BepInPlugin("TwoRadarMaps", "TwoRadarMaps", "1.0.0")]
     public class Plugin : BaseUnityPlugin
     {
         private void Awake()
         {
-            new Harmony("Zaggy1024.TwoRadarMaps").Patch(AccessTools.Method(typeof(Terminal), "Start"),
+            new Harmony("TwoRadarMaps").Patch(AccessTools.Method(typeof(Terminal), "Start"),
                 postfix: new HarmonyMethod(typeof(Plugin), nameof(AddTerminalRadar)));
         }
 

@@ -3,7 +3,7 @@ using BepInEx;
 
 namespace UniversalRadar
 {
-    [BepInPlugin("Zaggy1024.UniversalRadar", "UniversalRadar", "1.0.0")]
+    [BepInPlugin("UniversalRadar", "UniversalRadar", "1.0.0")]
     public partial class UniversalRadarPlugin : BaseUnityPlugin
     {
     }

@@ -3,7 +3,7 @@ using BepInEx;
 
 namespace UsualScrap
 {
-    [BepInPlugin("Emil.UsualScrap", "UsualScrap", "1.0.0")]
+    [BepInPlugin("UsualScrap", "UsualScrap", "1.0.0")]
     public partial class UsualScrapPlugin : BaseUnityPlugin
     {
     }

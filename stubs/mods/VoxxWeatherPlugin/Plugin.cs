@@ -4,7 +4,7 @@ using BepInEx;
 
 namespace VoxxWeatherPlugin
 {
-    [BepInPlugin("voxx.LethalElementsPlugin", "LethalElements", "1.0.0")]
+    [BepInPlugin("VoxxWeatherPlugin", "LethalElements", "1.0.0")]
     public class Plugin : BaseUnityPlugin
     {
     }

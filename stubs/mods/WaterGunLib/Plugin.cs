@@ -4,7 +4,7 @@ using BepInEx;
 
 namespace WaterGunLib
 {
-    [BepInPlugin("WaterGun.WaterGunLib", "WaterGunLib", "1.0.0")]
+    [BepInPlugin("WaterGunLib", "WaterGunLib", "1.0.0")]
     public class Plugin : BaseUnityPlugin
     {
     }

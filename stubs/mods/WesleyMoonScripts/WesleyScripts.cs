@@ -5,7 +5,7 @@ using BepInEx.Configuration;
 
 namespace WesleyMoonScripts
 {
-    [BepInPlugin("JacobG5.WesleyMoonScripts", "WesleyMoonScripts", "1.0.0")]
+    [BepInPlugin("WesleyMoonScripts", "WesleyMoonScripts", "1.0.0")]
     public partial class WesleyScripts : BaseUnityPlugin
     {
         internal static ConfigEntry<bool> moonLock;

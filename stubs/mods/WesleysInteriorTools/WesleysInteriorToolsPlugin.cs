@@ -3,7 +3,7 @@ using BepInEx;
 
 namespace WesleysInteriorTools
 {
-    [BepInPlugin("Wesley.WesleysInteriorTools", "WesleysInteriorTools", "1.0.0")]
+    [BepInPlugin("WesleysInteriorTools", "WesleysInteriorTools", "1.0.0")]
     public partial class WesleysInteriorToolsPlugin : BaseUnityPlugin
     {
     }

@@ -8,7 +8,7 @@ using Y4NGZCompany.Items.Flamethrower;
 
 namespace Y4NGZCompany
 {
-    [BepInPlugin("Y4NGZ.Y4NGZCompany", "Y4NGZCompany", "1.0.0")]
+    [BepInPlugin("Y4NGZCompany", "Y4NGZCompany", "1.0.0")]
     public class Y4NGZCompanyPlugin : BaseUnityPlugin
     {
         public static GameObject FlamethrowerPrefab;

@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace Y4NGZCreepyDoll
 {
-    [BepInPlugin("Y4NGZ.CreepyDoll", "Y4NGZ Creepy Doll", "1.0.0")]
+    [BepInPlugin("Y4NGZCreepyDoll", "Y4NGZ Creepy Doll", "1.0.0")]
     public partial class Plugin : BaseUnityPlugin
     {
         public static int AssignMaterial(Renderer renderer, Material material)

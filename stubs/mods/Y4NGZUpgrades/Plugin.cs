@@ -3,7 +3,7 @@ using BepInEx;
 
 namespace Y4NGZUpgrades
 {
-    [BepInPlugin("Y4NGZ.Y4NGZUpgrades", "Y4NGZUpgrades", "1.4.2")]
+    [BepInPlugin("Y4NGZUpgrades", "Y4NGZUpgrades", "1.4.2")]
     public partial class Y4NGZUpgradesPlugin : BaseUnityPlugin
     {
     }

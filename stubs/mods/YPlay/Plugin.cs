@@ -6,12 +6,12 @@ using YPlay.patches;
 
 namespace YPlay
 {
-    [BepInPlugin("YPlay.Boombox", "YPlay Boombox", "1.0.0")]
+    [BepInPlugin("YPlay", "YPlay Boombox", "1.0.0")]
     public class Plugin : BaseUnityPlugin
     {
         private void Awake()
         {
-            new Harmony("YPlay.Boombox").Patch(AccessTools.Method(typeof(GameNetworkManager), "Disconnect"),
+            new Harmony("YPlay").Patch(AccessTools.Method(typeof(GameNetworkManager), "Disconnect"),
                 prefix: new HarmonyMethod(typeof(GameNetworkManagerPatch), nameof(GameNetworkManagerPatch.DisconnectPrefix)));
         }
     }

@@ -7,12 +7,12 @@ using loaforcsSoundAPI.LethalCompany.Patches;
 namespace loaforcsSoundAPI
 {
     // The GUID sorts before PeldaRex's, so the mod is loaded when PeldaRex's immediate fixes run.
-    [BepInPlugin("LoafOrc.SoundAPI", "SoundAPI", "2.0.0")]
+    [BepInPlugin("LoaforcsSoundAPI", "SoundAPI", "2.0.0")]
     public partial class SoundAPIPlugin : BaseUnityPlugin
     {
         private void Awake()
         {
-            new Harmony("LoafOrc.SoundAPI").CreateClassProcessor(typeof(RoundManagerPatch)).Patch();
+            new Harmony("loaforcsSoundAPI").CreateClassProcessor(typeof(RoundManagerPatch)).Patch();
         }
     }
 }

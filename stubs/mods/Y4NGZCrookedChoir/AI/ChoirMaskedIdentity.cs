@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace Y4NGZCrookedChoir
 {
-    [BepInPlugin("Y4NGZ.CrookedChoir", "Y4NGZ Crooked Choir", "1.0.0")]
+    [BepInPlugin("Y4NGZCrookedChoir", "Y4NGZ Crooked Choir", "1.0.0")]
     public partial class CrookedChoirPlugin : BaseUnityPlugin
     {
     }

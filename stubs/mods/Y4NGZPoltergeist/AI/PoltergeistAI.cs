@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace Y4NGZPoltergeist
 {
-    [BepInPlugin("Y4NGZ.Poltergeist", "Y4NGZ Poltergeist", "1.0.0")]
+    [BepInPlugin("Y4NGZPoltergeist", "Y4NGZ Poltergeist", "1.0.0")]
     public partial class PoltergeistPlugin : BaseUnityPlugin
     {
     }
