@@ -8,7 +8,7 @@ namespace OpenBodyCams
     [BepInPlugin(GUID, "OpenBodyCams", "2.0.0")]
     public partial class OpenBodyCamsPlugin : BaseUnityPlugin
     {
-        public const string GUID = "Zaggy1024.OpenBodyCams";
+        public const string GUID = "OpenBodyCams";
     }
 
     public partial class BodyCamComponent : MonoBehaviour
