@@ -28,7 +28,6 @@ namespace Unity.Netcode
     {
         public SceneEventType SceneEventType;
         public string SceneName;
-        public Scene Scene;
         public ulong ClientId;
     }
 

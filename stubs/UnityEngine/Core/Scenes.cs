@@ -15,7 +15,6 @@ namespace UnityEngine.SceneManagement
         public int handle => _handle;
         // As in Unity, an unloaded scene keeps its name while sceneUnloaded runs.
         public string name => SceneManager.Names.TryGetValue(_handle, out string n) || SceneManager.Unloading.TryGetValue(_handle, out n) ? n : null;
-        public string path => name;
         public bool isLoaded => SceneManager.Names.ContainsKey(_handle);
         public bool IsValid() => _handle != 0 && SceneManager.Names.ContainsKey(_handle);
         public GameObject[] GetRootGameObjects()

@@ -135,8 +135,6 @@ namespace UnityEngine
 
     public sealed partial class Shader : Object
     {
-        private static readonly Dictionary<string, Shader> Known = new Dictionary<string, Shader>();
-
         private Shader() { }
     }
 
@@ -154,7 +152,6 @@ namespace UnityEngine
     public partial class Renderer : Component
     {
         private Material[] _materials = new Material[0];
-        private bool _instanced;
 
         public bool enabled { get; set; } = true;
         public bool forceRenderingOff { get; set; }

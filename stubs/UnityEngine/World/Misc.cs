@@ -122,8 +122,6 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        private int m_Mask;
-
         public static int NameToLayer(string layerName)
         {
             for (int i = 0; i < 32; i++)
