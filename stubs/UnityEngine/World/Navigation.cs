@@ -177,8 +177,6 @@ namespace UnityEngine.AI
     {
         // Placed on the nav mesh when enabled or warped.
         private bool _placed;
-        private bool _hasPath;
-        private Vector3 _destination;
 
         public int agentTypeID { get; set; }
         public int areaMask { get; set; } = NavMesh.AllAreas;
@@ -190,7 +188,6 @@ namespace UnityEngine.AI
 
         private void OnEnable()
         {
-            _hasPath = false;
             _placed = OnMeshAt(transform.position, out _);
             if (!_placed) Debug.LogWarning("Failed to create agent because it is not close enough to the NavMesh");
         }
@@ -198,7 +195,6 @@ namespace UnityEngine.AI
         private void OnDisable()
         {
             _placed = false;
-            _hasPath = false;
         }
 
         private bool Usable(string method)
@@ -212,11 +208,7 @@ namespace UnityEngine.AI
         {
             if (!Usable("SetDestination")) return false;
             var path = new NavMeshPath();
-            if (!NavMesh.Path(transform.position, target, areaMask, agentTypeID, path)) return false;
-            Vector3[] corners = path.m_Corners;
-            _destination = corners[corners.Length - 1];
-            _hasPath = true;
-            return true;
+            return NavMesh.Path(transform.position, target, areaMask, agentTypeID, path);
         }
 
         public bool CalculatePath(Vector3 targetPosition, NavMeshPath path)
@@ -231,7 +223,6 @@ namespace UnityEngine.AI
             if (!isActiveAndEnabled || !OnMeshAt(newPosition, out NavMeshHit hit)) return false;
             transform.position = hit.position;
             _placed = true;
-            _hasPath = false;
             return true;
         }
     }

@@ -17,8 +17,6 @@ namespace UnityEngine
 
     public struct RaycastHit
     {
-        internal Collider m_Collider;
-
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
@@ -270,7 +268,7 @@ namespace UnityEngine
                 found = true;
                 Vector3 normal = Vector3.zero;
                 if (axis >= 0) normal[axis] = dir[axis] > 0f ? -1f : 1f;
-                hitInfo = new RaycastHit { m_Collider = c, point = origin + dir * enter, normal = normal, distance = enter };
+                hitInfo = new RaycastHit { point = origin + dir * enter, normal = normal, distance = enter };
             }
             return found;
         }

@@ -216,15 +216,11 @@ namespace UnityEngine
     {
         private float m_Time;
         private float m_Value;
-        private float m_InTangent;
-        private float m_OutTangent;
 
         public Keyframe(float time, float value)
         {
             m_Time = time;
             m_Value = value;
-            m_InTangent = 0f;
-            m_OutTangent = 0f;
         }
 
         public float time { get => m_Time; set => m_Time = value; }
