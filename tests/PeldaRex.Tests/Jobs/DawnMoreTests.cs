@@ -21,10 +21,9 @@ namespace PeldaRex.Tests.Jobs
     // shop words), then LethalLevelLoader, LethalConstellations and Remnants: each fix seen at work
     // on what the mod does after the start.
     [Collection("game")]
-    public class DawnMoreTests
+    public class DawnMoreTests : CreatingTest
     {
         private readonly GameFixture _game;
-        private readonly List<Object> _created = new List<Object>();
         public DawnMoreTests(GameFixture game) { _game = game; }
 
         private GameObject New(string name)
@@ -43,17 +42,6 @@ namespace PeldaRex.Tests.Jobs
             return no;
         }
 
-        private void Cleanup(bool host)
-        {
-            foreach (Object o in _created) if (o != null) Object.DestroyImmediate(o);
-            _created.Clear();
-            if (host)
-            {
-                NetworkManager.Singleton.Shutdown();
-                EngineHost.Frame();
-            }
-        }
-
         [Fact]
         public void dawnspawn()
         {
@@ -70,7 +58,11 @@ namespace PeldaRex.Tests.Jobs
                 Assert.True(applied);
                 Assert.Contains("« Terminal de caméras dawnspawn » est rangé (inactif)", _game.Log);
             }
-            finally { Cleanup(true); }
+            finally
+            {
+                DestroyCreated();
+                GameFixture.EndSession();
+            }
         }
 
         [Fact]
@@ -93,7 +85,11 @@ namespace PeldaRex.Tests.Jobs
                 Assert.Contains("« Nounours dawnparent » suit le vaisseau comme les meubles du jeu de base", _game.Log);
                 SaveDataPatch.TrackedPlaceables.Remove(placeable);
             }
-            finally { Cleanup(true); }
+            finally
+            {
+                DestroyCreated();
+                GameFixture.EndSession();
+            }
         }
 
         [Fact]
@@ -126,7 +122,7 @@ namespace PeldaRex.Tests.Jobs
                 Assert.True(heart.activeSelf);
                 Assert.True(mimic._ambientAudioSource.isPlaying);
             }
-            finally { Cleanup(false); }
+            finally { DestroyCreated(); }
         }
 
         [Fact]
@@ -142,7 +138,7 @@ namespace PeldaRex.Tests.Jobs
                 Assert.DoesNotContain(decor, SaveDataPatch.TrackedPlaceables);
                 Assert.Contains("« PlacementCollider » (décor d'intérieur", _game.Log);
             }
-            finally { Cleanup(false); }
+            finally { DestroyCreated(); }
         }
 
         [Fact]
@@ -168,7 +164,7 @@ namespace PeldaRex.Tests.Jobs
                 EngineHost.Frames(2);
                 Assert.True(networker.leverUnlocked);
             }
-            finally { Cleanup(false); }
+            finally { DestroyCreated(); }
         }
             [Fact]
         public void dawnbundlestate()
@@ -196,7 +192,8 @@ namespace PeldaRex.Tests.Jobs
             finally
             {
                 gnm.localPlayerController = before;
-                Cleanup(true);
+                DestroyCreated();
+                GameFixture.EndSession();
             }
         }
 
@@ -247,7 +244,7 @@ namespace PeldaRex.Tests.Jobs
                 enemy.KillEnemy();
                 Assert.False(navigator.IsSearching);
             }
-            finally { Cleanup(false); }
+            finally { DestroyCreated(); }
         }
             private Item NewItem(string name)
         {
@@ -289,7 +286,7 @@ namespace PeldaRex.Tests.Jobs
                 LunarCentral.items.Clear();
                 LethalLib.Modules.Items.scrapItems.Clear();
                 LethalContent.Items = new Registry<DawnItemInfo>();
-                Cleanup(false);
+                DestroyCreated();
             }
         }
 
@@ -314,7 +311,7 @@ namespace PeldaRex.Tests.Jobs
                 Assert.Equal(new[] { "revolver", "y4revolver" }, words.Select(k => k.word));
                 Assert.Equal("Revolver", revolver.itemName);
             }
-            finally { Cleanup(false); }
+            finally { DestroyCreated(); }
         }
             [Fact]
         public void lllalreadyloaded()
@@ -340,7 +337,7 @@ namespace PeldaRex.Tests.Jobs
             finally
             {
                 held.Unload(true);
-                Cleanup(false);
+                DestroyCreated();
             }
         }
             [Fact]
@@ -373,7 +370,7 @@ namespace PeldaRex.Tests.Jobs
             finally
             {
                 foreach (var flow in flows) LethalLevelLoader.PatchedContent.ExtendedDungeonFlows.Remove(flow);
-                Cleanup(false);
+                DestroyCreated();
             }
         }
             [Fact]
@@ -419,7 +416,7 @@ namespace PeldaRex.Tests.Jobs
             finally
             {
                 File.Delete(path);
-                Cleanup(false);
+                DestroyCreated();
             }
         }
 
@@ -447,7 +444,7 @@ namespace PeldaRex.Tests.Jobs
                 Assert.Equal(spawner.itemsToSpawn, spawner.spawned.Count);
                 Assert.All(spawner.spawned, s => Assert.Equal(node.transform.position, s.transform.position));
             }
-            finally { Cleanup(false); }
+            finally { DestroyCreated(); }
         }
             [Fact]
         public void wesleycampagne()
@@ -483,7 +480,7 @@ namespace PeldaRex.Tests.Jobs
                 LethalLevelLoader.PatchedContent.ExtendedLevels.Remove(level);
                 WesleyMoonScripts.ScriptableObjects.WesleyProgressionIntegration.AllLevels.Remove(info);
                 LethalConstellations.PluginCore.Collections.CurrentConstellationCM = null;
-                Cleanup(false);
+                DestroyCreated();
             }
         }
     }

@@ -14,10 +14,9 @@ namespace PeldaRex.Tests.Jobs
     // Jobs on the game itself (third wave): owner-only animation, spawn prefabs, lost enemies,
     // reverb zones, navmesh, spike traps, item variants, ship items, diagnostics, scrap sync.
     [Collection("game")]
-    public class GameMoreTests
+    public class GameMoreTests : CreatingTest
     {
         private readonly GameFixture _game;
-        private readonly List<Object> _created = new List<Object>();
 
         public GameMoreTests(GameFixture game) { _game = game; }
 
@@ -26,17 +25,6 @@ namespace PeldaRex.Tests.Jobs
             var go = new GameObject(name);
             _created.Add(go);
             return go;
-        }
-
-        private void Cleanup(bool host)
-        {
-            foreach (Object o in _created) if (o != null) Object.DestroyImmediate(o);
-            _created.Clear();
-            if (host)
-            {
-                NetworkManager.Singleton.Shutdown();
-                EngineHost.Frame();
-            }
         }
 
         // LethalCCTV's console moves another player's animation: no owner-only message is sent for
@@ -58,7 +46,11 @@ namespace PeldaRex.Tests.Jobs
                 Assert.True(mine.inSpecialInteractAnimation);
                 Assert.Contains("message(s) réservé(s) à son propriétaire non envoyé(s)", _game.Log);
             }
-            finally { Cleanup(true); }
+            finally
+            {
+                DestroyCreated();
+                GameFixture.EndSession();
+            }
         }
 
         // A moon whose scrap list and outside objects refer to things without a model: the
@@ -86,7 +78,7 @@ namespace PeldaRex.Tests.Jobs
             finally
             {
                 RoundManager.Instance = previous;
-                Cleanup(false);
+                DestroyCreated();
             }
         }
 
@@ -111,7 +103,8 @@ namespace PeldaRex.Tests.Jobs
             finally
             {
                 NavMeshHost.RemoveArea(floor);
-                Cleanup(true);
+                DestroyCreated();
+                GameFixture.EndSession();
             }
         }
 
@@ -133,7 +126,7 @@ namespace PeldaRex.Tests.Jobs
                 zone.gameObject.SendMessage("OnTriggerEnter", collider);
                 Assert.Same(zone, player.currentAudioTrigger);
             }
-            finally { Cleanup(false); }
+            finally { DestroyCreated(); }
         }
 
         // Landing: the outside nav mesh is updated in place after the outside objects are placed,
@@ -159,7 +152,7 @@ namespace PeldaRex.Tests.Jobs
             finally
             {
                 RoundManager.Instance = previous;
-                Cleanup(false);
+                DestroyCreated();
             }
         }
 
@@ -178,7 +171,7 @@ namespace PeldaRex.Tests.Jobs
                 Assert.True(trap.nearEntrance);
                 Assert.NotNull(door.exitScript);
             }
-            finally { Cleanup(false); }
+            finally { DestroyCreated(); }
         }
 
         // An item without variant lists (Y4NGZ crates) gets empty lists when the game starts.
@@ -204,7 +197,7 @@ namespace PeldaRex.Tests.Jobs
             finally
             {
                 StartOfRound.Instance = previous;
-                Cleanup(false);
+                DestroyCreated();
             }
         }
 
@@ -233,7 +226,7 @@ namespace PeldaRex.Tests.Jobs
             {
                 StartOfRound.Instance = previous;
                 GameFixture.EndSession();
-                Cleanup(false);
+                DestroyCreated();
             }
         }
     }

@@ -42,7 +42,8 @@ namespace FairAI.Patches
             }
         }
 
-        // Water (the local player stops sinking when he leaves it).
+        // Water (the local player stops sinking when he leaves it). Its own copy of the body: a fix
+        // rewrites the code of each of the two methods.
         public static void StopSinkingLocalPlayerPatch(QuicksandTrigger quicksand, PlayerControllerB player, bool entering)
         {
             if (entering)
