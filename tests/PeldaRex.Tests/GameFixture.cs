@@ -24,6 +24,8 @@ namespace PeldaRex.Tests
         }
 
         public string Log => ReadShared(GameHost.LogPath);
+        // What the log gained since it was `from` characters long.
+        public string LogSince(int from) { string log = Log; return log.Length > from ? log.Substring(from) : ""; }
         public string ConfigFile => Path.Combine(GameHost.Root, "BepInEx", "config", "QuareriaCompany.PeldaRex.cfg");
 
         // Unity's log messages of one type while `act` runs.

@@ -20,7 +20,6 @@ namespace PeldaRex.Tests.Jobs
         private readonly GameFixture _game;
         public ActiveGameTests(GameFixture game) { _game = game; }
 
-        private string Since(int from) { string log = _game.Log; return log.Length > from ? log.Substring(from) : ""; }
 
         private static GameObject Child(Component parent, string name)
         {
@@ -44,8 +43,8 @@ namespace PeldaRex.Tests.Jobs
                 Child(desk.transform, "Écran").AddComponent<MeshFilter>().sharedMesh = mesh;
                 int from = _game.Log.Length;
                 GameFixture.GenerateFloor();
-                Assert.Contains("modèle « PCMonitor » non lisible", Since(from));
-                Assert.Contains("sur « Bureau pcmonitordiag/Écran ».", Since(from));
+                Assert.Contains("modèle « PCMonitor » non lisible", _game.LogSince(from));
+                Assert.Contains("sur « Bureau pcmonitordiag/Écran ».", _game.LogSince(from));
             }
             finally
             {
@@ -70,7 +69,7 @@ namespace PeldaRex.Tests.Jobs
                 bag.objectsInBag.Add(axe);
                 int from = _game.Log.Length;
                 New<RoundManager>().DespawnPropsAtEndOfRound();
-                string log = Since(from);
+                string log = _game.LogSince(from);
                 Assert.Contains("jamais apparu sur le réseau trouvé en fin de manche : « Hache unspawneddiag » (GrabbableObject, actif : False", log);
                 Assert.Contains("dans le sac Sac unspawneddiag (n° ", log);
             }
@@ -117,8 +116,8 @@ namespace PeldaRex.Tests.Jobs
                 List<string> errors = GameFixture.Messages(LogType.Error, () => EngineHost.RunFor(12f));
 
                 Assert.DoesNotContain(errors, e => e.Contains("Failed to get networkobject reference for scrap"));
-                Assert.Contains("Valeurs du scrap : 1 objet(s) retiré(s) par un mod", Since(from));
-                Assert.Contains("« Bouteille scrapsync(Clone) » (n° ", Since(from));
+                Assert.Contains("Valeurs du scrap : 1 objet(s) retiré(s) par un mod", _game.LogSince(from));
+                Assert.Contains("« Bouteille scrapsync(Clone) » (n° ", _game.LogSince(from));
                 Assert.Equal(spawned[1].scrapValue, spawned[1].GetComponentInChildren<ScanNodeProperties>().scrapValue);
             }
             finally
@@ -149,7 +148,7 @@ namespace PeldaRex.Tests.Jobs
                     bracken.EnterAngerModeServerRpc(5f);
                     Object.DestroyImmediate(crate.gameObject);
                 }
-                string log = Since(from);
+                string log = _game.LogSince(from);
                 Assert.Contains("origine de l'erreur « Only the owner can invoke » :\n   at FlowermanAI.EnterAngerModeServerRpc", log);
                 Assert.Contains("l'objet réseau « Caisse errorigin » (n° ", log);
                 Assert.Contains("Composants : UnityEngine.Light.", log);
@@ -177,7 +176,7 @@ namespace PeldaRex.Tests.Jobs
                 New<ShyGuyPaintingProp>("Tableau orbitspawn").SpawnEnemyOnServer(0);
                 _created.AddRange(Object.FindObjectsOfType<ShyGuyAI>().Select(s => s.gameObject));
                 ship.SetShipReadyToLand();
-                string log = Since(from);
+                string log = _game.LogSince(from);
                 Assert.Contains("une créature apparaît en orbite : « ShyGuy » (composants : ShyGuyAI", log);
                 Assert.Contains("créature(s) encore présente(s) en orbite : ShyGuy", log);
             }
@@ -234,7 +233,7 @@ namespace PeldaRex.Tests.Jobs
                 radio.clip = clip;
                 int from = _game.Log.Length;
                 radio.time = 30f;
-                Assert.Contains("position invalide sur « Radio audioseekdiag » (son « Station audioseekdiag ») : position 30", Since(from));
+                Assert.Contains("position invalide sur « Radio audioseekdiag » (son « Station audioseekdiag ») : position 30", _game.LogSince(from));
             }
             finally
             {
@@ -287,7 +286,7 @@ namespace PeldaRex.Tests.Jobs
                 chat.textComponent = chat.gameObject.AddComponent<TextMeshProUGUI>();
                 chat.ActivateInputField();
                 EngineHost.Frames(2);
-                string log = Since(from);
+                string log = _game.LogSince(from);
                 Assert.Contains("Diagnostic (curseur du terminal) : « Trying to add Caret", log);
                 Assert.Contains("TMP_InputField.LateUpdate", log);
                 Assert.Contains("(son d'animation sur une source éteinte) : objet « Porte caretdiag »", log);

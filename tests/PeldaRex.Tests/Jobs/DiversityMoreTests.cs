@@ -23,7 +23,6 @@ namespace PeldaRex.Tests.Jobs
         private readonly GameFixture _game;
         public DiversityMoreTests(GameFixture game) { _game = game; }
 
-        private string Since(int from) { string log = _game.Log; return log.Length > from ? log.Substring(from) : ""; }
 
         // Quitting as the host: the network has already stopped (Netcode's IsHost is false), the
         // game still knows it hosts: Diversity's data is saved with the game's. A player who only
@@ -84,8 +83,8 @@ namespace PeldaRex.Tests.Jobs
                 Assert.True(part.isHeldByEnemy);
 
                 EngineHost.RunFor(5.5f);
-                Assert.Contains("corps de Joueur sans corps complet sans partie attrapable après 5 s", Since(from));
-                Assert.DoesNotContain("NullReferenceException", Since(from));
+                Assert.Contains("corps de Joueur sans corps complet sans partie attrapable après 5 s", _game.LogSince(from));
+                Assert.DoesNotContain("NullReferenceException", _game.LogSince(from));
             }
             finally
             {
@@ -114,7 +113,7 @@ namespace PeldaRex.Tests.Jobs
                 bracken.NetworkObject.Spawn();
                 NetworkManager client = NetcodeHost.ConnectClient();
                 using (NetcodeHost.ActAs(client)) revamp.CheckAnger();
-                Assert.DoesNotContain("Only the owner can invoke a ServerRpc", Since(from));
+                Assert.DoesNotContain("Only the owner can invoke a ServerRpc", _game.LogSince(from));
                 Assert.Equal(0f, bracken.angerMeter);
 
                 bracken.NetworkObject.Despawn(false);
@@ -143,7 +142,7 @@ namespace PeldaRex.Tests.Jobs
                 EngineHost.Frame();
                 InsanityNetworkHandler.ReportLiveInsanity();
                 Object.DestroyImmediate(stairs.gameObject);
-                string log = Since(from);
+                string log = _game.LogSince(from);
                 Assert.DoesNotContain("NullReferenceException", log);
                 Assert.Contains("Diversity : escalier détruit après l’arrêt du réseau", log);
             }
@@ -298,7 +297,7 @@ namespace PeldaRex.Tests.Jobs
                 built = WatcherAI.Model("Watcher (built)");
                 built.GetComponent<NetworkObject>().Spawn();
                 Assert.Single(built.GetComponentsInChildren<NetworkObject>(true));
-                Assert.DoesNotContain("nested NetworkObjects", Since(from));
+                Assert.DoesNotContain("nested NetworkObjects", _game.LogSince(from));
             }
             finally
             {
@@ -327,7 +326,7 @@ namespace PeldaRex.Tests.Jobs
                 scrap.GetComponent<NetworkObject>().Spawn();
                 EngineHost.Frame();
                 Assert.Same(shelf.transform, scrap.transform.parent);
-                Assert.DoesNotContain("InvalidParentException", Since(from));
+                Assert.DoesNotContain("InvalidParentException", _game.LogSince(from));
             }
             finally
             {
@@ -350,7 +349,7 @@ namespace PeldaRex.Tests.Jobs
             {
                 EngineHost.Frame();
                 Assert.Equal(new[] { sound }, zone.audioChanges);
-                Assert.DoesNotContain("NullReferenceException", Since(from));
+                Assert.DoesNotContain("NullReferenceException", _game.LogSince(from));
             }
             finally
             {
@@ -397,7 +396,7 @@ namespace PeldaRex.Tests.Jobs
                 Assert.False(round.inShipPhase);
                 EngineHost.RunFor(6f);
                 Assert.True(round.inShipPhase);
-                Assert.Contains("attente des joueurs ranimés arrêtée au bout de 10 s", Since(from));
+                Assert.Contains("attente des joueurs ranimés arrêtée au bout de 10 s", _game.LogSince(from));
             }
             finally
             {
