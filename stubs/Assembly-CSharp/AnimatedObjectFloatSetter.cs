@@ -15,6 +15,17 @@ public partial class AnimatedObjectFloatSetter : MonoBehaviour
 
     private bool _moving;
 
+    // The game's way to start a move: the movement sound plays, the end sound comes in Update.
+    public void SetBool(bool value)
+    {
+        boolValue = value;
+        _moving = true;
+        if (audioSource == null)
+            return;
+        audioSource.clip = value ? trueAudio : falseAudio;
+        audioSource.Play();
+    }
+
     // At the end of the move the end sound is played without checking it exists.
     public void Update()
     {

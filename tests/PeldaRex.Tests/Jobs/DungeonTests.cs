@@ -222,11 +222,14 @@ namespace PeldaRex.Tests
         public void floatsound()
         {
             // A blast door with the original's movement sounds but no end sound gets the
-            // original's end sounds before the floor is generated.
+            // original's end sounds before the floor is generated; one with none to borrow ends
+            // its moves silently.
             AudioClip open = AudioClip.Create("PeldaRex.Tests.Ouvre", 10, 1, 1000, false);
             AudioClip end = AudioClip.Create("PeldaRex.Tests.Fin", 10, 1, 1000, false);
             var original = new GameObject("PeldaRex.Tests.PorteBlindee");
             var door = new GameObject("PeldaRex.Tests.PorteStockage");
+            // A mechanism whose movement sound no other has: nothing to borrow.
+            var hatch = new GameObject("PeldaRex.Tests.Trappe");
             try
             {
                 var a = original.AddComponent<AnimatedObjectFloatSetter>();
@@ -234,14 +237,33 @@ namespace PeldaRex.Tests
                 a.completionTrueAudio = a.completionFalseAudio = end;
                 var b = door.AddComponent<AnimatedObjectFloatSetter>();
                 b.trueAudio = open;
+                var c = hatch.AddComponent<AnimatedObjectFloatSetter>();
+                c.audioSource = hatch.AddComponent<AudioSource>();
+                c.trueAudio = c.falseAudio = AudioClip.Create("PeldaRex.Tests.Grince", 10, 1, 1000, false);
                 GameFixture.GenerateFloor();
                 Assert.Same(end, b.completionTrueAudio);
                 Assert.Same(end, b.completionFalseAudio);
+                Assert.Null(c.completionTrueAudio);
+
+                // The hatch opens and closes: each move ends with no sound and no warning.
+                int from = _game.Log.Length;
+                var warnings = GameFixture.Messages(LogType.Warning, () =>
+                {
+                    c.SetBool(true);
+                    EngineHost.RunFor(1.1f);
+                    c.SetBool(false);
+                    EngineHost.RunFor(1.1f);
+                });
+                Assert.Equal(0f, c.currentValue);
+                Assert.DoesNotContain("PlayOneShot was called with a null AudioClip.", warnings);
+                string said = "Mécanisme animé « PeldaRex.Tests.Trappe » : fin du mouvement sans son de fin";
+                Assert.Single(_game.LogSince(from).Split('\n'), line => line.Contains(said));
             }
             finally
             {
                 Object.Destroy(original);
                 Object.Destroy(door);
+                Object.Destroy(hatch);
             }
         }
 

@@ -1,6 +1,5 @@
 using FirstPersonView;
 using GameNetcodeStuff;
-using HarmonyLib;
 using LegaFusionCore.Registries;
 using Unity.Netcode;
 using UnityEngine;
@@ -150,22 +149,33 @@ namespace PeldaRex.Tests.Jobs
         public void choirshutdown()
         {
             var choir = new GameObject("ChoirMasked").AddComponent<ChoirMaskedIdentity>();
-            var manager = AccessTools.Field(typeof(ChoirMaskedIdentity), "_manager");
-            NetworkManager.Singleton.StartHost();
+            choir.identity = 7;
+            NetworkManager host = NetworkManager.Singleton;
+            host.StartHost();
+            var received = new System.Collections.Generic.List<int>();
+            host.CustomMessagingManager.RegisterNamedMessageHandler("Y4NGZCrookedChoir.Snapshot", (sender, reader) =>
+            {
+                reader.ReadValueSafe(out int id);
+                received.Add(id);
+            });
             try
             {
-                manager.SetValue(null, NetworkManager.Singleton);
-                // The host quits the game: the choir's snapshot comes while the network shuts down.
-                NetworkManager.Singleton.Shutdown();
+                // The identity starts (it keeps the network manager); its snapshot arrives.
+                EngineHost.Frame();
+                choir.SendSnapshot();
+                Assert.Equal(new[] { 7 }, received);
+                // The host quits the game: the choir's snapshots come while the network shuts down
+                // and after: none goes out.
+                host.Shutdown();
                 choir.SendSnapshot();
                 EngineHost.Frame();
                 choir.SendSnapshot();
+                Assert.Equal(new[] { 7 }, received);
                 Assert.Contains("Crooked Choir : liste pas envoyée, le réseau s'arrête (partie quittée)", _game.Log);
             }
             finally
             {
-                manager.SetValue(null, null);
-                NetworkManager.Singleton.Shutdown();
+                host.Shutdown();
                 EngineHost.Frame();
                 Object.DestroyImmediate(choir.gameObject);
             }

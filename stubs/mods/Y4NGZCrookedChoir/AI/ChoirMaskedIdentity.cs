@@ -22,6 +22,12 @@ namespace Y4NGZCrookedChoir.AI
 
         public int identity;
 
+        // The identity keeps the game's network manager when it starts.
+        private void Start()
+        {
+            _manager = NetworkManager.Singleton;
+        }
+
         public void SendSnapshot()
         {
             using (var writer = new FastBufferWriter(sizeof(int), Allocator.Temp))
