@@ -150,8 +150,7 @@ namespace PeldaRex.Tests.Jobs
         {
             var choir = new GameObject("ChoirMasked").AddComponent<ChoirMaskedIdentity>();
             choir.identity = 7;
-            NetworkManager host = NetworkManager.Singleton;
-            host.StartHost();
+            NetworkManager host = GameFixture.StartHost();
             var received = new System.Collections.Generic.List<int>();
             host.CustomMessagingManager.RegisterNamedMessageHandler("Y4NGZCrookedChoir.Snapshot", (sender, reader) =>
             {
@@ -175,8 +174,7 @@ namespace PeldaRex.Tests.Jobs
             }
             finally
             {
-                host.Shutdown();
-                EngineHost.Frame();
+                GameFixture.EndSession();
                 Object.DestroyImmediate(choir.gameObject);
             }
         }
