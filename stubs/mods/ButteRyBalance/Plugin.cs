@@ -1,6 +1,6 @@
-// Stand-in for the ButteRyBalance mod (not the mod itself): its plugin, which puts its transpilers
-// in place when it loads (the scrap draws of RoundManager.SpawnScrapInLevel, the Cruiser's turbo
-// maximum in VehicleController.AddTurboBoost and ReactToDamage).
+// Stand-in for the ButteRyBalance mod (not the mod itself): its plugin, which loads after Lategame
+// Upgrades and puts its transpilers in place (the scrap draws of RoundManager.SpawnScrapInLevel,
+// the Cruiser's turbo maximum in VehicleController.AddTurboBoost and ReactToDamage).
 using BepInEx;
 using ButteRyBalance.Patches;
 using ButteRyBalance.Patches.Objects;
@@ -9,6 +9,7 @@ using HarmonyLib;
 namespace ButteRyBalance
 {
     [BepInPlugin("ButteRyBalance", "ButteRyBalance", "1.2.0")]
+    [BepInDependency("LategameUpgrades", BepInDependency.DependencyFlags.SoftDependency)]
     public partial class Plugin : BaseUnityPlugin
     {
         private void Awake()
