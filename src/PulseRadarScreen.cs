@@ -311,6 +311,9 @@ namespace PeldaRex
                     o.SetActive(true);
                     nearest = Mathf.Min(nearest, b.Distance);
                 }
+            if (_pool != null)
+                for (int i = used; i < _pool.Count; i++)
+                    if (_pool[i] != null) _pool[i].SetActive(false);
 
             if (_text != null)
             {
@@ -325,6 +328,9 @@ namespace PeldaRex
         {
             if (_ring != null) _ring.gameObject.SetActive(false);
             if (_text != null) _text.gameObject.SetActive(false);
+            if (_pool != null)
+                foreach (GameObject o in _pool)
+                    if (o != null) o.SetActive(false);
             _blips.Clear();
             _revealed.Clear();
         }

@@ -66,6 +66,17 @@ namespace PeldaRex.Tests
                 Assert.Equal(1f, tracker.audioSource.pitch);
                 Assert.True(blip.activeSelf);
                 Assert.Matches(@"^\d+ m$", screen.GetComponentInChildren<TextMeshProUGUI>(true).text);
+
+                // The enemy stands still: its blip expires and the dot leaves the disc.
+                EngineHost.RunFor(2f);
+                Assert.False(blip.activeSelf);
+                enemy.transform.position += new Vector3(0f, 0f, 0.5f);
+                EngineHost.RunFor(1f);
+                Assert.True(blip.activeSelf);
+                // Switched off with the blip still fresh: the dot goes too.
+                tracker.isBeingUsed = false;
+                EngineHost.Frame();
+                Assert.False(blip.activeSelf);
             }
             finally
             {
