@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace PeldaRex;
 
-// BaboonBirdAI.EnemyEnterRestModeClientRpc, B-241 et B-242 - le repos d'un Baboon Hawk demandé
+// BaboonBirdAI.EnemyEnterRestModeClientRpc - le repos d'un Baboon Hawk demandé
 // avant la fin de son démarrage.
 //
 // L'appel touche creatureAnimator, encore nul avant Start : NullReferenceException et repos

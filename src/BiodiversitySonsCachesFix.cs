@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace PeldaRex
 {
-    // B-309 — Les sons rangés dans les paquets de Biodiversity sans y être déclarés n'étaient pas chargés et se perdaient à la fermeture du paquet (« File not found »). Correctif : chaque fois qu'un paquet de Biodiversity s'ouvre, les clips que portent ses objets sont chargés aussitôt — les sons en flux ne peuvent pas l'être et sont seulement comptés.
+    // Les sons rangés dans les paquets de Biodiversity sans y être déclarés n'étaient pas chargés et se perdaient à la fermeture du paquet (« File not found »). Correctif : chaque fois qu'un paquet de Biodiversity s'ouvre, les clips que portent ses objets sont chargés aussitôt — les sons en flux ne peuvent pas l'être et sont seulement comptés.
     internal static class BiodiversitySonsCachesFix
     {
         internal static bool Apply(Harmony h)

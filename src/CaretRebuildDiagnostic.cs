@@ -134,7 +134,7 @@ namespace PeldaRex
                 && condition.IndexOf("Failed to create agent because it is not close enough to the NavMesh", StringComparison.Ordinal) >= 0)
             {
                 // un ennemi créé hors du maillage : la pile et la dernière apparition
-                // vue par le correctif 28 disent d'où il vient
+                // vue par OutsideSpawnOffNavMeshFix disent d'où il vient
                 stack = Environment.StackTrace;
                 string caller = FirstModFrame(stack);
                 if (!_callers.Add("nav|" + caller)) return;

@@ -5,7 +5,7 @@ namespace PeldaRex;
 
 // LethalCCTV - InteriorSupportSpawner.IsSupportSpawnReady : pendant qu'on quitte la partie
 // (déconnexion en cours, ou réseau absent ou en cours d'arrêt), on répond « pas prêt » pour que
-// les coffres et la console ne soient pas reposés. B-340.
+// les coffres et la console ne soient pas reposés.
 internal static class CctvPoseALaSortieFix
 {
     /// <summary>

@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace PeldaRex
 {
-    // B-355 : « TryCommitTransformToServer » peut être appelée sur un client pour un
+    // « TryCommitTransformToServer » peut être appelée sur un client pour un
     // « NetworkTransform » dont la position est décidée par le serveur : « Server authoritative
     // NetworkTransform can only be updated by the server! ». Sur un client, quand le
     // NetworkTransform est sous l'autorité du serveur, l'envoi est sauté ; sinon l'original tourne.

@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace PeldaRex
 {
-    // B-251 — `CRUtilities.CreateExplosion` de CodeRebirth mesure la distance aux colliders touchés par `Collider.ClosestPoint`, qu'Unity refuse sur un mesh non convexe. Correctif : dans cette méthode seulement, les formes simples (boîte, sphère, capsule, mesh convexe) gardent la mesure exacte ; les autres sont mesurées par `ClosestPointOnBounds`, sur leur boîte englobante.
+    // `CRUtilities.CreateExplosion` de CodeRebirth mesure la distance aux colliders touchés par `Collider.ClosestPoint`, qu'Unity refuse sur un mesh non convexe. Correctif : dans cette méthode seulement, les formes simples (boîte, sphère, capsule, mesh convexe) gardent la mesure exacte ; les autres sont mesurées par `ClosestPointOnBounds`, sur leur boîte englobante.
     internal static class CodeRebirthExplosionDistanceFix
     {
         private static bool _dit;

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace PeldaRex
 {
-    // B-351 : la coroutine « DetectLightInSurroundings.UpdateLightValue » de CodeRebirth continue
+    // la coroutine « DetectLightInSurroundings.UpdateLightValue » de CodeRebirth continue
     // de tourner quand l'objet suivi est détruit ou que le joueur local n'est plus là :
     // « NullReferenceException » en boucle. Dans ces deux cas seulement, on arrête la coroutine
     // (« MoveNext » rend false) ; sinon le cycle normal tourne.

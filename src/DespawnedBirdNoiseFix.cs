@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace PeldaRex
 {
-    // B-357 : « DetectNoise » (l'oiseau Doublewing entend un bruit) peut envoyer un message réseau
+    // « DetectNoise » (l'oiseau Doublewing entend un bruit) peut envoyer un message réseau
     // sans vérifier que l'oiseau est encore relié au réseau : « sent RPC while not spawned ».
     // Un oiseau déjà retiré du réseau n'écoute plus les bruits.
     internal static class DespawnedBirdNoiseFix

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace PeldaRex;
 
-// Kidnapper Fox - BushWolfEnemy.Update - la langue du renard allumée au bruit de traction, B-342.
+// Kidnapper Fox - BushWolfEnemy.Update - la langue du renard allumée au bruit de traction.
 //
 // Le renard joue le son de sa langue alors que celle-ci est encore éteinte : « Can not play a
 // disabled audio source » et pas de son. Le son de tir peut aussi être vide (tongueShootSFX).

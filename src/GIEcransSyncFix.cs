@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace PeldaRex
 {
-    // B-337 — GeneralImprovements envoie à ses joueurs, par `NetworkHelper.SyncMonitorsFromHostClientRpc(usingMoreMonitors)`, une valeur « écrans en plus » qui peut différer du réglage de l'hôte. Correctif : chez l'hôte, avant l'envoi, la valeur est remplacée par `UseBetterMonitors && AddMoreBetterMonitors`, lus dans les réglages du mod au moment de l'envoi.
+    // GeneralImprovements envoie à ses joueurs, par `NetworkHelper.SyncMonitorsFromHostClientRpc(usingMoreMonitors)`, une valeur « écrans en plus » qui peut différer du réglage de l'hôte. Correctif : chez l'hôte, avant l'envoi, la valeur est remplacée par `UseBetterMonitors && AddMoreBetterMonitors`, lus dans les réglages du mod au moment de l'envoi.
     internal static class GIEcransSyncFix
     {
         private static FieldInfo _stage;

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace PeldaRex;
 
-// Boîte cadeau ouverte sans son, B-349.
+// Boîte cadeau ouverte sans son.
 //
 // GiftBoxItem.OpenGiftBoxClientRpc et OpenGiftBoxNoPresentClientRpc jouent openGiftAudio sans
 // garde : une boîte de mod sans ce son donne « PlayOneShot was called with a null AudioClip » et

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace PeldaRex
 {
-    // B-356 : « HitEnemy » joue le cri de la créature (« hitEnemyVoiceSFX ») sans condition,
+    // « HitEnemy » joue le cri de la créature (« hitEnemyVoiceSFX ») sans condition,
     // y compris quand la créature n'a pas de cri (champ nul) : « PlayOneShot was called with a
     // null AudioClip », à chaque coup porté à une créature sans cri dédié.
     // Correctif : le cri absent, on joue le son du corps (« hitBodySFX ») via le même émetteur et
@@ -23,7 +23,7 @@ namespace PeldaRex
             var m = AccessTools.Method(typeof(EnemyAI), "HitEnemy");
             if (m == null) return false;
             h.Patch(m, prefix: new HarmonyMethod(typeof(HitVoiceNullClipFix), nameof(Prefix)));
-            // B-366 : « FairAI » passe par sa propre méthode de coup (« BaseHitEnemy »), où la même
+            // « FairAI » passe par sa propre méthode de coup (« BaseHitEnemy »), où la même
             // erreur survient ; le préfixe de HitEnemy ne la voit pas. On la patche donc
             // séparément si elle est présente et que sa signature est reconnue.
             var fair = TypeIndex.Find("FairAI.Patches.EnemyAIPatch");

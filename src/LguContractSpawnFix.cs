@@ -9,7 +9,7 @@ namespace PeldaRex
     // Lategame Upgrades : à l'atterrissage, l'hôte envoie au réseau les objets de tous les types de
     // contrat (bombe, pentagramme, nid, ordinateur, Scavenger…), et chaque ContractObject qui n'est
     // pas le contrat en cours sur cette lune se détruit juste après : les clients reçoivent un objet
-    // détruit avant de l'avoir reçu (B-332). Chez l'hôte, un tel objet est détruit avant
+    // détruit avant de l'avoir reçu. Chez l'hôte, un tel objet est détruit avant
     // NetworkObject.Spawn et n'atteint jamais le réseau. L'objet du contrat en cours apparaît comme
     // avant.
     internal static class LguContractSpawnFix

@@ -6,7 +6,7 @@ using UnityEngine.AI;
 namespace PeldaRex;
 
 // CodeRebirth - Mistress : son point de téléportation introuvable et son essai répété à chaque
-// image, B-352.
+// image.
 //
 // Quand ChooseNewTeleportPoint rend Vector3.zero, on cherche un point du sol de navigation
 // autour de la cible (24 essais, entre 6 et 30 m, à plus de 5 m d'elle). Si rien n'est trouvé,

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace PeldaRex;
 
-// LegendWeathers - MoonTearItem.EnableFallingEffects(false) quand la lune est déjà partie, B-348.
+// LegendWeathers - MoonTearItem.EnableFallingEffects(false) quand la lune est déjà partie.
 //
 // Une larme de lune qui arrive au sol après le départ de la lune (mapPropsContainer détruit)
 // plante dans EnableFallingEffects (NullReferenceException). Ici : dans ce seul cas, on arrête

@@ -8,7 +8,7 @@ using UnityEngine.AI;
 
 namespace PeldaRex
 {
-    // B-304 : des IA de créatures demandent un chemin (« SetDestination », « CalculatePath ») alors
+    // des IA de créatures demandent un chemin (« SetDestination », « CalculatePath ») alors
     // que leur NavMeshAgent est inactif ou n'est pas sur un NavMesh (par exemple en orbite), ce qui
     // lève une erreur à chaque demande. Dans ce cas, la demande est refusée sans erreur (résultat
     // false, chemin vidé) et notée une fois par agent et par méthode, avec ses appelants.

@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace PeldaRex;
 
-// Sources de son « jouer au réveil » sans son dans les prefabs du Netcode, B-344.
+// Sources de son « jouer au réveil » sans son dans les prefabs du Netcode.
 //
 // Au démarrage du vaisseau (et tout de suite si le vaisseau est déjà là), chaque prefab réseau
 // est parcouru : ses sources « jouer au réveil » sans son sont éteintes (playOnAwake faux). Sont

@@ -15,23 +15,23 @@ namespace PeldaRex
     // listed plugin before this one when it is installed, while this plugin still loads when any
     // of them is absent.
     [BepInPlugin(Guid, Name, Version)]
-    [BepInDependency("Lega.LegaFusionCore", BepInDependency.DependencyFlags.SoftDependency)] // B-161
+    [BepInDependency("Lega.LegaFusionCore", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("Lega.StrangerThings", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("TestAccount666.GoodItemScan", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("Chaos.Diversity", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("Darkbrewery.Emblem", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("mrov.WeatherRegistry", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("Scopophobia", BepInDependency.DependencyFlags.SoftDependency)] // B-136
-    [BepInDependency("mattymatty.LobbyControl", BepInDependency.DependencyFlags.SoftDependency)] // B-137
-    [BepInDependency("Xilef992.NightmareFoxy", BepInDependency.DependencyFlags.SoftDependency)] // B-154
-    [BepInDependency("KawaiiBone.Remnants", BepInDependency.DependencyFlags.SoftDependency)] // B-155
-    [BepInDependency("com.github.darmuh.LethalConstellations", BepInDependency.DependencyFlags.SoftDependency)] // B-160
-    [BepInDependency("MaxWasUnavailable.LethalModDataLib", BepInDependency.DependencyFlags.SoftDependency)] // B-176
-    [BepInDependency("com.github.teamxiaolan.dawnlib", BepInDependency.DependencyFlags.SoftDependency)] // B-174
-    [BepInDependency("DiggC.CruiserImproved", BepInDependency.DependencyFlags.SoftDependency)] // B-190
-    [BepInDependency("OreoM.FairerFireExits", BepInDependency.DependencyFlags.SoftDependency)] // B-191
-    [BepInDependency("imabatby.lethallevelloader", BepInDependency.DependencyFlags.SoftDependency)] // B-194
-    [BepInDependency("LCBetterSaves", BepInDependency.DependencyFlags.SoftDependency)] // B-197
+    [BepInDependency("Scopophobia", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("mattymatty.LobbyControl", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("Xilef992.NightmareFoxy", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("KawaiiBone.Remnants", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("com.github.darmuh.LethalConstellations", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("MaxWasUnavailable.LethalModDataLib", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("com.github.teamxiaolan.dawnlib", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("DiggC.CruiserImproved", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("OreoM.FairerFireExits", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("imabatby.lethallevelloader", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("LCBetterSaves", BepInDependency.DependencyFlags.SoftDependency)]
     public class Plugin : BaseUnityPlugin
     {
         // The Harmony ids built in Apply and OnDestroy begin with this same text, followed by a
@@ -71,9 +71,9 @@ namespace PeldaRex
             // Plugin.Instance while being applied.
             Log = Logger;
             Instance = this;
-            // B-234 : à la fermeture vraie du jeu, OnDestroy ne retire pas les patchs.
+            // à la fermeture vraie du jeu, OnDestroy ne retire pas les patchs.
             UnityEngine.Application.quitting += () => { _quitting = true; };
-            // B-236 : chargement à chaud (un autre mod recharge les plugins pendant une partie, avec AutoReload) :
+            // chargement à chaud (un autre mod recharge les plugins pendant une partie, avec AutoReload) :
             // les correctifs immédiats, déjà posés par la copie précédente, sont sautés ; les correctifs tardifs sont reposés.
             _reloadMode = StartOfRound.Instance != null;
             // A round object already present during Awake means this copy is being loaded into a
@@ -214,7 +214,7 @@ namespace PeldaRex
             Apply("Erreur à la fermeture (CruiserImproved)", "cruiserquit", quitFixes.Value, QuitFixes.ApplyCruiserImproved);
             Apply("Erreur en se déconnectant (FairerFireExits)", "ffequit", quitFixes.Value, QuitFixes.ApplyFairerFireExits);
             // Has no setting: it is always applied and always logged as active or refused.
-            Apply("Sons libérés et fermeture sans crash", "quit", true, QuitFixes.ApplyQuit); // B-236 : toujours actif
+            Apply("Sons libérés et fermeture sans crash", "quit", true, QuitFixes.ApplyQuit); // toujours actif
             var prefabsFix = Config.Bind("Reseau", "RegisterMissingPrefabs", true,
                 "Enregistre chez tout le monde les modèles réseau que leurs mods oublient (nourriture pour chat de NeedyCats, lance-flammes de Y4NGZ) : un joueur qui rejoint peut alors les voir. À avoir chez tout le monde.");
             Apply("Modèles réseau oubliés par leurs mods (NeedyCats, Y4NGZ)", "prefabs", prefabsFix.Value, MissingPrefabsFix.Apply);
@@ -505,23 +505,23 @@ namespace PeldaRex
                 "Ooblterra : un monstre inachevé par l'auteur (aucun comportement, ex. Lurker) est retiré proprement au lieu de planter à chaque image.");
             ApplyLate("Monstres inachevés d'Ooblterra retirés (Lurker)", "ooblterra", oobUnfinished.Value, OoblterraUnfinishedEnemyFix.Apply);
             // These fixes have no setting: they are always queued.
-            ApplyLate("Eye Security d'Ooblterra : cible envoyée par le propriétaire seulement", "ooblterratarget", true, OoblterraTargetOwnerFix.Apply); // lot 11 : réparation indispensable (la cible suivait un mauvais joueur), sans case à cocher
-            ApplyLate("Objets de mods ramassés : rangés chez le joueur comme les objets du jeu", "grabparent", true, GrabParentFix.Apply); // lot 11 : le scanneur (Handheld_Scanner) bloque chez tous les joueurs sans cette réparation
-            ApplyLate("Objectifs de Wesley : pas détruits chez un joueur (disparition par l'hôte)", "optionalobjective", true, OptionalObjectiveDestroyFix.Apply); // lot 11 : le carnet d'objectifs (TV) freeze chez tous les joueurs sans cette réparation
+            ApplyLate("Eye Security d'Ooblterra : cible envoyée par le propriétaire seulement", "ooblterratarget", true, OoblterraTargetOwnerFix.Apply); // réparation indispensable (la cible suivait un mauvais joueur), sans case à cocher
+            ApplyLate("Objets de mods ramassés : rangés chez le joueur comme les objets du jeu", "grabparent", true, GrabParentFix.Apply); // le scanneur (Handheld_Scanner) bloque chez tous les joueurs sans cette réparation
+            ApplyLate("Objectifs de Wesley : pas détruits chez un joueur (disparition par l'hôte)", "optionalobjective", true, OptionalObjectiveDestroyFix.Apply); // le carnet d'objectifs (TV) freeze chez tous les joueurs sans cette réparation
             var casinoAtm = Config.Bind("LethalCasino", "AtmAcceptsFullValue", true,
                 "Distributeur de jetons : accepte de convertir toute la valeur d'un objet (règle de l'ancien mod LethalCasinoAtmFix, écrite par Fixes). false = règle d'origine du casino.");
             ApplyLate("Distributeur du casino : toute la valeur d'un objet en jetons (remplace LethalCasinoAtmFix)", "casinoatm", casinoAtm.Value, CasinoAtmFullValueFix.Apply);
             // No setting: always queued.
-            ApplyLate("Sauvegarde de Diversity à la fermeture : hôte reconnu comme le fait le jeu", "diversitysave", true, DiversityQuitSaveFix.Apply); // lot 11 : la sauvegarde de Diversity à la fermeture ne se fait jamais chez l'hôte (son IsHost est toujours faux)
+            ApplyLate("Sauvegarde de Diversity à la fermeture : hôte reconnu comme le fait le jeu", "diversitysave", true, DiversityQuitSaveFix.Apply); // la sauvegarde de Diversity à la fermeture ne se fait jamais chez l'hôte (son IsHost est toujours faux)
             var souldevCry = Config.Bind("SoulDevourer", "CryStartsInsideSound", true,
                 "Soul Devourer : le pleur démarre à un point pris DANS le son (chargé d'abord si besoin). Avant : « invalid seek position » et pleur repris au début.");
             ApplyLate("Pleur du Soul Devourer : point de départ dans le son", "souldevcry", souldevCry.Value, SoulDevourerCryFix.Apply);
             ApplyLate("Sons du Shy Guy : chargés avant d'en régler la position", "shyguyaudio", souldevCry.Value, ShyGuyAudioFix.Apply);
             // No setting: always queued.
-            ApplyLate("First-Person View : pas d'alerte quand LethalCCTV cache le corps au poste", "fpvcctv", true, FirstPersonCctvFix.Apply); // B-209, aucun risque
+            ApplyLate("First-Person View : pas d'alerte quand LethalCCTV cache le corps au poste", "fpvcctv", true, FirstPersonCctvFix.Apply); // aucun risque
             var audioSeekDiag = Config.Bind("Diagnostics", "InvalidAudioSeek", true,
                 "Diagnostic : note (8 fois au plus) qui règle un son à une position invalide, avec l'appelant. Rien n'est modifié.");
-            ApplyLate("Diagnostic : position de son invalide (appelant)", "audioseekdiag", audioSeekDiag.Value, AudioSeekDiag.Apply); // B-209
+            ApplyLate("Diagnostic : position de son invalide (appelant)", "audioseekdiag", audioSeekDiag.Value, AudioSeekDiag.Apply);
             var remoteStow = Config.Bind("Y4NGZUpgrades", "RemoteStowFollowsOwner", true,
                 "Y4NGZUpgrades : une arme rangée chez nous pendant l'animation d'un autre joueur est ressortie avant son lâcher (l'état du propriétaire fait foi). Avant : « ThrowObjectClientRpc … currentlyHeldObjectServer which is null ».");
             ApplyLate("Y4NGZUpgrades : arme d'un autre joueur ressortie avant son lâcher", "remotestow", remoteStow.Value, RemoteStowSyncFix.Apply);
@@ -569,7 +569,7 @@ namespace PeldaRex
             ResonanceWindVolumeFix.Factor = Mathf.Clamp01(Config.Bind("LethalResonance", "OutsideWindVolume", 0.5f,
                 "Volume du vent dehors de LethalResonance (0 à 1 ; 1 = inchangé). Le sien est 10 dB plus fort que celui du jeu (Julien, 11 nov. : « un peu fort, faudrait le baisser un peu ») ; 0,5 = −6 dB. Chez chaque joueur.").Value);
             // Always queued. With the factor at 1, the volume stays as the mod sets it.
-            ApplyLate("LethalResonance : vent dehors moins fort", "resowind", true, ResonanceWindVolumeFix.Apply); // B-231, base d'un réglage
+            ApplyLate("LethalResonance : vent dehors moins fort", "resowind", true, ResonanceWindVolumeFix.Apply); // base d'un réglage
             var sounds = Config.Bind("FacilityMeltdown", "MusicLayer", true,
                 "Pendant la fusion, la musique d'origine de FacilityMeltdown joue partout, par-dessus les ambiances de LethalResonance : de 40 % à 100 % du volume, plus rapide (pas plus aiguë) dans les 30 dernières secondes, arrêtée net à l'explosion. Chez chaque joueur.");
             var soundsGain = Config.Bind("FacilityMeltdown", "MusicLayerGain", 3f,
@@ -1006,7 +1006,7 @@ namespace PeldaRex
             Log.LogInfo($"Correctifs immédiats posés en {_awakeWatch.ElapsedMilliseconds / 1000f:0.0} s (recherche des types : {TypeIndex.Seconds:0.0} s pour {TypeIndex.Lookups} recherches ; index : {TypeIndex.Types} types dans {TypeIndex.Assemblies} assemblys).");
         }
 
-        // B-209 : un correctif tardif est enregistré avant sa pose pour être retiré au chargement à chaud.
+        // un correctif tardif est enregistré avant sa pose pour être retiré au chargement à chaud.
         private static void ApplyLate(string label, string id, bool enabled, Func<Harmony, bool> apply)
         {
             // Nothing is patched here; the closure waits in Late until Start runs it. The order of
@@ -1042,7 +1042,7 @@ namespace PeldaRex
             {
                 return;
             }
-            // B-209 : le plugin peut être rechargé sans redémarrage (un autre mod qui recharge les plugins pendant une partie).
+            // le plugin peut être rechargé sans redémarrage (un autre mod qui recharge les plugins pendant une partie).
             // OnDestroy retire alors les patchs tardifs de l'ancienne copie.
             int removed = 0;
             // Only late fixes are undone. Immediate fixes stay installed because a new copy in

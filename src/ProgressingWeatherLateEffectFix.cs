@@ -5,7 +5,7 @@ using HarmonyLib;
 
 namespace PeldaRex
 {
-    // B-360 : « WeatherTweaksEffect.EnableProgressingEffect » cherche dans la liste partagée
+    // « WeatherTweaksEffect.EnableProgressingEffect » cherche dans la liste partagée
     // (« Variables.ProgressingWeathers ») l'item de la météo locale du niveau ; quand la météo a
     // déjà changé, l'item n'existe plus et le mod lève « Sequence contains no matching element ».
     // Dans ce cas seulement, on applique à la place la météo progressive qui correspond à l'effet

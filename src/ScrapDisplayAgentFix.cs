@@ -6,7 +6,7 @@ using UnityEngine.AI;
 
 namespace PeldaRex;
 
-// HUDManager.DisplayNewScrapFound - fenêtre « nouvel objet trouvé », B-350.
+// HUDManager.DisplayNewScrapFound - fenêtre « nouvel objet trouvé ».
 //
 // La fenêtre fait une copie du prefab du premier objet à montrer, NavMeshAgent compris : la
 // copie est loin du sol de navigation et Unity écrit « Failed to create agent because it is not

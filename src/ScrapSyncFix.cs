@@ -5,7 +5,7 @@ using Unity.Netcode;
 
 namespace PeldaRex
 {
-    // B-349 : « SyncScrapValuesClientRpc » envoie aux joueurs une référence réseau
+    // « SyncScrapValuesClientRpc » envoie aux joueurs une référence réseau
     // (« NetworkObjectReference ») par scrap apparu. Un objet retiré entre-temps donne, côté
     // joueurs : « Failed to get networkobject reference for scrap ».
     // On retire ces entrées (et leurs valeurs) juste avant l'envoi ; les noms relevés au début

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace PeldaRex
 {
-    // B-334 — Les sons du Poltergeist (mod « Y4NGZPoltergeist ») pas encore chargés à son apparition ne partaient pas au bon moment. Correctif : dès que le Poltergeist apparaît, les sons que portent ses sources et ses champs sont chargés.
+    // Les sons du Poltergeist (mod « Y4NGZPoltergeist ») pas encore chargés à son apparition ne partaient pas au bon moment. Correctif : dès que le Poltergeist apparaît, les sons que portent ses sources et ses champs sont chargés.
     internal static class PoltergeistSonsFix
     {
         /// <summary>
@@ -45,7 +45,7 @@ namespace PeldaRex
         }
     }
 
-    // B-334 — L'animation de balayage du majordome lance une source audio qui peut n'avoir aucun clip. Correctif : dans `SetSweepingAnimClientRpc`, la source n'est jouée que si elle a son clip — les bruits du balai sont portés par l'animation.
+    // L'animation de balayage du majordome lance une source audio qui peut n'avoir aucun clip. Correctif : dans `SetSweepingAnimClientRpc`, la source n'est jouée que si elle a son clip — les bruits du balai sont portés par l'animation.
     internal static class ButlerSweepFix
     {
         private static bool _dit;

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace PeldaRex
 {
-    // B-339 — Unity n'exécute pas l'action d'arrêt d'un sous-émetteur (« Sub-emitters may not use stop actions »). Correctif : à la fin de la génération du niveau et à l'atterrissage de la navette, tous les systèmes de particules (inactifs compris) sont parcourus, et l'action d'arrêt de chaque sous-émetteur qui en porte une passe à « aucune ».
+    // Unity n'exécute pas l'action d'arrêt d'un sous-émetteur (« Sub-emitters may not use stop actions »). Correctif : à la fin de la génération du niveau et à l'atterrissage de la navette, tous les systèmes de particules (inactifs compris) sont parcourus, et l'action d'arrêt de chaque sous-émetteur qui en porte une passe à « aucune ».
     internal static class SousEmetteursArretFix
     {
         private static int _total;

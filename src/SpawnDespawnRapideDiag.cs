@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace PeldaRex
 {
-    // B-334 (diag) — Chez l'hôte, repère les objets réseau détruits moins de 1,5 s après leur création locale et journalise, une fois par nom d'objet (40 noms au plus), les premiers appelants hors Netcode qui les ont détruits.
+    // Chez l'hôte, repère les objets réseau détruits moins de 1,5 s après leur création locale et journalise, une fois par nom d'objet (40 noms au plus), les premiers appelants hors Netcode qui les ont détruits.
     internal static class SpawnDespawnRapideDiag
     {
         internal static bool Apply(Harmony h)

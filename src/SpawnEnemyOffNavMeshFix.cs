@@ -4,7 +4,7 @@ using UnityEngine.AI;
 
 namespace PeldaRex;
 
-// RoundManager.SpawnEnemyGameObject, sauvetage du point d'apparition d'un monstre, B-341.
+// RoundManager.SpawnEnemyGameObject, sauvetage du point d'apparition d'un monstre.
 //
 // Un point d'apparition qui n'est pas sur le sol de navigation du monstre donne « Failed to
 // create agent because it is not close enough to the NavMesh » et un monstre immobile. Ici, sur

@@ -7,7 +7,7 @@ using UnityEngine.AI;
 
 namespace PeldaRex
 {
-    // B-323 — Le placement d'intérieur du mod « Y4NGZCompany » refusait les emplacements posés sur un sol réel plus haut ou plus bas que le sol déclaré de leur tuile (« floor-contact-fail »). Correctif en deux temps. 1) À l'ajout d'un emplacement, s'il y a sous lui un sol réel praticable (assez plat, sur le navmesh) entre 0,3 et 2,5 m du sol déclaré, l'emplacement et son point d'interaction y sont reposés. 2) Pendant la validation, ce qui est plus haut que le plancher dominant (de moins de 2,5 m) est accepté si le sol y est praticable ; le reste reste refusé.
+    // Le placement d'intérieur du mod « Y4NGZCompany » refusait les emplacements posés sur un sol réel plus haut ou plus bas que le sol déclaré de leur tuile (« floor-contact-fail »). Correctif en deux temps. 1) À l'ajout d'un emplacement, s'il y a sous lui un sol réel praticable (assez plat, sur le navmesh) entre 0,3 et 2,5 m du sol déclaré, l'emplacement et son point d'interaction y sont reposés. 2) Pendant la validation, ce qui est plus haut que le plancher dominant (de moins de 2,5 m) est accepté si le sol y est praticable ; le reste reste refusé.
     internal static class Y4NGZCaveFloorFix
     {
         /// <summary>

@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace PeldaRex
 {
-    // B-353 : LethalCCTV, à la première mise au point de caméra
+    // LethalCCTV, à la première mise au point de caméra
     // (« MonitorFocus.EnsureProvidedFocusAudioLoading »), lance le chargement des sons de mise au
     // point. Quand le bootstrap du mod (« SurveillanceBootstrap ») existe mais est inactif, on lance
     // nous-mêmes « LoadProvidedFocusAudio » comme coroutine du plugin. Si le chargement a déjà été
