@@ -24,7 +24,7 @@ namespace PeldaRex
             if (target == null) return false;
             // Runs before GenerateNewFloor. Harmony runs higher priorities first, so this prefix
             // comes before prefixes at the default priority.
-            h.Patch(target, prefix: new HarmonyMethod(typeof(LodGroupDuplicateFix), nameof(Prefix)) { priority = 800 });
+            h.Patch(target, prefix: new HarmonyMethod(typeof(LodGroupDuplicateFix), nameof(Prefix)) { priority = Priority.First });
             return true;
         }
 

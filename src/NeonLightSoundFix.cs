@@ -23,7 +23,7 @@ namespace PeldaRex
         {
             var target = AccessTools.Method(typeof(RoundManager), "GenerateNewFloor");
             if (target == null) return false;
-            h.Patch(target, prefix: new HarmonyMethod(typeof(NeonLightSoundFix), nameof(Prefix)) { priority = 800 });
+            h.Patch(target, prefix: new HarmonyMethod(typeof(NeonLightSoundFix), nameof(Prefix)) { priority = Priority.First });
             return true;
         }
 

@@ -27,9 +27,9 @@ namespace PeldaRex
             if (target == null || start == null) return false;
             h.Patch(target, prefix: new HarmonyMethod(typeof(ShelfItemParentFix), "SpawnPrefix"));
             HarmonyMethod hm = new HarmonyMethod(typeof(ShelfItemParentFix), "StartPrefix");
-            // 800 is Harmony's Priority.First, so the position is moved before default-priority
-            // prefixes on Start see it.
-            hm.priority = 800;
+            // Priority.First, so the position is moved before default-priority prefixes on Start
+            // see it.
+            hm.priority = Priority.First;
             h.Patch(start, prefix: hm);
             return true;
         }

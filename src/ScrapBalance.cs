@@ -318,8 +318,8 @@ namespace PeldaRex
                     names.Add(name);
                     // Items without a namespace fall into the "" group, which is always auto and
                     // never lowered or raised.
-                    signs.Add(name.Length > 0 && LoweredMods.Contains(name) ? 1
-                        : (name.Length > 0 && RaisedMods.Contains(name) ? 2 : 0));
+                    signs.Add(name.Length > 0 && LoweredMods.Contains(name) ? ScrapSharesMath.Lowered
+                        : (name.Length > 0 && RaisedMods.Contains(name) ? ScrapSharesMath.Raised : ScrapSharesMath.Unchanged));
                     bonuses.Add(vanilla && name == "lethal_company" ? HomeBonus : 1d);
                 }
 
@@ -358,7 +358,7 @@ namespace PeldaRex
             for (int f = 0; f < signs.Count; f++)
             {
                 // Only lowered or raised groups whose factor moved by more than 0.5 % are logged.
-                if (signs[f] == 0 || Math.Abs(weights[f] - 1d) <= 0.005)
+                if (signs[f] == ScrapSharesMath.Unchanged || Math.Abs(weights[f] - 1d) <= 0.005)
                     continue;
                 desc.Add(Label(names[f]) + " " + (100d * wsum[f]).ToString("0.#") + " → "
                     + (100d * wsum[f] * weights[f]).ToString("0.#") + " %");

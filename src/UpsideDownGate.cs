@@ -38,7 +38,7 @@ namespace PeldaRex
             // Priority 800 is above Harmony's default of 400, so this reset runs before
             // default-priority prefixes on SpawnScrapInLevel and clears the flags before anything
             // spawns.
-            h.Patch(finishScrap, prefix: new HarmonyMethod(typeof(UpsideDownGate), nameof(ResetForNewRound)) { priority = 800 });
+            h.Patch(finishScrap, prefix: new HarmonyMethod(typeof(UpsideDownGate), nameof(ResetForNewRound)) { priority = Priority.First });
             // Both item spawners are blocked except while OnPortalsOpened calls them, so their
             // regular scrap-time spawn no longer places anything.
             h.Patch(_spawnNewItems, prefix: new HarmonyMethod(typeof(UpsideDownGate), nameof(OnlyWhenSpawningOnPurpose)));
