@@ -36,7 +36,7 @@ namespace PeldaRex
                 // Objects no longer registered as spawned are left alone.
                 if (!__instance.SpawnedObjects.ContainsKey(networkObject.NetworkObjectId)) return;
                 // Les objets gérés par un gestionnaire de modèles ne sont pas touchés.
-                bool known = (bool)((MethodBase)_containsHandler).Invoke(__instance.NetworkManager.PrefabHandler, new object[] { networkObject });
+                bool known = (bool)_containsHandler.Invoke(__instance.NetworkManager.PrefabHandler, new object[] { networkObject });
                 if (known) return;
 
                 int n = 0;

@@ -22,8 +22,7 @@ internal static class MissingFireExitSlotFix
         if (methode == null)
             return false;
         // Avant FairerFireExits et les patchs de priorité par défaut (400).
-        var prefixe = new HarmonyMethod(typeof(MissingFireExitSlotFix), nameof(Prefix)) { priority = 800, before = new[] { "OreoM.FairerFireExits" } };
-        h.Patch(methode, prefix: prefixe);
+        h.Patch(methode, prefix: new HarmonyMethod(typeof(MissingFireExitSlotFix), nameof(Prefix)) { priority = Priority.First, before = new[] { "OreoM.FairerFireExits" } });
         return true;
     }
 

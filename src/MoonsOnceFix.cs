@@ -50,7 +50,7 @@ namespace PeldaRex
             if (pc == null || extended == null) return false;
 
             _levels = (MemberInfo)AccessTools.Property(pc, "ExtendedLevels")
-                ?? (MemberInfo)AccessTools.Field(pc, "ExtendedLevels");
+                ?? AccessTools.Field(pc, "ExtendedLevels");
             _price = AccessTools.Property(extended, "RoutePrice");
             _selectable = AccessTools.Property(extended, "SelectableLevel");
             _numberless = AccessTools.Property(extended, "NumberlessPlanetName");

@@ -74,14 +74,14 @@ namespace PeldaRex
                 // Without the includeInactive flag, only meshes on active objects are checked.
                 foreach (MeshFilter mf in Object.FindObjectsOfType<MeshFilter>())
                 {
-                    Mesh m = mf != (Object)null ? mf.sharedMesh : null;
+                    Mesh m = mf != null ? mf.sharedMesh : null;
                     // Only non-readable meshes whose name is exactly "PCMonitor" are reported.
-                    if (m == (Object)null || m.isReadable || m.name != "PCMonitor")
+                    if (m == null || m.isReadable || m.name != "PCMonitor")
                         continue;
                     // Path is built from leaf to root: a filter on "Screen" under "Desk" under
                     // "Ship" gives "Ship/Desk/Screen".
                     string path = mf.gameObject.name;
-                    for (Transform t = mf.transform.parent; t != (Object)null; t = t.parent)
+                    for (Transform t = mf.transform.parent; t != null; t = t.parent)
                         path = t.name + "/" + path;
                     // Keys are prefixed so the shared _done set keeps each diagnostic separate;
                     // each path is reported once per session.
@@ -108,20 +108,20 @@ namespace PeldaRex
                 var seen = new Dictionary<GrabbableObject, string>();
                 foreach (GrabbableObject g in Object.FindObjectsOfType<GrabbableObject>(true))
                 {
-                    if (g != (Object)null && !seen.ContainsKey(g))
+                    if (g != null && !seen.ContainsKey(g))
                         seen[g] = null;
                 }
                 // Bag contents overwrite the loose entry and are added even when the first scan
                 // missed them.
                 foreach (BeltBagItem bag in Object.FindObjectsOfType<BeltBagItem>(true))
                 {
-                    if (bag == (Object)null || bag.objectsInBag == null)
+                    if (bag == null || bag.objectsInBag == null)
                         continue;
                     foreach (GrabbableObject g in bag.objectsInBag)
                     {
-                        if (g != (Object)null)
+                        if (g != null)
                             seen[g] = bag.gameObject.name + " (n° " +
-                                (bag.NetworkObject != (Object)null ? bag.NetworkObject.NetworkObjectId.ToString() : "?") + ")";
+                                (bag.NetworkObject != null ? bag.NetworkObject.NetworkObjectId.ToString() : "?") + ")";
                     }
                 }
                 int unspawned = 0;
@@ -129,11 +129,11 @@ namespace PeldaRex
                 {
                     GrabbableObject obj = kv.Key;
                     // Counts as unspawned when there is no NetworkObject or it is not spawned.
-                    if (obj.NetworkObject != (Object)null && obj.NetworkObject.IsSpawned)
+                    if (obj.NetworkObject != null && obj.NetworkObject.IsSpawned)
                         continue;
                     unspawned++;
                     string path = obj.gameObject.name;
-                    for (Transform t = obj.transform.parent; t != (Object)null; t = t.parent)
+                    for (Transform t = obj.transform.parent; t != null; t = t.parent)
                         path = t.name + "/" + path;
                     string key = "unspawned:" + path;
                     // Each path warns once per session, but the count below includes it every
@@ -145,7 +145,7 @@ namespace PeldaRex
                             + ", actif : " + obj.gameObject.activeInHierarchy
                             + ", position " + obj.transform.position
                             + (kv.Value != null ? ", dans le sac " + kv.Value : "")
-                            + (obj.NetworkObject == (Object)null ? ", sans NetworkObject" : ", NetworkObject non apparu")
+                            + (obj.NetworkObject == null ? ", sans NetworkObject" : ", NetworkObject non apparu")
                             + ", scène « " + obj.gameObject.scene.name + " »).");
                     }
                 }
@@ -164,7 +164,7 @@ namespace PeldaRex
             try
             {
                 // Scene objects are skipped; only instances spawned from prefabs are checked here.
-                if (__instance == (Object)null || __instance.IsSceneObject == true)
+                if (__instance == null || __instance.IsSceneObject == true)
                     return;
                 NetworkObject[] nested =
                     __instance.GetComponentsInChildren<NetworkObject>(true);
@@ -179,7 +179,7 @@ namespace PeldaRex
                 {
                     NetworkObject child = nested[i];
                     // The root is compared by component here, whereas Clean compares game objects.
-                    if (child == (Object)null || child == __instance)
+                    if (child == null || child == __instance)
                         continue;
                     string path = __instance.gameObject.name + "/" + child.gameObject.name;
                     // Unlike Clean, any NetworkBehaviour counts, InteractTrigger included, so
@@ -227,12 +227,12 @@ namespace PeldaRex
             try
             {
                 NetworkManager nm = NetworkManager.Singleton;
-                if (nm == (Object)null || nm.NetworkConfig == null || nm.NetworkConfig.Prefabs == null)
+                if (nm == null || nm.NetworkConfig == null || nm.NetworkConfig.Prefabs == null)
                     return;
                 foreach (NetworkPrefab p in nm.NetworkConfig.Prefabs.Prefabs)
                 {
                     GameObject prefab = p != null ? p.Prefab : null;
-                    if (prefab != (Object)null)
+                    if (prefab != null)
                         Clean(prefab);
                 }
             }
@@ -255,7 +255,7 @@ namespace PeldaRex
             for (int i = 0; i < nested.Length; i++)
             {
                 NetworkObject child = nested[i];
-                if (child == (Object)null || child.gameObject == prefab)
+                if (child == null || child.gameObject == prefab)
                     continue;
                 // On retire l'objet réseau SEULEMENT s'il est inutile : aucun
                 // script réseau en dessous, ou uniquement des InteractTrigger,
@@ -267,7 +267,7 @@ namespace PeldaRex
                 bool triggersOnly = behaviours.Length > 0;
                 foreach (NetworkBehaviour b in behaviours)
                 {
-                    if (b == (Object)null || b.GetType() != typeof(InteractTrigger))
+                    if (b == null || b.GetType() != typeof(InteractTrigger))
                     {
                         triggersOnly = false;
                         break;

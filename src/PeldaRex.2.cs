@@ -333,8 +333,7 @@ namespace PeldaRex
                         relit++;
                     }
                 }
-                object value = _childList.GetValue(no);
-                List<NetworkBehaviour> list = value as List<NetworkBehaviour>;
+                List<NetworkBehaviour> list = _childList.GetValue(no) as List<NetworkBehaviour>;
                 bool enumerated = false;
                 if (list == null)
                 {

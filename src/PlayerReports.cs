@@ -839,7 +839,7 @@ namespace PeldaRex
         /// 1073741824 is 2^30, so 1610612736 bytes gives "1.5 Go". The decimal mark follows the
         /// current culture.
         /// </summary>
-        private static string Go(long bytes) => ((double)bytes / 1073741824d).ToString("0.0") + " Go";
+        private static string Go(long bytes) => (bytes / 1073741824d).ToString("0.0") + " Go";
 
         private static string KeyOf(Captured c)
         {

@@ -201,7 +201,7 @@ namespace PeldaRex
             if (sr != null && sr.allPlayerScripts != null)
                 foreach (PlayerControllerB p in sr.allPlayerScripts)
                     if (p != null && p.isPlayerControlled && !p.isPlayerDead &&
-                        p != (_item.playerHeldBy as PlayerControllerB))
+                        p != _item.playerHeldBy)
                         yield return new KeyValuePair<int, Transform>(p.GetInstanceID(), p.transform);
         }
 

@@ -27,7 +27,7 @@ namespace PeldaRex
             // Also run right away, together with the instances already present, in case Apply
             // comes after Start.
             FixPrefabs();
-            foreach (var o in UnityEngine.Object.FindObjectsOfType(_ogo)) Off(((Component)(object)o).gameObject, "Ogopogo déjà présent");
+            foreach (var o in UnityEngine.Object.FindObjectsOfType(_ogo)) Off(((Component)o).gameObject, "Ogopogo déjà présent");
             return true;
         }
 

@@ -66,12 +66,12 @@ namespace PeldaRex
                 {
                     // A `data` chunk that claims more bytes than the file holds is rejected, not
                     // cut short.
-                    if (sz > (long)b.Length - body) { r.Error = "coupé (" + (b.Length - body) + " octets de son sur " + sz + " annoncés)"; return r; }
+                    if (sz > b.Length - body) { r.Error = "coupé (" + (b.Length - body) + " octets de son sur " + sz + " annoncés)"; return r; }
                     dataAt = body; dataLen = sz;
                 }
                 // Any other oversized chunk ends the walk; `fmt` and `data` found so far are still
                 // used.
-                if (sz > (long)b.Length - body) break;
+                if (sz > b.Length - body) break;
                 // Chunks are padded to an even size. A 7-byte chunk moves on by 8 + 7 + 1 = 16.
                 pos = body + (int)sz + (int)(sz & 1);
             }

@@ -327,8 +327,7 @@ namespace PeldaRex
             var w = new FastBufferWriter(octets.Length + 16, Allocator.Temp);
             try
             {
-                int n = octets.Length;
-                w.WriteValueSafe(n);
+                w.WriteValueSafe(octets.Length);
                 if (!w.TryBeginWrite(octets.Length)) return;
                 for (int i = 0; i < octets.Length; i++) w.WriteByte(octets[i]);
                 // Reliable and in order, so the last list a client receives is the host's latest.

@@ -31,7 +31,7 @@ namespace PeldaRex
 
         static System.Collections.Generic.IEnumerable<System.Type> Required(System.Type t)
         {
-            foreach (var a in System.Attribute.GetCustomAttributes((System.Reflection.MemberInfo)t, typeof(RequireComponent)))
+            foreach (var a in System.Attribute.GetCustomAttributes(t, typeof(RequireComponent)))
             {
                 var r = (RequireComponent)a;
                 // One RequireComponent names up to three types, and a type may carry several of
