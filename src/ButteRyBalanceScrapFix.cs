@@ -41,11 +41,11 @@ namespace PeldaRex
             try
             {
                 List<CodeInstruction> codes = new List<CodeInstruction>(instructions);
-                int correctieMaxScrap;
-                List<int> bounds = FindBounds(codes, out correctieMaxScrap);
+                int done;
+                List<int> bounds = FindBounds(codes, out done);
                 // Three bounded draws are expected. If fewer are found, whether already fixed or
                 // still to fix, the original transpiler runs unchanged.
-                if (bounds.Count + correctieMaxScrap < 3)
+                if (bounds.Count + done < 3)
                     return true; // forme inattendue : leur transpileur s'applique
 
                 AddPlusOne(codes, bounds);
@@ -90,15 +90,15 @@ namespace PeldaRex
             List<CodeInstruction> codes = new List<CodeInstruction>(instructions);
             try
             {
-                int correctieMaxScrap;
-                List<int> bounds = FindBounds(codes, out correctieMaxScrap);
+                int done;
+                List<int> bounds = FindBounds(codes, out done);
                 int encore = bounds.Count;
                 AddPlusOne(codes, bounds);
                 // Logs only the first time Check runs, even if the method is patched again later.
                 if (!_logged)
                 {
                     _logged = true;
-                    int fait = correctieMaxScrap + encore;
+                    int fait = done + encore;
                     if (fait >= 3)
                         Plugin.Log.LogInfo("ButteRyBalance : nombre d'objets maximum de nouveau atteignable (conflit avec Lategame Upgrades réglé, "
                             + fait + " tirages corrigés" + (encore > 0 ? ", dont " + encore + " par le correctif" : "") + ").");

@@ -28,14 +28,14 @@ namespace PeldaRex
                 Transform node = __instance.transform.Find("LethalCCTV_CameraScanNode");
                 // An existing box is kept, so repeated calls add at most one.
                 if (node == null || node.GetComponent<BoxCollider>() != null) return;
-                SphereCollider sight = node.GetComponent<SphereCollider>();
+                SphereCollider sphere = node.GetComponent<SphereCollider>();
                 var box = node.gameObject.AddComponent<BoxCollider>();
                 // Set as a trigger, so the box blocks no physics.
                 box.isTrigger = true;
-                box.center = sight != null ? sight.center : Vector3.zero;
+                box.center = sphere != null ? sphere.center : Vector3.zero;
                 // The side equals the sphere's diameter: radius 0.4 gives a 0.8 cube. With no
                 // sphere, 0.3 * 2 gives 0.6.
-                box.size = Vector3.one * ((sight != null ? sight.radius : 0.3f) * 2f);
+                box.size = Vector3.one * ((sphere != null ? sphere.radius : 0.3f) * 2f);
             }
             catch (Exception e)
             {

@@ -36,12 +36,12 @@ namespace PeldaRex
                 if (liste == null || liste.Count > 0)
                     return; // déjà remplie
 
-                Terminal on = UnityEngine.Object.FindObjectOfType<Terminal>();
+                Terminal terminal = UnityEngine.Object.FindObjectOfType<Terminal>();
                 // Without a Terminal in the scene the list stays empty, and GetRandomShopItem runs
                 // anyway.
-                if (on == null || on.buyableItemsList == null)
+                if (terminal == null || terminal.buyableItemsList == null)
                     return;
-                foreach (Item it in on.buyableItemsList)
+                foreach (Item it in terminal.buyableItemsList)
                 {
                     // Null items, scrap and items without a spawn prefab are skipped, and Contains
                     // keeps duplicates out.

@@ -165,12 +165,12 @@ namespace PeldaRex
             try
             {
                 // Les modèles réseau enregistrés, pour les signaler dans le journal.
-                HashSet<GameObject> cabane = new HashSet<GameObject>();
+                HashSet<GameObject> modelesReseau = new HashSet<GameObject>();
                 var nm = Unity.Netcode.NetworkManager.Singleton;
                 if (nm != null && nm.NetworkConfig != null && nm.NetworkConfig.Prefabs != null)
                     foreach (Unity.Netcode.NetworkPrefabsList pl in nm.NetworkConfig.Prefabs.NetworkPrefabsLists)
                         if (pl != null) foreach (Unity.Netcode.NetworkPrefab p in pl.PrefabList)
-                                if (p != null && p.Prefab != null) cabane.Add(p.Prefab);
+                                if (p != null && p.Prefab != null) modelesReseau.Add(p.Prefab);
 
                 // Names are trimmed and compared case-insensitively, so "Key" and " key " fall in
                 // one group.
@@ -192,7 +192,7 @@ namespace PeldaRex
                     List<string> lignes = new List<string>();
                     foreach (Item it in kv.Value)
                         lignes.Add("« " + it.name + " » (modèle " + (it.spawnPrefab != null ? it.spawnPrefab.name : "aucun")
-                            + (it.spawnPrefab != null && cabane.Contains(it.spawnPrefab) ? ", du jeu de base" : "") + ", " + it.creditsWorth + " $" + (it.isScrap ? ", butin" : "")
+                            + (it.spawnPrefab != null && modelesReseau.Contains(it.spawnPrefab) ? ", du jeu de base" : "") + ", " + it.creditsWorth + " $" + (it.isScrap ? ", butin" : "")
                             + ", mod " + NetDiag.ModOf(it.spawnPrefab) + ")");
                     Plugin.Log.LogInfo("Objets au même nom « " + kv.Key + " » : " + string.Join(" ; ", lignes) + ".");
                 }

@@ -187,8 +187,8 @@ namespace PeldaRex
         /// </summary>
         private static bool SavedByOwnMod(GrabbableObject g)
         {
-            string ns = g.GetType().FullName ?? "";
-            return ns.StartsWith("DiversityRemastered.", StringComparison.Ordinal) || ns == GrabbablePlayer;
+            string fullName = g.GetType().FullName ?? "";
+            return fullName.StartsWith("DiversityRemastered.", StringComparison.Ordinal) || fullName == GrabbablePlayer;
         }
 
         /// <summary>

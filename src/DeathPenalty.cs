@@ -47,25 +47,25 @@ namespace PeldaRex
             numberBodiesRecovered = Mathf.Max(numberBodiesRecovered, 0);
             // The floor is 60 credits, or the starting credits when those are below 60. Credits
             // never fall under this floor.
-            int penaltyCap = Mathf.Min(terminal.groupCredits, 60);
+            int creditFloor = Mathf.Min(terminal.groupCredits, 60);
             for (int i = 0; i < numberOfCasualties - numberBodiesRecovered; i++)
             {
                 // Each death subtracts from the starting credits, not the running total, and the
                 // amount is truncated. Example: 1000 credits at 0.2 loses 200 per death.
-                terminal.groupCredits = Mathf.Clamp(terminal.groupCredits - (int)(initialGroupCredits * dueDeath), penaltyCap, 10000000);
+                terminal.groupCredits = Mathf.Clamp(terminal.groupCredits - (int)(initialGroupCredits * dueDeath), creditFloor, 10000000);
             }
             for (int i = 0; i < numberBodiesRecovered; i++)
             {
                 // The rate here is dueDeath / 2.5. Example: 0.2 / 2.5 = 0.08, so 80 per body on
                 // 1000 credits.
-                terminal.groupCredits = Mathf.Clamp(terminal.groupCredits - (int)(initialGroupCredits * (dueDeath / 2.5f)), penaltyCap, 10000000);
+                terminal.groupCredits = Mathf.Clamp(terminal.groupCredits - (int)(initialGroupCredits * (dueDeath / 2.5f)), creditFloor, 10000000);
             }
             // The displayed percentage counts only unrecovered deaths. It is rounded to one
             // decimal below, so 13.333 shows as 13.3.
             float penalty = dueDeath * 100f * (numberOfCasualties - numberBodiesRecovered);
             SetText(__instance.statsUIElements, "penaltyAddition", string.Format("{0} casualties: -{1}%\n({2} bodies recovered)", numberOfCasualties, Mathf.Round(penalty * 10f) / 10f, numberBodiesRecovered));
             SetText(__instance.statsUIElements, "penaltyTotal", string.Format("DUE: ${0}", initialGroupCredits - terminal.groupCredits));
-            Plugin.Log.LogInfo("Pénalité de mort : " + numberOfCasualties + " mort(s), dont " + numberBodiesRecovered + " corps ramené(s), " + players + " joueur(s), taux " + Mathf.Round(dueDeath * 1000f) / 10f + " % par mort" + (dilution < 1f ? " au lieu de 20 %" : " (jeu de base)") + " ; crédits " + initialGroupCredits + " → " + terminal.groupCredits + " (retenu " + (initialGroupCredits - terminal.groupCredits) + " $" + (numberOfCasualties > 0 && terminal.groupCredits == penaltyCap ? " ; plancher du jeu : jamais sous " + penaltyCap + " crédits" : "") + ").");
+            Plugin.Log.LogInfo("Pénalité de mort : " + numberOfCasualties + " mort(s), dont " + numberBodiesRecovered + " corps ramené(s), " + players + " joueur(s), taux " + Mathf.Round(dueDeath * 1000f) / 10f + " % par mort" + (dilution < 1f ? " au lieu de 20 %" : " (jeu de base)") + " ; crédits " + initialGroupCredits + " → " + terminal.groupCredits + " (retenu " + (initialGroupCredits - terminal.groupCredits) + " $" + (numberOfCasualties > 0 && terminal.groupCredits == creditFloor ? " ; plancher du jeu : jamais sous " + creditFloor + " crédits" : "") + ").");
             // Returning false skips the original, which would otherwise apply its penalty a second
             // time.
             return false;

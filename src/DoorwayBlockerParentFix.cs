@@ -26,11 +26,11 @@ namespace PeldaRex
 
         internal static bool Apply(Harmony h)
         {
-            MethodInfo procesy = AccessTools.Method(typeof(Doorway), "ProcessDoorwayObjects");
+            MethodInfo process = AccessTools.Method(typeof(Doorway), "ProcessDoorwayObjects");
             MethodInfo onChanged = AccessTools.Method(typeof(NetworkObject), "OnTransformParentChanged");
-            if (procesy == null || onChanged == null || AccessTools.Field(typeof(NetworkObject), "m_CachedParent") == null) return false;
+            if (process == null || onChanged == null || AccessTools.Field(typeof(NetworkObject), "m_CachedParent") == null) return false;
             _cached = AccessTools.FieldRefAccess<NetworkObject, Transform>("m_CachedParent");
-            h.Patch(procesy, prefix: new HarmonyMethod(typeof(DoorwayBlockerParentFix), "Enter"),
+            h.Patch(process, prefix: new HarmonyMethod(typeof(DoorwayBlockerParentFix), "Enter"),
                      finalizer: new HarmonyMethod(typeof(DoorwayBlockerParentFix), "Leave"));
             // Priority.First so this prefix can skip the original before other prefixes run.
             h.Patch(onChanged, prefix: new HarmonyMethod(typeof(DoorwayBlockerParentFix), "ParentChanged") { priority = Priority.First });

@@ -68,7 +68,7 @@ namespace PeldaRex
         private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
             FieldInfo qsHindered = AccessTools.Field(typeof(QuicksandTrigger), "movementHinderance");
-            FieldInfo player = AccessTools.Field(typeof(GameNetcodeStuff.PlayerControllerB), "isMovementHindered");
+            FieldInfo playerHindered = AccessTools.Field(typeof(GameNetcodeStuff.PlayerControllerB), "isMovementHindered");
             List<CodeInstruction> list = new List<CodeInstruction>(instructions);
             for (int i = 0; i < list.Count; i++)
             {
@@ -80,7 +80,7 @@ namespace PeldaRex
                     list.Insert(i + 1, new CodeInstruction(OpCodes.Call, _reduce)); _hits++; i++;
                 }
                 // isMovementHindered ± 1 : le compteur passe par les bottes.
-                else if (list[i].opcode == OpCodes.Ldfld && list[i].operand is FieldInfo fj && fj == player
+                else if (list[i].opcode == OpCodes.Ldfld && list[i].operand is FieldInfo fj && fj == playerHindered
                     && i + 2 < list.Count && list[i + 1].opcode == OpCodes.Ldc_I4_1
                     && (list[i + 2].opcode == OpCodes.Add || list[i + 2].opcode == OpCodes.Sub))
                 {

@@ -19,15 +19,15 @@ namespace PeldaRex
         {
             var body = TypeIndex.Find("FirstPersonView.FirstPersonBody");
             var mon = TypeIndex.Find("Y4NGZCompany.ShipSystems.Surveillance.MonitorFocus");
-            var move = body != null
+            var warn = body != null
                 ? AccessTools.Method(body, "WarnIfBodyRendererDisabled")
                 : null;
             _focused = mon != null ? AccessTools.Property(mon, "IsFocused") : null;
             _since = body != null ? AccessTools.Field(body, "bodyDisabledSince") : null;
             // All three members are needed; if one is missing nothing is patched.
-            if (move == null || _focused == null || _since == null)
+            if (warn == null || _focused == null || _since == null)
                 return false;
-            h.Patch(move, prefix: new HarmonyMethod(typeof(FirstPersonCctvFix), nameof(Prefix)));
+            h.Patch(warn, prefix: new HarmonyMethod(typeof(FirstPersonCctvFix), nameof(Prefix)));
             return true;
         }
 

@@ -21,9 +21,9 @@ namespace PeldaRex
 
         internal static bool Apply(Harmony h)
         {
-            var loteur = TypeIndex.Find("StoreAndTerminal");
-            var m = loteur == null ? null :
-                AccessTools.Method(loteur, "AddGoldItemsToShop");
+            var magasin = TypeIndex.Find("StoreAndTerminal");
+            var m = magasin == null ? null :
+                AccessTools.Method(magasin, "AddGoldItemsToShop");
             if (m == null) return false;
             h.Patch(m, prefix: new HarmonyMethod(typeof(GoldShopSalesFix), "Avant"),
                        postfix: new HarmonyMethod(typeof(GoldShopSalesFix), "Apres"));

@@ -71,37 +71,37 @@ namespace PeldaRex
                 }
 
                 // Cache-vue = copie visuelle de la cloison, sans collider.
-                GameObject contour;
+                GameObject cacheVue;
                 // Reuse the copy made by an earlier call for this entrance, so repeated calls
                 // never stack copies. Find only looks at direct children.
                 Transform vieux = tr.Find("QuareriaCacheVue");
-                if (vieux != null) contour = vieux.gameObject; else
+                if (vieux != null) cacheVue = vieux.gameObject; else
                 {
-                    contour = new GameObject("QuareriaCacheVue");
+                    cacheVue = new GameObject("QuareriaCacheVue");
                     // Same layer as the panel, so cameras and layer masks treat the copy like the
                     // panel it replaces.
-                    contour.layer = tr.gameObject.layer;
+                    cacheVue.layer = tr.gameObject.layer;
                     // With worldPositionStays false and an identity local transform, the copy sits
                     // exactly over the panel mesh.
-                    contour.transform.SetParent(tr, false);
-                    contour.transform.localPosition = Vector3.zero;
-                    contour.transform.localRotation = Quaternion.identity;
-                    contour.transform.localScale = Vector3.one;
+                    cacheVue.transform.SetParent(tr, false);
+                    cacheVue.transform.localPosition = Vector3.zero;
+                    cacheVue.transform.localRotation = Quaternion.identity;
+                    cacheVue.transform.localScale = Vector3.one;
                 }
-                MeshFilter cf = contour.GetComponent<MeshFilter>();
-                if (cf == null) cf = contour.AddComponent<MeshFilter>();
+                MeshFilter cf = cacheVue.GetComponent<MeshFilter>();
+                if (cf == null) cf = cacheVue.AddComponent<MeshFilter>();
                 cf.sharedMesh = mf.sharedMesh;
-                MeshRenderer cr = contour.GetComponent<MeshRenderer>();
-                if (cr == null) cr = contour.AddComponent<MeshRenderer>();
+                MeshRenderer cr = cacheVue.GetComponent<MeshRenderer>();
+                if (cr == null) cr = cacheVue.AddComponent<MeshRenderer>();
                 cr.sharedMaterials = mr.sharedMaterials;
                 cr.shadowCastingMode = mr.shadowCastingMode;
                 cr.receiveShadows = mr.receiveShadows;
                 // Without this, the panel would still draw in the same place whenever the copy is
                 // hidden. Only the renderer is turned off; the panel object stays.
                 mr.enabled = false;     // la copie remplace l'affichage de la cloison
-                contour.SetActive(true);
+                cacheVue.SetActive(true);
 
-                _vb.SetValue(__result, contour);
+                _vb.SetValue(__result, cacheVue);
 
                 // Objets vides pour ce qui manque à l'intérieur.
                 string ajoutes = "";

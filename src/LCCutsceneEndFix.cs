@@ -162,10 +162,10 @@ internal static class LCCutsceneEndFix
         if (StartOfRound.Instance != null && !StartOfRound.Instance.allowLocalPlayerDeath) StartOfRound.Instance.allowLocalPlayerDeath = true;
         // When AllowPlayerMovement reads true, no action is touched. When it is absent, unreadable
         // or false, Move, Jump and Look are re-enabled.
-        bool lockM;
-        try { lockM = cut != null && _allowMove != null && (bool)_allowMove.GetValue(cut, null); }
-        catch (Exception) { lockM = false; }
-        if (!lockM) EnableActions("Move", "Jump", "Look");
+        bool moveAllowed;
+        try { moveAllowed = cut != null && _allowMove != null && (bool)_allowMove.GetValue(cut, null); }
+        catch (Exception) { moveAllowed = false; }
+        if (!moveAllowed) EnableActions("Move", "Jump", "Look");
         Plugin.Log.LogWarning("LCCutscene : cinématique terminée proprement : " + why +
                               " (avant : vue et mouvements bloqués jusqu'à la fin de son attente, environ 2 min, et une erreur à chaque image).");
     }

@@ -53,13 +53,13 @@ internal static class LethalConstellationsCurrentFix
             if (cm != null)
             {
                 // The moon name is resolved before any field is written.
-                var numeroteur = ExtendedLevelName();
+                var nomLune = ExtendedLevelName();
                 // The saved string is stored as it was saved, not with the casing of the matching
                 // consName.
                 courant.SetValue(null, sauve);
                 AccessTools.Field(_col, "CurrentConstellationCM").SetValue(null, cm);
                 // AdjustToNewConstellation receives the moon name first, then the sector name.
-                AccessTools.Method(_lvl, "AdjustToNewConstellation").Invoke(null, new object[] { numeroteur, sauve });
+                AccessTools.Method(_lvl, "AdjustToNewConstellation").Invoke(null, new object[] { nomLune, sauve });
                 Plugin.Log.LogInfo($"LethalConstellations : secteur sauvegardé « {sauve} » posé chez l'hôte au chargement ({planete}) ; avant : vide jusqu'au premier vol.");
             }
             else
@@ -81,12 +81,12 @@ internal static class LethalConstellationsCurrentFix
     /// </summary>
     private static string ExtendedLevelName()
     {
-        var llObj = TypeIndex.Find("LethalLevelLoader.LevelManager");
+        var levelManager = TypeIndex.Find("LethalLevelLoader.LevelManager");
         // Traverse on a Type reads the static CurrentExtendedLevel property.
-        var extended = llObj != null ? Traverse.Create(llObj).Property("CurrentExtendedLevel").GetValue() : null;
-        string numero = extended != null ? Traverse.Create(extended).Property("NumberlessPlanetName").GetValue() as string : null;
+        var extended = levelManager != null ? Traverse.Create(levelManager).Property("CurrentExtendedLevel").GetValue() : null;
+        string nomSansNumero = extended != null ? Traverse.Create(extended).Property("NumberlessPlanetName").GetValue() as string : null;
         // The result is "Gordion" when LethalLevelLoader, its current level or the name is missing
         // or empty.
-        return string.IsNullOrEmpty(numero) ? "Gordion" : numero;
+        return string.IsNullOrEmpty(nomSansNumero) ? "Gordion" : nomSansNumero;
     }
 }

@@ -94,12 +94,12 @@ namespace PeldaRex
                     return;
                 }
 
-                var elapsed = (float)MeltdownSoundsFix.Timer.GetValue(handler);
-                if (elapsed <= 0f) { StopLayer(); return; }
+                var remaining = (float)MeltdownSoundsFix.Timer.GetValue(handler);
+                if (remaining <= 0f) { StopLayer(); return; }
                 var clip = MeltdownSoundsFix.Processed;
                 // Timer holds the seconds left before the explosion, so this lines up the clip's
                 // end with the blast. For example, a 150 s clip with 40 s left starts at 110 s.
-                var resumeTime = clip.length - elapsed;
+                var resumeTime = clip.length - remaining;
                 // Negative while more time remains than the clip lasts, so the layer waits until
                 // the clip fits.
                 if (resumeTime < 0f) { return; }
@@ -114,7 +114,7 @@ namespace PeldaRex
                     {
                         _saidPlay = true;
                         Plugin.Log.LogInfo("Fusion : musique continue lancée ("
-                            + elapsed.ToString("0") + " s avant l'explosion, à "
+                            + remaining.ToString("0") + " s avant l'explosion, à "
                             + resumeTime.ToString("0.0")
                             + " s du morceau), par-dessus les ambiances.");
                     }
@@ -129,12 +129,12 @@ namespace PeldaRex
                 var total = MeltdownSoundsFix.MeltdownSeconds();
                 // Progress goes from 0 at the start to 1 at the blast, and Max(1, total) keeps the
                 // divisor from being zero. For example, 30 s left of 120 s gives 0.75.
-                var progress = Mathf.Clamp01(1f - elapsed
+                var progress = Mathf.Clamp01(1f - remaining
                     / Mathf.Max(1f, total));
                 // Fades out over the last FadeOutSeconds. For example, 5 s left of a 10 s fade
                 // gives 0.5.
                 var envelope = MeltdownSoundsFix.FadeOutSeconds > 0f
-                    ? Mathf.Clamp01(elapsed / MeltdownSoundsFix.FadeOutSeconds) : 1f;
+                    ? Mathf.Clamp01(remaining / MeltdownSoundsFix.FadeOutSeconds) : 1f;
                 // With volumes 0.4 to 1 and progress 0.75, the base volume is 0.85. That is then
                 // multiplied by the envelope and the player's music volume.
                 _layer.volume = Mathf.Lerp(MeltdownSoundsFix.StartVolume,

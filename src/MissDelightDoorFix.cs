@@ -80,7 +80,7 @@ internal static class PoweredLightsFix
         { int avant = rm.outsideAINodes.Length; rm.outsideAINodes = rm.outsideAINodes.Where(x => x != null).ToArray(); n += avant - rm.outsideAINodes.Length; }
         // Enemy node lists are checked only when the round lists had destroyed nodes.
         if (n == 0) return;
-        int mozs = 0;
+        int monstres = 0;
         foreach (EnemyAI e in rm.SpawnedEnemies)
         {
             if (e == null || e.allAINodes == null) continue;
@@ -90,13 +90,13 @@ internal static class PoweredLightsFix
                 // recherche déjà démarrée : ses nœuds restants sont aussi nettoyés
                 if (e.currentSearch != null && e.currentSearch.unsearchedNodes != null)
                     e.currentSearch.unsearchedNodes.RemoveAll(x => x == null);
-                mozs++;
+                monstres++;
             }
         }
         if (!_loggedNodes)
         {
             _loggedNodes = true;
-            Plugin.Log.LogInfo("Points de passage : " + n + " point(s) détruit(s) pendant la génération retiré(s) (liste du jeu et " + mozs +
+            Plugin.Log.LogInfo("Points de passage : " + n + " point(s) détruit(s) pendant la génération retiré(s) (liste du jeu et " + monstres +
                                " monstre(s) déjà né(s)) ; avant : recherche d'un monstre arrêtée sur une erreur (CurrentSearchCoroutine). Message affiché une fois.");
         }
     }

@@ -81,7 +81,7 @@ internal static class MissingFireExitSlotFix
             }
             // L'ouverture libre : non reliée, de la socket du modèle, la plus profonde du plan (à égalité, la première trouvée).
             DunGen.Doorway receveur = null;
-            float pire = -1f;
+            float plusProfonde = -1f;
             foreach (var tuile in tuiles)
             {
                 float profondeur = tuile.Placement != null ? tuile.Placement.NormalizedPathDepth : 0f;
@@ -94,10 +94,10 @@ internal static class MissingFireExitSlotFix
                     // A later doorway must be deeper by more than 1e-4 to win, so ties keep the
                     // first one found. Starting at -1 lets a depth of 0 win. A tile without
                     // Placement counts as depth 0.
-                    if (profondeur > pire + 1e-4f)
+                    if (profondeur > plusProfonde + 1e-4f)
                     {
                         receveur = libre;
-                        pire = profondeur;
+                        plusProfonde = profondeur;
                     }
                 }
             }
@@ -126,7 +126,7 @@ internal static class MissingFireExitSlotFix
             // The copy joins the same blocker list as the walls that were just hidden.
             receveur.BlockerSceneObjects.Add(copie);
             _poses++;
-            Plugin.Log.LogInfo($"Sortie de secours : « {flow.name} » n'avait plus aucun emplacement (toutes les ouvertures de porte de secours reliées) : emplacement « {modele.name} » reposé sur l'ouverture libre « {receveur.name} » de la pièce « {receveur.GetComponentInParent<DunGen.Tile>().name} » (profondeur {pire:0.00}, {caches} mur(s) retiré(s)).");
+            Plugin.Log.LogInfo($"Sortie de secours : « {flow.name} » n'avait plus aucun emplacement (toutes les ouvertures de porte de secours reliées) : emplacement « {modele.name} » reposé sur l'ouverture libre « {receveur.name} » de la pièce « {receveur.GetComponentInParent<DunGen.Tile>().name} » (profondeur {plusProfonde:0.00}, {caches} mur(s) retiré(s)).");
         }
         catch (Exception ex)
         {

@@ -19,9 +19,9 @@ namespace PeldaRex
         internal static bool Apply(Harmony h)
         {
             Type tt = TypeIndex.Find("Unity.AI.Navigation.NavMeshSurface");
-            MethodInfo targs = tt != null ? AccessTools.Method(tt, "AddData") : null;
-            if (targs == null) return false;
-            h.Patch(targs, postfix: new HarmonyMethod(typeof(NavSurfaceMoveDiagnostic), "Postfix"));
+            MethodInfo addData = tt != null ? AccessTools.Method(tt, "AddData") : null;
+            if (addData == null) return false;
+            h.Patch(addData, postfix: new HarmonyMethod(typeof(NavSurfaceMoveDiagnostic), "Postfix"));
             return true;
         }
 

@@ -20,13 +20,13 @@ namespace PeldaRex
         /// </summary>
         internal static bool Apply(Harmony h)
         {
-            System.Reflection.MethodInfo origen = AccessTools.Method(typeof(MenuManager), "Start");
+            System.Reflection.MethodInfo menuStart = AccessTools.Method(typeof(MenuManager), "Start");
             // Hooking ship start as well lets prefabs registered after the menu get cleaned;
             // _checked keeps already-seen prefabs from being processed twice.
             System.Reflection.MethodInfo shipStart = AccessTools.Method(typeof(StartOfRound), "Start");
-            if (origen == null)
+            if (menuStart == null)
                 return false;
-            h.Patch(origen, postfix: new HarmonyMethod(
+            h.Patch(menuStart, postfix: new HarmonyMethod(
                 typeof(NestedNetworkObjectFix), "MenuPostfix"));
             // Le nettoyage est aussi fait au démarrage du vaisseau.
             if (shipStart != null)

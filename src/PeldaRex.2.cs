@@ -510,16 +510,16 @@ namespace PeldaRex
             Type wantedType = TypeIndex.Find("Dawn.Internal.DawnMoonNetworker");
             if (wantedType == null)
                 return false;
-            MethodInfo setter = AccessTools.Method(wantedType, "CheckReadyAndUpdateUI");
+            MethodInfo checkReady = AccessTools.Method(wantedType, "CheckReadyAndUpdateUI");
             _states = AccessTools.Field(wantedType, "_playerStates");
             _moonKey = AccessTools.Field(wantedType, "_currentMoonKey");
             Type bundle = AccessTools.Inner(wantedType, "BundleState");
-            if (setter == null || _states == null || _moonKey == null || bundle == null)
+            if (checkReady == null || _states == null || _moonKey == null || bundle == null)
                 return false;
             // This is a boxed value of the nested enum. object.Equals against the boxed dictionary
             // values matches only the same enum type and value.
             _done = Enum.Parse(bundle, "Done");
-            h.Patch(setter, prefix: new HarmonyMethod(typeof(DawnLeverUnlockGuard), "Prefix"));
+            h.Patch(checkReady, prefix: new HarmonyMethod(typeof(DawnLeverUnlockGuard), "Prefix"));
             // The routine is looked up by this exact nested type name. If it is missing, only the
             // prefix is installed and errors get no diagnostic.
             Type routine = AccessTools.Inner(wantedType, "<UnlockLever>d__28");

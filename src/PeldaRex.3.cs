@@ -53,7 +53,7 @@ namespace PeldaRex
                 int agentType = sample != null ? sample.agentTypeID : 0;
                 // Only the sample on the enemy's own agent type decides. The generic 1 m check can
                 // find floor on another profile's grid and is kept only for the log.
-                var agent = new NavMeshQueryFilter
+                var agentFilter = new NavMeshQueryFilter
                 {
                     agentTypeID = agentType,
                     areaMask = mask
@@ -63,10 +63,10 @@ namespace PeldaRex
                 bool genericSampleOk = NavMesh.SamplePosition(__result,
                     out NavMeshHit generic, 1f, mask);
                 bool agentSampleOk = NavMesh.SamplePosition(__result,
-                    out NavMeshHit navHit, 1f, agent);
+                    out NavMeshHit navHit, 1f, agentFilter);
                 // Diagnostic text overwritten on every call that gets past the null checks.
                 Last = "« " + enemyType.enemyName + " » à " + __result.ToString("F1")
-                    + ", profil d'agent " + agent.agentTypeID
+                    + ", profil d'agent " + agentFilter.agentTypeID
                     + (sample != null ? " (" + NavMesh.GetSettingsNameFromID(sample.agentTypeID) + ")"
                         : " (pas d'agent sur le modèle)")
                     + ", sol à 1 m : profil par défaut " + genericSampleOk
@@ -81,7 +81,7 @@ namespace PeldaRex
                 string rescuedBy = null;
                 // The nearest floor within 10 m of the original spot is tried before any spawn
                 // point.
-                if (NavMesh.SamplePosition(vanilla, out navHit, 10f, agent))
+                if (NavMesh.SamplePosition(vanilla, out navHit, 10f, agentFilter))
                 {
                     __result = navHit.position;
                     rescuedBy = "sol le plus proche";
@@ -96,7 +96,7 @@ namespace PeldaRex
                         // m wins, so the enemy can end up far from the original spot.
                         if (spawn == null) continue;
                         if (NavMesh.SamplePosition(spawn.transform.position,
-                                out navHit, 10f, agent))
+                                out navHit, 10f, agentFilter))
                         {
                             __result = navHit.position;
                             rescuedBy = "autre point d'apparition ("
@@ -111,7 +111,7 @@ namespace PeldaRex
                 {
                     Plugin.Log.LogInfo(
                         "Apparition dehors de « " + enemyType.enemyName
-                        + " » (profil d'agent " + agent.agentTypeID
+                        + " » (profil d'agent " + agentFilter.agentTypeID
                         + ", sol du profil par défaut à 1 m : " + genericSampleOk
                         + ") : position " + vanilla.ToString("F1")
                         + " hors du sol de navigation pour ce monstre ; "
@@ -232,7 +232,7 @@ namespace PeldaRex
                 return false;
 
             // By-ref string type matching the out parameter of the compat Try methods.
-            Type rettype = typeof(string).MakeByRefType();
+            Type stringByRef = typeof(string).MakeByRefType();
             int hooked = 0;
 
             Type itemHandler = TypeIndex.Find("Dawn.ItemRegistrationHandler");
@@ -242,9 +242,9 @@ namespace PeldaRex
                 ByReflection = Method(TypeIndex.Find("Dawn.ItemKeys"),
                     "GetByReflection", typeof(string)),
                 LethalLibTry = AccessTools.Method(llCompat, "TryGetItemFromLethalLib",
-                    new[] { typeof(Item), rettype }),
+                    new[] { typeof(Item), stringByRef }),
                 LllTry = Method(lllCompat, "TryGetExtendedItemModName",
-                    typeof(Item), rettype),
+                    typeof(Item), stringByRef),
                 RegistryField = AccessTools.Field(content, "Items"),
                 Objects = () => StartOfRound.Instance != null
                     && StartOfRound.Instance.allItemsList != null
@@ -270,9 +270,9 @@ namespace PeldaRex
                 ByReflection = Method(TypeIndex.Find("Dawn.EnemyKeys"),
                     "GetByReflection", typeof(string)),
                 LethalLibTry = AccessTools.Method(llCompat, "TryGetEnemyTypeFromLethalLib",
-                    new[] { typeof(EnemyType), rettype }),
+                    new[] { typeof(EnemyType), stringByRef }),
                 LllTry = Method(lllCompat, "TryGetExtendedEnemyTypeModName",
-                    typeof(EnemyType), rettype),
+                    typeof(EnemyType), stringByRef),
                 RegistryField = AccessTools.Field(content, "Enemies"),
                 Objects = () => enemyList != null
                     ? enemyList.GetValue(null) as IEnumerable : null,
@@ -319,7 +319,7 @@ namespace PeldaRex
                 ByReflection = Method(TypeIndex.Find("Dawn.UnlockableItemKeys"),
                     "GetByReflection", typeof(string)),
                 LethalLibTry = AccessTools.Method(llCompat, "TryGetUnlockableItemFromLethalLib",
-                    new[] { typeof(UnlockableItem), rettype }),
+                    new[] { typeof(UnlockableItem), stringByRef }),
                 LllTry = null,
                 RegistryField = AccessTools.Field(content, "Unlockables"),
                 Objects = () => StartOfRound.Instance != null

@@ -30,7 +30,7 @@ namespace PeldaRex
 
         private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
         {
-            var concat = AccessTools.Method(typeof(string), "Format", new Type[] { typeof(string), typeof(object) });
+            var stringFormat = AccessTools.Method(typeof(string), "Format", new Type[] { typeof(string), typeof(object) });
             var tag = AccessTools.Method(typeof(RagdollTagFix), nameof(TagFor));
             var list = new List<CodeInstruction>(instructions);
             bool loadTag = false;
@@ -39,7 +39,7 @@ namespace PeldaRex
                 // The flag pairs the literal with the next string.Format(string, object) call and
                 // is cleared after one swap, so other Format calls in Start are left alone.
                 if (ci.opcode == OpCodes.Ldstr && ci.operand as string == "PlayerRagdoll{0}") loadTag = true;
-                else if (loadTag && concat != null && ci.Calls(concat))
+                else if (loadTag && stringFormat != null && ci.Calls(stringFormat))
                 {
                     // The replacement takes the same (string, object) arguments and returns a
                     // string, so swapping only the call target leaves the evaluation stack

@@ -355,9 +355,9 @@ namespace PeldaRex
                         addRule.Invoke(preset, new object[] { rule });
                         rules++; any = true;
                         // The first key part is the enemy name, used for the log lists.
-                        string lun = kv.Key.Split('|')[0];
-                        if (interior) restored.Add(lun);
-                        if (weather) restoredWeather.Add(lun);
+                        string monstre = kv.Key.Split('|')[0];
+                        if (interior) restored.Add(monstre);
+                        if (weather) restoredWeather.Add(monstre);
                     }
                     // A table counts once, however many rules it got back.
                     if (any) tables++;

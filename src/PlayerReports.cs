@@ -383,8 +383,8 @@ namespace PeldaRex
                 {
                     // The hello text starts with the player's name, up to the first " | " (see
                     // HelloText). The name is cut to 40 characters.
-                    int nl = text.IndexOf(" | ", StringComparison.Ordinal);
-                    string name = nl > 0 ? text.Substring(0, nl) : text;
+                    int sep = text.IndexOf(" | ", StringComparison.Ordinal);
+                    string name = sep > 0 ? text.Substring(0, sep) : text;
                     if (name.Length > 0) Names[sender] = Truncate(name, 40);
                 }
                 NetDiag.Write("[Joueur " + WhoIs(sender) + "] " + Label(kind) + " : " + text);
@@ -416,7 +416,7 @@ namespace PeldaRex
         {
             string remembered;
             if (Names.TryGetValue(id, out remembered) && !string.IsNullOrEmpty(remembered)) return remembered + " (n° " + id + ")";
-            string fromGame;
+            string fromHello;
             try
             {
                 StartOfRound sor = StartOfRound.Instance;
@@ -426,7 +426,7 @@ namespace PeldaRex
                             return p.playerUsername + " (n° " + id + ")";
             }
             catch (Exception) { }
-            return Names.TryGetValue(id, out fromGame) ? fromGame + " (n° " + id + ")" : "n° " + id;
+            return Names.TryGetValue(id, out fromHello) ? fromHello + " (n° " + id + ")" : "n° " + id;
         }
 
         private static string Clean(string s)
@@ -976,15 +976,15 @@ namespace PeldaRex
         {
             string[] lines = text.Replace("\r", "").Split('\n');
             int crash = -1;      // ligne "Crash!!!" du gestionnaire de crash
-            int corehook = -1;   // dernier "OUTPUTTING STACK TRACE" : la pile du crash
+            int stackLine = -1;   // dernier "OUTPUTTING STACK TRACE" : la pile du crash
             // Scanning backwards stops at the last "Crash!!!". The stack marker is only taken from
             // that line onward, or from anywhere when there is no crash line.
             for (int i = lines.Length - 1; i >= 0; i--)
             {
-                if (corehook < 0 && lines[i].Contains("OUTPUTTING STACK TRACE")) corehook = i;
+                if (stackLine < 0 && lines[i].Contains("OUTPUTTING STACK TRACE")) stackLine = i;
                 if (lines[i].Contains("Crash!!!")) { crash = i; break; }
             }
-            var start = new List<string>();
+            var excerpt = new List<string>();
             if (crash >= 0)
             {
                 // Les lignes qui précèdent le crash : ce que le jeu faisait juste avant.
@@ -994,30 +994,30 @@ namespace PeldaRex
                 for (int i = Math.Max(0, crash - 60); i < crash; i++)
                     if (Meaningful(lines[i])) activity.Add(lines[i]);
                 if (activity.Count > 25) activity = activity.GetRange(activity.Count - 25, 25);
-                start.AddRange(activity);
-                start.Add(lines[crash]);
+                excerpt.AddRange(activity);
+                excerpt.Add(lines[crash]);
             }
-            if (corehook >= 0)
+            if (stackLine >= 0)
             {
-                start.Add(lines[corehook]);
+                excerpt.Add(lines[stackLine]);
                 // Up to 30 named stack frames are kept; frames without a function name don't
                 // count.
-                for (int i = 0, n = corehook + 1; n < lines.Length && i < 30; n++)
+                for (int i = 0, n = stackLine + 1; n < lines.Length && i < 30; n++)
                 {
                     if (!Meaningful(lines[n]) || lines[n].Contains("(function-name not available)")) continue;
-                    start.Add(lines[n]);
+                    excerpt.Add(lines[n]);
                     i++;
                 }
             }
             // With neither marker found, fall back to the last 60 meaningful lines of the last
             // 200.
-            if (start.Count == 0)
+            if (excerpt.Count == 0)
             {
                 for (int i = Math.Max(0, lines.Length - 200); i < lines.Length; i++)
-                    if (Meaningful(lines[i])) start.Add(lines[i]);
-                if (start.Count > 60) start = start.GetRange(start.Count - 60, 60);
+                    if (Meaningful(lines[i])) excerpt.Add(lines[i]);
+                if (excerpt.Count > 60) excerpt = excerpt.GetRange(excerpt.Count - 60, 60);
             }
-            string result = string.Join("\n", start.ToArray());
+            string result = string.Join("\n", excerpt.ToArray());
             // The cut is made from the front so the end of the excerpt, nearest the crash, is
             // kept.
             return result.Length > 5000 ? result.Substring(result.Length - 5000) : result;

@@ -352,9 +352,9 @@ namespace PeldaRex
             var dawnClientSave = Config.Bind("Sauvegarde", "BlockClientWritesToDawnLibSaveFiles", true,
                 "DawnLib : chez un joueur qui a rejoint une partie, les fichiers DawnLib de SA sauvegarde (ContractLCSaveFileN, SaveLCSaveFileN) ne sont plus réécrits par les mods (ShipWindows effaçait ainsi les fenêtres achetées). L'hôte, le menu et le solo ne sont pas touchés.");
             ApplyLate("Fichiers DawnLib de la sauvegarde du joueur protégés pendant une partie rejointe", "dawnclientsave", dawnClientSave.Value, DawnClientSaveGuard.Apply);
-            var prefabsFix8 = Config.Bind("Lot8", "RemoveEmptyNetworkPrefabs", true,
+            var nullPrefabsFix = Config.Bind("Lot8", "RemoveEmptyNetworkPrefabs", true,
                 "Remplace MirageNullPrefabFix : entrées vides de la liste des modèles réseau retirées avant le démarrage de la partie.");
-            ApplyLate("Modèles réseau vides retirés au démarrage de la partie (ancien MirageNullPrefabFix)", "nullprefab", prefabsFix8.Value, NullNetworkPrefabFix.Apply);
+            ApplyLate("Modèles réseau vides retirés au démarrage de la partie (ancien MirageNullPrefabFix)", "nullprefab", nullPrefabsFix.Value, NullNetworkPrefabFix.Apply);
             var eogFix = Config.Bind("Lot8", "EndOfRoundWaitTimeout", true,
                 "Remplace ReviveDesyncPatch : l'attente des joueurs ranimés en fin de manche s'arrête au bout du délai ci-dessous.");
             var eogTimeoutSeconds = Config.Bind("Lot8", "EndOfRoundWaitTimeoutSeconds", 10f,
@@ -362,9 +362,9 @@ namespace PeldaRex
             // Floor of 1 s: 0, a negative value or anything below 1 becomes 1 s.
             EndOfGameWaitFix.Timeout = Mathf.Max(1f, eogTimeoutSeconds.Value);
             ApplyLate("Fin de manche jamais bloquée par l'attente des joueurs ranimés (ancien ReviveDesyncPatch)", "eogwait", eogFix.Value, EndOfGameWaitFix.Apply);
-            var spawnFix8 = Config.Bind("Lot8", "MissingSpawnPrefabs", true,
+            var spawnPrefabFix = Config.Bind("Lot8", "MissingSpawnPrefabs", true,
                 "Remplace RoundManagerObjectReferenceFix : objets et pièges de lune sans modèle écartés ou réparés avant leur apparition.");
-            ApplyLate("Objets et pièges de lune sans modèle (ancien RoundManagerObjectReferenceFix)", "spawnprefab", spawnFix8.Value, MissingSpawnPrefabFix.Apply);
+            ApplyLate("Objets et pièges de lune sans modèle (ancien RoundManagerObjectReferenceFix)", "spawnprefab", spawnPrefabFix.Value, MissingSpawnPrefabFix.Apply);
             var lostFix = Config.Bind("Lot8", "LostEnemyRelocation", true,
                 "Remplace LostEnemyFix : monstre hors du sol de navigation replacé (50 m), sinon retiré, avec l'endroit dans le log.");
             ApplyLate("Monstres perdus hors du sol de navigation (ancien LostEnemyFix)", "lostenemy", lostFix.Value, LostEnemyNavFix.Apply);
@@ -795,30 +795,30 @@ namespace PeldaRex
                 "Un joueur qui n'est pas l'hôte n'envoie plus la position d'un objet dont la position est décidée par le serveur (chat de NeedyCats lâché) ; avant : « Server authoritative NetworkTransform can only be updated by the server! » 3 ou 4 fois à chaque lâcher (B-355).");
             ApplyLate("Position décidée par le serveur pas envoyée par un joueur", "envoiposition", envoiPosition.Value, ClientCommitServerAuthorityFix.Apply);
             ApplyLate("Sons vides d'étourdissement et de poche pas demandés", "stunpochevide", stunClip.Value, StunPocketNullClipFix.Apply);
-            var abs0 = Config.Bind("Lot19", "MissingFireExitSlotFix", true,
+            var fireExitSlot = Config.Bind("Lot19", "MissingFireExitSlotFix", true,
                 "Intérieurs : si le plan généré n'a plus aucun emplacement de sortie de secours (toutes les ouvertures de porte de secours reliées à d'autres pièces, ex. Mineshaft), une porte de secours est reposée sur une ouverture libre du même type. Chez chaque joueur (même résultat partout).");
-            ApplyLate("Sortie de secours reposée quand le plan n'en a plus aucun emplacement", "sortiemanquante", abs0.Value, MissingFireExitSlotFix.Apply);
-            var fix126 = Config.Bind("Lot19", "CctvFocusCosmeticsFix", true,
+            ApplyLate("Sortie de secours reposée quand le plan n'en a plus aucun emplacement", "sortiemanquante", fireExitSlot.Value, MissingFireExitSlotFix.Apply);
+            var consoleCosmetics = Config.Bind("Lot19", "CctvFocusCosmeticsFix", true,
                 "Console LethalCCTV : les cosmétiques du joueur assis ne sont plus dessinés devant l'écran pendant la vue de la console ; remis à la sortie. Chez chaque joueur, pour lui seul.");
-            ApplyLate("Console LethalCCTV : cosmétiques cachés pendant la vue de la console", "consolecosm", fix126.Value, CctvFocusCosmeticsFix.Apply);
-            var fix129 = Config.Bind("Lot19", "LethalConstellationsCurrentFix", true,
+            ApplyLate("Console LethalCCTV : cosmétiques cachés pendant la vue de la console", "consolecosm", consoleCosmetics.Value, CctvFocusCosmeticsFix.Apply);
+            var constellationsCurrent = Config.Bind("Lot19", "LethalConstellationsCurrentFix", true,
                 "LethalConstellations : au chargement d'une partie, l'hôte prend son secteur sauvegardé (avant : vide jusqu'au premier vol, « Attempting to sync blank currentConstellation »). Hôte seulement.");
-            ApplyLate("LethalConstellations : secteur sauvegardé posé chez l'hôte au chargement", "secteurcharge", fix129.Value, LethalConstellationsCurrentFix.Apply);
-            var fix131 = Config.Bind("Lot19", "TransportQueueSizeFix", true,
+            ApplyLate("LethalConstellations : secteur sauvegardé posé chez l'hôte au chargement", "secteurcharge", constellationsCurrent.Value, LethalConstellationsCurrentFix.Apply);
+            var transportQueue = Config.Bind("Lot19", "TransportQueueSizeFix", true,
                 "LAN : réserve d'envoi du transport portée de 128 à 1 024 paquets (avant : « Failed to send Pong message » quand l'équipe est virée et que tous les objets disparaissent d'un coup).");
-            ApplyLate("Transport LAN : réserve d'envoi agrandie", "filereseau", fix131.Value, TransportQueueSizeFix.Apply);
-            var fix132 = Config.Bind("Lot19", "NeedyCatsAgentEnableFix", true,
+            ApplyLate("Transport LAN : réserve d'envoi agrandie", "filereseau", transportQueue.Value, TransportQueueSizeFix.Apply);
+            var needyCatsAgent = Config.Bind("Lot19", "NeedyCatsAgentEnableFix", true,
                 "NeedyCats : le marcheur du chat n'est rallumé que s'il y a un sol de navigation sous lui (avant : « Failed to create agent because it is not close enough to the NavMesh », Compagnie, lune qui se décharge). Chez chaque joueur.");
-            ApplyLate("NeedyCats : marcheur rallumé seulement sur un sol de navigation", "chatmarcheur", fix132.Value, NeedyCatsAgentEnableFix.Apply);
+            ApplyLate("NeedyCats : marcheur rallumé seulement sur un sol de navigation", "chatmarcheur", needyCatsAgent.Value, NeedyCatsAgentEnableFix.Apply);
             var dawnlibPlaceableFix = Config.Bind("Lot14", "DawnPlaceableNoParentFix", true,
                 "DawnLib : un décor d'intérieur portant le composant des meubles du vaisseau sans son parent (« PlacementCollider » de Liminal House) n'est pas suivi comme un meuble du vaisseau (avant : « Parent object is null for object: PlacementCollider »). Chez chaque joueur.");
             ApplyLate("DawnLib : décor d'intérieur pris pour un meuble du vaisseau ignoré (Liminal House)", "dawnplaceable", dawnlibPlaceableFix.Value, DawnPlaceableNoParentFix.Apply);
             var nestedPropsFix = Config.Bind("Lot14", "NestedPropNetworkObjectFix", true,
                 "Meubles avec une porte ou un interrupteur ayant son propre objet réseau imbriqué (lit-armoire de Liminal House) : cet objet réseau en trop est retiré du modèle, la porte utilise celui du meuble et se synchronise entre les joueurs (avant : porte jamais posée sur le réseau, ouvertures vues seulement par celui qui ouvre, et « Spawning NetworkObjects with nested NetworkObjects… » chez l'hôte). Chez chaque joueur, au démarrage de la partie.");
             ApplyLate("Objets réseau imbriqués des meubles : portes rattachées à l'objet réseau du meuble (Liminal House)", "nestedprops", nestedPropsFix.Value, NestedPropNetworkObjectFix.Apply);
-            var foundationFix = Config.Bind("Lot14", "RemnantsNoAINodesGuard", true,
+            var remnantsNodes = Config.Bind("Lot14", "RemnantsNoAINodesGuard", true,
                 "Remnants : si l'intérieur n'a aucun point de passage des monstres (génération ratée), ses objets ne sont pas posés ce jour-là et l'atterrissage se termine (avant : « IndexOutOfRangeException » et vaisseau jamais posé). Chez l'hôte.");
-            ApplyLate("Remnants : pas d'objets sans point de passage, l'atterrissage continue", "remnantsnodes", foundationFix.Value, RemnantsNoAINodesGuard.Apply);
+            ApplyLate("Remnants : pas d'objets sans point de passage, l'atterrissage continue", "remnantsnodes", remnantsNodes.Value, RemnantsNoAINodesGuard.Apply);
             var needyCatsFix = Config.Bind("Lot14", "NeedyCatsOffNavMeshFix", true,
                 "NeedyCats : un chat posé loin de tout sol de navigation (tiroir ou étagère trop haut, toit) reste sur place jusqu'à ce qu'on le prenne, sans demander de chemin impossible (avant : « \"SetDestination\" can only be called on an active agent that has been placed on a NavMesh » toutes les quelques secondes). Chez l'hôte.");
             ApplyLate("NeedyCats : chat loin du sol de navigation laissé sur place, sans demande de chemin impossible", "needycats", needyCatsFix.Value, NeedyCatsOffNavMeshFix.Apply);
@@ -868,9 +868,9 @@ namespace PeldaRex
             var staleCountFix = Config.Bind("Lot17", "StaleConnectedPlayers", true,
                 "Hôte : un joueur parti avant d être accepté est décompté (sinon la lune suivante l attend pour toujours). Chez l hôte.");
             ApplyLate("Arrivées : joueur parti avant d être accepté décompté", "stalecount", staleCountFix.Value, StaleConnectedPlayersFix.Apply);
-            var foxyTypeFix = Config.Bind("Lot17", "EnemyPrefabTypeFix", true,
+            var enemyPrefabType = Config.Bind("Lot17", "EnemyPrefabTypeFix", true,
                 "Un modèle de monstre qui porte une fiche périmée du même nom reçoit la fiche enregistrée par le mod, avant le recensement de DawnLib (Soul Devourer). Chez chacun.");
-            ApplyLate("Monstres : fiche du modèle = fiche enregistrée par le mod (Soul Devourer)", "enemyprefabtype", foxyTypeFix.Value, EnemyPrefabTypeFix.Apply);
+            ApplyLate("Monstres : fiche du modèle = fiche enregistrée par le mod (Soul Devourer)", "enemyprefabtype", enemyPrefabType.Value, EnemyPrefabTypeFix.Apply);
             var meltdownFogFix = Config.Bind("Lot17", "MeltdownFog", true,
                 "FacilityMeltdown : le brouillard de l'explosion (sur un enfant du modèle) est trouvé et grossit avec elle. Chez chacun.");
             ApplyLate("FacilityMeltdown : brouillard de l'explosion trouvé", "meltdownfog", meltdownFogFix.Value, MeltdownFogFix.Apply);
@@ -944,9 +944,9 @@ namespace PeldaRex
             var nextFrameKeepFix = Config.Bind("Lot17", "DeferredNextFrameKeep", true,
                 "Messages réseau « pour l'image suivante » (CodeRebirth : valeur et chute des objets créés) gardés pendant un gel de plus d'1 s au lieu d'être jetés avant l'image suivante (« Deferred messages … OnNextFrame … not received »).");
             ApplyLate("Netcode : messages de l'image suivante gardés pendant un gel", "nextframe", nextFrameKeepFix.Value, DeferredNextFrameKeepFix.Apply);
-            var fix114 = Config.Bind("Lot17", "StashAuthoredReserve", true,
+            var stashReserve = Config.Bind("Lot17", "StashAuthoredReserve", true,
                 "Coffres de la Compagnie (LethalCCTV) : si un emplacement validé est refusé à la pose (objet posé au hasard dessus), les autres emplacements compatibles sont essayés avant le placement automatique.");
-            ApplyLate("LethalCCTV : emplacements de coffres en réserve", "stashreserve", fix114.Value, StashAuthoredReserveFix.Apply);
+            ApplyLate("LethalCCTV : emplacements de coffres en réserve", "stashreserve", stashReserve.Value, StashAuthoredReserveFix.Apply);
             var oneShotNoClipFix = Config.Bind("Lot17", "AnimationOneShotNoClip", true,
                 "Son ponctuel d’animation que l’intérieur n’a jamais fourni (ventilateurs d’ACF à l’arrêt : « son d’arrêt » vide, puis coupure du ventilateur) : rien n’est joué, comme prévu par l’intérieur, au lieu de « PlayOneShot was called with a null AudioClip ». Seulement si l’objet ne fait pas de bruit audible pour les monstres. Chez chacun.");
             ApplyLate("Sons ponctuels d’animation sans fichier : rien joué", "oneshotnoclip", oneShotNoClipFix.Value, AnimationOneShotNoClipFix.Apply);

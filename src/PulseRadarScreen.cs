@@ -481,18 +481,18 @@ namespace PeldaRex
             }
 
             // The LED's AudioSource is the template the bips are built from.
-            AudioSource il = led != null ? led.GetComponent<AudioSource>() : null;
-            if (il != null)
+            AudioSource ledAudio = led != null ? led.GetComponent<AudioSource>() : null;
+            if (ledAudio != null)
             {
                 _led = led;
-                _ledSource = il;
+                _ledSource = ledAudio;
                 _beeps = new List<AudioSource>();
                 // Three contact sources to start with; FreeBeep adds more up to MaxBeepSources.
                 // The wave sound has its own source, so it never takes a contact beep's place and
                 // is never cut by one.
                 for (int k = 0; k < 3; k++)
-                    _beeps.Add(CopySource(il, led, "QuareriaBip" + k));
-                _ping = CopySource(il, led, "QuareriaOndeBip");
+                    _beeps.Add(CopySource(ledAudio, led, "QuareriaBip" + k));
+                _ping = CopySource(ledAudio, led, "QuareriaOndeBip");
             }
 
             Plugin.Log.LogInfo("Motion Tracker : écran à onde posé sur l'appareil (onde toutes les " +

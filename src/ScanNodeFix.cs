@@ -180,24 +180,24 @@ namespace PeldaRex
             if (hitbox != null && !hitbox.isTrigger) return Clamp(hitbox.center);
             // Center of the meshes' own centers, not of their full bounds.
             Bounds bounds = default(Bounds);
-            bool first = false;
+            bool found = false;
             foreach (MeshFilter mf in item.GetComponentsInChildren<MeshFilter>())
             {
                 if (mf == null || mf.sharedMesh == null) continue;
                 // Each mesh center is brought into the item's local space.
                 Vector3 c = parent.InverseTransformPoint(mf.transform.TransformPoint(mf.sharedMesh.bounds.center));
-                if (!first) { bounds = new Bounds(c, Vector3.zero); first = true; } else bounds.Encapsulate(c);
+                if (!found) { bounds = new Bounds(c, Vector3.zero); found = true; } else bounds.Encapsulate(c);
             }
             // Skinned meshes are used only when no MeshFilter has a mesh.
-            if (!first)
+            if (!found)
                 foreach (SkinnedMeshRenderer sre in item.GetComponentsInChildren<SkinnedMeshRenderer>())
                 {
                     if (sre == null || sre.sharedMesh == null) continue;
                     Vector3 c = parent.InverseTransformPoint(sre.transform.TransformPoint(sre.sharedMesh.bounds.center));
-                    if (!first) { bounds = new Bounds(c, Vector3.zero); first = true; } else bounds.Encapsulate(c);
+                    if (!found) { bounds = new Bounds(c, Vector3.zero); found = true; } else bounds.Encapsulate(c);
                 }
             // With no mesh at all, the node sits at the item's origin.
-            if (!first) return Vector3.zero;
+            if (!found) return Vector3.zero;
             return Clamp(bounds.center);
         }
 

@@ -30,7 +30,7 @@ namespace PeldaRex
             }
             if (bulk != null)
             {
-                h.Patch(bulk, prefix: new HarmonyMethod(typeof(ScenePrefabRegistrationDiag), nameof(BeforeAdd2)));
+                h.Patch(bulk, prefix: new HarmonyMethod(typeof(ScenePrefabRegistrationDiag), nameof(BeforeAddNetworkPrefab)));
             }
             return true;
         }
@@ -43,7 +43,7 @@ namespace PeldaRex
         /// <summary>
         /// A null NetworkPrefab is skipped. A null Prefab is left for Check to reject.
         /// </summary>
-        private static void BeforeAdd2(NetworkPrefab networkPrefab)
+        private static void BeforeAddNetworkPrefab(NetworkPrefab networkPrefab)
         {
             if (networkPrefab != null)
             {

@@ -224,9 +224,9 @@ namespace PeldaRex
                 string money = "";
                 // A money target takes precedence. KeepTotalValue only applies when ApplyMoney
                 // returns null.
-                string family = MoneyByRisk ? ApplyMoney(__instance, level, size) : null;
-                if (family != null)
-                    money = " ; " + family;
+                string moneyText = MoneyByRisk ? ApplyMoney(__instance, level, size) : null;
+                if (moneyText != null)
+                    money = " ; " + moneyText;
                 else if (KeepTotalValue && factor > 1.001f)
                 {
                     // Example: 1.32 × 1.25 = 1.65, so 0.4 / 1.65 ≈ 0.24.
@@ -273,13 +273,13 @@ namespace PeldaRex
                 }
                 // Highest value first; the log lists the first five.
                 top.Sort((a, b) => b.scrapValue.CompareTo(a.scrapValue));
-                var cheapest = new List<string>();
+                var priciest = new List<string>();
                 for (int i = 0; i < top.Count && i < 5; i++)
                 {
-                    cheapest.Add(top[i].itemProperties.itemName + " " + top[i].scrapValue + " $");
+                    priciest.Add(top[i].itemProperties.itemName + " " + top[i].scrapValue + " $");
                 }
                 Plugin.Log.LogInfo(_summary + " Sur la carte : " + count + " objets, " + value + " $ au total. Les plus chers : "
-                    + (cheapest.Count > 0 ? string.Join(", ", cheapest.ToArray()) : "aucun") + ".");
+                    + (priciest.Count > 0 ? string.Join(", ", priciest.ToArray()) : "aucun") + ".");
             }
             catch (Exception ex)
             {

@@ -70,10 +70,10 @@ namespace PeldaRex
             // the paid list.
             if (sector == null || !(bool)_buyOnce.GetValue(sector)) return false;
             if ((bool)_paid.GetValue(sector)) return true;
-            List<string> merged = PaidList();
+            List<string> paidNames = PaidList();
             string name = _name.GetValue(sector) as string;
             // List.Contains compares names case-sensitively.
-            return merged != null && name != null && merged.Contains(name);
+            return paidNames != null && name != null && paidNames.Contains(name);
         }
 
         private static bool IsStartSector(object sector)
@@ -95,14 +95,14 @@ namespace PeldaRex
         {
             System.Collections.IList all = _allSectors.GetValue(null) as System.Collections.IList;
             if (all == null) return;
-            List<string> merged = PaidList();
+            List<string> paidNames = PaidList();
             foreach (object sector in all)
             {
                 if (sector == null) continue;
                 string name = _name.GetValue(sector) as string;
                 // The flag is recomputed for every sector, so it is cleared as well as set. A
                 // sector that is not buy-once is always unpaid.
-                bool paid = (bool)_buyOnce.GetValue(sector) && merged != null && name != null && merged.Contains(name);
+                bool paid = (bool)_buyOnce.GetValue(sector) && paidNames != null && name != null && paidNames.Contains(name);
                 _paid.SetValue(sector, paid);
             }
         }
@@ -127,10 +127,10 @@ namespace PeldaRex
         {
             // Only the host resets. Players receive the empty list through the sync call.
             if (__instance == null || !__instance.isHostingGame) return;
-            List<string> merged = PaidList();
+            List<string> paidNames = PaidList();
             // The count is read before the list is replaced, so the log shows how many were
             // cleared.
-            int count = merged != null ? merged.Count : 0;
+            int count = paidNames != null ? paidNames.Count : 0;
             List<string> empty = new List<string>();
             _paidList.SetValue(null, empty);
             // Flags must be rebuilt after the swap, otherwise sectors keep their paid state.

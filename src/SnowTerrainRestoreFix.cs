@@ -12,15 +12,15 @@ internal static class SnowTerrainRestoreFix
 
     internal static bool Apply(Harmony h)
     {
-        Type teraMesh = TypeIndex.Find("TerraMesh.TerraMeshExtensions");
+        Type terraMesh = TypeIndex.Find("TerraMesh.TerraMeshExtensions");
         Type levelManipulator = TypeIndex.Find("VoxxWeatherPlugin.Behaviours.LevelManipulator");
         // If either add-on type is absent, nothing is patched and false is returned.
-        if (teraMesh == null || levelManipulator == null) return false;
+        if (terraMesh == null || levelManipulator == null) return false;
 
         MethodInfo meshify = null;
         // Picks the non-public static three-parameter Meshify whose first parameter is a Terrain.
         // If several match, the last one found is used.
-        foreach (var m in teraMesh.GetMethods(BindingFlags.NonPublic | BindingFlags.Static))
+        foreach (var m in terraMesh.GetMethods(BindingFlags.NonPublic | BindingFlags.Static))
             if (m.Name == "Meshify" && m.GetParameters().Length == 3 && m.GetParameters()[0].ParameterType == typeof(Terrain))
                 meshify = m;
 

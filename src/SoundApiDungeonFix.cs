@@ -45,10 +45,10 @@ namespace PeldaRex
             var condType = TypeIndex.Find("loaforcsSoundAPI.SoundPacks.Data.Conditions.Conditional");
             var baseType = TypeIndex.Find("loaforcsSoundAPI.SoundPacks.Data.Conditions.Condition");
             var notType = TypeIndex.Find("loaforcsSoundAPI.SoundPacks.Conditions.NotCondition");
-            var genType = TypeIndex.Find("loaforcsSoundAPI.SoundPacks.Conditions.LogicGateCondition");
+            var gateType = TypeIndex.Find("loaforcsSoundAPI.SoundPacks.Conditions.LogicGateCondition");
             _invalid = TypeIndex.Find("loaforcsSoundAPI.SoundPacks.Data.Conditions.InvalidCondition");
             _dungeonName = TypeIndex.Find("loaforcsSoundAPI.LethalCompany.Conditions.Dungeon.DungeonNameCondition");
-            if (condType == null || baseType == null || notType == null || genType == null || _dungeonName == null) return false;
+            if (condType == null || baseType == null || notType == null || gateType == null || _dungeonName == null) return false;
 
             var tagOpen = TypeIndex.Find("loaforcsSoundAPI.LethalCompany.Conditions.OtherMods.LethalLevelLoader.LLLTagCondition`1");
             var lllFlow = TypeIndex.Find("LethalLevelLoader.ExtendedDungeonFlow");
@@ -77,8 +77,8 @@ namespace PeldaRex
 
             var condEval = AccessTools.Method(condType, "Evaluate");
             var notEval = AccessTools.Method(notType, "Evaluate");
-            var andMethod = AccessTools.Method(genType, "And");
-            var orMethod = AccessTools.Method(genType, "Or");
+            var andMethod = AccessTools.Method(gateType, "And");
+            var orMethod = AccessTools.Method(gateType, "Or");
             if (condEval == null || notEval == null || andMethod == null || orMethod == null) return false;
 
             // All four prefixes return true, which lets the original run, whenever no intercepted

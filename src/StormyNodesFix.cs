@@ -72,8 +72,8 @@ internal static class StormyNodesFix
         }
         if (destroyed)
         {
-            string pk2 = Level() + "|perime";
-            if (_warnedLevel != pk2) { _warnedLevel = pk2; Plugin.Log.LogInfo("Orage sur « " + Level() + " » : lune déchargée (nœuds détruits, aucun nouveau) : pas d'éclair au hasard."); }
+            string staleKey = Level() + "|perime";
+            if (_warnedLevel != staleKey) { _warnedLevel = staleKey; Plugin.Log.LogInfo("Orage sur « " + Level() + " » : lune déchargée (nœuds détruits, aucun nouveau) : pas d'éclair au hasard."); }
             return false;
         }
         if (_warnedLevel != Level()) { _warnedLevel = Level(); Plugin.Log.LogWarning("Orage sur « " + Level() + " » : la lune n'a aucun nœud dehors ; pas d'éclair au hasard (aucun endroit prévu), les éclairs sur les objets en métal continuent."); }

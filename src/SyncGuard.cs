@@ -163,17 +163,17 @@ namespace PeldaRex
             int got = reader.Position;
             if (repairable && (thrown != null || got != expected))
             {
-                // Both lengths exclude the 2-byte header, so the example gives fixedLen 40. If
+                // Both lengths exclude the 2-byte header, so the example gives announcedLen 40. If
                 // 65546 bytes are read against a header of 10, they match modulo 65536, and the
                 // position is kept.
-                int read = got - start - 2, fixedLen = expected - start - 2;
+                int read = got - start - 2, announcedLen = expected - start - 2;
                 // Au-delà de 65535 octets, l'entête sur 16 bits a débordé : la lecture est alors la bonne.
-                if (thrown == null && read > 65535 && (read & 65535) == fixedLen)
+                if (thrown == null && read > 65535 && (read & 65535) == announcedLen)
                     return;
                 // Seeking to the announced end leaves the reader on the next object, whatever this
                 // one consumed.
                 reader.Seek(expected);
-                Report(obj, fixedLen, read, thrown);
+                Report(obj, announcedLen, read, thrown);
             }
         }
 

@@ -49,10 +49,10 @@ namespace PeldaRex
                     }
                     // A tile without active renderers is skipped.
                     if (!any) continue;
-                    bool flat = false;
+                    bool tooBig = false;
                     for (int i = 0; i < 3; i++)
-                        if (bounds.size[i] > 2f * live.size[i] && bounds.size[i] - live.size[i] > 20f) { flat = true; break; }
-                    if (!flat) continue;
+                        if (bounds.size[i] > 2f * live.size[i] && bounds.size[i] - live.size[i] > 20f) { tooBig = true; break; }
+                    if (!tooBig) continue;
                     // The box is read again after the recalculation so the log shows both sizes.
                     _recalc.Invoke(tile, null);
                     var after = (Bounds)_bounds.GetValue(tile, null);

@@ -55,23 +55,23 @@ namespace PeldaRex
                 mono[s - matchStart] = v / ch;
             }
 
-            int read = 0;
-            int lastEnd = simEnd;
+            int write = 0;
+            int lastStart = simEnd;
             int outLast = 0;
             double readF = simEnd;
             bool startFixed = true;
 
             while (true)
             {
-                double t = Math.Max(0, read - Hop) / (double)rate;
+                double t = Math.Max(0, write - Hop) / (double)rate;
                 double ramp = 1.0 + (maxSpeed - 1.0) * Math.Min(1.0, t / rampSeconds);
                 int nominal = (int)Math.Round(readF);
 
                 // The first grain sits exactly at simEnd so it lines up with the copied head.
                 // Later grains move within SearchTol to best continue the previous grain.
-                int ci = startFixed ? nominal : BestMatch(mono, matchStart, lastEnd + Hop, nominal, SearchTol, MatchLen, n - CrossLen);
+                int ci = startFixed ? nominal : BestMatch(mono, matchStart, lastStart + Hop, nominal, SearchTol, MatchLen, n - CrossLen);
                 startFixed = false;
-                if (ci < 0 || ci + CrossLen > n || read + CrossLen > outCap)
+                if (ci < 0 || ci + CrossLen > n || write + CrossLen > outCap)
                 {
                     break;
                 }
@@ -80,18 +80,18 @@ namespace PeldaRex
                 {
                     float w = win[j];
                     int srcBase = (ci + j) * ch;
-                    int dstBase = (read + j) * ch;
+                    int dstBase = (write + j) * ch;
                     for (int c = 0; c < ch; c++)
                     {
                         dst[dstBase + c] += src[srcBase + c] * w;
                     }
 
-                    wSum[read + j] += w;
+                    wSum[write + j] += w;
                 }
 
-                outLast = read + CrossLen;
-                lastEnd = ci;
-                read += Hop;
+                outLast = write + CrossLen;
+                lastStart = ci;
+                write += Hop;
                 readF += ramp * Hop;
             }
 
@@ -159,16 +159,16 @@ namespace PeldaRex
 
                     double cross = 0.0;
                     // The tiny offset keeps a silent candidate from causing a division by zero.
-                    double etrgt = 1e-9;
+                    double energy = 1e-9;
                     for (int k = 0; k < len; k += passDecim)
                     {
                         float target = mono[natural - monoStart + k];
                         float other = mono[candidate - monoStart + k];
                         cross += target * other;
-                        etrgt += other * other;
+                        energy += other * other;
                     }
 
-                    double score = cross / Math.Sqrt(etrgt);
+                    double score = cross / Math.Sqrt(energy);
                     if (score > bestScore)
                     {
                         bestScore = score;

@@ -80,9 +80,9 @@ namespace PeldaRex
             _addFloat = AccessTools.Method(theirTank, "GetAdditionalTurboCapacity", new[] { typeof(float) });
 
             // AddTurboBoost loads the int maximum and ReactToDamage the float one.
-            MethodInfo react = AccessTools.Method(typeof(VehicleController), nameof(VehicleController.AddTurboBoost));
+            MethodInfo addBoost = AccessTools.Method(typeof(VehicleController), nameof(VehicleController.AddTurboBoost));
             MethodInfo damage = AccessTools.Method(typeof(VehicleController), nameof(VehicleController.ReactToDamage));
-            if (theirs == null || _turboBoosts == null || _brbMax == null || _brbDivisor == null || _addInt == null || _addFloat == null || react == null || damage == null)
+            if (theirs == null || _turboBoosts == null || _brbMax == null || _brbDivisor == null || _addInt == null || _addFloat == null || addBoost == null || damage == null)
             {
                 return false;
             }
@@ -93,7 +93,7 @@ namespace PeldaRex
             }
 
             // Transpilers en dernier : l'appel n'est ajouté que s'il manque encore.
-            h.Patch(react, transpiler: new HarmonyMethod(typeof(TurboTankFix), nameof(CheckAddTurboBoost)) { priority = Priority.Last });
+            h.Patch(addBoost, transpiler: new HarmonyMethod(typeof(TurboTankFix), nameof(CheckAddTurboBoost)) { priority = Priority.Last });
             h.Patch(damage, transpiler: new HarmonyMethod(typeof(TurboTankFix), nameof(CheckReactToDamage)) { priority = Priority.Last });
             return true;
         }

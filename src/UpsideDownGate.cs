@@ -17,20 +17,20 @@ namespace PeldaRex
 
         internal static bool Apply(Harmony h)
         {
-            var legaNet = TypeIndex.Find("LegaFusionCore.Patches.RoundManagerPatch");
-            var stNet = TypeIndex.Find("StrangerThings.Patches.RoundManagerPatch");
+            var legaRoundPatch = TypeIndex.Find("LegaFusionCore.Patches.RoundManagerPatch");
+            var stRoundPatch = TypeIndex.Find("StrangerThings.Patches.RoundManagerPatch");
             var enemyAi = TypeIndex.Find("StrangerThings.Patches.EnemyAIPatch");
             var mapObjManager = TypeIndex.Find("StrangerThings.Managers.MapObjectsManager");
-            if (legaNet == null || stNet == null || enemyAi == null || mapObjManager == null)
+            if (legaRoundPatch == null || stRoundPatch == null || enemyAi == null || mapObjManager == null)
             {
                 return false;
             }
-            _spawnNewItems = AccessTools.Method(legaNet, "SpawnNewItems", Type.EmptyTypes);
-            _spawnMirrorObjects = AccessTools.Method(stNet, "SpawnMirrorObjects", Type.EmptyTypes);
+            _spawnNewItems = AccessTools.Method(legaRoundPatch, "SpawnNewItems", Type.EmptyTypes);
+            _spawnMirrorObjects = AccessTools.Method(stRoundPatch, "SpawnMirrorObjects", Type.EmptyTypes);
             var spawnDemogorgon = AccessTools.Method(enemyAi, "SpawnUpsideDownEnemy", new[] { typeof(Vector3) });
             var openPortals = AccessTools.Method(mapObjManager, "SpawnPortalsForServer", Type.EmptyTypes);
-            var finishScrap = AccessTools.Method(typeof(RoundManager), "SpawnScrapInLevel");
-            if (_spawnNewItems == null || _spawnMirrorObjects == null || spawnDemogorgon == null || openPortals == null || finishScrap == null)
+            var spawnScrap = AccessTools.Method(typeof(RoundManager), "SpawnScrapInLevel");
+            if (_spawnNewItems == null || _spawnMirrorObjects == null || spawnDemogorgon == null || openPortals == null || spawnScrap == null)
             {
                 return false;
             }
@@ -38,7 +38,7 @@ namespace PeldaRex
             // Priority 800 is above Harmony's default of 400, so this reset runs before
             // default-priority prefixes on SpawnScrapInLevel and clears the flags before anything
             // spawns.
-            h.Patch(finishScrap, prefix: new HarmonyMethod(typeof(UpsideDownGate), nameof(ResetForNewRound)) { priority = Priority.First });
+            h.Patch(spawnScrap, prefix: new HarmonyMethod(typeof(UpsideDownGate), nameof(ResetForNewRound)) { priority = Priority.First });
             // Both item spawners are blocked except while OnPortalsOpened calls them, so their
             // regular scrap-time spawn no longer places anything.
             h.Patch(_spawnNewItems, prefix: new HarmonyMethod(typeof(UpsideDownGate), nameof(OnlyWhenSpawningOnPurpose)));

@@ -132,11 +132,11 @@ namespace PeldaRex
             else f = BitConverter.ToInt32(b, at) / 2147483648f;
             // Float data can hold NaN, infinity or values beyond ±1. These become 0 or are
             // clamped.
-            return float.IsNaN(f) || float.IsInfinity(f) ? 0f : Mathf(f);
+            return float.IsNaN(f) || float.IsInfinity(f) ? 0f : Clamp1(f);
         }
 
         // bornage à ±1 sans UnityEngine.Mathf (cette classe doit rester utilisable hors Unity)
-        private static float Mathf(float f) { return f < -1f ? -1f : (f > 1f ? 1f : f); }
+        private static float Clamp1(float f) { return f < -1f ? -1f : (f > 1f ? 1f : f); }
 
         private static bool Tag(byte[] b, int at, string tag)
         {

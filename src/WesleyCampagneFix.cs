@@ -54,10 +54,10 @@ namespace PeldaRex
             var tLS = TypeIndex.Find("LethalConstellations.PluginCore.LevelStuff");
             var tCol = TypeIndex.Find("LethalConstellations.PluginCore.Collections");
             var tCM = TypeIndex.Find("LethalConstellations.PluginCore.ClassMapper");
-            var tPI = TypeIndex.Find("LethalLevelLoader.PatchedContent");
+            var tPC = TypeIndex.Find("LethalLevelLoader.PatchedContent");
             var tEL = TypeIndex.Find("LethalLevelLoader.ExtendedLevel");
             // Every one of these mods' types must be found, or nothing is patched.
-            if (tWS == null || tWPI == null || tLS == null || tCol == null || tCM == null || tPI == null || tEL == null) return false;
+            if (tWS == null || tWPI == null || tLS == null || tCol == null || tCM == null || tPC == null || tEL == null) return false;
             var m = AccessTools.Method(tWS, "ProtectionEnabled");
             // The Wesley's Moons setting is read once, here. If it is off, no patch is applied.
             if (m == null || !(bool)m.Invoke(null, null))
@@ -68,7 +68,7 @@ namespace PeldaRex
             _adjust = AccessTools.Method(tLS, "AdjustExtendedLevel");
             _currentCM = AccessTools.Field(tCol, "CurrentConstellationCM");
             _constelMoons = AccessTools.Field(tCM, "constelMoons");
-            _levels = AccessTools.Property(tPI, "ExtendedLevels");
+            _levels = AccessTools.Property(tPC, "ExtendedLevels");
             _numberless = AccessTools.Property(tEL, "NumberlessPlanetName");
             _locked = AccessTools.Property(tEL, "IsRouteLocked");
             _hidden = AccessTools.Property(tEL, "IsRouteHidden");
