@@ -40,6 +40,9 @@ namespace PeldaRex.Tests.Jobs
                 BoxCollider box = Assert.Single(node.GetComponents<BoxCollider>());
                 Assert.True(box.isTrigger);
                 Assert.Equal(Vector3.one * 0.8f, box.size);
+                // Under its own Harmony id: a refusal removes none of the placement scan cache's patches.
+                var ensure = AccessTools.Method(typeof(CCTVCamera), "EnsureCameraScanNode");
+                Assert.Equal(new[] { "QuareriaCompany.PeldaRex.cctvscanbox" }, Harmony.GetPatchInfo(ensure).Owners);
             }
             finally { DestroyCreated(); }
         }
